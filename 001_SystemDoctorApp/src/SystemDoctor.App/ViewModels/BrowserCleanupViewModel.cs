@@ -1,0 +1,224 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Windows.Data;
+using SystemDoctor.App.Infrastructure;
+using SystemDoctor.Core.BrowserCleanup;
+
+namespace SystemDoctor.App.ViewModels;
+
+public sealed class BrowserCleanupViewModel : ObservableObject
+{
+    private string browserFilter = "All";
+    private bool showUnavailable;
+    private readonly IBrowserCleanup service;
+    private bool busy;
+    private bool reviewAvailable;
+    private int activeTab;
+    private string status = "Review browser data.";
+
+    public IReadOnlyList<string> BrowserFilters { get; } = ["All", "Chrome", "Edge", "Brave", "Opera", "Vivaldi", "Firefox"];
+
+    public BrowserCleanupViewModel(IBrowserCleanup service)
+    {
+        this.service = service;
+        ScanCommand = new AsyncCommand(ScanAsync, Error, CanScan);
+        CleanCommand = new AsyncCommand(CleanAsync, Error, CanClean);
+        AllCommand = new RelayCommand(SelectVisible, CanSelectVisible);
+        ExpandAllCommand = new RelayCommand(ExpandVisible, CanExpandVisible);
+        CollapseAllCommand = new RelayCommand(CollapseVisible, CanCollapseVisible);
+        NoneCommand = new RelayCommand(ClearSelection, CanClearSelection);
+        foreach (var browser in new[] { "Chrome", "Edge", "Brave", "Opera", "Vivaldi", "Firefox" })
+        foreach (var kind in Enum.GetValues<BrowserDataKind>())
+            Items.Add(new(new(Guid.NewGuid(), browser, "Default", kind, BrowserCleanupState.NotScanned, "Run a scan to review this data.", "Not scanned", 0, 0)));
+        InitializeSimple();
+    }
+
+    public ObservableCollection<BrowserCleanupItemViewModel> Items { get; } = [];
+    public ObservableCollection<string> Results { get; } = [];
+    public ICollectionView VisibleItems { get; private set; } = null!;
+
+    public string BrowserFilter
+    {
+        get => browserFilter;
+        set
+        {
+            if (IsBusy || !BrowserFilters.Contains(value) || !Set(ref browserFilter, value)) return;
+            ChangeView();
+        }
+    }
+
+    public bool ShowUnavailable
+    {
+        get => showUnavailable;
+        set
+        {
+            if (IsBusy || !Set(ref showUnavailable, value)) return;
+            ChangeView();
+        }
+    }
+
+    public int ActiveTab { get => activeTab; set => Set(ref activeTab, value); }
+
+    public AsyncCommand ScanCommand { get; }
+    public AsyncCommand CleanCommand { get; }
+    public RelayCommand AllCommand { get; }
+    public RelayCommand NoneCommand { get; }
+    public RelayCommand ExpandAllCommand { get; }
+    public RelayCommand CollapseAllCommand { get; }
+    public Func<IReadOnlyList<BrowserCleanupItem>, Task<bool>>? ConfirmClean { get; set; }
+
+    public bool IsBusy { get => busy; private set { if (Set(ref busy, value)) { Raise(nameof(IsIdle)); Refresh(); } } }
+    public bool IsIdle => !IsBusy;
+    public string Status { get => status; private set => Set(ref status, value); }
+
+    public string SelectionSummary => $"{Items.Count(x => x.IsSelected)} selected - {VisibleItems.Cast<BrowserCleanupItemViewModel>().Count(x => x.CanSelect)} visible";
+    public bool IsViewEmpty => VisibleItems.IsEmpty;
+    public bool ShowEmptyState => !IsBusy && reviewAvailable && IsViewEmpty;
+    public string ViewSummary => $"{Enumerable.Count(VisibleItems.Cast<object>())} rows - {VisibleItems.Cast<BrowserCleanupItemViewModel>().Count(x => x.CanSelect)} selectable";
+    public string ActionHint => IsBusy ? "Cleaning browser data"
+        : !reviewAvailable ? "Scan to review browser data"
+        : Items.Any(x => x.IsSelected) ? "Review selected"
+        : !VisibleItems.Cast<BrowserCleanupItemViewModel>().Any(x => x.CanSelect) ? "No selectable browser data in this filter"
+        : "Select browser data to clean";
+
+    private void Refresh()
+    {
+        ScanCommand.Refresh();
+        CleanCommand.Refresh();
+        AllCommand.Refresh();
+        NoneCommand.Refresh();
+        ExpandAllCommand.Refresh();
+        CollapseAllCommand.Refresh();
+        Raise(nameof(SelectionSummary));
+        RefreshSimple();
+    }
+
+    private void Error(Exception e)
+    {
+        AppDiagnostics.Write("BrowserCleanup", e.ToString());
+        Status = "Browser scan failed: " + e.Message;
+        reviewAvailable = false;
+        foreach (var item in Items) item.Invalidate();
+        Refresh();
+    }
+
+    public async Task ScanAsync()
+    {
+        IsBusy = true;
+        try
+        {
+            var results = await Task.Run(() => service.Scan());
+            Items.Clear();
+            foreach (var b in results) Items.Add(new BrowserCleanupItemViewModel(b));
+            reviewAvailable = true;
+            Status = $"{results.Count} review items found. Select items, then choose Review Selected.";
+        }
+        catch (Exception e) { Error(e); }
+        finally { IsBusy = false; }
+    }
+
+    public async Task CleanAsync()
+    {
+        if (IsBusy || !reviewAvailable || ConfirmClean == null) return;
+        var selected = Items.Where(x => x.IsSelected && x.CanSelect).Select(x => x.Item).ToArray();
+        if (selected.Length == 0) return;
+        IsBusy = true;
+        try
+        {
+            if (!await ConfirmClean(selected)) { Status = "Cleanup cancelled."; return; }
+            reviewAvailable = false;
+            var result = await Task.Run(() => service.Clean(selected));
+            Results.Clear();
+            foreach (var detail in result.Details) Results.Add(detail);
+            ActiveTab = 1;
+            foreach (var item in Items) item.Invalidate();
+            Status = result.RecoveryRequired ? "Recovery may be required." : $"{result.RemovedFiles} removed. {result.KeptFiles} kept.";
+        }
+        finally { IsBusy = false; }
+    }
+
+    private void ChangeView()
+    {
+        foreach (var item in Items) item.IsSelected = false;
+        VisibleItems.Refresh();
+        Refresh();
+    }
+
+    private bool Filter(object o)
+    {
+        var item = (BrowserCleanupItemViewModel)o;
+        if (BrowserFilter != "All" && item.Browser != BrowserFilter) return false;
+        return ShowUnavailable || item.Item.State != BrowserCleanupState.Unavailable;
+    }
+
+    private void InitializeSimple()
+    {
+        var view = new ListCollectionView(Items);
+        view.Filter = Filter;
+        VisibleItems = view;
+        VisibleItems.SortDescriptions.Add(new SortDescription("Browser", ListSortDirection.Ascending));
+        VisibleItems.SortDescriptions.Add(new SortDescription("Kind", ListSortDirection.Ascending));
+        VisibleItems.CollectionChanged += (_, _) => RefreshSimple();
+    }
+
+    private void RefreshSimple()
+    {
+        Raise("IsViewEmpty");
+        Raise("ShowEmptyState");
+        Raise("ViewSummary");
+        Raise("ActionHint");
+    }
+
+    private bool CanScan() => IsBusy == false;
+    private bool CanClean() => !IsBusy && reviewAvailable && Items.Any(x => x.IsSelected);
+    private void SelectVisible(object? a) { foreach (var item in VisibleItems.Cast<BrowserCleanupItemViewModel>()) item.IsSelected = true; }
+    private bool CanSelectVisible(object? a) => !IsBusy && reviewAvailable && VisibleItems.Cast<BrowserCleanupItemViewModel>().Any(x => x.CanSelect);
+    private void ExpandVisible(object? a) { foreach (var item in VisibleItems.Cast<BrowserCleanupItemViewModel>()) item.IsExpanded = true; }
+    private bool CanExpandVisible(object? a) => !IsBusy;
+    private void CollapseVisible(object? a) { foreach (var item in VisibleItems.Cast<BrowserCleanupItemViewModel>()) item.IsExpanded = false; }
+    private bool CanCollapseVisible(object? a) => !IsBusy;
+    private void ClearSelection(object? a) { foreach (var item in Items) item.IsSelected = false; }
+    private bool CanClearSelection(object? a) => !IsBusy;
+}
+
+public sealed class BrowserCleanupItemViewModel(BrowserCleanupItem item) : ObservableObject
+{
+    private bool selected;
+    private bool expanded;
+    private bool current = true;
+
+    public BrowserCleanupItem Item { get; } = item;
+    public string Browser => Item.Browser;
+    public string Profile => Item.Profile;
+    public string Kind => Item.Kind switch { BrowserDataKind.ServiceWorkerCacheStorage => "Service Worker", BrowserDataKind.Gpu => "GPU", _ => Item.Kind.ToString() };
+    public string State => Item.State == BrowserCleanupState.NotScanned ? "Not scanned" : Item.State.ToString();
+    public string Detail => Item.Detail;
+    public string FriendlyState => !current ? "Scan required" : Item.State switch
+    {
+        BrowserCleanupState.Available => "Ready",
+        BrowserCleanupState.Unavailable => "Not present",
+        BrowserCleanupState.BrowserRunning => "Close browser first",
+        BrowserCleanupState.Protected => "Protected",
+        _ => "Not scanned"
+    };
+    public string Effect => Item.Kind switch
+    {
+        BrowserDataKind.DiskCache => "Recreates cache on next visit",
+        BrowserDataKind.Gpu => "Clears graphics cache",
+        BrowserDataKind.ServiceWorkerCacheStorage => "Cached site files can re-download",
+        _ => "Cache will be recreated"
+    };
+    public string Location => Item.Location;
+    public string Size => Item.State == BrowserCleanupState.NotScanned ? "Not scanned" : Item.Kind != BrowserDataKind.DiskCache ? "Not reviewed" : $"{Item.FileCount} files - {ByteSize.Format(Item.Bytes)}";
+    public bool CanSelect => current && Item.State == BrowserCleanupState.Available;
+    internal void Invalidate()
+    {
+        current = false;
+        IsSelected = false;
+        Raise(nameof(FriendlyState));
+        Raise(nameof(CanSelect));
+    }
+    public bool IsSelected { get => selected; set => Set(ref selected, value); }
+    public bool IsExpanded { get => expanded; set => Set(ref expanded, value); }
+    public event Action? SelectionChanged;
+}

@@ -1,0 +1,10 @@
+using SystemDoctor.App.Infrastructure;
+
+namespace SystemDoctor.App.ViewModels;
+
+public sealed record HistoryOriginal(string Name,
+                                     string Location,
+                                     string State,
+                                     string Message,
+                                     AsyncCommand RestoreCommand,
+                                     AsyncCommand? CheckCommand = null);

@@ -1,0 +1,58 @@
+using SystemDoctor.App.Infrastructure;
+using SystemDoctor.Core.FileTools;
+using System.IO;
+using System.Windows;
+
+namespace SystemDoctor.App.Views;
+
+public partial class FileAccessReviewWindow:Window
+{
+ public FileAccessReviewWindow(FileAccessPlan plan)
+ {
+  InitializeComponent();
+  var heading=plan.IsRestore?"Restore target":plan.Action switch
+  {
+   FileAction.Link=>"Create file alias",
+   FileAction.TakeOwnership=>"Take ownership",
+   FileAction.ResetPermissions=>"Reset permissions",
+   _=>"Move file"
+  };
+  var action=plan.IsRestore?"Restore to this location":plan.Action switch
+  {
+   FileAction.Link=>"Create alias",
+   FileAction.TakeOwnership=>"Take ownership",
+   FileAction.ResetPermissions=>"Reset permissions",
+   _=>"Move file"
+  };
+
+  var source=plan.IsRestore?plan.Destination:plan.Path;
+  var target=plan.IsRestore?""
+   :plan.Action!=FileAction.Link?(plan.Destination??"")
+   :Path.GetDirectoryName(plan.Destination);
+
+  DataContext=new{
+   Heading=heading,
+   Source=source,
+   Target=target,
+   ActionText=action,
+   Review=plan.Review,
+   ConfirmText=plan.IsRestore?"Restore Target":plan.Action switch
+   {
+    FileAction.Link=>"Create Alias",
+    FileAction.TakeOwnership=>"Take Ownership",
+    FileAction.ResetPermissions=>"Reset Permissions",
+    _=>"Move File"
+   }
+  };
+
+  WindowSizing.Attach(this,680,590,500,400);
+ }
+
+ private void ApplyClick(object sender,RoutedEventArgs e)
+ {
+  if(Acknowledgment.IsChecked==true)
+  {
+   DialogResult=true;
+  }
+ }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SystemDoctor.App.Views;
+
+public partial class ServicesView : UserControl
+{
+    public ServicesView()
+    {
+        InitializeComponent();
+    }
+}

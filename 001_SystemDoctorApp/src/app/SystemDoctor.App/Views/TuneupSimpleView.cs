@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SystemDoctor.App.Views;
+
+public partial class TuneupSimpleView
+{
+    public TuneupSimpleView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Runtime.InteropServices;
+
+namespace SystemDoctor.Windows.StorageDoctor;
+
+[ComVisible(true)]
+[Guid("88AEE058-D4B0-4725-A2F1-814A67AE964C")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface ISoftwareSearchCompletedCallback
+{
+    void Invoke([MarshalAs(UnmanagedType.Interface)] object searchJob, [MarshalAs(UnmanagedType.Interface)] object callbackArgs);
+}

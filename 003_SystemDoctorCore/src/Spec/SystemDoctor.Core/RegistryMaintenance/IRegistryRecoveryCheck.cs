@@ -1,0 +1,6 @@
+namespace SystemDoctor.Core.RegistryMaintenance;
+
+public interface IRegistryRecoveryCheck
+{
+    Task<RegistryOperationReport> CheckRecoveryAsync(IReadOnlyList<Guid> ids, CancellationToken token = default);
+}

@@ -1,0 +1,3 @@
+namespace SystemDoctor.Core.RegistryMaintenance;
+
+public enum RegistryBackupState { Prepared, Removed, Restored, NotPerformed, RecoveryRequired, Restoring }

@@ -1,0 +1,3 @@
+namespace SystemDoctor.Core.Cleanup;
+
+public sealed record CleanupCandidate(string RootId, string CategoryId, string Path, FileStamp Stamp);

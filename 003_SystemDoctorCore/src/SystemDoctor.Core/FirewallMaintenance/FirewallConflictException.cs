@@ -1,0 +1,3 @@
+namespace SystemDoctor.Core.FirewallMaintenance;
+
+public sealed class FirewallConflictException(string message) : IOException(message);

@@ -1,0 +1,3 @@
+namespace SystemDoctor.Core.Maintenance;
+
+public sealed record MaintenanceAccess(bool CanScan, bool CanExecute, string Message);

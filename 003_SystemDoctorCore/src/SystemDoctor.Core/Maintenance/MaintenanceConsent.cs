@@ -1,0 +1,3 @@
+namespace SystemDoctor.Core.Maintenance;
+
+public sealed record MaintenanceConsent(bool RemoveFiles, bool RestartExplorer);

@@ -1,0 +1,5 @@
+using SystemDoctor.Core.Cleanup;
+
+namespace SystemDoctor.Core.Maintenance;
+
+public sealed record MaintenanceReview(Guid Id, MaintenanceScope Scope, CleanupPlan Plan);

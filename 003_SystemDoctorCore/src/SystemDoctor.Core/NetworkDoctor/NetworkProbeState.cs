@@ -1,0 +1,9 @@
+namespace SystemDoctor.Core.NetworkDoctor;
+
+public enum NetworkProbeState
+{
+    NotPerformed,
+    Measured,
+    Partial,
+    Unavailable
+}

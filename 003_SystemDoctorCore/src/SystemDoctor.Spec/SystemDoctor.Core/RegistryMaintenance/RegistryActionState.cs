@@ -1,0 +1,3 @@
+namespace SystemDoctor.Core.RegistryMaintenance;
+
+public enum RegistryActionState { Removed, Restored, Skipped, Failed, RecoveryRequired, NotPerformed }

@@ -1,0 +1,3 @@
+namespace SystemDoctor.Core.RegistryMaintenance;
+
+public enum RegistryHiveScope { CurrentUser, LocalMachine }

@@ -1,0 +1,3 @@
+namespace SystemDoctor.Core.RegistryMaintenance;
+
+public enum RegistryTreeKind { ContextMenu, ComComponents, Uninstaller }

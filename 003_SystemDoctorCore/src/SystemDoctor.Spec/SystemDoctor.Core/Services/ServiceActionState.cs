@@ -1,0 +1,3 @@
+namespace SystemDoctor.Core.Services;
+
+public enum ServiceActionState { Disabled, Restored, Skipped, Failed, RecoveryRequired, NotPerformed }

@@ -1,0 +1,3 @@
+namespace SystemDoctor.Core.Tuneup;
+
+public enum TuneupState { Prepared, Verified, RecoveryRequired, Restored }
