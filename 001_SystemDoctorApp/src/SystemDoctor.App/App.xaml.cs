@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace SystemDoctor.App;
+
+public partial class App : Application
+{
+}

@@ -1,0 +1,5 @@
+namespace SystemDoctor.App;
+
+public static class Strings
+{
+}
