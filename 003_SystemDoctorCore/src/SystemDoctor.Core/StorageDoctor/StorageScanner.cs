@@ -18,6 +18,45 @@ public sealed class StorageScanner
         this.access = access;
     }
 
+    public StorageScanResult Scan(string root, IProgress<StorageProgress> progress, CancellationToken token)
+    {
+        var c = new ScanContext { issues = [], token = token, scanner = this, files = [], progress = progress, folders = [] };
+        var state = StorageScanState.Completed;
+        try { walk(root, ref c); }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { state = StorageScanState.Cancelled; }
+        if (state == StorageScanState.Completed && c.issueCount > 0) state = StorageScanState.Partial;
+        return new StorageScanResult(state, c.bytes, c.count, c.kept, c.files, c.folders, c.issues, c.issueCount);
+    }
+
+    private static long walk(string path, ref ScanContext c)
+    {
+        c.progress.Report(new StorageProgress(c.count, c.bytes, path));
+        long bytes = 0;
+        try
+        {
+            using var pin = c.scanner.access.LockDirectory(path);
+            foreach (string entry in c.scanner.access.Enumerate(path))
+            {
+                c.token.ThrowIfCancellationRequested();
+                try
+                {
+                    FileAttributes attributes = c.scanner.access.Attributes(entry);
+                    if ((attributes & FileAttributes.ReparsePoint) != 0) { c.kept += 1; continue; }
+                    if ((attributes & FileAttributes.Directory) != 0) { bytes += walk(entry, ref c); continue; }
+                    long length = c.scanner.access.FileLength(entry);
+                    bytes += length;
+                    c.bytes += length;
+                    c.count += 1;
+                    mergeSorted(c.files, new StorageEntry(entry, length));
+                }
+                catch (Exception e) when (e is not OperationCanceledException) { c.scanner.assume(entry, e.Message, ref c); }
+            }
+        }
+        catch (Exception e) when (e is not OperationCanceledException) { c.scanner.assume(path, e.Message, ref c); }
+        mergeSorted(c.folders, new StorageEntry(path, bytes));
+        return bytes;
+    }
+
     void assume(string path, string reason, ref ScanContext c)
     {
         c.kept += 1;
