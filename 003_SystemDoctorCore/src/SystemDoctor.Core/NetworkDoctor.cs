@@ -52,7 +52,7 @@ public static class NetworkDoctorPolicy
         {
             return new NetworkProbeResult(
                 destination,
-                NetworkProbeState.Unknown,
+                NetworkProbeState.NotPerformed,
                 default,
                 default,
                 "Windows ping did not return a readable result.");
@@ -62,9 +62,9 @@ public static class NetworkDoctorPolicy
         var loss = 100.0 * (replies.Count - successful.Length) / replies.Count;
         var state = successful.Length switch
         {
-            0 => NetworkProbeState.Unreachable,
-            _ when successful.Length == replies.Count => NetworkProbeState.Reachable,
-            _ => NetworkProbeState.Degraded
+            0 => NetworkProbeState.Unavailable,
+            _ when successful.Length == replies.Count => NetworkProbeState.Measured,
+            _ => NetworkProbeState.Partial
         };
 
         return new NetworkProbeResult(

@@ -47,7 +47,7 @@ public sealed partial class WindowsNetworkDoctor
             local.AppendLine($"Default adapter: {primary!.Name}. Probing its IPv4 default gateway with ICMP echoes.");
             var result = await PingAsync(gateway, cancellationToken).ConfigureAwait(false);
             local.AppendLine(Format("Default gateway", result));
-            if (result.State != NetworkProbeState.Success) diagnoses.Add("Default gateway checks are not all consistently healthy; connect to a stable network and inspect the Wi-Fi driver and router/modem.");
+            if (result.State != NetworkProbeState.Measured) diagnoses.Add("Default gateway checks are not all consistently healthy; connect to a stable network and inspect the Wi-Fi driver and router/modem.");
         }
         if (allowExternal)
         {
