@@ -9,3 +9,9 @@ public interface ISoftwareSearchCompletedCallback
 {
     void Invoke([MarshalAs(UnmanagedType.Interface)] object searchJob, [MarshalAs(UnmanagedType.Interface)] object callbackArgs);
 }
+
+[ComVisible(true)]
+public sealed class SoftwareSearchCallback(Action completed) : ISoftwareSearchCompletedCallback
+{
+    public void Invoke(object searchJob, object callbackArgs) => completed();
+}
