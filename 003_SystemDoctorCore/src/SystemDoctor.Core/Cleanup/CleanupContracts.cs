@@ -27,6 +27,7 @@ public enum RemovalState
 {
     Deleted,
     Skipped,
+    Blocked,
     Failed,
     NotPerformed
 }

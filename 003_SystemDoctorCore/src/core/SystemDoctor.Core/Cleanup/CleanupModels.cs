@@ -12,10 +12,10 @@ public static class CleanupPlanner
 {
     public static CleanupPlan Create(CleanupScan scan, IEnumerable<string> selectedCategories, DateTime nowUtc)
     {
-        if(scan.State is not (ScanState.Completed or ScanState.Truncated) || nowUtc - scan.FinishedUtc > TimeSpan.FromMinutes(20) || scan.FinishedUtc > nowUtc.AddMinutes(1))
+        if(scan.State is not (ScanState.Completed or ScanState.Partial) || nowUtc - scan.FinishedUtc > TimeSpan.FromMinutes(20) || scan.FinishedUtc > nowUtc.AddMinutes(1))
             throw new InvalidOperationException("Cleanup scan is not fresh and complete.");
         var selected = selectedCategories.ToHashSet(StringComparer.Ordinal);
-        var roots = scan.Roots.Where(x => (x.State is ScanState.Completed || x.State is ScanState.Truncated && x.Root.AllowCapturedPartialCleanup) && x.Root.CanDelete).Select(x => x.Root).ToDictionary(x => x.Id, StringComparer.Ordinal);
+        var roots = scan.Roots.Where(x => (x.State is RootState.Completed || x.State is RootState.Partial && x.Root.AllowCapturedPartialCleanup) && x.Root.CanDelete).Select(x => x.Root).ToDictionary(x => x.Id, StringComparer.Ordinal);
 
         // The same disk object may be reported under several roots; count it only once.
         // Hard links are deliberately out of cleanup scope.
@@ -30,7 +30,7 @@ public static class CleanupPlanner
 
         var stableCandidates = candidates.ToArray();
         var usedRootIds = stableCandidates.Select(c => c.RootId).ToHashSet(StringComparer.Ordinal);
-        return new CleanupPlan(Guid.NewGuid(), scan.Id, nowUtc, scan.FinishedUtc, Array.AsReadOnly(stableCandidates), Array.AsReadOnly(roots.Values.Where(r => usedRootIds.Contains(r.Id)).ToArray()), Array.AsReadOnly(scan.Exclusions.ToArray()), scan.State == ScanState.Completed);
+        return new CleanupPlan(Guid.NewGuid(), scan.Id, nowUtc, scan.FinishedUtc, Array.AsReadOnly(stableCandidates), Array.AsReadOnly(roots.Values.Where(r => usedRootIds.Contains(r.Id)).ToArray()), Array.AsReadOnly(scan.Exclusions.ToArray()), scan.State != ScanState.Completed);
     }
 }
 public sealed record CleanupCategory(string Id, string Name, string Group, string Description, bool Optional = false, bool CanClean = false, string Capability = "");
