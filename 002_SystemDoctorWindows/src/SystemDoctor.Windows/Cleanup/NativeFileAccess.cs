@@ -10,7 +10,7 @@ using SystemDoctor.Core.Cleanup;
 /// <summary>Handle-based file access: a file is deleted only through the handle whose identity matched the scan.</summary>
 public sealed class NativeFileAccess : ICleanupFileAccess
 {
-    const uint ReadAttributes = 0x80, Delete = 0x10000, ShareRead = 1, ShareWrite = 2, ShareAll = 7;
+    const uint ListDirectory = 1, ReadAttributes = 0x80, Delete = 0x10000, ShareRead = 1, ShareWrite = 2, ShareAll = 7;
     const uint OpenExisting = 3, BackupSemantics = 0x02000000, OpenReparsePoint = 0x00200000;
     const uint AttributeDirectory = 0x10, AttributeReparsePoint = 0x400;
     const int FileRenameInfo = 3, FileDispositionInfo = 4, PathCapacity = 32768;
@@ -106,7 +106,8 @@ public sealed class NativeFileAccess : ICleanupFileAccess
             foreach (var part in relative.Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries).Prepend(""))
             {
                 current = part.Length == 0 ? current : Path.Combine(current, part);
-                var handle = Open(current, ReadAttributes, ShareRead | ShareWrite);
+                // Listing access makes the handle count in sharing checks, so no one can open the directory for delete or rename.
+                var handle = Open(current, ListDirectory | ReadAttributes, ShareRead | ShareWrite);
                 handles.Add(handle);
                 var info = Query(handle, current);
                 if ((info.Attributes & AttributeDirectory) == 0) throw new IOException($"'{current}' is not a directory.");

@@ -30,8 +30,8 @@ public sealed class CleanupItemViewModel : ObservableObject
     public string Capability => CanSelect ? "Safe cleanup" : Category.Capability;
     public string Glyph => Id switch
     {
-        "temp" => "🗂", "tray" => "🕘", "logs" => "🧾", "shadows" => "🖼️", "minidumps" => "💥",
-        "recyclebin" => "♻️", "installer" => "📦", "packages" => "⬇️",
+        "UserTemp" => "🗂", "IconCache" => "🕘", "WindowsErrorReporting" => "🧾", "Thumbnail" => "🖼️", "ApplicationCrash" => "💥",
+        "recyclebin" => "♻️", "WindowsSetupLeftovers" => "📦", "WindowsUpdateDownload" => "⬇️",
         _ => "•"
     };
 
@@ -71,14 +71,14 @@ public sealed class CleanupItemViewModel : ObservableObject
         // Observed and eligible bytes are intentionally separate.
         bytes = Math.Max(roots.Sum(r => r.ObservedBytes), candidates.Sum(c => c.Stamp.Length));
         fileCount = Math.Max(roots.Sum(r => r.ObservedFiles), candidates.Length);
-        incomplete = roots.Any(r => r.State is RootState.Unreadable or RootState.Error);
-        var writable = roots.Where(r => r.State is RootState.Scanned or RootState.MissingOptional).Select(r => r.Root.Id).ToHashSet();
+        incomplete = roots.Any(r => r.State is RootState.Partial or RootState.Unavailable);
+        var writable = roots.Where(r => r.State is RootState.Completed or RootState.NotFound).Select(r => r.Root.Id).ToHashSet();
         eligibleBytes = candidates.Where(c => writable.Contains(c.RootId)).Sum(c => c.Stamp.Length);
         readyFiles = candidates.Count(c => writable.Contains(c.RootId));
         status = roots.Length == 0 ? (CanSelect ? "Already empty" : Category.Capability)
-            : roots.Any(r => r.State == RootState.NeedsAdministrator) ? "Needs Administrator"
-            : roots.All(r => r.State == RootState.MissingOptional) ? "Already empty"
-            : fileCount != 1 ? $"{fileCount:N0} item(s)" : "Already empty";
+            : roots.Any(r => r.State == RootState.Blocked) ? "Needs Administrator"
+            : roots.All(r => r.State == RootState.NotFound) ? "Already empty"
+            : fileCount != 0 ? $"{fileCount:N0} item(s)" : "Already empty";
         locations = roots.Length == 0 ? "This category uses only your selected items." :
             string.Join("\n\n", roots.Select(r => r.Root.Path + "\n" + r.Message));
         RaiseScanProperties();

@@ -40,8 +40,8 @@ public sealed class CleanupViewModel : ObservableObject, IDisposable
             }
             GroupedCategories = CollectionViewSource.GetDefaultView(Categories);
             GroupedCategories.GroupDescriptions.Add(
-                new PropertyGroupDescription(nameof(CleanupItemViewModel.GroupName)));
-            selectedCategory = Categories.FirstOrDefault(c => c.Id == "browser-cache")
+                new PropertyGroupDescription(nameof(CleanupItemViewModel.Group)));
+            selectedCategory = Categories.FirstOrDefault(c => c.Id == "Browser")
                 ?? Categories.FirstOrDefault();
             ScanCommand = new AsyncCommand(ScanAsync, Error, () => !IsBusy && this.configurationReady());
             ReviewCommand = new AsyncCommand(ReviewAsync, Error, () => !IsBusy && HasScan);
@@ -112,13 +112,13 @@ public sealed class CleanupViewModel : ObservableObject, IDisposable
         public string ReadinessNotice => SettingsUnavailable ? CleanupContent.SettingsNotice : "";
         public string ResultSummary => LastReport is null ? ""
             : $"{LastReport.DeletedCount:n0} files, {ByteSize.Format(LastReport.DeletedBytes)} removed · " +
-              $"{LastReport.Outcomes.Count(o => o.State != CleanupOutcomeState.Deleted):n0} left"
+              $"{LastReport.Outcomes.Count(o => o.State != RemovalState.Deleted):n0} left"
               + (LastReport.Cancelled ? " · cancelled" : "")
               + (LastReport.PersistenceError is null ? ""
                 : " · report could not be saved: " + LastReport.PersistenceError);
         public string BannerTitle => scan is null
             ? CleanupContent.States[0]
-            : scan.State == ScanState.Scanning ? CleanupContent.States[1]
+            : scan.State == ScanState.NotScanned ? CleanupContent.States[1]
             : scan.State == ScanState.Partial ? CleanupContent.States[6]
             : "Id√©hely-áttekintés készen";
         public string BannerSubtitle => scan is null
