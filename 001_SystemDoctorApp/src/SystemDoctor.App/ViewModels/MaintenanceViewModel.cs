@@ -72,7 +72,7 @@ public sealed class MaintenanceViewModel : ObservableObject, IDisposable
     public bool HistoryReadHasWarnings { get; private set; }
     public IReadOnlyList<CleanupOutcome> LastOutcomes => LastResult?.Record.Cleanup?.Outcomes ?? Array.Empty<CleanupOutcome>();
     public string ResultSummary => LastResult is { } r
-        ? $"{(r.Record.Cleanup is null ? "No selected-user cleanup was run." : $"{r.Record.RemovedFiles:N0} · {ByteSize.Format(r.Record.RemovedBytes)} · {r.Record.Cleanup.Outcomes.Count(o => o.State != CleanupOutcomeState.Success):N0} not confirmed")} State: {r.Record.State}. Shell: {r.Record.Shell}. {r.Record.Note}{(r.PersistenceError is null ? "" : " " + r.PersistenceError)}"
+        ? $"{(r.Record.Cleanup is null ? "No selected-user cleanup was run." : $"{r.Record.RemovedFiles:N0} · {ByteSize.Format(r.Record.RemovedBytes)} · {r.Record.Cleanup.Outcomes.Count(o => o.State != RemovalState.Deleted):N0} not confirmed")} State: {r.Record.State}. Shell: {r.Record.Shell}. {r.Record.Note}{(r.PersistenceError is null ? "" : " " + r.PersistenceError)}"
         : "No cleanup has run in this session.";
     public int EligibleCount => Eligible().Count();
     public string SelectionSummary => $"{EligibleCount:N0} candidates · {ByteSize.Format(Eligible().Sum(c => c.Stamp.Length))}";

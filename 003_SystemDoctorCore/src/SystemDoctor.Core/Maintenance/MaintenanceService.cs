@@ -49,7 +49,7 @@ public sealed partial class MaintenanceService : IMaintenance
             if (!CheckAccess().CanScan) throw new UnauthorizedAccessException(CheckAccess().Message);
             issuedReview = null;
             issuedScan = null;
-            var scan = await engine.ScanAsync(exclusions, token: token).ConfigureAwait(false);
+            var scan = await engine.ScanAsync(exclusions, cancellationToken: token).ConfigureAwait(false);
             return issuedScan = scan;
         }
         finally { gate.Release(); }
@@ -107,7 +107,7 @@ public sealed partial class MaintenanceService : IMaintenance
                         await lease.StopAsync(token).ConfigureAwait(false);
                     }
                     shellStopping = true;
-                    report = await engine.ExecuteAsync(review.Plan, safeExclusions, token: token).ConfigureAwait(false);
+                    report = await engine.ExecuteAsync(review.Plan, safeExclusions, cancellationToken: token).ConfigureAwait(false);
                     var record = writeAhead with {
                         Cleanup = report,
                         State = report.Cancelled || report.Outcomes.Any(o => o.State != RemovalState.Deleted) ?
@@ -121,7 +121,7 @@ public sealed partial class MaintenanceService : IMaintenance
                 catch (OperationCanceledException)
                 {
                     report = new CleanupReport(review.Id, now, clock.GetUtcNow().UtcDateTime,
-                        review.Plan.Candidates.Select(c => new CleanupOutcome(c.Path, c.CategoryId, RemovalState.Cancelled, 0, "Cleanup stopped before this removal."))
+                        review.Plan.Candidates.Select(c => new CleanupOutcome(c.Path, c.CategoryId, RemovalState.NotPerformed, 0, "Cleanup stopped before this removal."))
                             .ToArray(), true);
                     writeAhead = writeAhead with { State = MaintenanceState.Partial,
                         Cleanup = report, Note = "Shell preparation was stopped and the sealed plan was not executed." };

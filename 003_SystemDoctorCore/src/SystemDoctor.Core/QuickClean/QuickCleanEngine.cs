@@ -123,17 +123,17 @@ public sealed class QuickCleanEngine
                         "ExpiredCache"
                     }, DateTime.UtcNow);
                     if (plan.Candidates.Count == 0) return new QuickCleanStage(
-                        "Cleanup", scan.State == CleanupScanState.Incomplete
+                        "Cleanup", scan.State == ScanState.Partial
                             ? QuickCleanState.Incomplete : QuickCleanState.Succeeded,
                         0, 0, "No eligible cleanup candidates were found.");
                     RequireReady();
                     var report = await engine.ExecuteAsync(plan, omitted, progress: null, token);
                     var success =
-                        scan.State != CleanupScanState.Incomplete && !report.Cancelled &&
+                        scan.State != ScanState.Partial && !report.Cancelled &&
                         report.Outcomes.Count == plan.Candidates.Count &&
                         !report.Outcomes.Any(o =>
-                            o.State is CleanupOutcomeState.Failed or CleanupOutcomeState.Blocked
-                                or CleanupOutcomeState.Cancelled);
+                            o.State is RemovalState.Failed or RemovalState.Blocked
+                                or RemovalState.NotPerformed);
                     return new QuickCleanStage("Cleanup",
                         report.PersistenceError is not null ? QuickCleanState.Uncertain :
                         success ? QuickCleanState.Succeeded : QuickCleanState.Incomplete,
