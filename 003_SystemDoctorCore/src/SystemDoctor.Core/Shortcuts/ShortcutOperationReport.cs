@@ -1,6 +1,3 @@
-using SystemDoctor.Core.Audit;
-using SystemDoctor.Core.ProtectedZips;
-
 namespace SystemDoctor.Core.Shortcuts;
 
 public sealed record ShortcutOperationReport(IReadOnlyList<ShortcutOutcome> Outcomes, bool Cancelled)

@@ -1,7 +1,4 @@
-using SystemDoctor.Core.AppState;
-using SystemDoctor.Core.Audit;
 using SystemDoctor.Core.Cleanup;
-using SystemDoctor.Core.ProtectedZips;
 
 namespace SystemDoctor.Core.Shortcuts;
 
@@ -12,7 +9,7 @@ public static class ShortcutPlanner
         if (scan.FinishedUtc > nowUtc.AddMinutes(1) || nowUtc - scan.FinishedUtc > TimeSpan.FromMinutes(20)) throw new InvalidOperationException("Shortcut scan is stale");
         var paths = selectedPaths.ToHashSet(StringComparer.OrdinalIgnoreCase);
         var chosen = scan.Items.Where(item => paths.Contains(item.Path) &&
-            item is { CanRemove: true, State: ShortcutState.Unchanged, Stamp: { Links: 1 } } &&
+            item is { CanRemove: true, State: ShortcutTargetState.MissingLocal, Stamp: { Links: 1 } } &&
             item.Sha256.Length == 64).DistinctBy(item => item.Path, StringComparer.OrdinalIgnoreCase).ToArray();
         return new ShortcutPlan(Guid.NewGuid(), nowUtc, scan.FinishedUtc, Array.AsReadOnly(chosen));
     }

@@ -1,5 +1,5 @@
 namespace SystemDoctor.Core.Shortcuts;
 
-public enum ShortcutBackupState { Prepared, Removed, NotRemoved, Restored }
+public enum ShortcutBackupState { Prepared, Removed, NotRemoved, Restored, Corrupt }
 public enum ShortcutOutcomeState { Removed, Restored, Skipped, Failed, NotPerformed }
 public enum ShortcutTargetState { MissingLocal, Present, NetworkOrUnknown, Unavailable }

@@ -138,9 +138,9 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
         if (CleanupPolicy.IsExcluded(command, exclusions)) throw new IOException("The command target is excluded.");
         target = Shortcuts.ShortcutInspector.ProbeTarget(command) switch
         {
-          ShortcutTargetState.Absent => RegistryTargetState.Absent,
+          ShortcutTargetState.MissingLocal => RegistryTargetState.Absent,
           ShortcutTargetState.Present => RegistryTargetState.Present,
-          ShortcutTargetState.Unresolved => RegistryTargetState.Unresolved,
+          ShortcutTargetState.NetworkOrUnknown => RegistryTargetState.Unresolved,
           _ => RegistryTargetState.Malformed,
         };
       }
@@ -309,9 +309,9 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
     }
     return Shortcuts.ShortcutInspector.ProbeTarget(path) switch
     {
-      ShortcutTargetState.Absent => RegistryTargetState.Absent,
+      ShortcutTargetState.MissingLocal => RegistryTargetState.Absent,
       ShortcutTargetState.Present => RegistryTargetState.Present,
-      ShortcutTargetState.Unresolved => RegistryTargetState.Unresolved,
+      ShortcutTargetState.NetworkOrUnknown => RegistryTargetState.Unresolved,
       _ => RegistryTargetState.Malformed,
     };
   }
