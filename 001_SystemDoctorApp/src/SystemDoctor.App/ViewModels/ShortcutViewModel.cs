@@ -50,6 +50,8 @@ public sealed class ShortcutViewModel : ObservableObject, IDisposable
             RefreshBackupsAsync,
             Error,
             () => IsBusy == false && service is not null);
+        RemoveOneCommand = new RelayCommand(async item => { try { await RemoveOneAsync((ShortcutItemViewModel)item!); } catch (Exception error) { Error(error); } }, _ => CanMutate);
+        RestoreOriginalCommand = new RelayCommand(async id => { try { await RestoreOriginalAsync((Guid)id!); } catch (Exception error) { Error(error); } }, _ => CanMutate);
         CancelCommand = new RelayCommand(
             _ => cancellation?.Cancel(),
             _ => IsBusy);
@@ -118,6 +120,8 @@ public sealed class ShortcutViewModel : ObservableObject, IDisposable
     public AsyncCommand RemoveCommand { get; }
     public AsyncCommand RestoreCommand { get; }
     public AsyncCommand RefreshBackupsCommand { get; }
+    public RelayCommand RemoveOneCommand { get; }
+    public RelayCommand RestoreOriginalCommand { get; }
     public RelayCommand CancelCommand { get; }
     public RelayCommand NoneCommand { get; }
     public RelayCommand AllCommand { get; }
@@ -186,7 +190,7 @@ public sealed class ShortcutViewModel : ObservableObject, IDisposable
     public bool HasResults => LastReport is not null;
     public string ResultSummary => LastReport is null
         ? ""
-        : $"{LastReport.RemovedCount} updated · {LastReport.RestoredCount} restored · {LastReport.Outcomes.Count(item => item.State is ShortcutOutcomeState.ManualActionRequired or ShortcutOutcomeState.Failed)} need attention" + (LastReport.Cancelled ? " · cancelled" : "");
+        : $"{LastReport.RemovedCount} updated · {LastReport.RestoredCount} restored · {LastReport.Outcomes.Count(item => item.State is ShortcutOutcomeState.NotPerformed or ShortcutOutcomeState.Failed)} need attention" + (LastReport.Cancelled ? " · cancelled" : "");
 
     public async Task ScanAsync()
     {
@@ -346,7 +350,7 @@ public sealed class ShortcutViewModel : ObservableObject, IDisposable
             var currentRead = await service!.ReadBackupsAsync(cancellation!.Token);
             var current = currentRead.Entries.SingleOrDefault(backup => backup.Id == id)
                 ?? throw new IOException("Refresh: this original is not available.");
-            if (current.State == ShortcutBackupState.Current)
+            if (current.State == ShortcutBackupState.Restored)
             {
                 Status = "That shortcut already points to its preserved original.";
                 return;
@@ -467,6 +471,8 @@ public sealed class ShortcutViewModel : ObservableObject, IDisposable
         RemoveCommand.Refresh();
         RestoreCommand.Refresh();
         RefreshBackupsCommand.Refresh();
+        RemoveOneCommand.Refresh();
+        RestoreOriginalCommand.Refresh();
         CancelCommand.Refresh();
         NoneCommand.Refresh();
         AllCommand.Refresh();

@@ -20,11 +20,12 @@ public sealed class ShortcutItemViewModel(ShortcutCandidate candidate) : Observa
     public string Target => string.IsNullOrEmpty(Candidate.Target) ? ShortcutNoTarget : Candidate.Target;
     public string Reason => Candidate.Reason;
     public bool CanRemove => Candidate.CanRemove;
+    public int SortKey => CanRemove ? 1 : 0;
     public string State => Candidate.State switch
     {
-        Malformed => CanRemove ? ShortcutCorruptRemovable : ShortcutCorruptReadOnly,
-        Missing => ShortcutTargetMissing,
-        NotLink => ShortcutNotLink,
+        Unavailable => CanRemove ? ShortcutCorruptRemovable : ShortcutCorruptReadOnly,
+        MissingLocal => ShortcutTargetMissing,
+        NetworkOrUnknown => ShortcutNotLink,
         _ => ShortcutNotCandidate
     };
     public bool IsSelected
@@ -50,8 +51,8 @@ public sealed class ShortcutBackupViewModel(ShortcutBackup backup) : ObservableO
     public DateTime CreatedUtc => Backup.BackedUpUtc;
     public string State => Backup.State switch
     {
-        Available => ShortcutRestoreAvailable,
-        AlreadyExists => ShortcutRecreated,
+        Removed => ShortcutRestoreAvailable,
+        NotRemoved => ShortcutRecreated,
         ShortcutBackupState.Corrupt => ShortcutBackupCorrupt,
         _ => ShortcutRestored
     };
