@@ -12,23 +12,18 @@ public partial class FileAccessReviewWindow:Window
   InitializeComponent();
   var heading=plan.IsRestore?"Restore target":plan.Action switch
   {
-   FileAction.Link=>"Create file alias",
-   FileAction.TakeOwnership=>"Take ownership",
-   FileAction.ResetPermissions=>"Reset permissions",
+   FileAction.RepairAccess=>"Reset permissions",
    _=>"Move file"
   };
   var action=plan.IsRestore?"Restore to this location":plan.Action switch
   {
-   FileAction.Link=>"Create alias",
-   FileAction.TakeOwnership=>"Take ownership",
-   FileAction.ResetPermissions=>"Reset permissions",
+   FileAction.RepairAccess=>"Reset permissions",
    _=>"Move file"
   };
 
   var source=plan.IsRestore?plan.Destination:plan.Path;
   var target=plan.IsRestore?""
-   :plan.Action!=FileAction.Link?(plan.Destination??"")
-   :Path.GetDirectoryName(plan.Destination);
+   :plan.Destination;
 
   DataContext=new{
    Heading=heading,
@@ -38,9 +33,7 @@ public partial class FileAccessReviewWindow:Window
    Review=plan.Review,
    ConfirmText=plan.IsRestore?"Restore Target":plan.Action switch
    {
-    FileAction.Link=>"Create Alias",
-    FileAction.TakeOwnership=>"Take Ownership",
-    FileAction.ResetPermissions=>"Reset Permissions",
+    FileAction.RepairAccess=>"Reset Permissions",
     _=>"Move File"
    }
   };

@@ -26,6 +26,15 @@ public static class FileAccessPolicy
             throw new ArgumentException("Reserved device name.");
     }
 
+    public static readonly TimeSpan PlanLifetime = TimeSpan.FromMinutes(10);
+
+    /// <summary>Refuses a reviewed plan that this service did not issue, issued differently, or issued too long ago.</summary>
+    public static void RequireCurrent(FileAccessPlan plan, FileAccessPlan? issued, DateTime nowUtc)
+    {
+        if (issued is null || issued != plan || plan.CreatedUtc > nowUtc || nowUtc - plan.CreatedUtc > PlanLifetime)
+            throw new InvalidOperationException("The reviewed plan is no longer current; diagnose the item again.");
+    }
+
     public static void ValidatePath(string path, IReadOnlyList<string> exclusions, IReadOnlyList<string> protectedRoots)
     {
         if (!Path.IsPathFullyQualified(path) || path.StartsWith(@"\\", StringComparison.Ordinal))

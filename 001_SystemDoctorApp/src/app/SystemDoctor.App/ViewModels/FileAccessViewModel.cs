@@ -17,7 +17,7 @@ public sealed partial class FileAccessViewModel : ObservableObject, IDisposable
     private int page;
     private void InitializeSimple()
     {
-        BackupMoveCommand = new AsyncCommand(()=>ActAsync(FileAction.MoveToBackup),Error,()=>IsIdle&&!string.IsNullOrWhiteSpace(SelectedPath)&&service!=null);
+        BackupMoveCommand = new AsyncCommand(()=>ActAsync(FileAction.RemoveToRecovery),Error,()=>IsIdle&&!string.IsNullOrWhiteSpace(SelectedPath)&&service!=null);
         SimpleRenameCommand = new AsyncCommand(()=>ActAsync(FileAction.Rename),Error,()=>CanChange&&!string.IsNullOrWhiteSpace(NewName));
         OpenSavedCommand = new AsyncCommand(async()=>{SimpleTab=2;await RefreshAsync();}, Error,()=>IsIdle);
         ToggleAdvancedCommand=new RelayCommand(_=>IsAdvanced=!IsAdvanced,_=>IsIdle);
@@ -32,13 +32,13 @@ public sealed partial class FileAccessViewModel : ObservableObject, IDisposable
     public AsyncCommand SimpleRenameCommand{get;private set;}
     public AsyncCommand OpenSavedCommand{get;private set;}
     public RelayCommand ToggleAdvancedCommand{get;private set;}
-    internal static bool Restorable(FileAccessRecord r)=>r.State is FileAccessState.Completed or FileAccessState.OutcomeUnknown;
-    internal static bool NeedsCheck(FileAccessRecord r)=>r.State is FileAccessState.Prepared or FileAccessState.Partial or FileAccessState.RestorePrepared or FileAccessState.RestorePartial;
+    internal static bool Restorable(FileAccessRecord r)=>r.State is FileAccessState.Renamed or FileAccessState.Removed or FileAccessState.Repaired;
+    internal static bool NeedsCheck(FileAccessRecord r)=>r.State is FileAccessState.Prepared or FileAccessState.Applying or FileAccessState.Restoring or FileAccessState.RecoveryRequired;
     internal static string ActionName(FileAction action)=>action switch
     {
-        FileAction.Rename=>"Rename", FileAction.MoveToBackup=>"Move to backup", FileAction.MoveToRecycle=>"Move to Recycle Bin", FileAction.DeleteForever=>"Delete forever", _=>"File action"
+        FileAction.Rename=>"Rename", FileAction.RemoveToRecovery=>"Move to backup", FileAction.DeleteEmptyFolder=>"Delete forever", _=>"File action"
     };
-    internal static string StateName(FileAccessRecord r)=>r.State==FileAccessState.Completed?"Completed":Restorable(r)?"Completed":NeedsCheck(r)?"Needs check":"Protected";
+    internal static string StateName(FileAccessRecord r)=>r.State is FileAccessState.Deleted or FileAccessState.Restored?"Completed":Restorable(r)?"Completed":NeedsCheck(r)?"Needs check":"Protected";
     public ObservableCollection<SavedFileOriginal> SavedOriginals{get;}=[];
     private void RebuildSavedOriginals()
     {
@@ -79,11 +79,11 @@ public sealed partial class FileAccessViewModel : ObservableObject, IDisposable
     {this.service=service;this.openAdmin=openAdmin;
         DiagnoseCommand=new(DiagnoseAsync,Error,()=>IsIdle&&!string.IsNullOrWhiteSpace(SelectedPath)&&service!=null);
         RenameCommand=new(()=>ActAsync(FileAction.Rename),Error,()=>CanChange&&!string.IsNullOrWhiteSpace(NewName));
-        RemoveCommand=new(()=>ActAsync(FileAction.MoveToRecycle),Error,()=>CanChange&&Diagnosis.CanDelete);
-        DeleteFolderCommand=new(()=>ActAsync(FileAction.DeleteForever),Error,()=>CanChange&&Diagnosis.CanDelete&&IsAdministrator&&Diagnosis.Snapshot.IsDirectory);
-        ClearReadOnlyCommand=new(()=>ActAsync(FileAction.ClearReadOnly),Error,()=>CanChange&&Diagnosis.CanWriteAttributes&&Diagnosis.Snapshot.IsDirectory&&(Diagnosis.Snapshot.Attributes&FileAttributes.ReadOnly)==FileAttributes.ReadOnly);
-        RepairCommand=new(()=>ActAsync(FileAction.Repair),Error,()=>CanChange&&Diagnosis.CanRepair);
-        RepairAttributesCommand=new(()=>ActAsync(FileAction.RepairAttributes),Error,()=>CanChange&&Diagnosis.CanRepairAttributes);
+        RemoveCommand=new(()=>ActAsync(FileAction.RemoveToRecovery),Error,()=>CanChange&&Diagnosis.CanDelete);
+        DeleteFolderCommand=new(()=>ActAsync(FileAction.DeleteEmptyFolder),Error,()=>CanChange&&Diagnosis.CanDelete&&IsAdministrator&&Diagnosis.Snapshot.IsDirectory);
+        ClearReadOnlyCommand=new(()=>ActAsync(FileAction.ClearReadOnly),Error,()=>CanChange&&Diagnosis.CanWriteAttributes&&Diagnosis.Snapshot.IsDirectory&&((FileAttributes)Diagnosis.Snapshot.Attributes&FileAttributes.ReadOnly)==FileAttributes.ReadOnly);
+        RepairCommand=new(()=>ActAsync(FileAction.RepairAccess),Error,()=>CanChange&&Diagnosis.CanRepair);
+        RepairAttributesCommand=new(()=>ActAsync(FileAction.RepairAttributesAccess),Error,()=>CanChange&&Diagnosis.CanRepairAttributes);
         NextPageCommand=new(()=>LoadPageAsync(1),Error,()=>IsIdle&&page+1<(service?.HistoryPageCount??1));
         PreviousPageCommand=new(()=>LoadPageAsync(-1),Error,()=>IsIdle&&page>0);
         RefreshCommand=new(RefreshAsync,Error,()=>IsIdle&&service!=null);
@@ -126,14 +126,14 @@ public sealed partial class FileAccessViewModel : ObservableObject, IDisposable
     }
     public bool IsBusy{get=>busy;private set{if(Set(ref busy,value)){Raise(nameof(IsIdle));RefreshCommands();}}}
     public bool IsIdle=>!IsBusy;
-    public FileDiagnosis Diagnosis {get=>diagnosis;private set{if(Set(ref diagnosis,value)){Raise(nameof(DiagnosisMessage));Raise(nameof(DiagnosticDetails));RefreshCommands();}}}
+    public FileDiagnosis Diagnosis {get=>diagnosis;private set{if(Set(ref diagnosis,value)){Raise(nameof(HasDiagnosis));Raise(nameof(DiagnosisMessage));Raise(nameof(DiagnosticDetails));RefreshCommands();}}}
     public string DiagnosticDetails=>Diagnosis?.Details??(service is not null?$"Operator: {service.Operator}.":"");
     public string DiagnosisMessage=>Diagnosis?.Message??"";
     public FileAccessRecord? SelectedRecord {get=>selectedRecord; set{if(Set(ref selectedRecord,value))RefreshCommands();}}
     public AsyncCommand DiagnoseCommand{get;}public AsyncCommand RenameCommand{get;}public AsyncCommand RemoveCommand{get;}public AsyncCommand DeleteFolderCommand{get;}public AsyncCommand ClearReadOnlyCommand{get;}public AsyncCommand RepairCommand{get;}public AsyncCommand RefreshCommand{get;}public AsyncCommand RestoreCommand{get;}public AsyncCommand ReconcileCommand{get;}public RelayCommand CancelCommand{get;}public RelayCommand OpenAdministratorCommand{get;}public AsyncCommand RepairAttributesCommand{get;}public AsyncCommand NextPageCommand{get;}public AsyncCommand PreviousPageCommand{get;}
     public void RefreshReadiness()
     {
-        Raise(nameof(OperatorNotice));
+        Raise(nameof(OperatorNotice));Raise(nameof(ReadinessNotice));
         RefreshCommands();
     }
     private void RefreshCommands()
@@ -151,7 +151,7 @@ public sealed partial class FileAccessViewModel : ObservableObject, IDisposable
         Records.Clear();foreach(var item in items)Records.Add(item);
         SelectedRecord=Records.FirstOrDefault(r=>r.Id==target);
         RebuildSavedOriginals();
-        Raise(nameof(PageSummary));Raise(nameof(Records));RefreshCommands();
+        Raise(nameof(PageSummary));Raise(nameof(HasPaging));Raise(nameof(HistoryNotice));Raise(nameof(Records));RefreshCommands();
     }
     public Task ActAsync(FileAction action)=>RunAsync(async()=>{var token=cancellation!.Token;var path=SelectedPath;var leaf=NewName;FileAccessPlan? plan=null;
         try

@@ -1,0 +1,6 @@
+namespace SystemDoctor.App.ViewModels;
+
+public sealed partial class FileAccessViewModel
+{
+    private bool CanChange=>IsIdle&&service!=null&&Diagnosis is {Supported:true}&&string.IsNullOrEmpty(service.ReadinessNotice);
+}
