@@ -1,4 +1,4 @@
-using Microsoft.Win32.SafeHandles;
+using System.ComponentModel;
 using SystemDoctor.Core.FileTools;
 
 namespace SystemDoctor.Windows.FileTools;
@@ -62,7 +62,7 @@ public sealed class FileAccessService : IDisposable
         bool Can(uint rights)
         {
             try { using (FileAccessNative.Open(full, FileAccessNative.Read | rights, ShareAll)) return true; }
-            catch (Exception e) when (e is UnauthorizedAccessException or IOException) { return false; }
+            catch (Exception e) when (e is UnauthorizedAccessException or IOException or Win32Exception) { return false; }
         }
         bool delete = Can(FileAccessNative.Delete), attributes = Can(FileAccessNative.WriteAttributes), repair = Can(FileAccessNative.WriteDac);
         var kind = s.IsDirectory ? "folder" : "file";
