@@ -161,7 +161,7 @@ public sealed class FileAccessService : IDisposable
         {
             case FileAction.Rename:
             case FileAction.RemoveToRecovery:
-                Directory.CreateDirectory(recovery);
+                if (plan.Action == FileAction.RemoveToRecovery) Directory.CreateDirectory(recovery);
                 FileAccessNative.Move(handle, plan.Destination);
                 state = plan.Action == FileAction.Rename ? FileAccessState.Renamed : FileAccessState.Removed;
                 break;
