@@ -13,4 +13,7 @@ public static class Strings
     public const string ShortcutRecreated = "A shortcut is at the original place";
     public const string ShortcutBackupCorrupt = "Backup corrupt · cannot be restored";
     public const string ShortcutRestored = "Restored";
+    public const string steust = "Choose a folder to diagnose";
+    public const string steusf = "Choose a file to diagnose";
+    public const string steur = "Choose where File tools keeps its recovery folder";
 }
