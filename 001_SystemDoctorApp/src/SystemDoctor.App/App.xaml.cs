@@ -1,7 +1,40 @@
 using System.Windows;
+using SystemDoctor.App.Infrastructure;
+using SystemDoctor.App.ViewModels;
+using SystemDoctor.Core.Storage;
+using SystemDoctor.Windows;
 
 namespace SystemDoctor.App;
 
 public partial class App : Application
 {
+    private AppDiagnosticLog? log;
+
+    // Opens the diagnostics log, applies the saved appearance (or the one the elevated relaunch passed) and shows the
+    // main window, or only the admin window named by the launch's --window= argument.
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        var data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SystemDoctor");
+        log = new AppDiagnosticLog(Path.Combine(data, "Logs"));
+        AppDiagnostics.Open(log);
+        DispatcherUnhandledException += (_, args) => AppDiagnostics.Write("App", "Unhandled " + args.Exception);
+        var settingsPath = Path.Combine(data, "settings.json");
+        var settings = AppSettings.Read(settingsPath);
+        AppDiagnostics.Write("App", "Startup " + string.Join(' ', e.Args));
+        ThemeManager.ConfigureStartup(e.Args);
+        ThemeManager.ApplyStartup(settings.Appearance);
+        MainWindow = WindowLaunchContext.Anchor switch
+        {
+            // Each admin tool adds its window here, e.g. "services" => new Views.ServicesAdminWindow(...).
+            _ => new MainWindow(new MainViewModel(data, settings, settingsPath, new Windows.Inventory.SystemInventoryCollector()))
+        };
+        MainWindow.Show();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        log?.Dispose();
+        base.OnExit(e);
+    }
 }

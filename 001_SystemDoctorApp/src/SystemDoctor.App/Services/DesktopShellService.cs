@@ -1,6 +1,17 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using SystemDoctor.Windows;
+
 namespace SystemDoctor.App.Services;
 
 // Shell helpers the pages call (open a Windows tool, relaunch elevated); each job adds the members it uses.
 public static class DesktopShellService
 {
+    // Starts this app again as administrator, straight into one admin window (see WindowLaunchContext); the caller
+    // keeps running. False when the user declines the UAC prompt (ERROR_CANCELLED).
+    public static bool RunAsAdministrator(string window)
+    {
+        try { Process.Start(new ProcessStartInfo(Environment.ProcessPath!, WindowLaunchContext.Arguments(window)) { UseShellExecute = true, Verb = "runas" }); return true; }
+        catch (Win32Exception exception) when (exception.NativeErrorCode == 1223) { return false; }
+    }
 }

@@ -1,4 +1,7 @@
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Windows;
+using System.Windows.Navigation;
 
 namespace SystemDoctor.App.Views;
 
@@ -12,4 +15,11 @@ public partial class AboutWindow : Window
     }
 
     private void CloseClick(object sender, RoutedEventArgs e) => Close();
+
+    private void WebsiteNavigate(object sender, RequestNavigateEventArgs e)
+    {
+        e.Handled = true;
+        try { Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true }); WebsiteStatus.Text = ""; }
+        catch (Win32Exception exception) { WebsiteStatus.Text = "The website could not be opened: " + exception.Message; }
+    }
 }
