@@ -30,6 +30,20 @@ public sealed class ServiceBackupRepository
         }
         catch (JsonException ex) { throw new IOException("Service backup is invalid.", ex); }
     }
+    public ServiceBackupRead ReadAll(CancellationToken token)
+    {
+        var listing = storage.List(token);
+        var entries = new List<ServiceBackupRecord>();
+        var warnings = new List<string>(listing.Warnings);
+        if (listing.Truncated) warnings.Add("Only the newest service backups were read.");
+        foreach (var id in listing.Ids)
+        {
+            token.ThrowIfCancellationRequested();
+            try { entries.Add(Read(id)); }
+            catch (Exception ex) when (ServiceErrors.Expected(ex)) { warnings.Add($"Service backup {id} could not be read: {ex.Message}"); }
+        }
+        return new(Array.AsReadOnly(entries.ToArray()), Array.AsReadOnly(warnings.ToArray()));
+    }
     public ServiceBackupRecord Update(ServiceBackupRecord expected, ServiceBackupState state, ServiceSnapshot? observed, string message)
     {
         var current = Read(expected.Id);

@@ -7,6 +7,6 @@ public sealed record ServiceSnapshot(string Name, string DisplayName, string Bin
     [JsonIgnore] public string IdentityFingerprint => ServiceFingerprints.Hash(new { Name = Name.ToUpperInvariant(), BinaryPath, Account, ServiceType, ErrorControl, Dependencies = Dependencies.Order(StringComparer.OrdinalIgnoreCase).ToArray(), LoadOrderGroup, LaunchProtection });
     [JsonIgnore] public string ReviewFingerprint => ServiceFingerprints.Hash(new { IdentityFingerprint, StartMode, DelayedAutoStart, State, AcceptsStop, ActiveDependents = ActiveDependents.Order(StringComparer.OrdinalIgnoreCase).ToArray(), InactiveDependencies = InactiveDependencies.Order(StringComparer.OrdinalIgnoreCase).ToArray(), MetadataAvailable });
 
-    public static ServiceSnapshot Unavailable(string name, string display, string reason) => new(name, display, "", "", 0, 0, ServiceStartMode.Unavailable, false, ServiceRunState.Unknown, false, Array.Empty<string>(), Array.Empty<string>(), Array.Empty<string>(), "", 0, false, reason);
+    public static ServiceSnapshot Unavailable(string name, string display, string reason) => new(name, display, "", "", 0, 0, ServiceStartMode.Unknown, false, ServiceRunState.Unknown, false, Array.Empty<string>(), Array.Empty<string>(), Array.Empty<string>(), "", 0, false, reason);
     public ServiceSnapshot Freeze() => this with { Dependencies = Array.AsReadOnly(Dependencies.ToArray()), ActiveDependents = Array.AsReadOnly(ActiveDependents.ToArray()), InactiveDependencies = Array.AsReadOnly(InactiveDependencies.ToArray()) };
 }
