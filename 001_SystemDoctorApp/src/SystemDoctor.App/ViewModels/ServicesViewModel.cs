@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
 using static SystemDoctor.App.ViewModels.ServiceLabels;
-using static SystemDoctor.Core.Services.ServiceActionState;
 using static SystemDoctor.Core.Services.ServiceBackupState;
-using static SystemDoctor.Core.Services.ServiceLiveState;
 using static SystemDoctor.Core.Services.ServiceRunState;
 using static SystemDoctor.Core.Services.ServiceStartMode;
 using SystemDoctor.App.Infrastructure;
@@ -14,6 +12,15 @@ namespace SystemDoctor.App.ViewModels;
 using static Strings;
 public sealed class ServiceItemViewModel(ServiceSnapshot snapshot, ServiceDecision decision, bool canSelect, string accessReason) : ObservableObject
 {
+    public ServiceItemViewModel(ServiceSnapshot snapshot, bool writable) : this(snapshot, ServiceSafetyPolicy.Evaluate(snapshot), false, "") => SetWritable(writable, "");
+    public void SetWritable(bool writable, string reason)
+    {
+        accessReason = reason;
+        CanSelect = writable && Decision.CanDisable;
+        if (!CanSelect) IsSelected = false;
+        Raise(nameof(CanSelect));
+        Raise(nameof(SelectionExplanation));
+    }
     private bool selected;
     private bool expanded;
 
@@ -27,7 +34,7 @@ public sealed class ServiceItemViewModel(ServiceSnapshot snapshot, ServiceDecisi
     public string State => ServiceLabels.State(Snapshot.State);
     public string Eligibility => Decision.CanDisable ? ServiceEligible : ServiceBlocked;
     public string Details => $"{Decision.Purpose} {Decision.Impact} {Decision.Reason}{(Snapshot.ActiveDependents.Count > 0 ? $"{ServiceDependents}{string.Join(", ", Snapshot.ActiveDependents)}" : "")}{(Snapshot.MetadataAvailable ? "" : $" {Snapshot.MetadataError}")}";
-    public bool CanSelect { get; } = canSelect;
+    public bool CanSelect { get; private set; } = canSelect;
     public bool IsSelected
     {
         get => selected;
@@ -56,10 +63,16 @@ public sealed class ServiceBackupViewModel : ObservableObject
     public string Name => $"{Backup.Original.DisplayName} ({Backup.Original.Name})";
     public string OriginalSettings => ServiceLabels.Settings(Backup.Original);
     public string ObservedSettings => Backup.LastObserved is { } observed ? ServiceLabels.Settings(observed) : ServiceUnavailable;
-    public string State => Backup.State == Available ? ServiceRestoreAvailable : Backup.State == AlreadyMatching ? ServiceRestoreMatches : Backup.State == UnsafeToRestore ? ServiceRestoreUnsafe : Backup.State == Restored ? ServiceRestoreRestored : Backup.State == ServiceBackupState.Missing ? ServiceRestoreMissing : ServiceBackupCorrupt;
+    public string State => Backup.State == ServiceBackupState.Disabled ? ServiceRestoreAvailable : Backup.State == NotPerformed ? ServiceRestoreMatches : Backup.State == RecoveryRequired ? ServiceRestoreUnsafe : Backup.State == Restored ? ServiceRestoreRestored : ServiceBackupCorrupt;
     public DateTime CreatedUtc => Backup.CreatedUtc;
     public bool CanRestore => Backup.State != Restored;
-    public bool CanSelect { get; }
+    public bool CanSelect { get; private set; }
+    public void SetWritable(bool writable)
+    {
+        CanSelect = writable && CanRestore;
+        if (!CanSelect) IsSelected = false;
+        Raise(nameof(CanSelect));
+    }
     public bool IsSelected
     {
         get => selected;
@@ -76,7 +89,7 @@ public sealed class ServiceBackupViewModel : ObservableObject
 public sealed record ServiceResultViewModel(ServiceOutcome Outcome)
 {
     public string Name => Outcome.Name;
-    public string State => Outcome.State == Done ? ActionStatusDone : Outcome.State == Failed ? ActionStatusFailed : Outcome.State.ToString();
+    public string State => Outcome.State is ServiceActionState.Disabled or ServiceActionState.Restored ? ActionStatusDone : Outcome.State == ServiceActionState.Failed ? ActionStatusFailed : Outcome.State.ToString();
     public string Observed => Outcome.Observed is { } observed ? ServiceLabels.Settings(observed) : ServiceUnavailable;
     public string Backup => Outcome.BackupId?.ToString() ?? ServiceNoBackupRequired;
     public string Message => Outcome.Message;

@@ -24,5 +24,13 @@ public sealed class ServiceFeatureChoice : ObservableObject
     public bool CanChoose => canChoose;
     public string Status => status;
     internal event System.Action? Changed;
-    internal static bool AlreadyOff(ServiceSnapshot s) => s.MetadataAvailable && s.StartMode == ServiceStartMode.Disabled && s.State == ServiceState.Stopped;
+    public void Update(ServiceSnapshot[] snapshots, bool writable)
+    {
+        installed = snapshots.Length > 0;
+        canChoose = writable && snapshots.Any(s => ServiceSafetyPolicy.Evaluate(s).CanDisable) && snapshots.All(s => AlreadyOff(s) || ServiceSafetyPolicy.Evaluate(s).CanDisable);
+        status = !installed ? "Not installed" : snapshots.All(AlreadyOff) ? "Already off" : canChoose ? "Can be turned off" : "Kept as it is";
+        if (!canChoose) IsSelected = false;
+        Raise(nameof(IsInstalled)); Raise(nameof(CanChoose)); Raise(nameof(Status));
+    }
+    internal static bool AlreadyOff(ServiceSnapshot s) => s.MetadataAvailable && s.StartMode == ServiceStartMode.Disabled && s.State == ServiceRunState.Stopped;
 }

@@ -124,7 +124,7 @@ public sealed class ServicesViewModel : ObservableObject,IDisposable{private boo
     public string RestoreSelectionSummary=>$"{Backups.Count(item=>item.IsSelected)} original selected";
     public ServiceOperationReport? LastReport{get;private set;}
     public bool HasResults=>LastReport!=null;
-    public string ResultSummary=>LastReport==null?"":$"{LastReport.Outcomes.Count(item=>item.State==ServiceActionState.Disabled)} stopped, {LastReport.Outcomes.Count(item=>item.State==ServiceActionState.Restored)} restored, {LastReport.Outcomes.Count(item=>item.State==ServiceActionState.Failed)} need attention, {LastReport.Outcomes.Count(item=>item.State is ServiceActionState.Skipped or ServiceActionState.Missing or ServiceActionState.Blocked)} skipped."+(LastReport.Cancelled?" Cancelled after finishing the current service.":"");
+    public string ResultSummary=>LastReport==null?"":$"{LastReport.Outcomes.Count(item=>item.State==ServiceActionState.Disabled)} stopped, {LastReport.Outcomes.Count(item=>item.State==ServiceActionState.Restored)} restored, {LastReport.Outcomes.Count(item=>item.State==ServiceActionState.Failed)} need attention, {LastReport.Outcomes.Count(item=>item.State is ServiceActionState.Skipped or ServiceActionState.NotPerformed)} skipped."+(LastReport.Cancelled?" Cancelled after finishing the current service.":"");
 
     public async Task RefreshAsync()
     {
