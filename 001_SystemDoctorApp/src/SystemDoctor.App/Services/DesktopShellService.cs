@@ -14,4 +14,6 @@ public static class DesktopShellService
         try { Process.Start(new ProcessStartInfo(Environment.ProcessPath!, WindowLaunchContext.Arguments(window)) { UseShellExecute = true, Verb = "runas" }); return true; }
         catch (Win32Exception exception) when (exception.NativeErrorCode == 1223) { return false; }
     }
+    // Opens the Windows Services console (services.msc).
+    public static void OpenWindowsServices() => Process.Start(new ProcessStartInfo("services.msc") { UseShellExecute = true })?.Dispose();
 }
