@@ -6,6 +6,7 @@ namespace SystemDoctor.Core.RegistryMaintenance;
 public static class ApplicationSettingsPolicy
 {
     public const string Key = "Software\\7-Zip\\FM", RuleId = "sevenzip-history-settings.v1";
+    public const string Category = "application-settings", Title = "7-Zip path history";
     public static string? Rule(RegistryAddress a) => a.Hive == RegistryHiveScope.CurrentUser && Enum.IsDefined(a.View) && a.KeyPath.Equals(Key, StringComparison.OrdinalIgnoreCase) && (a.ValueName.Equals("AddPP", StringComparison.OrdinalIgnoreCase) || a.ValueName.Equals("ExtractPP", StringComparison.OrdinalIgnoreCase)) ? RuleId : null;
     public static string[] Validate(RegistryValueSnapshot value)
     {

@@ -12,7 +12,7 @@ public static partial class ComComponentsPolicy
     public static void Validate(RegistryTreeSnapshot? t, bool full=true)
     { string parent=null!; if(t is null || t.RuleId != Rule || !TryScope(t.Root, out parent, out _) || t.Parent is null || t.Parent.RelativePath != "" || t.Nodes is null || t.Nodes.Count is < 2 or > 3 || t.Nodes.Any(n => n is null || n.RelativePath is null) || t.Nodes.Select(n => n.RelativePath).Distinct(StringComparer.OrdinalIgnoreCase).Count() != t.Nodes.Count) throw new IOException("Invalid COM tree snapshot.");
         Node(t,t.Parent,parent,full,true); int values=0;
-        foreach(var n in t.Nodes){ if(n.RelativePath != "" && !n.RelativePath.Equals("", StringComparison.OrdinalIgnoreCase) && !n.RelativePath.Equals("\\InprocServer32", StringComparison.OrdinalIgnoreCase) && !n.RelativePath.Equals("\\LocalServer32", StringComparison.OrdinalIgnoreCase)) throw new IOException("Invalid COM child key.");
+        foreach(var n in t.Nodes){ if(n.RelativePath != "" && !n.RelativePath.Equals("", StringComparison.OrdinalIgnoreCase) && !n.RelativePath.Equals("InprocServer32", StringComparison.OrdinalIgnoreCase) && !n.RelativePath.Equals("LocalServer32", StringComparison.OrdinalIgnoreCase)) throw new IOException("Invalid COM child key.");
             Node(t,n,t.Root.KeyPath+(n.RelativePath==""?"":"\\"+n.RelativePath),full,false); values+=n.Values.Count; }
         if(values>5) throw new IOException("Too many COM values.");
         var it = t.Nodes.SingleOrDefault(n=>n.RelativePath=="") ?? throw new IOException("Missing COM root.");

@@ -63,7 +63,7 @@ namespace SystemDoctor.Core.RegistryMaintenance
     {
         public RegistryBackupRecord Project()
         {
-            return new RegistryBackupRecord(Id, Profile, CreatedUtc, Original.Value.Freeze(), State, Message, Checksum, 4) { RuleId = HelpFilesPolicy.Rule(Original.Value.Address), Help = Original.Freeze() };
+            return new RegistryBackupRecord(Id, Profile, CreatedUtc, Original.Value.Freeze(), State, Message, Checksum, 6) { RuleId = HelpFilesPolicy.Rule(Original.Value.Address), Help = Original.Freeze() };
         }
     }
 }

@@ -2,7 +2,6 @@ using System.Text;
 using System.Text.Json.Serialization;
 using Microsoft.Win32;
 using SystemDoctor.Core.FileTools;
-using SystemDoctor.Core.Runtime;
 
 namespace SystemDoctor.Core.RegistryMaintenance;
 
@@ -91,7 +90,7 @@ public static partial class MachineRegistrationPolicy
         };
         string key = category == RegistryPolicy.CategorySharedDll ? SharedDllsKey :
             category == RegistryPolicy.CategoryUninstall ? UninstallKey : IfeoKey;
-        if (value.Address.Hive != RegistryHive.LocalMachine || !Enum.IsDefined(value.Address.View) || (!value.Address.KeyPath.Equals(key, StringComparison.OrdinalIgnoreCase) && !value.Address.KeyPath.StartsWith(key + "\\", StringComparison.OrdinalIgnoreCase)))
+        if (value.Address.Hive != RegistryHiveScope.LocalMachine || !Enum.IsDefined(value.Address.View) || (!value.Address.KeyPath.Equals(key, StringComparison.OrdinalIgnoreCase) && !value.Address.KeyPath.StartsWith(key + "\\", StringComparison.OrdinalIgnoreCase)))
             throw new IOException("Machine observation address is invalid.");
         return new(value.Freeze(), string.Empty, RegistryTargetState.Unknown, false, detail + " " + type) { RuleId = rule };
     }

@@ -20,10 +20,10 @@ public sealed class MachineRegistrationRepository
             Machine: Environment.MachineName,
             CreatedUtc: DateTime.UtcNow,
             Original: original.Freeze(),
-            State: RegistryBackupState.Staged,
+            State: RegistryBackupState.Prepared,
             Message: string.Empty,
             Checksum: string.Empty);
-        _storage.Write(record.Id, Serialize(record), replaceExisting: false);
+        _storage.Write(record.Id, Serialize(record), replace: false);
         var readBack = Read(record.Id);
         if (readBack.Checksum != RegistryHash.Of(record with { Checksum = string.Empty }))
         {
@@ -79,7 +79,7 @@ public sealed class MachineRegistrationRepository
             throw new IOException("Registration backup changed concurrently.");
         }
         var updated = current with { State = state, Message = message };
-        _storage.Write(updated.Id, Serialize(updated), replaceExisting: true);
+        _storage.Write(updated.Id, Serialize(updated), replace: true);
         var readBack = Read(updated.Id);
         if (readBack.Checksum != RegistryHash.Of(updated with { Checksum = string.Empty }))
         {
@@ -109,7 +109,7 @@ public sealed class MachineRegistrationRepository
             throw new IOException("Registration backup is invalid.");
         }
 
-        MachineRegistrationPolicy.ValidateSnapshot(record.Original, requireFrozenData: true);
+        MachineRegistrationPolicy.ValidateSnapshot(record.Original, requireComplete: true);
     }
 }
 

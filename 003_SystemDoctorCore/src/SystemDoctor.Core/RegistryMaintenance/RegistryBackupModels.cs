@@ -14,6 +14,7 @@ namespace SystemDoctor.Core.RegistryMaintenance
         string Checksum = "",
         int Version = 1)
     {
+        public const string FileExtension = ".json";
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public HelpFilesSnapshot? Help { get; init; }
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]

@@ -8,7 +8,7 @@ public sealed record RegistryAddress(
     string ValueName)
 {
     public string Id => $"{Hive}:{View}:{KeyPath.ToUpperInvariant()}:{ValueName.ToUpperInvariant()}";
-    public string DisplayPath => $"{(Hive == RegistryHiveScope.HKeyLocalMachine ? "HKLM" : "HKCU")}:[{(int)View}-bit]\\{KeyPath}\\{(ValueName.Length == 0 ? "(Default)" : ValueName)}";
+    public string DisplayPath => $"{(Hive == RegistryHiveScope.LocalMachine ? "HKLM" : "HKCU")}:[{(int)View}-bit]\\{KeyPath}\\{(ValueName.Length == 0 ? "(Default)" : ValueName)}";
 }
 
 public sealed record RegistryValueSnapshot(

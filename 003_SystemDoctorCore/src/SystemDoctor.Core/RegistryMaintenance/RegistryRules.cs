@@ -33,7 +33,7 @@ public static partial class RegistryRules
         "new-devices.v1" or "device-stage-counter.v1" => "device-counters",
         "known-folder-override.v1" or "backup-location.v1" => "special-folders",
         ApplicationSettingsPolicy.RuleId => ApplicationSettingsPolicy.Category,
-        FileTypesPolicy.TrustedRule => FileTypesPolicy.TrustedCategory,
+        FileTypesPolicy.RuleId => FileTypesPolicy.TrustedCategory,
         RegistryResourcePolicy.RuleId or "registry-resource.v1" => "resources",
         "sfa-namespace.v1" => "name-orders",
         "remote-access.v1" or "rdp-session.v1" => "network-attempts",
@@ -49,38 +49,38 @@ public static partial class RegistryRules
     public static string CategoryName(RegistryCandidate item) => Catalog.Single(c => c.Id == Category(item)).Name;
     public static string? Rule(RegistryAddress address) => ApplicationSettingsPolicy.Rule(address) ??
         RegistryResourcePolicy.Rule(address) ??
-        (FileTypesPolicy.IsScope(address) ? FileTypesPolicy.TrustedRule :
+        (FileTypesPolicy.IsScope(address) ? FileTypesPolicy.RuleId :
          SoftwarePathsPolicy.Rule(address) ??
          (string.Equals(address.KeyPath, MuiKey, StringComparison.OrdinalIgnoreCase) ? MuiRule :
           string.Equals(address.KeyPath, CompatKey, StringComparison.OrdinalIgnoreCase) ? CompatRule : null));
     public static bool IsExpanded(RegistryCandidate item) => item.RuleId is not null || item.Group is not null;
     public static bool Eligible(RegistryCandidate item) => item.CanRemove &&
-        (item.State is RegistryTargetState.Present or RegistryTargetState.PreviouslyCaptured || item.Purpose == RegistryPurpose.Cleanup);
-    public static bool AddressValid(RegistryAddress a) => a is { Hive: RegistryHive.LocalMachine } && Enum.IsDefined(a.View) &&
+        (item.State is RegistryTargetState.MissingLocal or RegistryTargetState.OrphanedRegistration || item.Purpose == RegistryPurpose.Privacy);
+    public static bool AddressValid(RegistryAddress a) => a is { Hive: RegistryHiveScope.CurrentUser } && Enum.IsDefined(a.View) &&
         a.ValueName is { Length: <= 16_383 } && !a.ValueName.Contains('\0') && a.KeyPath is { Length: <= 4096, } && !a.KeyPath.Contains('\0');
     public static void ValidateValue(RegistryValueSnapshot value, string rule)
     {
         if (value is null || !AddressValid(value.Address) || value.Data is null || value.Data.Length > 65_536 ||
             string.IsNullOrWhiteSpace(value.NativeKeyPath) || value.NativeKeyPath.Length > 4096 ||
-            Rule(value.Address) != rule) throw new IOException(Text.Simple(822));
+            Rule(value.Address) != rule) throw new IOException(RegistryMessages.ValueInvalid);
         if (rule == ApplicationSettingsPolicy.RuleId) ApplicationSettingsPolicy.Validate(value);
         else if (rule == RegistryResourcePolicy.RuleId || rule == RegistryResourcePolicy.BoundRule) RegistryResourcePolicy.Target(value, rule);
-        else if (rule == FileTypesPolicy.TrustedRule) FileTypesPolicy.Validate(value);
+        else if (rule == FileTypesPolicy.RuleId) FileTypesPolicy.Validate(value);
         else if (SoftwarePathsPolicy.IsRule(rule))
         {
             if (!SoftwarePathsPolicy.TryTarget(value, out _, out var reason)) throw new IOException(reason);
         }
-        else if (rule == CompatRule) { if (value.Kind != RegistryKind.Binary || !LocalPath(value.Address.ValueName, false)) throw new IOException(Text.Simple(823)); }
-        else if (rule == MuiRule) { if (value.Kind != RegistryKind.String || MuiTarget(value.Address.ValueName) is null) throw new IOException(Text.Simple(824)); RegistryPolicy.Decode(value); }
-        else throw new IOException(Text.Simple(824));
+        else if (rule == CompatRule) { if (value.Kind != RegistryValueKind.Binary || !LocalPath(value.Address.ValueName, false)) throw new IOException(RegistryMessages.CompatInvalid); }
+        else if (rule == MuiRule) { if (value.Kind != RegistryValueKind.String || MuiTarget(value.Address.ValueName) is null) throw new IOException(RegistryMessages.RuleUnsupported); RegistryPolicy.Decode(value); }
+        else throw new IOException(RegistryMessages.RuleUnsupported);
     }
     static string? MuiTarget(string name) { foreach (var suffix in new[] { ".FriendlyAppName", ".ApplicationCompany" }) if (name.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)) { var target = name[..^suffix.Length]; return LocalPath(target, true) ? target : null; } return null; }
     public static string[] GroupPaths(string rule) => RecentHistoryPolicy.IsRule(rule) ? [RecentHistoryPolicy.PathFor(rule)] :
-        rule == RunMruRule ? [RunMruKey] : rule == TypedUrlsRule ? [TypedUrlsKey, TypedUrlsTimeKey] : throw new IOException(Text.Simple(831));
+        rule == RunMruRule ? [RunMruKey] : rule == TypedUrlsRule ? [TypedUrlsKey, TypedUrlsTimeKey] : throw new IOException(RegistryMessages.GroupUnsupported);
     public static RegistryCandidate GroupCandidate(RegistryGroupSnapshot group)
     {
         var valid = ValidateGroup(group, out var reason);
-        return new(group.Keys.SelectMany(k => k.Values).FirstOrDefault() ?? new(group.Keys[0].Address, group.Keys[0].NativeKeyPath ?? @"HKEY_LOCAL_MACHINE\", RegistryKind.Binary, []), "", RegistryTargetState.Absent, valid, reason) { RuleId = group.RuleId, Purpose = RegistryPurpose.Cleanup, Group = group.Freeze() };
+        return new(group.Keys.SelectMany(k => k.Values).FirstOrDefault() ?? new(group.Keys[0].Address, group.Keys[0].NativeKeyPath ?? @"HKEY_LOCAL_MACHINE\", RegistryValueKind.Binary, []), "", RegistryTargetState.MissingLocal, valid, reason) { RuleId = group.RuleId, Purpose = RegistryPurpose.Privacy, Group = group.Freeze() };
     }
     public static bool EmptyMatches(RegistryGroupSnapshot original, RegistryGroupSnapshot current)
     {

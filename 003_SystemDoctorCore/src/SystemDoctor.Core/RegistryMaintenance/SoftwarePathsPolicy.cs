@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using SystemDoctor.Core.Cleanup;
-using SystemDoctor.Core.Diagnostics;
 
 namespace SystemDoctor.Core.RegistryMaintenance;
 
@@ -77,18 +76,18 @@ public static partial class SoftwarePathsPolicy
     {
         var rule = Rule(value.Address);
         var purpose = rule is PanelsRule or HistoryRule
-            ? RegistryPurpose.Tools : RegistryPurpose.Dependency;
+            ? RegistryPurpose.Privacy : RegistryPurpose.InvalidReference;
         if (!TryTarget(value, out var path, out var diagnostic))
         {
-            return new(value, path, RegistryTargetState.CannotClassify, false, diagnostic)
+            return new(value, path, RegistryTargetState.Unknown, false, diagnostic)
             { RuleId = rule, Purpose = purpose };
         }
 
         var state = probe(path);
         var excluded = CleanupPolicy.IsExcluded(path, exclusions);
-        var removable = state == RegistryTargetState.Missing && !excluded;
+        var removable = state == RegistryTargetState.MissingLocal && !excluded;
         return new(value, path, state, removable,
-            excluded ? RegistryValueSafety.OutsideScanTitle : removable
+            excluded ? RegistryMessages.OutsideScanTitle : removable
                 ? Effect(value) : "Safely outside the host")
         { RuleId = rule, Purpose = purpose };
     }

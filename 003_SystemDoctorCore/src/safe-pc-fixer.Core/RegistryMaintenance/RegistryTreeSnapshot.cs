@@ -56,9 +56,9 @@ public interface IRegistryTreeBackend
 
 public static class RegistryTreePolicy
 {
-    public static RegistryTreeKind Kind(string rule) => rule == ProtocolHandlerPolicy.RuleId || rule == FileExtensionPolicy.RuleId ? RegistryTreeKind.ProtocolHandler : rule == ComComponentsPolicy.RuleId ? RegistryTreeKind.FileExtension : rule == UninstallerPolicy.RuleId ? RegistryTreeKind.ContextMenu : throw new IOException("This registry-tree rule is not supported.");
-    public static bool TryScope(RegistryAddress address, string rule, out string parent, out string leaf) => rule == UninstallerPolicy.RuleId ? UninstallerPolicy.TryScope(address, out parent, out leaf) : rule == ComComponentsPolicy.RuleId ? ComComponentsPolicy.TryScope(address, out parent, out leaf) : ContextMenuPolicy.TryScope(address, rule, out parent, out leaf);
-    public static void Validate(RegistryTreeSnapshot? tree, bool full = true) { if ((tree?.RuleId) == UninstallerPolicy.RuleId) UninstallerPolicy.Validate(tree!, full); else if ((tree?.RuleId) == ComComponentsPolicy.RuleId) ComComponentsPolicy.Validate(tree!, full); else ContextMenuPolicy.Validate(tree, full); }
+    public static RegistryTreeKind Kind(string rule) => rule == ContextMenuPolicy.StaticRule || rule == ContextMenuPolicy.ComRule ? RegistryTreeKind.ContextMenu : rule == ComComponentsPolicy.Rule ? RegistryTreeKind.ComComponents : rule == UninstallerPolicy.RuleId ? RegistryTreeKind.Uninstaller : throw new IOException("This registry-tree rule is not supported.");
+    public static bool TryScope(RegistryAddress address, string rule, out string parent, out string leaf) => rule == UninstallerPolicy.RuleId ? UninstallerPolicy.TryScope(address, out parent, out leaf) : rule == ComComponentsPolicy.Rule ? ComComponentsPolicy.TryScope(address, out parent, out leaf) : ContextMenuPolicy.TryScope(address, rule, out parent, out leaf);
+    public static void Validate(RegistryTreeSnapshot? tree, bool full = true) { if ((tree?.RuleId) == UninstallerPolicy.RuleId) UninstallerPolicy.Validate(tree!, full); else if ((tree?.RuleId) == ComComponentsPolicy.Rule) ComComponentsPolicy.Validate(tree!, full); else ContextMenuPolicy.Validate(tree, full); }
     public static RegistryValueSnapshot? Representative(RegistryTreeSnapshot? tree) => ContextMenuPolicy.Representative(tree);
 }
 
@@ -74,7 +74,13 @@ public static class SharedDllsPolicy
     public static bool Qualified(MachineRegistrationSnapshot s)
     {
         var p = s.InstallerOwnership;
-        return p is { Kind: InstallerOwnershipProof.CurrentKind, Version: 1, State: InstallerOwnershipState.ActiveSameAuthor, CompleteFileInventory: true } && p.Binding == Binding(s) && p.InventorySha256 is { Length: 64 } inventory && inventory.All(Uri.IsHexDigit) && !string.IsNullOrWhiteSpace(p.Detail) && p.Detail.Length <= 4000;
+        return p is { Kind: InstallerOwnershipProof.CurrentKind, Version: 1, State: InstallerOwnershipState.Owned, CompleteFileInventory: true } && p.Binding == Binding(s) && p.InventorySha256 is { Length: 64 } inventory && inventory.All(Uri.IsHexDigit) && !string.IsNullOrWhiteSpace(p.Detail) && p.Detail.Length <= 4000;
+    }
+    public static MachineRegistrationLocation Resolve(RegistryValueSnapshot value, string windowsRoot)
+    {
+        if (value.Kind != RegistryValueKind.DWord || value.Data.Length != 4) throw new IOException("A SharedDLLs count must be a REG_DWORD value.");
+        var target = MachineRegistrationPolicy.Canonical(value.Address.ValueName);
+        return new(MachineRegistrationPolicy.SharedDllsRule, target[..target.LastIndexOf('\\')], target, windowsRoot);
     }
     public static void Validate(MachineRegistrationSnapshot s) { if (!Qualified(s)) throw new IOException("No compatible existing-file-only installer-ownership proof is recorded. Local probes are advisory; ambiguous, deliberately abandoned, cross-terminal, active component-keypath, non-installer, or incomplete-inventory states stay review-only."); }
 }

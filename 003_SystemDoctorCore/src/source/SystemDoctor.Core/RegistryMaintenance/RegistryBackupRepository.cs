@@ -19,7 +19,7 @@ public sealed class RegistryBackupRepository
     {
         this.storage = storage;
         this.allowStartupMachine = allowStartupMachine;
-        treeKind = allowTrees ? RegistryTreeKind.GroupedFile : null;
+        treeKind = allowTrees ? RegistryTreeKind.ContextMenu : null;
     }
 
     public RegistryBackupRepository(IRegistryBackupStorage storage, RegistryTreeKind kind)
@@ -47,7 +47,7 @@ public sealed class RegistryBackupRepository
     {
         var machine = original.Address.Hive == RegistryHiveScope.LocalMachine;
         var record = new RegistryBackupRecord(Guid.NewGuid(), profile, DateTime.UtcNow, original.Freeze(),
-            RegistryBackupState.Planned, string.Empty, string.Empty, machine ? 4 : 1)
+            RegistryBackupState.Prepared, string.Empty, string.Empty, machine ? 4 : 1)
         { RuleId = machine ? HKCUStartup.MachineRunValueRuleId : null };
         CheckStartup(record);
         storage.Write(record.Id, Serialize(record), false);
@@ -63,13 +63,30 @@ public sealed class RegistryBackupRepository
         if (!RegistryRules.IsExpanded(item))
             return Create(profile, item.Original);
         var record = new RegistryBackupRecord(Guid.NewGuid(), profile, DateTime.UtcNow, item.Original.Freeze(),
-            RegistryBackupState.Planned, string.Empty, string.Empty, item.Tree is null ? 2 : 3)
+            RegistryBackupState.Prepared, string.Empty, string.Empty, item.Tree is null ? 2 : 3)
         { RuleId = item.RuleId, Group = item.Group?.Freeze(), Tree = item.Tree?.Freeze() };
         storage.Write(record.Id, Serialize(record), false);
         var saved = Read(record.Id);
         if (saved.Checksum != RegistryHash.Of(record with { Checksum = "" }))
             throw new IOException("Backup checksum changed.");
         return saved;
+    }
+
+    /// <summary>Every listed backup that verifies; the others become warnings.</summary>
+    public RegistryBackupRead ReadAll(CancellationToken token)
+    {
+        var listing = storage.List(token);
+        var warnings = listing.Warnings.ToList();
+        if (listing.Truncated)
+            warnings.Add("Only part of the Registry backup history is listed.");
+        var entries = new List<RegistryBackupRecord>();
+        foreach (var id in listing.Ids)
+        {
+            token.ThrowIfCancellationRequested();
+            try { entries.Add(Read(id)); }
+            catch (Exception error) when (RegistryErrors.Expected(error)) { warnings.Add($"Registry backup {id} was skipped: {error.Message}"); }
+        }
+        return new RegistryBackupRead(entries.OrderByDescending(r => r.CreatedUtc).ToArray(), warnings.ToArray());
     }
 
     public RegistryBackupRecord Read(Guid id)

@@ -87,7 +87,7 @@ public static IReadOnlyList<RegistryValueSnapshot> RemovedValues(RegistryKeySnap
 {
  if(IsOffice(key.Address.KeyPath))return[.. key.Values.Where(v=>
   Regex.IsMatch(v.Address.ValueName,@"^\[F[0-9]{8}\]\[T[0-9A-F]{16}\]\*.+$",RegexOptions.CultureInvariant)
-  &&v.Kind==RegistryKind.String
+  &&v.Kind==RegistryValueKind.String
   &&Unpinned(v))];
  return[.. key.Values.Where(v=>Equal(v.Address.ValueName,"MRUList")
   ||Number(v.Address.ValueName))];
