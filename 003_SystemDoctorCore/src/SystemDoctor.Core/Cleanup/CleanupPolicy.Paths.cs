@@ -6,8 +6,8 @@ public static partial class CleanupPolicy
     {
         var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
         var parent = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
-        return full.Length > parent.Length + 1 && full.StartsWith(parent, StringComparison.OrdinalIgnoreCase) &&
-            (full[parent.Length] == Path.DirectorySeparatorChar || full[parent.Length] == Path.AltDirectorySeparatorChar);
+        return full.Length > parent.Length && full.StartsWith(parent, StringComparison.OrdinalIgnoreCase) && (Path.EndsInDirectorySeparator(parent) ||
+            full[parent.Length] == Path.DirectorySeparatorChar || full[parent.Length] == Path.AltDirectorySeparatorChar);
     }
 
     public static bool IsExcluded(string path, IEnumerable<string> exclusions) =>
