@@ -16,7 +16,7 @@ public sealed class BrowserCleanupViewModel : ObservableObject
     private int activeTab;
     private string status = "Review browser data.";
 
-    public IReadOnlyList<string> BrowserFilters { get; } = ["All", "Chrome", "Edge", "Brave", "Opera", "Vivaldi", "Firefox"];
+    public IReadOnlyList<string> BrowserFilters { get; } = ["All", "Google Chrome", "Microsoft Edge", "Opera", "Opera GX", "Firefox", "Internet Explorer"];
 
     public BrowserCleanupViewModel(IBrowserCleanup service)
     {
@@ -27,7 +27,8 @@ public sealed class BrowserCleanupViewModel : ObservableObject
         ExpandAllCommand = new RelayCommand(ExpandVisible, CanExpandVisible);
         CollapseAllCommand = new RelayCommand(CollapseVisible, CanCollapseVisible);
         NoneCommand = new RelayCommand(ClearSelection, CanClearSelection);
-        foreach (var browser in new[] { "Chrome", "Edge", "Brave", "Opera", "Vivaldi", "Firefox" })
+        Items.CollectionChanged += (_, e) => { foreach (BrowserCleanupItemViewModel item in e.NewItems ?? Array.Empty<object>()) item.SelectionChanged += Refresh; };
+        foreach (var browser in new[] { "Google Chrome", "Microsoft Edge", "Opera", "Opera GX", "Firefox" })
         foreach (var kind in Enum.GetValues<BrowserDataKind>())
             Items.Add(new(new(Guid.NewGuid(), browser, "Default", kind, BrowserCleanupState.NotScanned, "Run a scan to review this data.", "Not scanned", 0, 0)));
         InitializeSimple();
@@ -148,7 +149,7 @@ public sealed class BrowserCleanupViewModel : ObservableObject
     {
         var item = (BrowserCleanupItemViewModel)o;
         if (BrowserFilter != "All" && item.Browser != BrowserFilter) return false;
-        return ShowUnavailable || item.Item.State != BrowserCleanupState.Unavailable;
+        return ShowUnavailable || item.Item.State != BrowserCleanupState.NotFound;
     }
 
     private void InitializeSimple()
@@ -190,27 +191,27 @@ public sealed class BrowserCleanupItemViewModel(BrowserCleanupItem item) : Obser
     public BrowserCleanupItem Item { get; } = item;
     public string Browser => Item.Browser;
     public string Profile => Item.Profile;
-    public string Kind => Item.Kind switch { BrowserDataKind.ServiceWorkerCacheStorage => "Service Worker", BrowserDataKind.Gpu => "GPU", _ => Item.Kind.ToString() };
+    public string Kind => Item.Kind switch { BrowserDataKind.DownloadHistory => "Download history", _ => Item.Kind.ToString() };
     public string State => Item.State == BrowserCleanupState.NotScanned ? "Not scanned" : Item.State.ToString();
     public string Detail => Item.Detail;
     public string FriendlyState => !current ? "Scan required" : Item.State switch
     {
-        BrowserCleanupState.Available => "Ready",
-        BrowserCleanupState.Unavailable => "Not present",
-        BrowserCleanupState.BrowserRunning => "Close browser first",
-        BrowserCleanupState.Protected => "Protected",
+        BrowserCleanupState.Ready => "Ready",
+        BrowserCleanupState.NotFound => "Not present",
+        BrowserCleanupState.Blocked => "Close browser first",
+        BrowserCleanupState.Unsupported => "Protected",
         _ => "Not scanned"
     };
     public string Effect => Item.Kind switch
     {
-        BrowserDataKind.DiskCache => "Recreates cache on next visit",
-        BrowserDataKind.Gpu => "Clears graphics cache",
-        BrowserDataKind.ServiceWorkerCacheStorage => "Cached site files can re-download",
-        _ => "Cache will be recreated"
+        BrowserDataKind.Cache => "Recreates cache on next visit",
+        BrowserDataKind.History => "Removes visited pages",
+        BrowserDataKind.DownloadHistory => "Removes the download list",
+        _ => "Signs you out of websites"
     };
     public string Location => Item.Location;
-    public string Size => Item.State == BrowserCleanupState.NotScanned ? "Not scanned" : Item.Kind != BrowserDataKind.DiskCache ? "Not reviewed" : $"{Item.FileCount} files - {ByteSize.Format(Item.Bytes)}";
-    public bool CanSelect => current && Item.State == BrowserCleanupState.Available;
+    public string Size => Item.State == BrowserCleanupState.NotScanned ? "Not scanned" : Item.Kind != BrowserDataKind.Cache ? "Not reviewed" : $"{Item.FileCount} files - {ByteSize.Format(Item.Bytes)}";
+    public bool CanSelect => current && Item.State == BrowserCleanupState.Ready;
     internal void Invalidate()
     {
         current = false;
@@ -218,7 +219,7 @@ public sealed class BrowserCleanupItemViewModel(BrowserCleanupItem item) : Obser
         Raise(nameof(FriendlyState));
         Raise(nameof(CanSelect));
     }
-    public bool IsSelected { get => selected; set => Set(ref selected, value); }
+    public bool IsSelected { get => selected; set { if (Set(ref selected, value)) SelectionChanged?.Invoke(); } }
     public bool IsExpanded { get => expanded; set => Set(ref expanded, value); }
     public event Action? SelectionChanged;
 }

@@ -36,8 +36,7 @@ public partial class BrowserCleanupWindow:Window{
   grid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
   grid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
   var text=$"Clean {items.Count:N0} Browser session or data item(s) now?";
-  if(items.Any(x=>x.Kind==BrowserDataKind.Session))text+=" Running browsers will be closed.";
-  if(items.Any(x=>x.Kind!=BrowserDataKind.Cache))text+=" Sync, cloud, account, saved password, history, and cookies are not included.";
+  if(items.Any(x=>x.Kind!=BrowserDataKind.Cache))text+=" Sync, cloud, account, and saved passwords are not included.";
   grid.Children.Add(new TextBlock{Text=text,TextWrapping=TextWrapping.Wrap,Margin=new(0,0,0,12)});
   var review=new ListBox{ItemsSource=items.Select(x=>
    x.Browser+" / "+x.Profile+" / "+x.Kind+"\n"+x.Location+"\n"+

@@ -3,7 +3,7 @@ using SystemDoctor.Windows.Cleanup;
 
 namespace SystemDoctor.Windows.BrowserData;
 
-internal sealed class BrowserColdJournal : IDisposable
+internal sealed class BrowserColdJournal : IBrowserStoreGuard
 {
     readonly string database;
     readonly IDisposable pins;
@@ -52,7 +52,7 @@ internal sealed class BrowserColdJournal : IDisposable
         }
     }
 
-    internal void Verify()
+    public void Verify()
     {
         RejectWal(database);
         if (journal is null)
