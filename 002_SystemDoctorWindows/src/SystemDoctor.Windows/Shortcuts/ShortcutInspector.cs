@@ -5,6 +5,7 @@ using System.Text;
 using Microsoft.Win32.SafeHandles;
 using SystemDoctor.Core.Cleanup;
 using SystemDoctor.Core.Shortcuts;
+using SystemDoctor.Windows.Cleanup;
 
 namespace SystemDoctor.Windows.Shortcuts;
 
@@ -30,21 +31,6 @@ public sealed class ShortcutInspector : IShortcutLinkReader
         void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder file, int length, nint findData, uint flags);
     }
 
-    [DllImport("kernel32.dll", EntryPoint = "GetFileInformationByHandle", SetLastError = true)]
-    static extern bool GetFileInformationByHandle(SafeFileHandle h, out Info i);
-
-    struct Info
-    {
-        public uint Attributes;
-        public FILETIME Created, Accessed, Written;
-        public uint Volume;
-        public uint SizeHigh;
-        public uint SizeLow;
-        public uint Links;
-        public uint IndexHigh;
-        public uint IndexLow;
-    }
-
     /// <summary>The scan roots: the user's and all users' Start Menu and Desktop, and the pinned taskbar items.</summary>
     public static IReadOnlyList<ShortcutRoot> Roots() =>
     [
@@ -59,11 +45,7 @@ public sealed class ShortcutInspector : IShortcutLinkReader
     {
         FileStamp stamp;
         using (var handle = File.OpenHandle(path, FileMode.Open, FileAccess.Read, FileShare.Read))
-        {
-            if (!GetFileInformationByHandle(handle, out var i)) throw new Win32Exception(Marshal.GetLastWin32Error());
-            stamp = new FileStamp(i.Volume, (ulong)i.IndexHigh << 32 | i.IndexLow, (long)i.SizeHigh << 32 | i.SizeLow,
-                Time(i.Written), Time(i.Created), i.Links);
-        }
+            stamp = NativeFileAccess.Inspect(handle, path);
         var link = new ShellLink();
         try
         {
@@ -96,5 +78,4 @@ public sealed class ShortcutInspector : IShortcutLinkReader
         }
     }
 
-    static DateTime Time(FILETIME t) => DateTime.FromFileTimeUtc((long)t.dwHighDateTime << 32 | (uint)t.dwLowDateTime);
 }
