@@ -48,8 +48,8 @@ public sealed class MaintenanceViewModel : ObservableObject, IDisposable
         RefreshReadiness();
     }
 
-    public bool IsSystemWindow => service?.Scope is MaintenanceScope.System or MaintenanceScope.SystemExpanded;
-    public bool IsExpandedSystemWindow => service?.Scope == MaintenanceScope.SystemExpanded;
+    public bool IsSystemWindow => service?.Scope is MaintenanceScope.Prefetch or MaintenanceScope.SystemCleanup;
+    public bool IsExpandedSystemWindow => service?.Scope == MaintenanceScope.SystemCleanup;
     public bool IsCacheWindow => !IsSystemWindow;
     public string Title => IsExpandedSystemWindow ? MaintenanceText.ExpandedTitle : IsSystemWindow ? MaintenanceText.SystemTitle : MaintenanceText.Title;
     public string Warning => IsExpandedSystemWindow ? MaintenanceText.ExpandedBoundary : IsSystemWindow ? MaintenanceText.SystemBoundary : MaintenanceText.UserBoundary;
@@ -83,8 +83,8 @@ public sealed class MaintenanceViewModel : ObservableObject, IDisposable
     /// </summary>
     private IEnumerable<CleanupCandidate> Eligible()
     {
-        if (scan is null || scan.State is ScanState.Failed or ScanState.Preview) return Array.Empty<CleanupCandidate>();
-        var roots = scan.Roots.Where(r => r.State == RootState.Estimated && r.Root.CanDelete).Select(r => r.Root.Id).ToHashSet(StringComparer.Ordinal);
+        if (scan is null || scan.State is ScanState.Unavailable or ScanState.Cancelled) return Array.Empty<CleanupCandidate>();
+        var roots = scan.Roots.Where(r => r.State == RootState.Completed && r.Root.CanDelete).Select(r => r.Root.Id).ToHashSet(StringComparer.Ordinal);
         var selected = SelectedCategories();
         return scan.Candidates.Where(c => roots.Contains(c.RootId) && selected.Contains(c.CategoryId));
     }
@@ -125,7 +125,7 @@ public sealed class MaintenanceViewModel : ObservableObject, IDisposable
             scan = await service!.ScanAsync(CurrentExclusions(), cancellation.Token);
             foreach (var r in scan.Roots) Locations.Add($"{r.Root.Path}\n{r.Root.Pattern}\n{r.State}\n{r.Message}");
             ScanNote = $"Protection is {scan.State.ToString().ToLowerInvariant()}. Found {scan.Candidates.Count:N0} matching safe candidates.";
-            Status = scan.State == ScanState.Preview ? MaintenanceText.ReadOnlyPreview : MaintenanceText.ReviewWhenReady;
+            Status = scan.State == ScanState.Cancelled ? MaintenanceText.ReadOnlyPreview : MaintenanceText.ReviewWhenReady;
             RaiseScan();
         }
         finally { IsBusy = false; }

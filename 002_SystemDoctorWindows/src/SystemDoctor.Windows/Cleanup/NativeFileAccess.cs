@@ -6,9 +6,10 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
 using SystemDoctor.Core.Cleanup;
+using SystemDoctor.Core.Maintenance;
 
 /// <summary>Handle-based file access: a file is deleted only through the handle whose identity matched the scan.</summary>
-public sealed class NativeFileAccess : ICleanupFileAccess
+public sealed class NativeFileAccess : ICleanupFileAccess, IMaintenanceFileAccess
 {
     const uint ListDirectory = 1, ReadAttributes = 0x80, Delete = 0x10000, ShareRead = 1, ShareWrite = 2, ShareAll = 7;
     const uint OpenExisting = 3, BackupSemantics = 0x02000000, OpenReparsePoint = 0x00200000;

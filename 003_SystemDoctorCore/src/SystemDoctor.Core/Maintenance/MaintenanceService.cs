@@ -25,12 +25,12 @@ public sealed partial class MaintenanceService : IMaintenance
     {
         if (!Enum.IsDefined(scope) || roots.Count == 0 || roots.Any(r => scope switch
             {
-                MaintenanceScope.RecentItemsCleanup => r.CategoryId != "recently-used",
-                MaintenanceScope.LighterCleanup => r.CategoryId is "recently-used" or "recycle-bin" or "windows-temp",
-                _ => r.CategoryId is "browser-cache" or "crash-dumps"
+                MaintenanceScope.Prefetch => r.CategoryId != "Prefetch",
+                MaintenanceScope.UserCaches => r.CategoryId is "Prefetch" or "ApplicationCrash" or "WindowsTemp",
+                _ => r.CategoryId is "IconCache" or "Thumbnail"
             }))
             throw new ArgumentException("The cleanup scope must match a non-empty set of safe roots.");
-        if (scope == MaintenanceScope.SystemCleanup && shell is null)
+        if (scope == MaintenanceScope.UserCaches && shell is null)
             throw new ArgumentException("Top-level cleanup requires a shell controller.");
         Scope = scope; this.history = history; this.shell = shell; this.access = access;
         this.clock = clock ?? TimeProvider.System;
@@ -73,7 +73,7 @@ public sealed partial class MaintenanceService : IMaintenance
         await gate.WaitAsync(token).ConfigureAwait(false);
         try
         {
-            if (!consent.RemoveFiles || Scope == MaintenanceScope.SystemCleanup && !consent.RestartExplorer)
+            if (!consent.RemoveFiles || Scope == MaintenanceScope.UserCaches && !consent.RestartExplorer)
                 throw new InvalidOperationException("Explicit linked confirmation is required.");
             if (!CheckAccess().CanExecute) throw new UnauthorizedAccessException(CheckAccess().Message);
             if (!ReferenceEquals(review, issuedReview) || review.Scope != Scope)
@@ -84,12 +84,12 @@ public sealed partial class MaintenanceService : IMaintenance
                 throw new InvalidOperationException("The review changed age; run a fresh scan.");
             token.ThrowIfCancellationRequested();
             var safeExclusions = exclusions.ToArray();
-            using var lease = Scope == MaintenanceScope.SystemCleanup ? shell!.Acquire() : null;
+            using var lease = Scope == MaintenanceScope.UserCaches ? shell!.Acquire() : null;
             issuedReview = null;
             issuedScan = null;
             var writeAhead = new MaintenanceRecord(review.Id, history.ProfileId, Scope, now, null,
-                MaintenanceState.Preparing, review.Plan.Candidates.Count, null,
-                Scope == MaintenanceScope.SystemCleanup ? ShellRecoveryState.Unknown : ShellRecoveryState.NotApplicable,
+                MaintenanceState.InProgress, review.Plan.Candidates.Count, null,
+                Scope == MaintenanceScope.UserCaches ? ShellRecoveryState.Unknown : ShellRecoveryState.NotRequired,
                 "No shell process is stopped, and no file has been modified.");
             await history.WriteAsync(writeAhead, false, token).ConfigureAwait(false);
             authority = new(Scope, shell, clock, review.Plan.ScanFinishedUtc);
@@ -112,7 +112,7 @@ public sealed partial class MaintenanceService : IMaintenance
                         Cleanup = report,
                         State = report.Cancelled || report.Outcomes.Any(o => o.State != RemovalState.Deleted) ?
                             MaintenanceState.Partial : MaintenanceState.Completed,
-                        Note = Scope == MaintenanceScope.SystemCleanup ?
+                        Note = Scope == MaintenanceScope.UserCaches ?
                             "Windows confirmed this shell cleanup-scope process is unavailable so that Explorer could not create conflicting handles." :
                             "This cleanup removed only confirmed application-owned lightweight files; shell processes stayed running."
                     };
@@ -128,7 +128,7 @@ public sealed partial class MaintenanceService : IMaintenance
                 }
                 catch (Exception error) when (Expected(error))
                 {
-                    writeAhead = writeAhead with { State = shellStopping ? MaintenanceState.RecoveryRequired : MaintenanceState.Failed,
+                    writeAhead = writeAhead with { State = shellStopping ? MaintenanceState.RecoveryRequired : MaintenanceState.NotPerformed,
                         Note = "Maintenance could not finish: " + error.Message + (shellStopping ? ". File changes may have completed and the shell may still need recovery." : "") };
                 }
             }
@@ -136,16 +136,16 @@ public sealed partial class MaintenanceService : IMaintenance
             {
                 if (shellDriven)
                 {
-                    try { writeAhead = writeAhead with { Shell = await shell!.EnsureRunningAsync().ConfigureAwait(false) ? ShellRecoveryState.Restored : ShellRecoveryState.Failed }; }
+                    try { writeAhead = writeAhead with { Shell = await shell!.EnsureRunningAsync().ConfigureAwait(false) ? ShellRecoveryState.Running : ShellRecoveryState.RecoveryRequired }; }
                     catch (Exception error) when (Expected(error))
                     {
-                        writeAhead = writeAhead with { Shell = ShellRecoveryState.Failed, Note = writeAhead.Note + " Shell recovery failed: " + error.Message };
+                        writeAhead = writeAhead with { Shell = ShellRecoveryState.RecoveryRequired, Note = writeAhead.Note + " Shell recovery failed: " + error.Message };
                     }
-                    if (writeAhead.Shell != ShellRecoveryState.Restored)
+                    if (writeAhead.Shell != ShellRecoveryState.Running)
                         writeAhead = writeAhead with { State = MaintenanceState.RecoveryRequired,
                             Note = writeAhead.Note + " No other maintenance item is blocked by the shell." };
                 }
-                else if (Scope == MaintenanceScope.SystemCleanup) writeAhead = writeAhead with { Shell = ShellRecoveryState.Unknown };
+                else if (Scope == MaintenanceScope.UserCaches) writeAhead = writeAhead with { Shell = ShellRecoveryState.Unknown };
             }
             writeAhead = writeAhead with { FinishedUtc = clock.GetUtcNow().UtcDateTime };
             try
@@ -162,7 +162,7 @@ public sealed partial class MaintenanceService : IMaintenance
 
     public async Task<bool> RecoverShellAsync()
     {
-        if (Scope != MaintenanceScope.SystemCleanup || shell is null)
+        if (Scope != MaintenanceScope.UserCaches || shell is null)
             throw new UnauthorizedAccessException("Only system cleanup uses the Explorer shell controller.");
         await gate.WaitAsync().ConfigureAwait(false);
         try
