@@ -24,10 +24,14 @@ public partial class App : Application
         AppDiagnostics.Write("App", "Startup " + string.Join(' ', e.Args));
         ThemeManager.ConfigureStartup(e.Args);
         ThemeManager.ApplyStartup(settings.Appearance);
+        bool ready() => MainViewModel.SettingsReady(settings, settingsPath);
         MainWindow = WindowLaunchContext.Anchor switch
         {
             // Each admin tool adds its window here, e.g. "services" => new Views.ServicesAdminWindow(...).
-            _ => new MainWindow(new MainViewModel(data, settings, settingsPath, new Windows.Inventory.SystemInventoryCollector()))
+            "services" => new Views.ServicesAdminWindow(MainViewModel.NewServices(ready)),
+            "filetools" => new Views.FileAccessWindow(MainViewModel.NewFileTools(data, () => settings.Exclusions ?? [], ready)),
+            _ => new MainWindow(new MainViewModel(data, settings, settingsPath,
+                new Windows.Inventory.SystemInventoryCollector(new Windows.Services.WindowsServiceBackend(), new Windows.Shortcuts.ShortcutMaintenance(data))))
         };
         MainWindow.Show();
     }

@@ -3,8 +3,16 @@ using System.ComponentModel;
 using System.Windows.Data;
 using System.Windows.Input;
 using SystemDoctor.App.Infrastructure;
+using SystemDoctor.App.Services;
+using SystemDoctor.Core.Cleanup;
+using SystemDoctor.Core.FileTools;
 using SystemDoctor.Core.Inventory;
+using SystemDoctor.Core.Services;
 using SystemDoctor.Core.Storage;
+using SystemDoctor.Windows.Cleanup;
+using SystemDoctor.Windows.FileTools;
+using SystemDoctor.Windows.Services;
+using SystemDoctor.Windows.Shortcuts;
 
 namespace SystemDoctor.App.ViewModels;
 
@@ -30,7 +38,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     private string appearance, overviewStatus = "Ready", overviewWarnings = "", settingsStatus = "";
     private IReadOnlyList<string> exclusions;
     private CancellationTokenSource? overviewCancellation;
-    private bool overviewBusy;
+    private bool overviewBusy, settingsReady;
 
     public MainViewModel(string dataDirectory, AppSettings settings, string settingsPath, ISystemInventory inventory)
     {
@@ -38,6 +46,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         this.settingsPath = settingsPath;
         appearance = AppearanceCatalog.Normalize(settings.Appearance);
         exclusions = settings.Exclusions ?? [];
+        settingsReady = SettingsReady(settings, settingsPath);
         foreach (var path in exclusions) ExcludedPaths.Add(Row(path));
         Navigation = new ListCollectionView(items) { GroupDescriptions = { new PropertyGroupDescription(nameof(NavigationItem.Section)) } };
         BackCommand = new RelayCommand(_ => Go(visited.Pop(), false), _ => visited.Count > 0);
@@ -46,11 +55,44 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         History = Own(new("history", "History", "\uE81C", "Home"),
             new RecoveryHubViewModel(RefreshHistoryAsync, BuildHistory, () => !jobs.Any(j => j.Busy()), () => Cancel(History)), p => p.IsBusy, p => p.CancelCommand);
         // The job pages join here, one line each: Name = Own(new(key, label, glyph, section), new ...ViewModel(..., Exclusions), p => p.IsBusy, p => p.CancelCommand);
+        var cleanupStore = new LocalDataStore(Path.Combine(dataDirectory, "Cleanup"));
+        Cleanup = Own(new("cleanup", "Cleanup", "\uE74D", "Clean"), new CleanupViewModel(KnownCleanupLocations.Categories,
+            () => new CleanupEngine(KnownCleanupLocations.Discover(), new NativeFileAccess(), new RunningProcessInspector(), cleanupStore), Exclusions, Ready), p => p.IsBusy, p => p.CancelCommand);
+        Shortcuts = Own(new("shortcuts", "Shortcuts", "\uE71B", "Clean"), new ShortcutViewModel(new ShortcutMaintenance(dataDirectory), Exclusions, Ready), p => p.IsBusy, p => p.CancelCommand);
+        Services = Own(new("services", "Services", "\uE912", "Tools"), NewServices(Ready), p => p.IsBusy, p => p.CancelCommand);
+        FileTools = Own(new("filetools", "File tools", "\uE8B7", "Tools"), NewFileTools(dataDirectory, Exclusions, Ready), p => p.IsBusy, p => p.CancelCommand);
+        StorageDoctor = Own(new("storage", "Storage doctor", "\uEDA2", "Doctors"), new StorageDoctorViewModel(), p => p.IsBusy, p => p.CancelCommand);
+        WifiDoctor = Own(new("wifi", "Wi-Fi doctor", "\uE701", "Doctors"), new WifiDoctorViewModel(), p => p.IsBusy, p => p.CancelCommand);
+        HealthDoctor = Own(new("health", "Health doctor", "\uE95E", "Doctors"), new HealthDoctorViewModel(), p => p.IsBusy, p => p.CancelCommand);
         items.Add(new("settings", "Settings", "\uE713", "App"));
         RefreshOverviewCommand.Execute(null);
     }
 
     public RecoveryHubViewModel History { get; }
+    public CleanupViewModel Cleanup { get; }
+    public ShortcutViewModel Shortcuts { get; }
+    public ServicesViewModel Services { get; }
+    public FileAccessViewModel FileTools { get; }
+    public StorageDoctorViewModel StorageDoctor { get; }
+    public WifiDoctorViewModel WifiDoctor { get; }
+    public HealthDoctorViewModel HealthDoctor { get; }
+
+    // The pages' view models the admin windows also open (App.xaml.cs): the same services, relaunching elevated into them.
+    public static ServicesViewModel NewServices(Func<bool> ready) => new(new ServiceMaintenanceService(new WindowsServiceBackend(),
+        new ServiceBackupRepository(new ServiceBackupStorage())), ready, () => DesktopShellService.RunAsAdministrator("services"), DesktopShellService.OpenWindowsServices);
+    public static FileAccessViewModel NewFileTools(string dataDirectory, Func<IReadOnlyList<string>> exclusions, Func<bool> ready)
+    {
+        var tools = new FileAccessViewModel(new FileAccessService(Path.Combine(dataDirectory, "FileTools"), exclusions, ready, [Environment.GetFolderPath(Environment.SpecialFolder.Windows),
+            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), AppContext.BaseDirectory, dataDirectory]),
+            () => DesktopShellService.RunAsAdministrator("filetools"));
+        tools.RefreshCommand.Execute(null); // the saved originals fill in
+        return tools;
+    }
+
+    // Every job changes nothing while the saved exclusions are unknown: a settings file that exists but could not be
+    // read (it reads as the defaults, which carry no exclusions list), until the settings are saved again.
+    public static bool SettingsReady(AppSettings settings, string settingsPath) => settings.Exclusions is not null || !File.Exists(settingsPath);
+    public bool Ready() => settingsReady;
 
     public ICollectionView Navigation { get; }
     public NavigationItem CurrentItem { get => current; set { if (value is not null && value != current) Go(value, true); } }
@@ -123,8 +165,30 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     }
 
     // The children's saved originals and their restore actions: each job page with originals adds its reload and rows.
-    private Task<IReadOnlyList<string>> RefreshHistoryAsync(CancellationToken token) => Task.FromResult<IReadOnlyList<string>>([]);
-    private IEnumerable<RecoveryHubItem> BuildHistory() => [];
+    private async Task<IReadOnlyList<string>> RefreshHistoryAsync(CancellationToken token)
+    {
+        var warnings = new List<string>();
+        async Task Reload(string page, Func<Task> reload, Func<string> warning)
+        {
+            token.ThrowIfCancellationRequested();
+            try { await reload(); if (warning() is { Length: > 0 } text) warnings.Add(page + ": " + text); }
+            catch (Exception e) when (e is not OperationCanceledException) { warnings.Add(page + ": " + e.Message); }
+        }
+        await Reload("Services", Services.RefreshBackupsAsync, () => Services.BackupReadHasWarnings ? Services.BackupNotice : "");
+        await Reload("Shortcuts", Shortcuts.RefreshBackupsAsync, () => Shortcuts.BackupReadHasWarnings ? Shortcuts.BackupNotice : "");
+        await Reload("File tools", FileTools.RefreshAsync, () => FileTools.HistoryNotice);
+        return warnings;
+    }
+
+    private IEnumerable<RecoveryHubItem> BuildHistory() =>
+    [
+        .. Services.Backups.Select(b => new RecoveryHubItem("services:" + b.Id, "Other", b.Name, b.OriginalSettings, b.State, b.CreatedUtc, "Restore", b.CanRestore,
+            async () => { await Services.RestoreOriginalAsync(b.Id); return Services.Status; })),
+        .. Shortcuts.Backups.Select(b => new RecoveryHubItem("shortcuts:" + b.Id, "Recently deleted", Path.GetFileName(b.Path), b.Path, b.State, b.CreatedUtc, "Restore", b.CanRestore,
+            async () => { await Shortcuts.RestoreOriginalAsync(b.Id); return Shortcuts.Status; })),
+        .. FileTools.SavedOriginals.Select(o => new RecoveryHubItem("filetools:" + o.Record.Id, o.Record.Action == FileAction.RemoveToRecovery ? "Quarantine" : "Other",
+            o.Name, o.Record.Original, o.State, o.Record.StartedUtc, "Restore", o.CanRestore, async () => { await FileTools.RestoreOriginalAsync(o.Record.Id); return FileTools.Status; })),
+    ];
 
     private async Task RefreshOverviewAsync()
     {
@@ -168,7 +232,10 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     private void Save()
     {
         try { new AppSettings(appearance, exclusions).Write(settingsPath); SettingsStatus = ""; }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { SettingsStatus = "Settings could not be saved: " + e.Message; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { SettingsStatus = "Settings could not be saved: " + e.Message; return; }
+        if (settingsReady) return;
+        settingsReady = true;
+        Cleanup.RefreshReadiness(); Shortcuts.RefreshReadiness(); Services.RefreshReadiness(); FileTools.RefreshReadiness();
     }
 
     public void CancelOperations()

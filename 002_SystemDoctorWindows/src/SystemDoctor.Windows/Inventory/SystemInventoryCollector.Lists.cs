@@ -1,0 +1,27 @@
+using SystemDoctor.Core.Inventory;
+using SystemDoctor.Core.Services;
+using SystemDoctor.Core.Shortcuts;
+
+namespace SystemDoctor.Windows.Inventory;
+
+// The Overview's lists, read through the job backends: services (the SCM backend) and shortcuts (the shortcut scan,
+// every inspected shortcut with its reason). Startup and registry have no backend in the build yet: their lists stay empty.
+public sealed partial class SystemInventoryCollector(IServiceBackend services, IShortcutMaintenance shortcuts) : ISystemInventory
+{
+    public async Task<InventoryResult<ServiceEntry>> ReadServicesAsync(CancellationToken token)
+    {
+        var scan = await services.ScanAsync(token);
+        return new([.. scan.Services.Select(s => new ServiceEntry(s.Name, s.DisplayName, s.State.ToString(),
+            s.StartMode + (s.DelayedAutoStart ? " (delayed)" : ""), ServiceSafetyPolicy.Evaluate(s).Reason))], scan.Warnings);
+    }
+
+    public async Task<InventoryResult<ShortcutFinding>> ReadShortcutsAsync(CancellationToken token)
+    {
+        var scan = await shortcuts.ScanAsync([], token);
+        return new([.. scan.Items.Select(c => new ShortcutFinding(c.Path, c.Target, c.Reason))], scan.Warnings);
+    }
+
+    public Task<InventoryResult<StartupEntry>> ReadStartupAsync(CancellationToken token) => Task.FromResult(new InventoryResult<StartupEntry>([], []));
+
+    public Task<InventoryResult<RegistryFinding>> ReadRegistryAsync(CancellationToken token) => Task.FromResult(new InventoryResult<RegistryFinding>([], []));
+}
