@@ -24,7 +24,7 @@ public sealed class FirewallRow : ObservableObject
     public string State { get; }
     public string Details { get; }
     public bool CanSelect => Record is not null && bound || Candidate?.Supported == true;
-    public bool IsSelected => selected;
+    public bool IsSelected { get => selected; set => Set(ref selected, value); }
 }
 
 public sealed record FirewallReview(string Action, string Details);

@@ -7,7 +7,7 @@ public interface IFirewallBackend
     string ProviderId { get; }
     FirewallAccess Access();
     IReadOnlyList<string> Scan(CancellationToken token);
-    string Read(string id);
+    string? Read(string id);
     void ValidateTarget(ValidatedFirewallSettings settings, IReadOnlyList<string> exclusions);
     void Create(ValidatedFirewallSettings settings);
 }

@@ -35,7 +35,7 @@ public sealed partial class FirewallManager(IFirewallBackend backend, FirewallRe
     public Task<IReadOnlyList<FirewallCandidate>> ScanAsync(CancellationToken token = default) => Task.Run<IReadOnlyList<FirewallCandidate>>(() =>
     {
         var seen = new HashSet<string>(StringComparer.Ordinal); var answer = new List<FirewallCandidate>();
-        foreach (var c in _backend.Scan()) if (seen.Add(c.RuleId) && Eligible(c.SettingsJson).Eligible) answer.Add(c);
+        foreach (var c in _backend.Scan(token).Select(Candidate)) if (seen.Add(c.RuleId)) { answer.Add(c); if (c.Supported) lock (issued) issued[c.RuleId] = FirewallJson.Hash(c.SnapshotJson); }
         return answer.AsReadOnly();
     }, token);
 
@@ -63,8 +63,8 @@ public sealed partial class FirewallManager(IFirewallBackend backend, FirewallRe
     public Task<IReadOnlyList<FirewallOutcome>> ObserveAsync(IReadOnlyList<Guid> ids, CancellationToken token = default) => Task.Run<IReadOnlyList<FirewallOutcome>>(() =>
     {
         var state = _repository.Page(int.MaxValue, token);
-        if (state.IsFailed) return new FirewallOutcome[] { new(default, Status.Failed, 0, state.Warnings) };
+        if (state.IsFailed) return new FirewallOutcome[] { new(default, null, "Failed", string.Join("; ", state.Warnings)) };
         var ledger = state.Records.ToDictionary(static r => r.Id);
-        return ids.Select(id => ledger.TryGetValue(id, out var r) ? new FirewallOutcome(id, Status.Applied, 0, Array.Empty<string>()) { Record = r } : _repository.UniqueRule(id) ? new FirewallOutcome(id, Status.Applied, 0, Array.Empty<string>()) : new FirewallOutcome(id, Status.Failed, 0, ["Firewall rule or backup ledger state is ambiguous"])).ToArray();
+        return ids.Select(id => ledger.TryGetValue(id, out var r) ? Observed(r) : _repository.UniqueRule(id) ? Observed(_repository.Read(id)) : new FirewallOutcome(id, null, "Failed", "Firewall rule or backup ledger state is ambiguous")).ToArray();
     }, token);
 }

@@ -3,16 +3,16 @@ namespace SystemDoctor.Core.FirewallMaintenance;
 public static class FirewallSettingsPolicy
 {
     public const string RuleVersion = "local-disabled-app.v1";
+    public const string Tcp = "TCP", Udp = "UDP", Any = "Any";
     private const string RuleClass = "MSFT_NetFirewallRule";
     private static readonly string[] FilterClasses =
     {
-        "MSFT_NetFirewallRule",
-        "MSFT_NetFirewallApplicationFilter",
-        "MSFT_NetFirewallServiceFilter",
-        "MSFT_NetFirewallPortFilter",
-        "MSFT_NetFirewallIPAddressFilter",
-        "MSFT_NetFirewallInterfaceFilter",
-        "MSFT_NetFirewallInterfaceTypeFilter",
+        "MSFT_NetApplicationFilter",
+        "MSFT_NetServiceFilter",
+        "MSFT_NetProtocolPortFilter",
+        "MSFT_NetAddressFilter",
+        "MSFT_NetInterfaceFilter",
+        "MSFT_NetInterfaceTypeFilter",
     };
     private const string Common = "Caption:String CommunicationStatus:UInt16 CreationClassName:String Description:String DetailedStatus:UInt16 ElementName:String HealthState:UInt16 InstallDate:DateTime InstanceID:String IsNegated:Boolean Name:String OperatingStatus:UInt16 OperationalStatus:UInt16Array PrimaryStatus:UInt16 Status:String StatusDescriptions:StringArray SystemCreationClassName:String SystemName:String";
     private const string RuleSchema = "Action:UInt16 Caption:String CommonName:String ConditionListType:UInt16 CreationClassName:String Description:String Direction:UInt16 DisplayGroup:String DisplayName:String EdgeTraversalPolicy:UInt16 ElementName:String Enabled:UInt16 EnforcementStatus:UInt16Array ExecutionStrategy:UInt16 InstanceID:String LocalOnlyMapping:Boolean LooseSourceMapping:Boolean Mandatory:Boolean Owner:String PackageFamilyName:String Platforms:StringArray PolicyAppId:String PolicyDecisionStrategy:UInt16 PolicyKeywords:StringArray PolicyRoles:StringArray PolicyRuleName:String PolicyStoreSource:String PolicyStoreSourceType:UInt16 PrimaryStatus:UInt16 Priority:UInt16 Profiles:UInt16 RemoteDynamicKeywordAddresses:StringArray RuleGroup:String RuleUsage:String SequencedActions:UInt16 Status:String StatusCode:UInt32 SystemCreationClassName:String SystemName:String";
@@ -43,5 +43,43 @@ public static class FirewallSettingsPolicy
             ranges.Add(Tuple.Create(low, high));
         }
         return ports;
+    }
+
+    private static System.Collections.Generic.IDictionary<string, object> Properties(System.Collections.Generic.IDictionary<string, object> item, string schema)
+    {
+        var p = Map(Get(item, "Properties"));
+        foreach (var pair in schema.Split(' ').Select(x => x.Split(':'))) Require(p.ContainsKey(pair[0]) && List(p[pair[0]], 2) is { Length: 2 } value && Text(value[0], 32, false) == pair[1], "Firewall rule identity has an unexpected " + pair[0]);
+        return p;
+    }
+    private static string[] Addresses(object value) => value is null ? new[] { Any } : List(value, 64).Select(x => Text(x, 64, false)).ToArray();
+
+    /// <summary>Reads a rule snapshot (its MSFT_NetFirewallRule and static filters, each property as [CIM type, value]) into the settings a restore recreates.</summary>
+    public static ValidatedFirewallSettings Validate(object? parsed, int version)
+    {
+        Require(version == 1, "Firewall settings version is unsupported.");
+        var root = Map(parsed!); Require(root.Count == 2, "Firewall rule identity has unexpected members.");
+        var rule = Map(Get(root, "Rule")); Require(Text(Get(rule, "Class"), 64, false) == RuleClass, "Firewall rule identity has an unsupported class.");
+        var p = Properties(rule, RuleSchema);
+        var filters = List(Get(root, "Filters"), FilterClasses.Length).Select(Map).ToArray();
+        Require(filters.Select(f => Text(Get(f, "Class"), 64, false)).SequenceEqual(FilterClasses.Order(StringComparer.Ordinal)), "Firewall rule static filter set is incomplete.");
+        var f = filters.ToDictionary(x => (string)x["Class"], x => Properties(x, Common), StringComparer.Ordinal);
+        var id = Text(Raw(p, "InstanceID"), 128, false);
+        Require(f.Values.All(x => Raw(x, "InstanceID") as string == id), "Firewall filter belongs to another rule.");
+        Number(p, "Enabled", 2); Number(p, "Action", 2); Number(p, "PolicyStoreSourceType", 1); EmptyArray(p, "Platforms");
+        var ports = f["MSFT_NetProtocolPortFilter"]; var protocol = Text(Raw(ports, "Protocol"), 16, false);
+        Require(protocol is Tcp or Udp or Any, "Firewall protocol is unsupported.");
+        var addresses = f["MSFT_NetAddressFilter"];
+        return new ValidatedFirewallSettings(id, Text(Raw(p, "DisplayName"), 256, false), Raw(p, "Description") is null ? "" : Text(Raw(p, "Description"), 1024, true),
+            Text(Raw(f["MSFT_NetApplicationFilter"], "AppPath"), 32767, false), protocol, (ushort)Integer(Raw(p, "Direction"), 2), (ushort)Integer(Raw(p, "Profiles"), ushort.MaxValue),
+            Ports(Raw(ports, "LocalPort")), Ports(Raw(ports, "RemotePort")), Addresses(Raw(addresses, "LocalAddress")), Addresses(Raw(addresses, "RemoteAddress")));
+    }
+
+    public static void AssertObservedMatches(ValidatedFirewallSettings expected, object? observed)
+    {
+        var actual = Validate(observed, 1);
+        Require(actual.Id == expected.Id && actual.DisplayName == expected.DisplayName && actual.Description == expected.Description && string.Equals(actual.ApplicationPath, expected.ApplicationPath, StringComparison.OrdinalIgnoreCase)
+            && actual.Protocol == expected.Protocol && actual.Enabled == expected.Enabled && actual.Direction == expected.Direction && actual.Profiles == expected.Profiles
+            && actual.LocalPorts.SequenceEqual(expected.LocalPorts) && actual.RemotePorts.SequenceEqual(expected.RemotePorts) && actual.LocalAddresses.SequenceEqual(expected.LocalAddresses) && actual.RemoteAddresses.SequenceEqual(expected.RemoteAddresses),
+            "Firewall rule " + expected.Id + " differs from its approved settings.");
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 namespace SystemDoctor.Core.FirewallMaintenance;
 public sealed record FirewallPlan(Guid Id,DateTime CreatedUtc,string Operator,string Machine,string Provider,IReadOnlyList<FirewallCandidate> Items,IReadOnlyList<FirewallRecord> Records);
 public sealed record FirewallOutcome(Guid? BackupId,string? RuleId,string State,string Message);
-public sealed record FirewallBackupPage(IReadOnlyList<FirewallRecord> Records,int Page,int Pages,IReadOnlyList<string> Warnings);
+public sealed record FirewallBackupPage(IReadOnlyList<FirewallRecord> Records,int Page,int Pages,IReadOnlyList<string> Warnings){public bool IsFailed{get;init;}}
 public sealed class VerifiedFirewallRecord(FirewallRecord record,IRegistryBackupLease lease):IDisposable{private readonly IRegistryBackupLease lease=lease;public FirewallRecord Record{get;}= record;public void Dispose()=>lease.Dispose();}
 public sealed class ValidatedFirewallSettings
 {
