@@ -34,6 +34,51 @@ public sealed class NativeRecycleBinBackend : IRecycleBinBackend
         throw new UnauthorizedAccessException("Recycle Bin directory is not the current fixed-NTFS user's native bin.");
     }
 
+    public RecycleBinScan Scan(IReadOnlyList<string> exclusions, CancellationToken token)
+    {
+        var items = new List<RecycleBinCandidate>();
+        var warnings = new List<string>();
+        var sid = CurrentSid();
+        var options = new EnumerationOptions { AttributesToSkip = FileAttributes.ReparsePoint, IgnoreInaccessible = false, MatchType = MatchType.Simple, MatchCasing = MatchCasing.CaseInsensitive };
+        foreach (var drive in DriveInfo.GetDrives())
+        {
+            token.ThrowIfCancellationRequested();
+            string directory;
+            string[] files;
+            try
+            {
+                if (!Supported(drive)) continue;
+                directory = Path.Combine(drive.RootDirectory.FullName, "$Recycle.Bin", sid);
+                if (!Directory.Exists(directory)) continue;
+                ValidateCurrentUserDirectory(directory);
+                files = Directory.EnumerateFiles(directory, "$I*", options).Take(MaximumPairs + 1).ToArray();
+            }
+            catch (Exception e) when (IsExpected(e)) { warnings.Add(drive.Name + ": " + e.Message); continue; }
+            foreach (var metadataPath in files)
+            {
+                token.ThrowIfCancellationRequested();
+                if (items.Count == MaximumPairs) { warnings.Add($"Only the first {MaximumPairs} Recycle Bin items are listed."); return new(items, warnings, DateTime.UtcNow); }
+                try
+                {
+                    var candidate = NativeRecycleBinPairAccess.Capture(directory, metadataPath);
+                    if (!RecycleBinPolicy.IsExcluded(candidate, exclusions)) items.Add(candidate);
+                }
+                catch (Exception e) when (IsExpected(e)) { warnings.Add(Path.GetFileName(metadataPath) + ": " + e.Message); }
+            }
+        }
+        return new(items, warnings, DateTime.UtcNow);
+    }
+
+    public RecycleBinOutcome RemoveUnchanged(RecycleBinCandidate candidate, Func<bool> finalAuthority)
+    {
+        try
+        {
+            ValidateCurrentUserDirectory(candidate.Directory);
+            return NativeRecycleBinPairAccess.RemoveUnchanged(candidate, finalAuthority);
+        }
+        catch (Exception e) when (IsExpected(e)) { return new(candidate.Metadata.OriginalPath, RecycleBinOutcomeState.Kept, 0, e.Message); }
+    }
+
     internal static bool IsExpected(Exception e) => e is UnauthorizedAccessException or IOException or System.ComponentModel.Win32Exception or ArgumentException or NotSupportedException or InvalidDataException;
 }
 

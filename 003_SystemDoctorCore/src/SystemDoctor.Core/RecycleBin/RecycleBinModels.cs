@@ -1,3 +1,5 @@
+using SystemDoctor.Core.Cleanup;
+
 namespace SystemDoctor.Core.RecycleBin;
 
 public sealed record RecycleBinPlan(
@@ -31,3 +33,17 @@ public sealed record RecycleBinHistoryListing(
     IReadOnlyList<string> Warnings,
     int Page,
     int PageCount);
+
+public sealed record RecycleBinScan(
+    IReadOnlyList<RecycleBinCandidate> Items,
+    IReadOnlyList<string> Warnings,
+    DateTime FinishedUtc);
+
+public sealed record RecycleBinCandidate(
+    string Directory,
+    string MetadataPath,
+    string DataPath,
+    RecycleBinMetadata Metadata,
+    FileStamp MetadataStamp,
+    FileStamp DataStamp,
+    string MetadataSha256Hex);

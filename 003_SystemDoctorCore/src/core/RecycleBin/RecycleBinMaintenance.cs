@@ -67,12 +67,14 @@ public sealed class RecycleBinMaintenance : IRecycleBinMaintenance, IRecycleBinH
         {
             if (!ReferenceEquals(plan, issued)) throw new InvalidOperationException("Plan was not prepared by this session.");
             issued = null;
+            var started = DateTime.UtcNow;
+            await Task.Run(() => journal.Write(new RecycleBinReport(plan.Id, started, null, "InProgress", plan.Items, [], null), false), token).ConfigureAwait(false);
             var outcomes = new List<RecycleBinOutcome>();
             foreach (var item in plan.Items)
             {
                 if (token.IsCancellationRequested)
                 {
-                    outcomes.Add(new RecycleBinOutcome(item, RecycleBinState.Cancelled, "Cancelled before the item was attempted."));
+                    outcomes.Add(new RecycleBinOutcome(item.Metadata.OriginalPath, RecycleBinOutcomeState.NotPerformed, 0, "Cancelled before the item was attempted."));
                     continue;
                 }
                 try
@@ -80,27 +82,30 @@ public sealed class RecycleBinMaintenance : IRecycleBinMaintenance, IRecycleBinH
                     var currentExclusions = liveExclusions();
                     if (RecycleBinPolicy.IsExcluded(item, currentExclusions))
                     {
-                        outcomes.Add(new RecycleBinOutcome(item, RecycleBinState.Failed, "Safety settings changed after scan; left in Recycle Bin."));
+                        outcomes.Add(new RecycleBinOutcome(item.Metadata.OriginalPath, RecycleBinOutcomeState.Kept, 0, "Safety settings changed after scan; left in Recycle Bin."));
                         continue;
                     }
-                    await Task.Run(() => backend.Empty(item, irreversibleConsent, currentExclusions, token), token).ConfigureAwait(false);
-                    outcomes.Add(new RecycleBinOutcome(item, RecycleBinState.Purged, "Permanently removed from this Recycle Bin item."));
+                    if (!irreversibleConsent) throw new InvalidOperationException("Permanent deletion was not confirmed.");
+                    outcomes.Add(await Task.Run(() => backend.RemoveUnchanged(item, () => !token.IsCancellationRequested && !RecycleBinPolicy.IsExcluded(item, liveExclusions())), token).ConfigureAwait(false));
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested)
                 {
-                    outcomes.Add(new RecycleBinOutcome(item, RecycleBinState.Cancelled, "Cancelled."));
+                    outcomes.Add(new RecycleBinOutcome(item.Metadata.OriginalPath, RecycleBinOutcomeState.NotPerformed, 0, "Cancelled."));
                 }
                 catch (InvalidOperationException) when (!irreversibleConsent)
                 {
-                    outcomes.Add(new RecycleBinOutcome(item, RecycleBinState.Recoverable, "Left in Recycle Bin."));
+                    outcomes.Add(new RecycleBinOutcome(item.Metadata.OriginalPath, RecycleBinOutcomeState.Kept, 0, "Left in Recycle Bin."));
                 }
                 catch (Exception ex)
                 {
-                    outcomes.Add(new RecycleBinOutcome(item, RecycleBinState.Failed, ex.Message));
+                    outcomes.Add(new RecycleBinOutcome(item.Metadata.OriginalPath, RecycleBinOutcomeState.Kept, 0, ex.Message));
                 }
             }
-            var report = new RecycleBinReport(plan, outcomes);
-            await Task.Run(() => journal.Append(report, token), token).ConfigureAwait(false);
+            var removed = outcomes.Count(x => x.State == RecycleBinOutcomeState.Removed);
+            var report = new RecycleBinReport(plan.Id, started, DateTime.UtcNow,
+                removed == plan.Items.Count ? "Completed" : removed == 0 && outcomes.All(x => x.State != RecycleBinOutcomeState.PairPartial) ? "NotPerformed" : "Partial",
+                plan.Items, outcomes, $"{plan.Items.Count} item(s) planned, {outcomes.Sum(x => x.Bytes)} bytes freed.");
+            await Task.Run(() => journal.Write(report, true), CancellationToken.None).ConfigureAwait(false);
             return report;
         }
         finally { gate.Release(); }

@@ -138,7 +138,7 @@ public sealed class RecycleBinViewModel : ObservableObject, IDisposable{
             scan=null;
             Items.Clear();
             ActiveTab=2;
-            Status=$"{LastReport.Outcomes.Count(x=>x.State is RecycleBinOutcomeState.Deleted)} / {LastReport.Note}";
+            Status=$"{LastReport.Outcomes.Count(x=>x.State is RecycleBinOutcomeState.Removed)} / {LastReport.Note}";
             await LoadHistoryPageAsync(0,CancellationToken.None);
         }finally{IsBusy=false;}
     }
