@@ -5,7 +5,7 @@ namespace SystemDoctor.Core.RegistryMaintenance
  {
   public const string RunKey=@"Software\Microsoft\Windows\CurrentVersion\Run";
   public const string AppPathsKey=@"Software\Microsoft\Windows\CurrentVersion\App Paths";
-  const string AppPathSuffix="APP_PATH_SUFFIX";
+  const string AppPathSuffix=".exe";
   public const string CategorySharedDll="machine-shared-dlls",CategoryUninstall="machine-uninstall",CategoryIfeo="machine-ifeo";
   public const string MachineSharedDllCategory="(machine shared DLL count)",MachineUninstallCategory="(machine uninstall entry)",MachineIfeoCategory="(machine image execution option)";
   static readonly HashSet<string> Launchers=new HashSet<string>(StringComparer.OrdinalIgnoreCase){"cmd","cmd.exe","command","powershell","powershell.exe","pwsh","pwsh.exe","rundll32","rundll32.exe","wscript","wscript.exe","cscript","cscript.exe","mshta","mshta.exe","regsvr32","regsvr32.exe"};

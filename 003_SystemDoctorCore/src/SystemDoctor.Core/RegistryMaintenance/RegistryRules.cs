@@ -34,6 +34,7 @@ public static partial class RegistryRules
         "known-folder-override.v1" or "backup-location.v1" => "special-folders",
         ApplicationSettingsPolicy.RuleId => ApplicationSettingsPolicy.Category,
         FileTypesPolicy.RuleId => FileTypesPolicy.TrustedCategory,
+        SoftwarePathsPolicy.ToolsRule or SoftwarePathsPolicy.PanelsRule or SoftwarePathsPolicy.HistoryRule => "softwarepaths",
         RegistryResourcePolicy.RuleId or "registry-resource.v1" => "resources",
         "sfa-namespace.v1" => "name-orders",
         "remote-access.v1" or "rdp-session.v1" => "network-attempts",
