@@ -27,13 +27,13 @@ public static partial class RegistryLabels
     public static string Tree(RegistryTreeSnapshot tree) =>
         string.Join(Environment.NewLine, tree.Nodes.Select(n => $"Key: {tree.Root.KeyPath}{(n.RelativePath.Length == 0 ? "" : "\\" + n.RelativePath)}{Environment.NewLine}Native path: {n.NativeKeyPath}{Environment.NewLine}Permissions: {Security(n.Security)}{Environment.NewLine}{string.Join(Environment.NewLine, n.Values.Select(v => $"{v.Address.DisplayPath}\t{Kind(v.Kind)}\t{Data(v)}"))}"));
 
-    public static string ServerStates(RegistryCandidate item) => item.RuleId == "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlqvi3ax0rtffq" ?
+    public static string ServerStates(RegistryCandidate item) => item.RuleId == ComComponentsPolicy.Rule ?
         item.Servers.Count == 0 ? " Machine.VoodooIpc.VtMech.VtPhysScsi proves absent because descriptor-bound Machine presence proved Machine provides no IOAVFamilyID for this subsystem." :
         string.Join(Environment.NewLine, item.Servers.Select(s => $" {s.Kind}\t{s.Target}\t{s.State}\t{s.Reason}")) : "";
 
     public static string Software(RegistryValueSnapshot value) => "Effect: " + SoftwarePathsPolicy.Effect(value) + Environment.NewLine +
         "Evidenced target: " + (SoftwarePathsPolicy.TryTarget(value, out string target, out string _) ? target : "none") + Environment.NewLine +
-        "Rule: " + (SoftwarePathsPolicy.Rule(value.Address) == "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlqtR" ? "active application" : "documented installation fallback") + Environment.NewLine +
+        "Rule: " + (SoftwarePathsPolicy.Rule(value.Address) == SoftwarePathsPolicy.ToolsRule ? "active application" : "documented installation fallback") + Environment.NewLine +
         "Native path: " + value.NativeKeyPath + Environment.NewLine + "Selection is disabled because each descriptor is installed-environment-dependent.";
 
     public static string FileTypes(RegistryValueSnapshot value) => "Descriptor: " + value.Address.ValueName + Environment.NewLine +
@@ -46,10 +46,10 @@ public static partial class RegistryLabels
 
     public static string Kind(uint type) => type switch
     {
-        0 => "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlqtw",
-        1 => "823n1k1801vquaskc853jjf8p0s5nidajvkbl",
-        2 => "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlquvTMD",
-        3 => "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlqr76cma",
+        0 => "REG_NONE",
+        1 => "REG_SZ",
+        2 => "REG_EXPAND_SZ",
+        3 => "REG_BINARY",
         _ => "Type " + type
     };
 }
@@ -65,26 +65,32 @@ public sealed class RegistryItemViewModel : ObservableObject
     public RelayCommand ReviewCommand { get; init; }
     public string ReviewActionLabel { get; init; }
     public bool HasReviewAction => CanSelect && ReviewCommand != null;
+    public RegistryItemViewModel(RegistryCandidate candidate, bool writable, string accessExplanation)
+    {
+        Candidate = candidate;
+        canSelect = writable && RegistryRules.Eligible(candidate);
+        this.accessExplanation = accessExplanation;
+    }
     public RegistryCandidate Candidate { get; }
-    public string Name => Candidate.Tree != null ? System.IO.Path.GetFileName(Candidate.Tree.Root.KeyPath) : Candidate.Group != null ? Candidate.RuleId == "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlqvp8kklnsg31" ? "ProgID group" : "6xn3j8nejy3vobct0j68e4cjc5iu" : RegistryLabels.Name(Candidate.Original);
+    public string Name => Candidate.Tree != null ? System.IO.Path.GetFileName(Candidate.Tree.Root.KeyPath) : Candidate.Group != null ? Candidate.RuleId == FileTypesPolicy.RuleId ? "ProgID group" : System.IO.Path.GetFileName(Candidate.Group.Keys[0].Address.KeyPath) : RegistryLabels.Name(Candidate.Original);
     public string Category => RegistryRules.CategoryName(Candidate);
-    public string Purpose => Candidate.Purpose == RegistryPurpose.Help ? "Informational: shortcuts to standalone help and recovered documentation; not extension registration" : Candidate.CanRemove ?
-        "Orphaned: proven problematic and selected for archive plus deletion" : Candidate.State == RegistryTargetState.Resolved ? "Active: referenced by a resolved shortcut, file type, service, driver, or explicit hardware ID" : "Review-only: known but the subject or targets did not satisfy every orphan condition";
+    public string Purpose => Candidate.Help != null ? "Informational: shortcuts to standalone help and recovered documentation; not extension registration" : Candidate.CanRemove ?
+        "Orphaned: proven problematic and selected for archive plus deletion" : Candidate.State == RegistryTargetState.Present ? "Active: referenced by a resolved shortcut, file type, service, driver, or explicit hardware ID" : "Review-only: known but the subject or targets did not satisfy every orphan condition";
     public int ValueCount => Candidate.Tree?.Nodes.Sum(n => n.Values.Count) ?? Candidate.Group?.Keys.Sum(k => k.Values.Count) ?? 0;
     public string Members => Candidate.MachineRegistration != null ? RegistryLabels.Machine(Candidate.MachineRegistration) :
-        Candidate.Help != null ? RegistryLabels.Help(Candidate.Help) : Candidate.RuleId == "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlqvq781pklf6" ? RegistryLabels.FileTypesEvidence(Candidate) : Candidate.Tree != null ? RegistryLabels.Tree(Candidate.Tree) + Environment.NewLine + RegistryLabels.ServerStates(Candidate) :
-        SoftwarePathsPolicy.IsRule(Candidate.RuleId) ? RegistryLabels.Software(Candidate.Original) + Environment.NewLine + "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlqs5owwew" + Candidate.State :
+        Candidate.Help != null ? RegistryLabels.Help(Candidate.Help) : Candidate.RuleId == FileTypesPolicy.RuleId ? RegistryLabels.FileTypesEvidence(Candidate) : Candidate.Tree != null ? RegistryLabels.Tree(Candidate.Tree) + Environment.NewLine + RegistryLabels.ServerStates(Candidate) :
+        SoftwarePathsPolicy.IsRule(Candidate.RuleId) ? RegistryLabels.Software(Candidate.Original) + Environment.NewLine + "Target state: " + Candidate.State :
         Candidate.Group != null ? string.Join(Environment.NewLine, Candidate.Group.Keys.SelectMany(k => k.Values).Select(v => $"{v.Address.DisplayPath}\t{RegistryLabels.Kind(v.Kind)}\t{RegistryLabels.Data(v)}")) : "";
     public string Path => Candidate.Original.Address.DisplayPath;
     public string Data => RegistryLabels.Data(Candidate.Original);
     public string Kind => Candidate.Tree != null ? $"Tree: {Candidate.Tree.Nodes.Count} keys, {ValueCount} values" :
         Candidate.Group != null ? $"Group: {ValueCount} values" : RegistryLabels.Kind(Candidate.Original.Kind);
-    public string Target => Candidate.RuleId == "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlqvq781pklf6" ? "ProgID: " + Candidate.Target : Candidate.Target;
-    public string State => Candidate.RuleId == "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlqvq781pklf6" ?
-        Candidate.CanRemove ? "2m4p0b9m4jjn05zy4n5t4uj85n07w3u9" : Candidate.State == RegistryTargetState.NotApplicable ? "Missing action target; rendering and flags are unchanged" : "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlqzcd5iebg" :
+    public string Target => Candidate.RuleId == FileTypesPolicy.RuleId ? "ProgID: " + Candidate.Target : Candidate.Target;
+    public string State => Candidate.RuleId == FileTypesPolicy.RuleId ?
+        Candidate.CanRemove ? "Orphaned Open With entry — can back up and remove" : Candidate.State == RegistryTargetState.OrphanedRegistration ? "Missing action target; rendering and flags are unchanged" : "Registered ProgID — read-only" :
         SoftwarePathsPolicy.IsRule(Candidate.RuleId) ? Candidate.State + (Candidate.CanRemove ? " — can archive and remove" : " — read-only") :
-        Candidate.Purpose == RegistryPurpose.Help ? Candidate.CanRemove ? "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlqzl3onkr" : "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlqzlhoaefc4" :
-        Candidate.State switch { RegistryTargetState.Missing => Candidate.CanRemove ? "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlqzzz6t8vco" : "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlq06tbj2u1d", RegistryTargetState.Mismatched => Candidate.CanRemove ? "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlq0hs1agtmm" : "651epp7k65a1shc1qhbmsvkf96i12oku", RegistryTargetState.Resolved => "183q5fcpb9xptdyc0scpkhy88o05cled", RegistryTargetState.NotApplicable => "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlq0i781oj3", _ => "1766ovaxpcx8bcg7xbx3dwdqddimrwwa-waq-tzs-qs9-2quss0s11o6hu55hauluv4yorn0npml" };
+        Candidate.Help != null ? Candidate.CanRemove ? "Help location missing — can back up and remove" : "Help location — read-only" :
+        Candidate.State switch { RegistryTargetState.MissingLocal => Candidate.CanRemove ? "Target missing — can back up and remove" : "Target missing — read-only", RegistryTargetState.Unavailable => Candidate.CanRemove ? "Target unavailable — can back up and remove" : "Target unavailable — read-only", RegistryTargetState.Present => "Target present — kept", RegistryTargetState.OrphanedRegistration => "Orphaned registration", _ => "Not checked — read-only" };
     public string Reason => Candidate.Reason;
     public bool CanSelect => canSelect;
     public bool IsSelected { get => selected; set { if (Set(ref selected, CanSelect && value)) SelectionChanged?.Invoke(); } }
@@ -95,7 +101,7 @@ public sealed class RegistryBackupViewModel : ObservableObject
 {
     private bool selected;
     private bool canSelect;
-    public RegistryBackupViewModel(RegistryBackupRecord backup, bool writable) { canSelect = writable && backup.State == RegistryBackupState.Backed; Backup = backup; }
+    public RegistryBackupViewModel(RegistryBackupRecord backup, bool writable) { canSelect = writable && backup.State == RegistryBackupState.Removed; Backup = backup; }
     public RegistryBackupRecord Backup { get; }
     public Guid Id => Backup.Id;
     public string Name => RegistryLabels.Name(Backup.Original);
@@ -105,16 +111,16 @@ public sealed class RegistryBackupViewModel : ObservableObject
         Backup.Help != null ? RegistryLabels.Data(Backup.Original) + Environment.NewLine + RegistryLabels.Help(Backup.Help) :
         Backup.Tree != null ? RegistryLabels.Tree(Backup.Tree) :
         Backup.Group != null ? string.Join(Environment.NewLine, Backup.Group.Keys.SelectMany(k => k.Values).Select(v => $"{v.Address.DisplayPath}\t{RegistryLabels.Kind(v.Kind)}\t{RegistryLabels.Data(v)}")) :
-        RegistryLabels.Data(Backup.Original) + (Backup.RuleId == "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlqvq781pklf6" ? Environment.NewLine + RegistryLabels.FileTypes(Backup.Original) :
+        RegistryLabels.Data(Backup.Original) + (Backup.RuleId == FileTypesPolicy.RuleId ? Environment.NewLine + RegistryLabels.FileTypes(Backup.Original) :
         SoftwarePathsPolicy.IsRule(Backup.RuleId) ? Environment.NewLine + RegistryLabels.Software(Backup.Original) : ""));
     public DateTime CreatedUtc => Backup.CreatedUtc;
     public string State => Backup.State switch
     {
-        RegistryBackupState.Archived => "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlq0n0axxdc",
-        RegistryBackupState.Superseded => "otiy7zi8zclizlel3dre7lf8",
-        RegistryBackupState.Restored => "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlq1wc8jprq",
-        RegistryBackupState.Verified => "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlq2ycyj100",
-        RegistryBackupState.RestoreFailedTargetChanged => "5556ckdbbb5k3fb4w4kcm4tgrm5n4brlmlq4b4mh5gf",
+        RegistryBackupState.Removed => "Removed — can restore",
+        RegistryBackupState.NotPerformed => "Not performed",
+        RegistryBackupState.Restored => "Restored",
+        RegistryBackupState.Prepared => "Backed up, not removed",
+        RegistryBackupState.RecoveryRequired => "Needs checking",
         _ => "Unknown"
     };
     public bool CanRestore => Backup.State != RegistryBackupState.Restored;

@@ -1,3 +1,4 @@
+using System.Windows;
 using Sv = SystemDoctor.Core.RegistryMaintenance.RegistryValueSnapshot;
 using Refs = System.Collections.Generic.IReadOnlyList<SystemDoctor.Core.RegistryMaintenance.RegistryCandidate>;
 
@@ -46,19 +47,24 @@ public partial class RegistryReviewWindow : Window {
         plan.Items.Any(i => SystemDoctor.Core.RegistryMaintenance.SoftwarePathsPolicy.Rule(i.Original.Address) is not null) ? SoftwareReview(plan) :
         new(Catalog.AllTitle, Catalog.FinalSummary, Catalog.FinalAck, Catalog.FileTypesRestoreAction,
             plan.Items.SelectMany(i => i.Group?.Keys.SelectMany(k => k.Values) ?? new[] { i.Original }).Select(Describe).ToArray())) { }
+    public RegistryReviewWindow(SystemDoctor.Core.RegistryMaintenance.RegistryRemovalPlan plan) : this(
+        plan.Items.Any(i => i.MachineRegistration is not null) ? MachineReview(plan) :
+        plan.Items.Any(i => i.Help is not null) ? HelpReview(plan) :
+        plan.Items.Any(i => i.Tree is not null) ? TreeReview(plan) :
+        plan.Items.All(i => SystemDoctor.Core.RegistryMaintenance.SoftwarePathsPolicy.IsRule(i.RuleId!)) ? SoftwareReview(plan) : FileTypesReview(plan)) { }
     static string UnitSummary(IEnumerable<SystemDoctor.Core.RegistryMaintenance.RegistryGroupSnapshot?> groups) {
         var g = groups.ToArray();
         return $"{g.Length}{Catalog.UnitSuffix}{g.Sum(x => x?.Keys.Sum(k => k.Values.Count) ?? 1)}{Catalog.UnitKeySuffix}";
     }
     static ValueData GroupCard(SystemDoctor.Core.RegistryMaintenance.RegistryGroupSnapshot group) {
-        var n = group.RuleId == SystemDoctor.Core.RegistryMaintenance.GrammarlyPolicy.RuleId ? Catalog.GrammarlyGroup : Catalog.FileTypesGroup;
+        var n = group.RuleId == SystemDoctor.Core.RegistryMaintenance.ApplicationSettingsPolicy.RuleId ? Catalog.GrammarlyGroup : Catalog.FileTypesGroup;
         var sub = string.Join(Environment.NewLine, group.Keys.Select(k => k.Address.DisplayPath + Catalog.NativeSuffix + (k.NativeKeyPath is null ? Catalog.DocumentedOnly : Catalog.NativeConflict)));
         return new(n, sub, $"{Catalog.GroupValuesPrefix}{group.Keys.Sum(k => k.Values.Count)}{Catalog.GroupValuesSuffix}", string.Join(Environment.NewLine, group.Keys.SelectMany(k => k.Values).Select(v => v.Address.DisplayPath + @"\" + ViewModels.RegistryLabels.Kind(v.Kind) + Environment.NewLine + ViewModels.RegistryLabels.Data(v))));
     }
     static ReviewData FileTypesReview(SystemDoctor.Core.RegistryMaintenance.RegistryRemovalPlan plan) => new(Catalog.FileTypesTitle,
         UnitSummary(plan.Items.Select(i => i.Group)) + Catalog.FileTypesSummarySuffix + (plan.Items.Any(i => SystemDoctor.Core.RegistryMaintenance.SoftwarePathsPolicy.IsRule(i.RuleId)) ? Catalog.SoftwareCombinedSuffix : ""), Catalog.FileTypesAck,
-        Catalog.CandidateAction, plan.Items.Select(i => i.Group is null ? i.RuleId == SystemDoctor.Core.RegistryMaintenance.KnownFolderRegistrationPolicy.RuleId ? Describe(i.Original) with { Data = Describe(i.Original).Data + Environment.NewLine + ViewModels.RegistryLabels.FileTypesEvidence(i) } : Describe(i.Original) : GroupCard(i.Group)).ToArray(),
-        RequiresPrivacyConsent: plan.Items.Any(i => i.Purpose == SystemDoctor.Core.RegistryMaintenance.RegistryRemovalPurpose.FindOutcome));
+        Catalog.CandidateAction, plan.Items.Select(i => i.Group is null ? i.RuleId == SystemDoctor.Core.RegistryMaintenance.FileTypesPolicy.RuleId ? Describe(i.Original) with { Data = Describe(i.Original).Data + Environment.NewLine + ViewModels.RegistryLabels.FileTypesEvidence(i) } : Describe(i.Original) : GroupCard(i.Group)).ToArray(),
+        RequiresPrivacyConsent: plan.Items.Any(i => i.Purpose == SystemDoctor.Core.RegistryMaintenance.RegistryPurpose.Privacy));
     static ReviewData FileTypesReview(SystemDoctor.Core.RegistryMaintenance.RegistryRestorePlan plan) => new(Catalog.FileTypesRestoreTitle,
         UnitSummary(plan.Items.Select(i => i.Group)) + Catalog.FileTypesRestoreSummarySuffix + (plan.Items.Any(i => SystemDoctor.Core.RegistryMaintenance.SoftwarePathsPolicy.Rule(i.Original.Address) is not null) ? Catalog.SoftwareCombinedSuffix : "") + Catalog.FileTypesRestoreFooter, Catalog.FileTypesRestoreAck,
         Catalog.FileTypesRestoreAction,
@@ -66,7 +72,7 @@ public partial class RegistryReviewWindow : Window {
     static ReviewData SoftwareReview(SystemDoctor.Core.RegistryMaintenance.RegistryRemovalPlan plan) => new(Catalog.SoftwareTitle,
         SoftwareNotice, Catalog.SoftwareAck, Catalog.CandidateAction,
         plan.Items.SelectMany(i => (i.Group?.Keys.SelectMany(k => k.Values) ?? new[] { i.Original }).Select(v => { var d = Describe(v); return SystemDoctor.Core.RegistryMaintenance.SoftwarePathsPolicy.Rule(v.Address) is null ? d : d with { Data = $"{d.Data}{Environment.NewLine}{Catalog.Saved}{i.State}" }; })).ToArray(),
-        RequiresPrivacyConsent: plan.Items.Any(i => i.Purpose == SystemDoctor.Core.RegistryMaintenance.RegistryRemovalPurpose.FindOutcome));
+        RequiresPrivacyConsent: plan.Items.Any(i => i.Purpose == SystemDoctor.Core.RegistryMaintenance.RegistryPurpose.Privacy));
     static ReviewData SoftwareReview(SystemDoctor.Core.RegistryMaintenance.RegistryRestorePlan plan) => new(Catalog.SoftwareRestoreTitle,
         SoftwareNotice + Catalog.SoftwareRestoreNotice, Catalog.SoftwareRestoreAck, Catalog.FileTypesRestoreAction,
         plan.Items.SelectMany(i => i.Group?.Keys.SelectMany(k => k.Values) ?? new[] { i.Original }).Select(Describe).ToArray());
@@ -78,10 +84,10 @@ public partial class RegistryReviewWindow : Window {
         => trees.SelectMany(t => t.Nodes.Select(n => new ValueData(
             Catalog.TreeKey, t.Root.DisplayPath + @"\" + n.RelativePath,
             $"{n.Values.Count}{Catalog.TreeValuesSuffix}",
-            $"{Catalog.TreeNative}{n.NativeKeyPath}{Environment.NewLine}Permissions: {ViewModels.RegistryLabels.Security(n.Security)}{Environment.NewLine}{(candidates?.FirstOrDefault(c => c.Tree?.Root.Id == t.Root.Id) is { } c ? ViewModels.RegistryLabels.ServerStates(c) : t.RuleId == SystemDoctor.Core.RegistryMaintenance.ActiveServerPolicy.RuleId ? Catalog.ServerVerifiable : "")}{Environment.NewLine}{string.Join(Environment.NewLine, n.Values.Select(v => v.Address.DisplayPath + @"\" + ViewModels.RegistryLabels.Kind(v.Kind) + @"\" + ViewModels.RegistryLabels.Data(v)))}"))).ToArray();
+            $"{Catalog.TreeNative}{n.NativeKeyPath}{Environment.NewLine}Permissions: {ViewModels.RegistryLabels.Security(n.Security)}{Environment.NewLine}{(candidates?.FirstOrDefault(c => c.Tree?.Root.Id == t.Root.Id) is { } c ? ViewModels.RegistryLabels.ServerStates(c) : t.RuleId == SystemDoctor.Core.RegistryMaintenance.ComComponentsPolicy.Rule ? Catalog.ServerVerifiable : "")}{Environment.NewLine}{string.Join(Environment.NewLine, n.Values.Select(v => v.Address.DisplayPath + @"\" + ViewModels.RegistryLabels.Kind(v.Kind) + @"\" + ViewModels.RegistryLabels.Data(v)))}"))).ToArray();
     static ReviewData TreeReview(SystemDoctor.Core.RegistryMaintenance.RegistryRemovalPlan plan) => new(Catalog.TreeTitle,
         $"{plan.Items.Count}{Catalog.TreeKeysSuffix}{plan.Items.Sum(i => i.Tree?.Nodes.Count ?? 0)}{Catalog.TreeNodesSuffix}{plan.Items.Sum(i => i.Tree?.Nodes.Sum(n => n.Values.Count) ?? 0)}{Catalog.UnitKeySuffix}" +
-            (plan.Items.Any(i => i.RuleId == SystemDoctor.Core.RegistryMaintenance.ActiveServerPolicy.RuleId) ? Catalog.TreeLocale : "") + Catalog.TreeFooter,
+            (plan.Items.Any(i => i.RuleId == SystemDoctor.Core.RegistryMaintenance.ComComponentsPolicy.Rule) ? Catalog.TreeLocale : "") + Catalog.TreeFooter,
         Catalog.TreeAck, Catalog.TreeAction,
         TreeValues(plan.Items.Select(i => i.Tree ?? throw new InvalidOperationException(Catalog.TreeReviewInvariant)), plan.Items),
         RequiresTreeConsent: true);
@@ -89,6 +95,8 @@ public partial class RegistryReviewWindow : Window {
         Catalog.RestoreSummary, Catalog.RestoreAck, Catalog.RestoreAction,
         TreeValues(plan.Items.Select(i => i.Tree ?? throw new InvalidOperationException(Catalog.TreeReviewInvariant))), RequiresTreeConsent: true);
     static ValueData Describe(Sv value) => new(ViewModels.RegistryLabels.Name(value), value.Address.DisplayPath, ViewModels.RegistryLabels.Kind(value.Kind), ViewModels.RegistryLabels.Data(value) + (SystemDoctor.Core.RegistryMaintenance.FileTypesPolicy.IsScope(value.Address) ? Environment.NewLine + ViewModels.RegistryLabels.FileTypes(value) : SystemDoctor.Core.RegistryMaintenance.SoftwarePathsPolicy.Rule(value.Address) is not null ? Environment.NewLine + ViewModels.RegistryLabels.Software(value) : ""));
+    void AcknowledgmentChanged(object sender, RoutedEventArgs args) =>
+        ConfirmAction.IsEnabled = DataContext is ReviewData v && Acknowledgment.IsChecked == true && (!v.RequiresTreeConsent || TreeAcknowledgment.IsChecked == true) && (!v.RequiresPrivacyConsent || PrivacyAcknowledgment.IsChecked == true);
     void ConfirmClick(object sender, RoutedEventArgs args) {
         var v = DataContext as ReviewData;
         if (v is null || Acknowledgment.IsChecked != true || v.RequiresTreeConsent && TreeAcknowledgment.IsChecked != true || v.RequiresPrivacyConsent && PrivacyAcknowledgment.IsChecked != true) return;
