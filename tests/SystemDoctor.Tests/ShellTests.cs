@@ -1,5 +1,6 @@
 using SystemDoctor.Core.Cleanup;
 using SystemDoctor.Core.Inventory;
+using SystemDoctor.Core.RegistryMaintenance;
 using SystemDoctor.Core.Services;
 using SystemDoctor.Core.Shortcuts;
 using SystemDoctor.Core.Storage;
@@ -55,7 +56,7 @@ public class ShellTests
     }
 
     [Fact]
-    public async Task OverviewListsComeFromTheServiceAndShortcutBackends()
+    public async Task OverviewListsComeFromTheServiceShortcutAndRegistryBackends()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         try
@@ -64,14 +65,17 @@ public class ShellTests
             File.WriteAllBytes(link, [0x4C, 0, 0, 0]);
             var shortcuts = new ShortcutMaintenance(new ShortcutBackupStore(Path.Combine(folder, "Backups")), [new ShortcutRoot("Desktop", folder, true)], new Link(Path.Combine(folder, "gone.exe")));
             var running = ServiceSnapshot.Unavailable("lfsvc", "Geolocation Service", "") with { StartMode = ServiceStartMode.Automatic, DelayedAutoStart = true, State = ServiceRunState.Running };
-            var collector = new SystemInventoryCollector(new Scan([running, ServiceSnapshot.Unavailable("Locked", "Locked service", "Access is denied.")], ["Locked: Access is denied."]), shortcuts);
+            var collector = new SystemInventoryCollector(new Scan([running, ServiceSnapshot.Unavailable("Locked", "Locked service", "Access is denied.")], ["Locked: Access is denied."]), shortcuts, new Registry(new RegistryCandidate(new RegistryValueSnapshot(
+                new RegistryAddress(RegistryHiveScope.CurrentUser, RegistryBitness.Registry64, @"Software\Microsoft\Windows\CurrentVersion\Run", "Gone"), "", 1, []), "gone.exe", RegistryTargetState.MissingLocal, true, "The target is missing.")));
 
             var services = await collector.ReadServicesAsync(default);
             Assert.Equal([("lfsvc", "Running", "Automatic (delayed)"), ("Locked", "Unknown", "Unknown")], services.Items.Select(s => (s.Name, s.State, s.StartupType)));
             Assert.Equal(["Locked: Access is denied."], services.Warnings);
             Assert.Equal(new ShortcutFinding(link, Path.Combine(folder, "gone.exe"), "The target no longer exists on this computer."), Assert.Single((await collector.ReadShortcutsAsync(default)).Items));
             Assert.Empty((await collector.ReadStartupAsync(default)).Items);
-            Assert.Empty((await collector.ReadRegistryAsync(default)).Items);
+            var registry = await collector.ReadRegistryAsync(default);
+            Assert.Equal(new RegistryFinding("Startup entries", @"Software\Microsoft\Windows\CurrentVersion\Run", "Gone", "gone.exe", "MissingLocal"), Assert.Single(registry.Items));
+            Assert.Equal(["Run: Access is denied."], registry.Warnings);
         }
         finally { Directory.Delete(folder, true); }
     }
@@ -82,6 +86,15 @@ public class ShellTests
         public string MachineId => "test";
         public Task<ServiceScan> ScanAsync(CancellationToken token = default) => Task.FromResult(new ServiceScan(DateTime.UtcNow, services, warnings));
         public IServiceSession Open(string name, bool writable) => throw new NotSupportedException();
+    }
+
+    sealed class Registry(RegistryCandidate item) : IRegistryMaintenance
+    {
+        public Task<RegistryScan> ScanAsync(IReadOnlyList<string> exclusions, CancellationToken token = default) => Task.FromResult(new RegistryScan(DateTime.UtcNow, [item], ["Run: Access is denied."]));
+        public Task<RegistryAccess> ReadAccessAsync(CancellationToken token = default) => throw new NotSupportedException();
+        public Task<RegistryBackupRead> ReadBackupsAsync(CancellationToken token = default) => throw new NotSupportedException();
+        public Task<RegistryOperationReport> RemoveAsync(RegistryRemovalPlan plan, IReadOnlyList<string> exclusions, CancellationToken token = default) => throw new NotSupportedException();
+        public Task<RegistryOperationReport> RestoreAsync(RegistryRestorePlan plan, CancellationToken token = default) => throw new NotSupportedException();
     }
 
     sealed class Link(string target) : IShortcutLinkReader

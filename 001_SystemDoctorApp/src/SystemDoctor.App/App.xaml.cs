@@ -3,6 +3,7 @@ using SystemDoctor.App.Infrastructure;
 using SystemDoctor.App.ViewModels;
 using SystemDoctor.Core.Storage;
 using SystemDoctor.Windows;
+using SystemDoctor.Windows.FirewallMaintenance;
 
 namespace SystemDoctor.App;
 
@@ -30,8 +31,13 @@ public partial class App : Application
             // Each admin tool adds its window here, e.g. "services" => new Views.ServicesAdminWindow(...).
             "services" => new Views.ServicesAdminWindow(MainViewModel.NewServices(ready)),
             "filetools" => new Views.FileAccessWindow(MainViewModel.NewFileTools(data, () => settings.Exclusions ?? [], ready)),
+            "maintenance" => new Views.MaintenanceWindow(MainViewModel.NewSystemMaintenance(data), true),
+            "firewall" => new Views.FirewallAdminWindow(new FirewallViewModel(FirewallRuntime.Create(() => settings.Exclusions ?? [], ready),
+                FirewallRuntime.Operator)),
             _ => new MainWindow(new MainViewModel(data, settings, settingsPath,
-                new Windows.Inventory.SystemInventoryCollector(new Windows.Services.WindowsServiceBackend(), new Windows.Shortcuts.ShortcutMaintenance(data))))
+                new Windows.Inventory.SystemInventoryCollector(new Windows.Services.WindowsServiceBackend(), new Windows.Shortcuts.ShortcutMaintenance(data),
+                    new Core.RegistryMaintenance.RegistryMaintenanceService(new Windows.RegistryMaintenance.CurrentUserRegistryBackend(),
+                        new Core.RegistryMaintenance.RegistryBackupRepository(new Windows.RegistryMaintenance.RegistryBackupStorage(Path.Combine(data, "Registry"))), null, true))))
         };
         MainWindow.Show();
     }

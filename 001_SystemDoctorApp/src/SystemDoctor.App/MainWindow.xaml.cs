@@ -70,6 +70,19 @@ public partial class MainWindow : Window
 
     private void AboutClick(object sender, RoutedEventArgs e) => OpenAbout();
 
+    // The job windows open from the sidebar as modal children, over the app's exclusions and settings readiness.
+    private void BrowserCleanupClick(object sender, RoutedEventArgs e) => new BrowserCleanupWindow(new Windows.BrowserCleanup.BrowserCleanupService(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), null, new Windows.BrowserData.BrowserRecordCleanup(), model.Exclusions, model.Ready)) { Owner = this }.ShowDialog();
+
+    private void RecycleBinClick(object sender, RoutedEventArgs e)
+    {
+        if (!model.IsOperationBusy)
+            new RecycleBinWindow(Windows.RecycleBin.NativeRecycleBinMaintenance.CreateCurrentUser(), model.Exclusions, () => model.Ready() && !model.IsOperationBusy) { Owner = this }.ShowDialog();
+    }
+
+    // Firewall changes need administrator rights: the app starts again elevated, straight into the firewall window.
+    private void FirewallClick(object sender, RoutedEventArgs e) => Services.DesktopShellService.RunAsAdministrator("firewall");
+
     internal void OpenAbout()
     {
         if (about is null) { about = new Views.AboutWindow { Owner = this }; about.Closed += (_, _) => about = null; about.Show(); return; }

@@ -38,7 +38,7 @@ public sealed class RegistryViewModel : ObservableObject, IDisposable
         RemoveCommand = new AsyncCommand(RemoveSelectedAsync, Error, () => !IsBusy && Items.Any(i => i.IsSelected));
         RemoveOneCommand = new RelayCommand(async item => { try { await RemoveOneAsync((RegistryItemViewModel)item!); } catch (Exception error) { Error(error); } }, _ => !IsBusy);
         RestoreCommand = new AsyncCommand(RestoreSelectedAsync, Error, () => !IsBusy && Backups.Any(b => b.IsSelected));
-        RefreshBackupsCommand = new AsyncCommand(() => Run("Reading the registry backups…", ReadBackupsAsync), Error, () => !IsBusy);
+        RefreshBackupsCommand = new AsyncCommand(RefreshBackupsAsync, Error, () => !IsBusy);
         PreviousBackupsCommand = new AsyncCommand(() => PageAsync(-1), Error, () => !IsBusy && service is IRegistryBackupPaging { BackupPage: > 0 });
         NextBackupsCommand = new AsyncCommand(() => PageAsync(1), Error, () => !IsBusy && service is IRegistryBackupPaging p && p.BackupPage + 1 < p.BackupPageCount);
         CheckRecoveryCommand = new AsyncCommand(CheckRecoveryAsync, Error, () => !IsBusy && service is IRegistryRecoveryCheck && Backups.Any(b => b.Backup.State == RegistryBackupState.RecoveryRequired));
@@ -179,6 +179,8 @@ public sealed class RegistryViewModel : ObservableObject, IDisposable
         catch (OperationCanceledException) { Status = "Cancelled before anything was restored."; }
         finally { End(); }
     }
+
+    public Task RefreshBackupsAsync() => Run("Reading the registry backups…", ReadBackupsAsync);
 
     private Task PageAsync(int step)
     {

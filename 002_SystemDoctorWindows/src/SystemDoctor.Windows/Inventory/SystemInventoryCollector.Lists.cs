@@ -1,12 +1,13 @@
 using SystemDoctor.Core.Inventory;
+using SystemDoctor.Core.RegistryMaintenance;
 using SystemDoctor.Core.Services;
 using SystemDoctor.Core.Shortcuts;
 
 namespace SystemDoctor.Windows.Inventory;
 
-// The Overview's lists, read through the job backends: services (the SCM backend) and shortcuts (the shortcut scan,
-// every inspected shortcut with its reason). Startup and registry have no backend in the build yet: their lists stay empty.
-public sealed partial class SystemInventoryCollector(IServiceBackend services, IShortcutMaintenance shortcuts) : ISystemInventory
+// The Overview's lists, read through the job backends: services (the SCM backend), shortcuts (the shortcut scan,
+// every inspected shortcut with its reason) and registry (the Registry page's scan). Startup has no backend in the build yet: its list stays empty.
+public sealed partial class SystemInventoryCollector(IServiceBackend services, IShortcutMaintenance shortcuts, IRegistryMaintenance registry) : ISystemInventory
 {
     public async Task<InventoryResult<ServiceEntry>> ReadServicesAsync(CancellationToken token)
     {
@@ -23,5 +24,9 @@ public sealed partial class SystemInventoryCollector(IServiceBackend services, I
 
     public Task<InventoryResult<StartupEntry>> ReadStartupAsync(CancellationToken token) => Task.FromResult(new InventoryResult<StartupEntry>([], []));
 
-    public Task<InventoryResult<RegistryFinding>> ReadRegistryAsync(CancellationToken token) => Task.FromResult(new InventoryResult<RegistryFinding>([], []));
+    public async Task<InventoryResult<RegistryFinding>> ReadRegistryAsync(CancellationToken token)
+    {
+        var scan = await registry.ScanAsync([], token);
+        return new([.. scan.Items.Select(c => new RegistryFinding(RegistryRules.CategoryName(c), c.Original.Address.KeyPath, c.Original.Address.ValueName, c.Target, c.State.ToString()))], scan.Warnings);
+    }
 }

@@ -7,10 +7,12 @@ using SystemDoctor.App.Services;
 using SystemDoctor.Core.Cleanup;
 using SystemDoctor.Core.FileTools;
 using SystemDoctor.Core.Inventory;
+using SystemDoctor.Core.Maintenance;
 using SystemDoctor.Core.Services;
 using SystemDoctor.Core.Storage;
 using SystemDoctor.Windows.Cleanup;
 using SystemDoctor.Windows.FileTools;
+using SystemDoctor.Windows.Maintenance;
 using SystemDoctor.Windows.Services;
 using SystemDoctor.Windows.Shortcuts;
 
@@ -64,6 +66,11 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         StorageDoctor = Own(new("storage", "Storage doctor", "\uEDA2", "Doctors"), new StorageDoctorViewModel(), p => p.IsBusy, p => p.CancelCommand);
         WifiDoctor = Own(new("wifi", "Wi-Fi doctor", "\uE701", "Doctors"), new WifiDoctorViewModel(), p => p.IsBusy, p => p.CancelCommand);
         HealthDoctor = Own(new("health", "Health doctor", "\uE95E", "Doctors"), new HealthDoctorViewModel(), p => p.IsBusy, p => p.CancelCommand);
+        Registry = Own(new("registry", "Registry", "\uE74C", "Clean"), new RegistryViewModel(dataDirectory, Exclusions), p => p.IsBusy, p => p.CancelCommand);
+        Maintenance = Own(new("maintenance", "Maintenance", "\uE90F", "Clean"), new MaintenanceViewModel(new MaintenanceService(MaintenanceScope.UserCaches, KnownCleanupLocations.Maintenance(MaintenanceScope.UserCaches),
+            new NativeFileAccess(), new RunningProcessInspector(), new MaintenanceHistory(new MaintenanceStorage(Path.Combine(dataDirectory, "Maintenance", "User"), false), Environment.UserName), new ExplorerShellController(),
+            () => new MaintenanceAccess(true, true, MaintenanceText.Describe(MaintenanceAccessReason.ReadyToScan))), Ready, Exclusions, () => DesktopShellService.RunAsAdministrator("maintenance"),
+            ct => SystemMaintenanceHistory(dataDirectory, true).ReadAsync(ct)), p => p.IsBusy, p => p.CancelCommand);
         items.Add(new("settings", "Settings", "\uE713", "App"));
         RefreshOverviewCommand.Execute(null);
     }
@@ -76,6 +83,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     public StorageDoctorViewModel StorageDoctor { get; }
     public WifiDoctorViewModel WifiDoctor { get; }
     public HealthDoctorViewModel HealthDoctor { get; }
+    public RegistryViewModel Registry { get; }
+    public MaintenanceViewModel Maintenance { get; }
 
     // The pages' view models the admin windows also open (App.xaml.cs): the same services, relaunching elevated into them.
     public static ServicesViewModel NewServices(Func<bool> ready) => new(new ServiceMaintenanceService(new WindowsServiceBackend(),
@@ -88,6 +97,13 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         tools.RefreshCommand.Execute(null); // the saved originals fill in
         return tools;
     }
+
+    // System maintenance (the "maintenance" admin window) writes its history elevated; the page only reads it.
+    public static MaintenanceViewModel NewSystemMaintenance(string dataDirectory) => new(new MaintenanceService(MaintenanceScope.SystemCleanup,
+        KnownCleanupLocations.Maintenance(MaintenanceScope.SystemCleanup), new NativeFileAccess(), new RunningProcessInspector(), SystemMaintenanceHistory(dataDirectory, false), null,
+        () => WindowsServiceBackend.IsAdministrator ? new(true, true, MaintenanceText.Describe(MaintenanceAccessReason.ReadyToScan)) : new(false, false, MaintenanceText.Describe(MaintenanceAccessReason.AdministratorRequired))));
+    private static MaintenanceHistory SystemMaintenanceHistory(string dataDirectory, bool readOnly) =>
+        new(new MaintenanceStorage(Path.Combine(dataDirectory, "Maintenance", "System"), readOnly), Environment.UserName);
 
     // Every job changes nothing while the saved exclusions are unknown: a settings file that exists but could not be
     // read (it reads as the defaults, which carry no exclusions list), until the settings are saved again.
@@ -177,6 +193,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         await Reload("Services", Services.RefreshBackupsAsync, () => Services.BackupReadHasWarnings ? Services.BackupNotice : "");
         await Reload("Shortcuts", Shortcuts.RefreshBackupsAsync, () => Shortcuts.BackupReadHasWarnings ? Shortcuts.BackupNotice : "");
         await Reload("File tools", FileTools.RefreshAsync, () => FileTools.HistoryNotice);
+        await Reload("Registry", Registry.RefreshBackupsAsync, () => Registry.BackupNotice == $"{Registry.Backups.Count} registry backups." ? "" : Registry.BackupNotice);
         return warnings;
     }
 
@@ -188,6 +205,12 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             async () => { await Shortcuts.RestoreOriginalAsync(b.Id); return Shortcuts.Status; })),
         .. FileTools.SavedOriginals.Select(o => new RecoveryHubItem("filetools:" + o.Record.Id, o.Record.Action == FileAction.RemoveToRecovery ? "Quarantine" : "Other",
             o.Name, o.Record.Original, o.State, o.Record.StartedUtc, "Restore", o.CanRestore, async () => { await FileTools.RestoreOriginalAsync(o.Record.Id); return FileTools.Status; })),
+        .. Registry.Backups.Select(b => new RecoveryHubItem("registry:" + b.Id, "Registry entries", b.Name, b.Path, b.State, b.CreatedUtc, "Restore", b.CanSelect, async () =>
+        {
+            foreach (var other in Registry.Backups) other.IsSelected = other == b; // the Registry page restores its selected backups, after its review
+            await Registry.RestoreSelectedAsync();
+            return Registry.Status;
+        })),
     ];
 
     private async Task RefreshOverviewAsync()
@@ -235,7 +258,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { SettingsStatus = "Settings could not be saved: " + e.Message; return; }
         if (settingsReady) return;
         settingsReady = true;
-        Cleanup.RefreshReadiness(); Shortcuts.RefreshReadiness(); Services.RefreshReadiness(); FileTools.RefreshReadiness();
+        Cleanup.RefreshReadiness(); Shortcuts.RefreshReadiness(); Services.RefreshReadiness(); FileTools.RefreshReadiness(); Maintenance.RefreshReadiness();
     }
 
     public void CancelOperations()
