@@ -66,7 +66,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         StorageDoctor = Own(new("storage", "Storage doctor", "\uEDA2", "Doctors"), new StorageDoctorViewModel(), p => p.IsBusy, p => p.CancelCommand);
         WifiDoctor = Own(new("wifi", "Wi-Fi doctor", "\uE701", "Doctors"), new WifiDoctorViewModel(), p => p.IsBusy, p => p.CancelCommand);
         HealthDoctor = Own(new("health", "Health doctor", "\uE95E", "Doctors"), new HealthDoctorViewModel(), p => p.IsBusy, p => p.CancelCommand);
-        Registry = Own(new("registry", "Registry", "\uE74C", "Clean"), new RegistryViewModel(dataDirectory, Exclusions), p => p.IsBusy, p => p.CancelCommand);
+        Registry = Own(new("registry", "Registry", "\uE943", "Clean"), new RegistryViewModel(dataDirectory, Exclusions), p => p.IsBusy, p => p.CancelCommand);
         Maintenance = Own(new("maintenance", "Maintenance", "\uE90F", "Clean"), new MaintenanceViewModel(new MaintenanceService(MaintenanceScope.UserCaches, KnownCleanupLocations.Maintenance(MaintenanceScope.UserCaches),
             new NativeFileAccess(), new RunningProcessInspector(), new MaintenanceHistory(new MaintenanceStorage(Path.Combine(dataDirectory, "Maintenance", "User"), false), Environment.UserName), new ExplorerShellController(),
             () => new MaintenanceAccess(true, true, MaintenanceText.Describe(MaintenanceAccessReason.ReadyToScan))), Ready, Exclusions, () => DesktopShellService.RunAsAdministrator("maintenance"),
