@@ -3,4 +3,7 @@ namespace SystemDoctor.App.Resources;
 
 public static class strings
 {
+    public const string AuthorizedHelpOnly = "This window manages only the computer's help file locations.";
+    public const string OperatorNoticePrefix = "Operator: ";
+    public const string HelpCredentialValidationSuffix = " · Windows checks this account's administrator rights when a help file location is changed; each one is backed up first.";
 }

@@ -10,9 +10,9 @@ namespace SystemDoctor.Windows.RegistryMaintenance;
 /// <summary>Raw advapi32 registry access: exact REG_* kinds and bytes, native key names, pinned keys and KTM transactions.</summary>
 internal static class RegistryNative
 {
-    internal const uint KeyQueryValue = 0x0001, KeySetValue = 0x0002, KeyEnumerateSubKeys = 0x0008;
+    internal const uint KeyQueryValue = 0x0001, KeySetValue = 0x0002, KeyEnumerateSubKeys = 0x0008, ReadControl = 0x00020000;
     const uint Wow64Key64 = 0x0100, Wow64Key32 = 0x0200, OpenLink = 0x0008;
-    const int Success = 0, FileNotFound = 2, AccessDenied = 5, MoreData = 234, NoMoreItems = 259;
+    const int Success = 0, FileNotFound = 2, AccessDenied = 5, InsufficientBuffer = 122, MoreData = 234, NoMoreItems = 259;
 
     [DllImport("advapi32.dll", EntryPoint = "RegOpenKeyExW", CharSet = CharSet.Unicode)]
     static extern int RegOpenKeyEx(SafeRegistryHandle key, string subKey, uint options, uint access, out SafeRegistryHandle result);
@@ -34,6 +34,12 @@ internal static class RegistryNative
 
     [DllImport("advapi32.dll", EntryPoint = "RegEnumValueW", CharSet = CharSet.Unicode)]
     static extern int RegEnumValue(SafeRegistryHandle key, int index, char[] name, ref int length, nint reserved, nint type, nint data, nint dataLength);
+
+    [DllImport("advapi32.dll", EntryPoint = "RegQueryInfoKeyW", CharSet = CharSet.Unicode)]
+    static extern int RegQueryInfoKey(SafeRegistryHandle key, char[] className, ref int classLength, nint reserved, nint subKeys, nint maxSubKeyLength, nint maxClassLength, nint values, nint maxValueNameLength, nint maxValueLength, nint securityLength, nint lastWriteTime);
+
+    [DllImport("advapi32.dll")]
+    static extern int RegGetKeySecurity(SafeRegistryHandle key, uint information, byte[]? descriptor, ref int length);
 
     [DllImport("ntdll.dll")]
     static extern int NtQueryKey(SafeRegistryHandle key, int informationClass, byte[] information, int length, out int resultLength);
@@ -170,6 +176,32 @@ internal static class RegistryNative
             if (error != Success || names.Count == max) { skipped = true; return [.. names]; }
             names.Add(new string(buffer, 0, length));
         }
+    }
+
+    /// <summary>The class name of an open key (usually empty).</summary>
+    internal static string ClassName(SafeRegistryHandle key)
+    {
+        var buffer = new char[256];
+        var length = buffer.Length;
+        Check(RegQueryInfoKey(key, buffer, ref length, 0, 0, 0, 0, 0, 0, 0, 0, 0));
+        return new string(buffer, 0, length);
+    }
+
+    /// <summary>The owner, group and DACL of a key opened with ReadControl, raw and as SDDL.</summary>
+    internal static RegistrySecuritySnapshot Security(SafeRegistryHandle key)
+    {
+        const uint ownerGroupDacl = 0x7;
+        var length = 0;
+        for (var attempt = 0; attempt < 8; attempt++)
+        {
+            var descriptor = new byte[length];
+            var error = RegGetKeySecurity(key, ownerGroupDacl, descriptor, ref length);
+            if (error == InsufficientBuffer) continue;
+            Check(error);
+            var raw = descriptor[..length];
+            return new(raw, new System.Security.AccessControl.RawSecurityDescriptor(raw, 0).GetSddlForm(System.Security.AccessControl.AccessControlSections.All), true);
+        }
+        throw new IOException("The registry key security kept changing while it was read.");
     }
 
     /// <summary>The kernel name of an open key (\REGISTRY\USER\SID\...).</summary>

@@ -9,4 +9,11 @@ public static class RegistryMessages
     public const string CompatInvalid = "The compatibility history value is not a local program path.";
     public const string RuleUnsupported = "This registry rule is not supported.";
     public const string GroupUnsupported = "This registry group rule is not supported.";
+    public const string BackupPagesOmitted = "The newest backups are shown; older ones are not paged.";
+    public const string Busy = "Changes are paused until the saved settings can be read.";
+    public const string OperationProfileChanged = "The registry account changed since this was reviewed.";
+    public const string BackupUnrelated = "This backup belongs to another account, computer or mode.";
+    public const string PlanStale = "The scan result is missing or replaced; scan again.";
+    public const string RecordProfileSwitch = "The backup record belongs to another registry account.";
+    public const string RecordIssueSuffix = " The registry change was made, but its backup record could not be updated: ";
 }

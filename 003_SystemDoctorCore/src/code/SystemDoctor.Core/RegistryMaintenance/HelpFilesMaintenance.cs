@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace SystemDoctor.Core.RegistryMaintenance;
 
-public sealed class HelpFilesMaintenance : IRegistryMaintenance, IRegistryBackupPaging, IRegistryRecoveryCheck
+public sealed partial class HelpFilesMaintenance : IRegistryMaintenance, IRegistryBackupPaging, IRegistryRecoveryCheck
 {
     private IHelpFilesBackend backend;
     private HelpFilesRepository records;
@@ -18,7 +18,7 @@ public sealed class HelpFilesMaintenance : IRegistryMaintenance, IRegistryBackup
         clock = time;
         isReady = ready;
         BackupPageCount = 1;
-        BackupPageNotice = K10.Z675;
+        BackupPageNotice = RegistryMessages.BackupPagesOmitted;
     }
 
     private DateTime UtcNow => (clock ?? TimeProvider.System).GetUtcNow().UtcDateTime;
@@ -33,7 +33,7 @@ public sealed class HelpFilesMaintenance : IRegistryMaintenance, IRegistryBackup
 
     private RegistryAccess Access()
     {
-        if (isReady?.Invoke() == false) return new RegistryAccess(false, K10.Z676, null);
+        if (isReady?.Invoke() == false) return new RegistryAccess(false, RegistryMessages.Busy, null);
         return backend.CheckAccess();
     }
 
@@ -63,8 +63,8 @@ public sealed class HelpFilesMaintenance : IRegistryMaintenance, IRegistryBackup
                 Items = Array.AsReadOnly([.. raw.Items.Select(item => item.Freeze())])
             };
             lock (issued)
-                foreach (RegistryCandidate item in result.Items.Where(i => i.CanRemove && i.Help is null))
-                    issued[item.UnitId] = RegistryHash.Of((result.FinishedUtc, backend.ProfileId, item));
+                foreach (RegistryCandidate item in result.Items.Where(i => i.CanRemove && i.Help is not null))
+                    issued[item.UnitId] = RegistryHash.Of(new { Stamp = result.FinishedUtc, Profile = backend.ProfileId, item });
             return result;
         }, token);
     }
@@ -73,8 +73,8 @@ public sealed class HelpFilesMaintenance : IRegistryMaintenance, IRegistryBackup
         Task.Run(() =>
         {
             RegistryBackupRead read = records.Read(token);
-            return read with { Items = Array.AsReadOnly(
-                [.. read.Items.Select(i => i with {
+            return read with { Entries = Array.AsReadOnly(
+                [.. read.Entries.Select(i => i with {
                     Original = i.Original.Freeze(),
                     Help = i.Help?.Freeze()
                 })]
@@ -84,7 +84,7 @@ public sealed class HelpFilesMaintenance : IRegistryMaintenance, IRegistryBackup
     private void Request(DateTime stamp, string profile)
     {
         RegistryPolicy.RequireFresh(stamp, UtcNow);
-        if (profile != backend.ProfileId) throw new IOException(K10.Z677);
+        if (profile != backend.ProfileId) throw new IOException(RegistryMessages.OperationProfileChanged);
         RegistryAccess access = Access();
         if (!access.CanWrite) throw new IOException(access.Message);
     }
@@ -94,7 +94,7 @@ public sealed class HelpFilesMaintenance : IRegistryMaintenance, IRegistryBackup
         if (r.Profile != backend.ProfileId ||
             r.Machine != Environment.MachineName ||
             r.Original.Synthetic != backend.FixtureMode)
-            throw new IOException(K10.Z678);
+            throw new IOException(RegistryMessages.BackupUnrelated);
         HelpFilesPolicy.ValidateSnapshot(r.Original);
     }
 
@@ -103,8 +103,8 @@ public sealed class HelpFilesMaintenance : IRegistryMaintenance, IRegistryBackup
         lock (issued)
         {
             if (!issued.TryGetValue(item.UnitId, out string? seen) ||
-                seen != RegistryHash.Of((stamp, profile, item)))
-                throw new IOException(K10.Z679);
+                seen != RegistryHash.Of(new { Stamp = stamp, Profile = profile, item }))
+                throw new IOException(RegistryMessages.PlanStale);
         }
     }
 
@@ -123,8 +123,7 @@ public sealed class HelpFilesMaintenance : IRegistryMaintenance, IRegistryBackup
         {
             return await Task.Run(() => {
                 Request(plan.CreatedUtc, profile);
-                Issued(plan.Item, plan.CreatedUtc, profile);
-                return backend.Remove(plan, e, token);
+                return Remove(plan, e, profile, token);
             }, CancellationToken.None).ConfigureAwait(false);
         }
         finally
@@ -148,7 +147,7 @@ public sealed class HelpFilesMaintenance : IRegistryMaintenance, IRegistryBackup
         {
             return await Task.Run(() => {
                 Request(plan.CreatedUtc, profile);
-                return backend.Restore(plan);
+                return Restore(plan, profile, token);
             }, CancellationToken.None).ConfigureAwait(false);
         }
         finally
@@ -171,7 +170,7 @@ public sealed class HelpFilesMaintenance : IRegistryMaintenance, IRegistryBackup
             return await Task.Run(() =>
             {
                 Request(UtcNow, profile);
-                return backend.CheckRecovery(ids, token);
+                return CheckRecovery(ids, token);
             }, token).ConfigureAwait(false);
         }
         finally { mutation.Release(); }
@@ -184,7 +183,7 @@ public sealed class HelpFilesMaintenance : IRegistryMaintenance, IRegistryBackup
         {
             try
             {
-                if (record.Profile != backend.ProfileId) throw new IOException(K10.Z680);
+                if (record.Profile != backend.ProfileId) throw new IOException(RegistryMessages.RecordProfileSwitch);
                 RegistryBackupState next = state switch {
                     RegistryActionState.Removed => RegistryBackupState.Removed,
                     RegistryActionState.Restored => RegistryBackupState.Restored,
@@ -196,7 +195,7 @@ public sealed class HelpFilesMaintenance : IRegistryMaintenance, IRegistryBackup
             catch (Exception ex) when (RegistryErrors.Expected(ex))
             {
                 durability = true;
-                message += K10.Z681 + ex.Message;
+                message += RegistryMessages.RecordIssueSuffix + ex.Message;
             }
         }
         return new RegistryOutcome(address, record?.Id ?? id, state, message, durability);
