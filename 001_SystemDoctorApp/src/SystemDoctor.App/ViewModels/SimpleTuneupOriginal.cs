@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using SystemDoctor.App.Infrastructure;
 using SystemDoctor.Core.Tuneup;
-using SystemDoctor.Core.Windows;
 
 namespace SystemDoctor.App.ViewModels;
 

@@ -5,6 +5,9 @@ namespace SystemDoctor.App.ViewModels;
 
 public sealed record DiagnosticNetwork(string Adapter, string Type, string Link, string Dns);
 public sealed record DiagnosticDrive(string Volume, string Free, string Total);
+public sealed record DiagnosticField(string Label, string Value);
+public sealed record DiagnosticProcess(string Name, int Pid, string Cpu, string Memory, string Elapsed, string Started);
+public sealed record DiagnosticStorage(string Volume, string Trim, string SeekPenalty, string Status);
 public sealed class TuneupDiagnosticsReport
 {
     public static TuneupDiagnosticsReport Create(TuneupDiagnosticsSnapshot snapshot, IReadOnlyList<DiagnosticNetwork> network, IReadOnlyList<DiagnosticDrive> drives, bool networkFailed = false, bool drivesFailed = false)

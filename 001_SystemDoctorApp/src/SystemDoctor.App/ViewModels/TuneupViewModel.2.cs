@@ -4,13 +4,10 @@ using System.Runtime.Versioning;
 using System.Threading;
 using System.Threading.Tasks;
 using SystemDoctor.App.Infrastructure;
-#if TUNEUP_IN_BUILD // the Tune-up part waits for issue 17
 using SystemDoctor.Core.Tuneup;
-#endif
 
 namespace SystemDoctor.App.ViewModels;
 
-#if TUNEUP_IN_BUILD
 [SupportedOSPlatform("windows")]
 public sealed record TuneupChoice(string Label, TuneupValue Value);
 
@@ -33,7 +30,6 @@ public sealed class TuneupRow : ObservableObject
                 : rule == "HardwareSchedMode" || rule.StartsWith("SystemResponsiveness", System.StringComparison.Ordinal) ? value == TuneupValue.Dword(1) ? "Enabled" : "Disabled"
                 : value.Display;
 }
-#endif
 
 [SupportedOSPlatform("windows")]
 public sealed class WifiDoctorViewModel : ObservableObject, IDisposable

@@ -34,9 +34,9 @@ public sealed class TuneupViewModel : ObservableObject, IDisposable
     {
         foreach (var card in new[]
         {
-            new TuneupPresetCard("unthrottled", "Unthrottled network gaming", "Gaming", TuneupRuleIds.NetworkThrotting, TuneupValue.Dword(0U)),
-            new TuneupPresetCard("throughput", "Full network throughput", "Gaming", "Prioritizes network throughput over responsiveness for multimedia work.", TuneupValue.Dword(0U)),
-            new TuneupPresetCard("responsiveness", "Ultra low-latency gaming", "Gaming", TuneupRuleIds.MultimediaResponsiveness, TuneupValue.Dword(1U))
+            new TuneupPresetCard("unthrottled", "Quiet background network", "Requests telemetry level 0, so less data leaves in the background.", TuneupRuleIds.NetworkThrotting, TuneupValue.Dword(1U)),
+            new TuneupPresetCard("throughput", "Uninterrupted gaming", "Stops Game DVR recording in the background while you play.", TuneupRuleIds.GameDvrPrefix, TuneupValue.Dword(1U)),
+            new TuneupPresetCard("responsiveness", "Ultra low-latency gaming", "Turns on Game Mode, so games get resource preference.", TuneupRuleIds.MultimediaResponsiveness, TuneupValue.Dword(1U))
         })
         {
             card.ApplyCommand = new AsyncCommand(
@@ -77,9 +77,9 @@ public sealed class TuneupViewModel : ObservableObject, IDisposable
             var name = TuneupCatalog.Rules.Single(r => r.Id == record.Change.RuleId).Name;
             var status = record.State switch
             {
-                TuneupState.Applied => "Applied",
+                TuneupState.Verified => "Applied",
                 TuneupState.Restored => "Restored",
-                TuneupState.Matching => "Matching",
+                TuneupState.Prepared => "Not verified",
                 _ => "Unavailable"
             };
             var label = record.Change.Original.Exists
@@ -126,7 +126,7 @@ public sealed class TuneupViewModel : ObservableObject, IDisposable
                     return engine.Apply(plan, cancellation.Token);
                 });
                 Status = records.Count == 0 ? "That preset is already active." :
-                    records.All(r => r.State == TuneupState.Applied) ? $"Applied {card.Description}" : "The change did not verify.";
+                    records.All(r => r.State == TuneupState.Verified) ? $"Applied {card.Description}" : "The change did not verify.";
             }
             catch (OperationCanceledException)
             {
@@ -299,24 +299,25 @@ public sealed class TuneupViewModel : ObservableObject, IDisposable
                 {
                     TuneupRuleIds.NetworkThrotting =>
                     [
-                        new TuneupChoice("Throttled · default", TuneupValue.Dword(0)),
-                        new TuneupChoice("Unthrottled · best for multimedia work", TuneupValue.Dword(1))
+                        new TuneupChoice("Required diagnostic data · default", TuneupValue.Dword(0)),
+                        new TuneupChoice("Level 0 · least data sent in the background", TuneupValue.Dword(1))
                     ],
                     TuneupRuleIds.MultimediaResponsiveness =>
                     [
-                        new TuneupChoice("20 percent · Windows default", TuneupValue.Dword(1)),
-                        new TuneupChoice("10 percent · more multimedia CPU capacity", TuneupValue.Dword(0))
+                        new TuneupChoice("Game Mode on · Windows default", TuneupValue.Dword(1)),
+                        new TuneupChoice("Game Mode off", TuneupValue.Dword(0))
                     ],
                     TuneupRuleIds.MenuShowDelay =>
                     [
-                        new TuneupChoice("80 milliseconds · responsive menus", TuneupValue.Dword(1))
+                        new TuneupChoice("Best performance · no window animation", TuneupValue.Dword(1))
                     ],
                     _ when rule.Id.StartsWith(TuneupRuleIds.GameDvrPrefix, StringComparison.Ordinal) =>
                     [
                         new TuneupChoice("Disable background recording", TuneupValue.Dword(1)),
                         new TuneupChoice("Restore Windows default", TuneupValue.Dword(0))
                     ],
-                    _ => powerPlans.Select(p => new TuneupChoice(p.Name, TuneupValue.Power(p.Id))).ToArray()
+                    TuneupRuleIds.PowerPlan => powerPlans.Select(p => new TuneupChoice(p.Name, TuneupValue.Power(p.Id))).ToArray(),
+                    _ => [new TuneupChoice(rule.Effect, TuneupValue.Dword(1))]
                 };
                 var row = new TuneupRow { Rule = rule, Probe = probe, Choices = choices };
                 row.PropertyChanged += (_, _) => InvalidateReview();
@@ -365,7 +366,7 @@ public sealed class TuneupViewModel : ObservableObject, IDisposable
         try
         {
             var records = await Task.Run(() => engine.Apply(plan, cancellation.Token));
-            Status = $"Applied {records.Count(r => r.State == TuneupState.Applied)}; {records.Count(r => r.State == TuneupState.Skipped)} already matched.";
+            Status = $"Applied {records.Count(r => r.State == TuneupState.Verified)}; {records.Count(r => r.State == TuneupState.Prepared)} already matched or kept.";
         }
         finally
         {

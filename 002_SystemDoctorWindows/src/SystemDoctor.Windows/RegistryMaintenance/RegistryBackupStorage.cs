@@ -1,10 +1,11 @@
 using SystemDoctor.Core.RegistryMaintenance;
+using SystemDoctor.Core.Tuneup;
 using SystemDoctor.Windows.Shortcuts;
 
 namespace SystemDoctor.Windows.RegistryMaintenance;
 
 /// <summary>Stores the current user's Registry backups by id, one file each, in a folder of the app's data folder.</summary>
-public sealed class RegistryBackupStorage(string directory) : IRegistryBackupStorage, IRegistryBackupStoragePaging
+public sealed class RegistryBackupStorage(string directory) : IRegistryBackupStorage, IRegistryBackupStoragePaging, ITuneupBackupPaging
 {
     private const int MaximumBytes = 524_288, PageSize = 200;
 
@@ -56,6 +57,12 @@ public sealed class RegistryBackupStorage(string directory) : IRegistryBackupSto
             else problems.Add("Unsafe backup id stopped: " + Path.GetFileName(path));
         }
         return new RegistryBackupStoragePage(new RegistryBackupListing(ids, false, problems), page, pageCount);
+    }
+
+    TuneupBackupPage ITuneupBackupPaging.ListPage(int page, CancellationToken token)
+    {
+        var listed = ListPage(page, token);
+        return new(listed.Listing, listed.Page, listed.PageCount);
     }
 
     private string PathFor(Guid id) => Path.Combine(directory, id.ToString("D") + RegistryBackupRecord.FileExtension);

@@ -30,6 +30,11 @@ public static class ResourceDelta {
         return 100.0 * (total - idle) / total;
     }
 }
+/// One process read: CPU ticks in 100 ns units, Timestamp in Stopwatch ticks.
+public sealed record ResourceProcessSample(int Pid, long StartedUtcTicks, string Name, long CpuTicks, long WorkingSetBytes, long Timestamp);
+/// Cumulative system times as GetSystemTimes gives them (kernel time includes idle time).
+public sealed record ResourceSystemSample(long Idle, long Kernel, long User);
+public sealed record ResourceProcessDelta(int Pid, long StartedUtcTicks, string Name, double? CpuPercent, long WorkingSetBytes, double ElapsedMilliseconds, string Status);
 public sealed record StorageDescriptorFlag(bool? Value, string Status);
 
 public static class StorageDescriptor {

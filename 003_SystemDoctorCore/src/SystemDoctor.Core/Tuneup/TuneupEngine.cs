@@ -61,6 +61,51 @@ public sealed class TuneupEngine
         return new TuneupPlan(backend.Identity, DateTime.UtcNow, list.AsReadOnly());
     }
 
+    public IReadOnlyList<TuneupRecord> Apply(TuneupPlan plan, CancellationToken token)
+    {
+        lock (gate)
+        {
+            if (plan.Identity != backend.Identity)
+            {
+                throw new IOException(k.s.z(137));
+            }
+            List<TuneupRecord> list = new List<TuneupRecord>();
+            foreach (TuneupChange change in plan.Changes)
+            {
+                token.ThrowIfCancellationRequested();
+                TuneupRecord record = new TuneupRecord(Guid.NewGuid(), 1, backend.Identity, Environment.OSVersion.VersionString, DateTime.UtcNow, change, TuneupState.Prepared, k.s.z(138));
+                TuneupProbe tuneupProbe = backend.Probe(change.RuleId);
+                if (tuneupProbe.Current == change.Target)
+                {
+                    list.Add(record with { Message = k.s.z(139) });
+                    continue;
+                }
+                if (!tuneupProbe.Writable || tuneupProbe.Current != change.Original)
+                {
+                    list.Add(record with { Message = tuneupProbe.Writable ? k.s.z(140) : tuneupProbe.Message });
+                    continue;
+                }
+                record = repository.Save(record, false);
+                try
+                {
+                    backend.CompareExchange(change.RuleId, change.Original, change.Target);
+                }
+                catch (Exception exception)
+                {
+                    list.Add(repository.Save(record with { State = TuneupState.RecoveryRequired, Message = exception.Message }, true));
+                    continue;
+                }
+                bool verified = backend.Probe(change.RuleId).Current == change.Target;
+                list.Add(repository.Save(record with
+                {
+                    State = verified ? TuneupState.Verified : TuneupState.RecoveryRequired,
+                    Message = k.s.z(verified ? 141 : 142)
+                }, true));
+            }
+            return list.AsReadOnly();
+        }
+    }
+
     public TuneupRecord Restore(Guid id, CancellationToken token)
     {
         lock (gate)

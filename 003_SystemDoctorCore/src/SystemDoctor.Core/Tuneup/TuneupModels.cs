@@ -57,6 +57,25 @@ public sealed class TuneupRepository(IRegistryBackupStorage storage)
         return verified.Record;
     }
 
+    public TuneupHistoryRead ReadAll(CancellationToken token, int page = 0)
+    {
+        var listed = storage is ITuneupBackupPaging paging
+            ? paging.ListPage(page, token)
+            : new TuneupBackupPage(storage.List(token), 0, 1);
+        var records = new List<TuneupRecord>();
+        var warnings = new List<string>(listed.Listing.Warnings);
+        foreach (var id in listed.Listing.Ids)
+        {
+            token.ThrowIfCancellationRequested();
+            try { records.Add(Read(id)); }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                warnings.Add($"Tune-up receipt {id} was not read: {exception.Message}");
+            }
+        }
+        return new(records, warnings, listed.Page, listed.PageCount);
+    }
+
     public VerifiedTuneupBackup OpenVerified(Guid id)
     {
         var lease = storage.AcquireRead(id);
