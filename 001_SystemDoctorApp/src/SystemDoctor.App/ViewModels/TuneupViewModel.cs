@@ -126,7 +126,7 @@ public sealed class TuneupViewModel : ObservableObject, IDisposable
                     return engine.Apply(plan, cancellation.Token);
                 });
                 Status = records.Count == 0 ? "That preset is already active." :
-                    records.All(r => r.State == TuneupState.Verified) ? $"Applied {card.Description}" : "The change did not verify.";
+                    records.All(r => r.State == TuneupState.Verified) ? $"Applied {card.Title.ToLowerInvariant()}." : "The change did not verify.";
             }
             catch (OperationCanceledException)
             {
