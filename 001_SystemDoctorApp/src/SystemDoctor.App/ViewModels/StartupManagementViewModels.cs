@@ -17,7 +17,7 @@ public sealed class StartupManagerItem : ObservableObject
     public string EnabledState => Entry.EnabledState;
     public string Location => Entry.Original.Address.DisplayPath;
     public bool CanDisable => Entry.CanDisable;
-    public bool IsSelected => selected;
+    public bool IsSelected { get => selected; set { if (Set(ref selected, value)) changed(); } }
 }
 
 /// <summary>A detached startup mutation row, including its exact restore command.</summary>
@@ -34,7 +34,7 @@ public sealed class StartupFileItem : ObservableObject
     public string Location => Entry.Path;
     public string Notice => Entry.Notice;
     public bool CanDisable => Entry.CanDisable;
-    public bool IsSelected => selected;
+    public bool IsSelected { get => selected; set { if (Set(ref selected, value)) changed(); } }
 }
 
 /// <summary>A detached startup file mutation row, including exact restore and reconciliation commands.</summary>

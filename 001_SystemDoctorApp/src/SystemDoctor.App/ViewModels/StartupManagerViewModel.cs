@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using SystemDoctor.App.Infrastructure;
+using SystemDoctor.App.Services;
 using SystemDoctor.Core.FileTools;
 using SystemDoctor.Core.RegistryMaintenance;
 using SystemDoctor.Core.StartupManagement;
@@ -9,10 +10,10 @@ public sealed class StartupManagerViewModel:ObservableObject,IDisposable
 {private readonly StartupManagementService service;private readonly StartupFolderService folders;private readonly bool machineScope;private readonly CancellationTokenSource lifetime=new();
 private StartupFileScan? folderScan;
 private string backupWarnings="";private StartupScan? scan;private bool busy,disposed;private CancellationTokenSource? operation;private string status="Refresh the startup inventory to discover supported autorun locations.";
-public StartupManagerViewModel():this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"SystemDoctor")){}
+public StartupManagerViewModel():this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"SystemDoctor","Startup")){}
 public StartupManagerViewModel(string appDataDirectory,bool machineScope=false,Func<bool>? ready=null,Func<IReadOnlyList<string>>? exclusions=null)
 :this(new StartupManagementService(new WindowsStartupBackend(machineScope,ready,exclusions),new RegistryBackupRepository(new StartupBackupStorage(appDataDirectory,machineScope),false,machineScope))
-,new StartupFolderService(appDataDirectory,machineScope,ready,exclusions),machineScope,machineScope?null:StartupRuntime.OpenAdministratorManager){}
+,new StartupFolderService(appDataDirectory,machineScope,ready,exclusions),machineScope,machineScope?null:()=>DesktopShellService.RunAsAdministrator("startup")){}
 public ObservableCollection<StartupManagerItem> Items{get;}=new();public ObservableCollection<StartupOriginalRow> Originals{get;}=new();public ObservableCollection<StartupFileItem> Files{get;}=new();
 public ObservableCollection<StartupFileOriginalRow> FileOriginals{get;}=new();
 internal StartupManagerViewModel(StartupManagementService service,StartupFolderService? folders=null,bool machineScope=false,Func<bool>? openAdmin=null)
@@ -59,7 +60,7 @@ async Task ReloadOriginalsAsync(CancellationToken token)
 if(disposed)return;
 Originals.Clear();
 foreach(RegistryBackupRecord record in result.Entries)
-{Guid id=record.Id;Originals.Add(new StartupOriginalRow(record.Original.Address.ValueName,$"Original: Run value present · {(record.Original.Kind==1?"423 bytes":"470 bytes")} · {(int)record.Original.Address.View} · measured post-change {record.CreatedUtc.ToLocalTime():yyyy-MM-dd HH:mm:ss}",RegistryPolicy.Decode(record.Original),record.State switch{RegistryBackupState.Applied=>"State: Disabled and restorable.",RegistryBackupState.RestorePartial=>"State: Restore was incomplete and remains visible for retry.",RegistryBackupState.Restored or RegistryBackupState.Reconciled=>"State: Previous value restored.",RegistryBackupState.Corrupt=>"State: History file is invalid; the original cannot be applied until discarded.",_=>"State: Unknown operation; reconcile the live object before accepting this row."},record.Message,new AsyncCommand(()=>RestoreAsync(id),Error,()=>IsIdle)));}
+{Guid id=record.Id;Originals.Add(new StartupOriginalRow(record.Original.Address.ValueName,$"Original: Run value present · {record.Original.Data.Length} bytes · {(int)record.Original.Address.View} · measured post-change {record.CreatedUtc.ToLocalTime():yyyy-MM-dd HH:mm:ss}",RegistryPolicy.Decode(record.Original),record.State switch{RegistryBackupState.Removed=>"State: Disabled and restorable.",RegistryBackupState.RecoveryRequired=>"State: Restore was incomplete and remains visible for retry.",RegistryBackupState.Restored=>"State: Previous value restored.",_=>"State: Unknown operation; reconcile the live object before accepting this row."},record.Message,new AsyncCommand(()=>RestoreAsync(id),Error,()=>IsIdle)));}
 backupWarnings=string.Join(" ",result.Warnings);
 await ReloadFileOriginalsAsync(token);
 RefreshCommands();
@@ -70,7 +71,7 @@ IReadOnlyList<FileAccessRecord> entries=await Task.Run(()=>folders.History(page?
 if(disposed)return;
 FileOriginals.Clear();
 foreach(FileAccessRecord record in entries)
-{Guid id=record.Id;FileOriginals.Add(new StartupFileOriginalRow(Path.GetFileName(record.Original),record.Original,(int)record.State==3?"Unknown operation - reconcile before applying again.":record.State.ToString(),record.Message,new AsyncCommand(()=>RecoverFileAsync(id,false),Error,()=>IsIdle&&(int)record.State==3),new AsyncCommand(()=>RecoverFileAsync(id,true),Error,()=>IsIdle)));}
+{Guid id=record.Id;FileOriginals.Add(new StartupFileOriginalRow(Path.GetFileName(record.Original),record.Original,record.State==FileAccessState.RecoveryRequired?"Unknown operation - reconcile before applying again.":record.State.ToString(),record.Message,new AsyncCommand(()=>RecoverFileAsync(id,false),Error,()=>IsIdle&&record.State==FileAccessState.Removed),new AsyncCommand(()=>RecoverFileAsync(id,true),Error,()=>IsIdle)));}
 RefreshCommands();
 }
 async Task LoadFileOriginalPage(int delta)
@@ -88,12 +89,12 @@ try
 {var outcomes=new List<string>();bool timeout=false;
 if(scan!=null&&selected.Length>0)
 {foreach(RegistryOutcome o in await service.DisableAsync(scan,selected,operation!.Token))
-{outcomes.Add($"{o.Address.ValueName}: {(o.State==0?"none":o.State.ToString())} - {o.Message}");
+{outcomes.Add($"{o.Address.ValueName}: {(o.State==RegistryActionState.NotPerformed?"none":o.State.ToString())} - {o.Message}");
 timeout|=(int)o.State==4||o.CompletionUnknown;}
 if(timeout)outcomes.Add("One startup change exceeded the five-second budget and its completion is unknown; reopen Startup Review before another registry-backed mutation.");}
 if(!timeout&&folderScan!=null&&folders!=null&&file.Length>0)
 {foreach(FileAccessResult o in await folders.DisableAsync(folderScan,file,operation!.Token))
-outcomes.Add($"{((int)o.State==3?"Unknown operation":o.State.ToString())} - {o.Message}");}
+outcomes.Add($"{(o.State==FileAccessState.RecoveryRequired?"Unknown operation":o.State.ToString())} - {o.Message}");}
 string summary=string.Join(" ",outcomes);
 await ReloadAsync(lifetime.Token);
 if(!disposed)Status=$"{summary} {backupWarnings}";
@@ -103,8 +104,8 @@ finally{End();}
 public async Task RestoreAsync(Guid id)
 {RegistryOutcome result;
 Begin();
-Status="Restoring the exact saved StartupApproved value.";
-try{result=await Task.Run(()=>service.Restore(id,operation!.Token),operation!.Token);}catch(OperationCanceledException){await ReconcileStoppedAsync();return;}catch(Exception error){Error(error);return;}finally{End();}
+Status="Restoring the exact saved Run value.";
+try{result=await service.RestoreAsync(id,operation!.Token);}catch(OperationCanceledException){await ReconcileStoppedAsync();return;}catch(Exception error){Error(error);return;}finally{End();}
 Status=$"{result.State} - {result.Message}";
 await ReloadAsync(lifetime.Token);
 }

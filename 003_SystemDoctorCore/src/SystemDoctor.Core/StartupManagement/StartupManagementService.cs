@@ -32,13 +32,13 @@ public sealed class StartupManagementService
         current.Change(original,restoring,token,()=>Validate(scan,original,restoring));if(restoring?current.Read()?.Fingerprint!=original.Fingerprint:current.Read()!=null)throw new IOException(s.z(231));state=restoring?RegistryActionState.Restored:RegistryActionState.Removed;message=restoring?s.z(233):s.z(232);
     }
     catch(OperationCanceledException)
-    {message=s.z(234)+(session!=null&&session.CommitAttempted?s.z(236):s.z(235));state=session!=null&&session.CommitAttempted?RegistryActionState.RecoveryRequired:RegistryActionState.Cancelled;
+    {message=s.z(234)+(session!=null&&session.CommitAttempted?s.z(236):s.z(235));state=session!=null&&session.CommitAttempted?RegistryActionState.RecoveryRequired:RegistryActionState.NotPerformed;
     }
     catch(Exception e)when(RegistryErrors.Expected(e))
     {message=e.Message;state=session!=null&&session.CommitAttempted?RegistryActionState.RecoveryRequired:RegistryActionState.Failed;
     }
     finally{verified?.Dispose();}
-    if(record!=null)try{backups.Update(record,state switch{RegistryActionState.Removed=>RegistryBackupState.Removed,RegistryActionState.Restored=>RegistryBackupState.Restored,RegistryActionState.RecoveryRequired=>RegistryBackupState.RecoveryRequired,_=>restoring?record.State:RegistryBackupState.ExecutionFailed},message);}
+    if(record!=null)try{backups.Update(record,state switch{RegistryActionState.Removed=>RegistryBackupState.Removed,RegistryActionState.Restored=>RegistryBackupState.Restored,RegistryActionState.RecoveryRequired=>RegistryBackupState.RecoveryRequired,_=>restoring?record.State:RegistryBackupState.NotPerformed},message);}
     catch(Exception e)when(RegistryErrors.Expected(e)){backupUpdateFailed=true;message+=s.z(237)+e.Message;}
     return new(original.Address,record?.Id,state,message,backupUpdateFailed);
     }

@@ -64,9 +64,11 @@ public sealed class StartupFolderService : IDisposable
                 : string.Equals(item.LinkTarget, startup, StringComparison.OrdinalIgnoreCase) ? "The selected Startup folder is protected."
                 : item is DirectoryInfo ? "Directories must be reviewed from Explorer."
                 : string.Equals(item.Name, "desktop.ini", StringComparison.OrdinalIgnoreCase) ? "Startup folder configuration cannot by disabled."
-                : (FileTools.FileTools.Kind(item) & FileEntryKind.ReparsePoint) == 0 ? "" : "Links and reparse paths cannot be disabled.";
-            rows.Add(new(item.Name, "File", item.FullName, item.LinkTarget ?? "", "Scoped Startup folder", StartupFileScanner.Source(item.Name, startup), item.CreationTimeUtc, 
-                new(item.Name, item is DirectoryInfo, (FileTools.FileTools.Attributes(item) & FileAttributes.Hidden) != 0, false, item is FileInfo file ? file.Length : 0, item.CreationTimeUtc, item.LastWriteTimeUtc, profile), reason));
+                : (item.Attributes & FileAttributes.ReparsePoint) == 0 ? "" : "Links and reparse paths cannot be disabled.";
+            FileSnapshot? snapshot = null;
+            if (reason.Length == 0) try { snapshot = Snapshot(item.FullName); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception) { reason = ex.Message; }
+            rows.Add(new(item.Name, "File", item.FullName, item.LinkTarget ?? "", "Scoped Startup folder", machine ? "Common Startup" : "Startup", item.CreationTimeUtc, 
+                snapshot, reason));
         }
         StartupFileEntry[] ordered = [.. rows.OrderBy(static i => i.Name, StringComparer.CurrentCultureIgnoreCase)];
         if (ordered.Length > 512) ordered = [.. ordered.Take(512)];
@@ -75,9 +77,16 @@ public sealed class StartupFolderService : IDisposable
         #pragma warning restore SD1250
     }, token);
 
+    /// <summary>The item as FileAccessService inspects it before moving it (with the audit list when elevated).</summary>
+    private FileSnapshot Snapshot(string path)
+    {
+        using var handle = FileAccessNative.Open(path, FileAccessNative.Read | (files.IsAdministrator ? FileAccessNative.Audit : 0), 7);
+        return FileAccessNative.Inspect(handle, path, files.IsAdministrator);
+    }
+
     public IReadOnlyList<FileAccessRecord> History(int page = 0, CancellationToken token = default) => files.History(page, token).Where(Owns).ToArray();
 
-    private bool Owns(FileAccessRecord record) => record.Action == FileAction.Move && InScope(record.Original) && !record.Before.IsDirectory;
+    private bool Owns(FileAccessRecord record) => record.Action == FileAction.RemoveToRecovery && InScope(record.Original) && !record.Before.IsDirectory;
 
     private void RequireScope() { if (!CanMutate) throw new IOException("Administrator privilege is required for Common Startup items."); }
 
@@ -95,7 +104,7 @@ public sealed class StartupFolderService : IDisposable
     {
         StartupFileEntry[] items = [.. selected.DistinctBy(i => i.Path, StringComparer.OrdinalIgnoreCase)];
         await mutation.WaitAsync(token).ConfigureAwait(false);
-        try { return await Task.Run(() => files.Disable(items.Select(i => { ValidateSelection(scan, i); return new FileAccessPlan(FileAction.Move, i.Snapshot!, Path.Combine(startup, i.Name), security: FileAccessSecurity.Expected(item: i.Path, scope: startup)); }), token), token).ConfigureAwait(false); }
+        try { return await Task.Run(() => files.Disable(items.Select(i => { ValidateSelection(scan, i); return new FileAccessPlan(Guid.NewGuid(), Guid.NewGuid(), i.Path, FileAction.RemoveToRecovery, "", i.Snapshot!, FileAccessNative.Parent(i.Path), DateTime.UtcNow, false, ""); }), token), token).ConfigureAwait(false); }
         finally { mutation.Release(); }
     }
 
@@ -106,9 +115,9 @@ public sealed class StartupFolderService : IDisposable
         {
             return await Task.Run(() =>
             {
-                CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(token, AppRuntime.Token);
+                CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(token);
                 linked.CancelAfter(TimeSpan.FromSeconds(30));
-                FileAccessRecord record = files.History().First(r => r.TransactionId == id);
+                FileAccessRecord record = files.History(files.HistoryPage).First(r => r.Id == id);
                 if (!Owns(record)) throw new IOException("Record outside the selected Startup folder.");
                 if (reconcile) return files.ReconcileAsync(id, linked.Token).GetAwaiter().GetResult();
                 return files.RestoreAsync(id, linked.Token, FileAccessSecurity.Expected(item: record.Original, scope: startup)).GetAwaiter().GetResult();

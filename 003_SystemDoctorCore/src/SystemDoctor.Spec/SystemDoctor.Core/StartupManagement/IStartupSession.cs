@@ -1,7 +1,7 @@
 namespace SystemDoctor.Core.StartupManagement;
 using SystemDoctor.Core.RegistryMaintenance;
 
-/// <summary>Exact Feature 3 transaction for one headerless 12-byte Startup value only.</summary>
+/// <summary>One Run value: Change deletes it to disable the entry, or writes the saved original back to restore it.</summary>
 public interface IStartupSession : IDisposable
 {
     bool CommitAttempted { get; }
