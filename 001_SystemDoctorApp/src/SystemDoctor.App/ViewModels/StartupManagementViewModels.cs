@@ -21,7 +21,11 @@ public sealed class StartupManagerItem : ObservableObject
 }
 
 /// <summary>A detached startup mutation row, including its exact restore command.</summary>
-public sealed record StartupOriginalRow(string Name, string Original, string Command, string State, string Message, AsyncCommand RestoreCommand);
+public sealed record StartupOriginalRow(string Name, string Original, string Command, string State, string Message, AsyncCommand RestoreCommand)
+{
+    public Guid Id { get; init; }
+    public DateTime SavedUtc { get; init; }
+}
 
 /// <summary>Startup file entry presentation.</summary>
 public sealed class StartupFileItem : ObservableObject
@@ -38,4 +42,8 @@ public sealed class StartupFileItem : ObservableObject
 }
 
 /// <summary>A detached startup file mutation row, including exact restore and reconciliation commands.</summary>
-public sealed record StartupFileOriginalRow(string Name, string Original, string State, string Message, AsyncCommand RestoreCommand, AsyncCommand ReconcileCommand);
+public sealed record StartupFileOriginalRow(string Name, string Original, string State, string Message, AsyncCommand RestoreCommand, AsyncCommand ReconcileCommand)
+{
+    public Guid Id { get; init; }
+    public DateTime SavedUtc { get; init; }
+}

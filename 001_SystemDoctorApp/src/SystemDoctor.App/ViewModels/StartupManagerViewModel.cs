@@ -60,7 +60,7 @@ async Task ReloadOriginalsAsync(CancellationToken token)
 if(disposed)return;
 Originals.Clear();
 foreach(RegistryBackupRecord record in result.Entries)
-{Guid id=record.Id;Originals.Add(new StartupOriginalRow(record.Original.Address.ValueName,$"Original: Run value present · {record.Original.Data.Length} bytes · {(int)record.Original.Address.View} · measured post-change {record.CreatedUtc.ToLocalTime():yyyy-MM-dd HH:mm:ss}",RegistryPolicy.Decode(record.Original),record.State switch{RegistryBackupState.Removed=>"State: Disabled and restorable.",RegistryBackupState.RecoveryRequired=>"State: Restore was incomplete and remains visible for retry.",RegistryBackupState.Restored=>"State: Previous value restored.",_=>"State: Unknown operation; reconcile the live object before accepting this row."},record.Message,new AsyncCommand(()=>RestoreAsync(id),Error,()=>IsIdle)));}
+{Guid id=record.Id;Originals.Add(new StartupOriginalRow(record.Original.Address.ValueName,$"Original: Run value present · {record.Original.Data.Length} bytes · {(int)record.Original.Address.View} · measured post-change {record.CreatedUtc.ToLocalTime():yyyy-MM-dd HH:mm:ss}",RegistryPolicy.Decode(record.Original),record.State switch{RegistryBackupState.Removed=>"State: Disabled and restorable.",RegistryBackupState.RecoveryRequired=>"State: Restore was incomplete and remains visible for retry.",RegistryBackupState.Restored=>"State: Previous value restored.",_=>"State: Unknown operation; reconcile the live object before accepting this row."},record.Message,new AsyncCommand(()=>RestoreAsync(id),Error,()=>IsIdle)){Id=id,SavedUtc=record.CreatedUtc});}
 backupWarnings=string.Join(" ",result.Warnings);
 await ReloadFileOriginalsAsync(token);
 RefreshCommands();
@@ -71,12 +71,12 @@ IReadOnlyList<FileAccessRecord> entries=await Task.Run(()=>folders.History(page?
 if(disposed)return;
 FileOriginals.Clear();
 foreach(FileAccessRecord record in entries)
-{Guid id=record.Id;FileOriginals.Add(new StartupFileOriginalRow(Path.GetFileName(record.Original),record.Original,record.State==FileAccessState.RecoveryRequired?"Unknown operation - reconcile before applying again.":record.State.ToString(),record.Message,new AsyncCommand(()=>RecoverFileAsync(id,false),Error,()=>IsIdle&&record.State==FileAccessState.Removed),new AsyncCommand(()=>RecoverFileAsync(id,true),Error,()=>IsIdle)));}
+{Guid id=record.Id;FileOriginals.Add(new StartupFileOriginalRow(Path.GetFileName(record.Original),record.Original,record.State==FileAccessState.RecoveryRequired?"Unknown operation - reconcile before applying again.":record.State.ToString(),record.Message,new AsyncCommand(()=>RecoverFileAsync(id,false),Error,()=>IsIdle&&record.State==FileAccessState.Removed),new AsyncCommand(()=>RecoverFileAsync(id,true),Error,()=>IsIdle)){Id=id,SavedUtc=record.StartedUtc});}
 RefreshCommands();
 }
 async Task LoadFileOriginalPage(int delta)
 {if(!IsIdle||folders==null)return;Begin();try{await ReloadFileOriginalsAsync(operation!.Token,folders.HistoryPage+delta);}finally{End();}}
-async Task RecoverFileAsync(Guid id,bool reconcile)
+public async Task RecoverFileAsync(Guid id,bool reconcile)
 {if(!IsIdle||folders==null)return;Begin();try{FileAccessResult result=reconcile?await folders.ReconcileAsync(id,operation!.Token):await folders.RestoreAsync(id,operation!.Token);await ReloadAsync(lifetime.Token);Status=result.Message;}catch(OperationCanceledException){await ReconcileStoppedAsync();}finally{End();}}
 async Task ReconcileStoppedAsync()
 {try{await ReloadAsync(lifetime.Token);Status="Cancellation observed. Lifetime disable records, broker history, and current state were reconciled before accepting action.";}catch(Exception error)when(error is not OperationCanceledException&&!disposed)
