@@ -17,11 +17,15 @@ public sealed class StartupManagerItem : ObservableObject
     public string EnabledState => Entry.EnabledState;
     public string Location => Entry.Original.Address.DisplayPath;
     public bool CanDisable => Entry.CanDisable;
-    public bool IsSelected => selected;
+    public bool IsSelected { get => selected; set { if (Set(ref selected, value)) changed(); } }
 }
 
 /// <summary>A detached startup mutation row, including its exact restore command.</summary>
-public sealed record StartupOriginalRow(string Name, string Original, string Command, string State, string Message, AsyncCommand RestoreCommand);
+public sealed record StartupOriginalRow(string Name, string Original, string Command, string State, string Message, AsyncCommand RestoreCommand)
+{
+    public Guid Id { get; init; }
+    public DateTime SavedUtc { get; init; }
+}
 
 /// <summary>Startup file entry presentation.</summary>
 public sealed class StartupFileItem : ObservableObject
@@ -34,8 +38,12 @@ public sealed class StartupFileItem : ObservableObject
     public string Location => Entry.Path;
     public string Notice => Entry.Notice;
     public bool CanDisable => Entry.CanDisable;
-    public bool IsSelected => selected;
+    public bool IsSelected { get => selected; set { if (Set(ref selected, value)) changed(); } }
 }
 
 /// <summary>A detached startup file mutation row, including exact restore and reconciliation commands.</summary>
-public sealed record StartupFileOriginalRow(string Name, string Original, string State, string Message, AsyncCommand RestoreCommand, AsyncCommand ReconcileCommand);
+public sealed record StartupFileOriginalRow(string Name, string Original, string State, string Message, AsyncCommand RestoreCommand, AsyncCommand ReconcileCommand)
+{
+    public Guid Id { get; init; }
+    public DateTime SavedUtc { get; init; }
+}
