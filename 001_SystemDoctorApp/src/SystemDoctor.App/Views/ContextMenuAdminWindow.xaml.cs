@@ -12,9 +12,9 @@ public partial class ContextMenuAdminWindow:Window{
  private readonly CloseGate gate=new();
  public ContextMenuAdminWindow(RegistryViewModel model,string account){
   InitializeComponent();
-  if(model.IsComManager)Title="Right-Click Menu Settings - System Doctor Administrator";
+  if(!model.IsComManager)Title="Right-Click Menu Settings - System Doctor Administrator";
   this.model=model;DataContext=model;
-  OperatorNotice.Text="Running as: "+account+"  |  Source: All Users > Classes\\*\\shell";
+  OperatorNotice.Text="Running as: "+account+"  |  Source: All Users > Classes\\"+(model.IsComManager?"CLSID":"*\\shell");
   WindowSizing.Attach(this,1200,900,900,650);
   model.ConfirmRemove=plan=>Task.FromResult(new RegistryReviewWindow(plan){Owner=this}.ShowDialog()==true);
   model.ConfirmRestore=plan=>Task.FromResult(new RegistryReviewWindow(plan){Owner=this}.ShowDialog()==true);

@@ -108,5 +108,5 @@ public static class FirewallRuntime
 {
  public static FirewallManager Create(Func<IReadOnlyList<string>> exclusions, Func<bool> ready)
  { return new FirewallManager(new FirewallNativeBackend(),new FirewallRepository(new FirewallStorage()),exclusions,ready); }
- public static string Operator => FileTools.FileAccessSecurity.Operator;
+ public static string Operator => RegistryMaintenance.ContextMenuRuntime.Operator;
 }

@@ -12,7 +12,7 @@ internal static class ContextClassesOrigin
 
     internal static RegistryNative.PinnedKey Pin(RegistryAddress address, uint access = RegistryNative.KeyQueryValue | RegistryNative.KeyEnumerateSubKeys)
     {
-        if (address.Hive != RegistryHive.CurrentUser || !Enum.IsDefined(address.View) ||
+        if (address.Hive != RegistryHiveScope.CurrentUser || !Enum.IsDefined(address.View) ||
             !(address.KeyPath.Equals(@"Software\Classes", StringComparison.OrdinalIgnoreCase) ||
               address.KeyPath.StartsWith(@"Software\Classes\", StringComparison.OrdinalIgnoreCase)))
         {

@@ -19,11 +19,10 @@ public sealed class ContextMenuStorage : IRegistryBackupStorage, IRegistryBackup
 
     internal ContextMenuStorage(RegistryTreeKind kind)
     {
-        var common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+        var common = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SystemDoctor");
         var name = kind switch
         {
             RegistryTreeKind.ContextMenu => "RegistryBackups",
-            RegistryTreeKind.ShellExtension => "ShellExtensionBackups",
             RegistryTreeKind.ComComponents => "ComComponentBackups",
             _ => throw new ArgumentOutOfRangeException(nameof(kind))
         };

@@ -2,12 +2,15 @@ namespace SystemDoctor.Core.RegistryMaintenance;
 
 public static partial class ContextMenuPolicy
 {
-    /// <summary>A reviewed root is one named key directly under a known handler list in Software\Classes.</summary>
+    /// <summary>The verbs every file shows (the static rule's one root).</summary>
+    public const string FileShellRoot = @"*\shell";
+
+    /// <summary>A reviewed root is one named key directly under a known handler list (or, for the static rule, the file verbs) in Software\Classes.</summary>
     public static bool TryScope(RegistryAddress a, string rule, out string parent, out string leaf)
     {
         parent = ""; leaf = "";
         if (a is null || rule is not (StaticRule or ComRule) || !Enum.IsDefined(a.Hive) || !Enum.IsDefined(a.View) || a.ValueName != "" || a.KeyPath is null) return false;
-        foreach (var root in Roots)
+        foreach (var root in rule == StaticRule ? (IReadOnlyList<string>)[FileShellRoot] : Roots)
         {
             var path = @"Software\Classes\" + root;
             if (!a.KeyPath.StartsWith(path + @"\", StringComparison.OrdinalIgnoreCase)) continue;

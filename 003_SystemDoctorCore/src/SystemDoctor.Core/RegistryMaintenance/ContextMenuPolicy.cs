@@ -22,7 +22,7 @@ public static partial class ContextMenuPolicy
         int values=0;
         foreach (var node in tree.Nodes)
         {
-            if (node.RelativePath is not ("" or @"shellex")) throw new System.IO.IOException(RegistryMessages.Invalid);
+            if (node.RelativePath is not ("" or "command")) throw new System.IO.IOException(RegistryMessages.Invalid);
             ValidateNode(tree,node,tree.Root.KeyPath+(node.RelativePath==""?"":@"\"+node.RelativePath),false,requireSecurity);
             values += node.Values.Count;
         }
@@ -32,7 +32,7 @@ public static partial class ContextMenuPolicy
         {
             if(tree.Nodes.Count!=2)throw new System.IO.IOException(RegistryMessages.Invalid);
             foreach(var v in root.Values){var n=v.Address.ValueName;if(Strings.Contains(n)){if(RegistryPolicy.Decode(v).Length>4096)throw new System.IO.IOException(RegistryMessages.Invalid);}else if(!Flags.Contains(n)||v.Kind!=RegistryValueKind.String||RegistryPolicy.Decode(v)!="")throw new System.IO.IOException(RegistryMessages.Invalid);}
-            var shell=tree.Nodes.Single(n=>n.RelativePath==@"shellex");if(shell.Values.Count!=1||shell.Values[0].Address.ValueName!=""||!TryCommand(shell.Values[0],out _,out var target))throw new System.IO.IOException(RegistryMessages.Invalid);
+            var shell=tree.Nodes.Single(n=>n.RelativePath=="command");if(shell.Values.Count!=1||shell.Values[0].Address.ValueName!=""||!TryCommand(shell.Values[0],out _,out var target))throw new System.IO.IOException(RegistryMessages.Invalid);
             foreach(var c in tree.Parent.Values){var d=RegistryPolicy.Decode(c);if(c.Kind!=RegistryValueKind.String||d.Contains('%'))throw new System.IO.IOException(RegistryMessages.Invalid);if(d.Split(new[]{';',','},StringSplitOptions.RemoveEmptyEntries).Any(part=>part.Trim().Trim('"').Equals(leaf,StringComparison.OrdinalIgnoreCase))||d.Split(new[]{' ','\t'},StringSplitOptions.RemoveEmptyEntries).Contains(leaf,StringComparer.OrdinalIgnoreCase))throw new System.IO.IOException(RegistryMessages.Invalid);} return;
         }
         if(tree.Nodes.Count!=1)throw new System.IO.IOException(RegistryMessages.Invalid); Clsid(tree);
@@ -46,7 +46,7 @@ public static partial class ContextMenuPolicy
     {
         var root=tree.Nodes.Single(n=>n.RelativePath==""); var encoded=tree.Root.KeyPath[(tree.Root.KeyPath.LastIndexOf('\\')+1)..]; if(root.Values.Count>1 || root.Values.Any(v=>v.Address.ValueName!=""||v.Kind!=RegistryValueKind.String))throw new System.IO.IOException(RegistryMessages.Invalid);
         var text=root.Values.Count==0?encoded:RegistryPolicy.Decode(root.Values[0]);
-        if(!Guid.TryParseExact(text,"D",out var guid)||!text.Equals(guid.ToString("D"),StringComparison.OrdinalIgnoreCase))throw new System.IO.IOException(RegistryMessages.Invalid);
-        if(Guid.TryParse(encoded,out var encodedGuid)&&encodedGuid!=guid)throw new System.IO.IOException(RegistryMessages.Invalid); return guid.ToString("D");
+        if(!Guid.TryParseExact(text,"B",out var guid)||!text.Equals(guid.ToString("B"),StringComparison.OrdinalIgnoreCase))throw new System.IO.IOException(RegistryMessages.Invalid);
+        if(Guid.TryParse(encoded,out var encodedGuid)&&encodedGuid!=guid)throw new System.IO.IOException(RegistryMessages.Invalid); return guid.ToString("B");
     }
 }

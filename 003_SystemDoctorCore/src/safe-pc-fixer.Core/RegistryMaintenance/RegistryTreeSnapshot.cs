@@ -56,6 +56,8 @@ public interface IRegistryTreeBackend
 
 public static class RegistryTreePolicy
 {
+    /// <summary>A tree's parent node is its own root (relative path ""); besides its default value it keeps only a value literally named "(default)".</summary>
+    public const string UninstallerParentRoot = "", ContextClassesChildKey = "(default)";
     public static RegistryTreeKind Kind(string rule) => rule == ContextMenuPolicy.StaticRule || rule == ContextMenuPolicy.ComRule ? RegistryTreeKind.ContextMenu : rule == ComComponentsPolicy.Rule ? RegistryTreeKind.ComComponents : rule == UninstallerPolicy.RuleId ? RegistryTreeKind.Uninstaller : throw new IOException("This registry-tree rule is not supported.");
     public static bool TryScope(RegistryAddress address, string rule, out string parent, out string leaf) => rule == UninstallerPolicy.RuleId ? UninstallerPolicy.TryScope(address, out parent, out leaf) : rule == ComComponentsPolicy.Rule ? ComComponentsPolicy.TryScope(address, out parent, out leaf) : ContextMenuPolicy.TryScope(address, rule, out parent, out leaf);
     public static void Validate(RegistryTreeSnapshot? tree, bool full = true) { if ((tree?.RuleId) == UninstallerPolicy.RuleId) UninstallerPolicy.Validate(tree!, full); else if ((tree?.RuleId) == ComComponentsPolicy.Rule) ComComponentsPolicy.Validate(tree!, full); else ContextMenuPolicy.Validate(tree, full); }

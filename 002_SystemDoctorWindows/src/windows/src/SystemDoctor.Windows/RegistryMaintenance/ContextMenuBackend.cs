@@ -26,10 +26,10 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
 
   internal void ReadComPackages() => packageRoots = FixtureRoot is null ? ComPackageLocations.Read() : [];
 
-  internal void SetComKind() => Kind = RegistryTreeKind.ComShellServers;
+  internal void SetComKind() => Kind = RegistryTreeKind.ComComponents;
   private RegistryTreeSnapshot ComScanSummary(RegistryAddress a)
   {
-    using var key = Pin(a, RegistryNative.Query | RegistryNative.Enumerate);
+    using var key = Pin(a, RegistryNative.KeyQueryValue | RegistryNative.KeyEnumerateSubKeys);
     var n = RegistryNative.Enumerate(key.Key, true, out var sk, 2);
     var v = RegistryNative.Enumerate(key.Key, false, out var so, 1);
     if (!sk && !so && n.Length is 1 or 2 && n.All(x =>
@@ -40,13 +40,13 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
     var val = RegistryNative.Read(key.Key, a);
     var node = new RegistryTreeNode("", key.NativePath, "",
       new RegistrySecuritySnapshot(new byte[1], "", false), val != null ? [val] : System.Array.Empty<RegistryValueSnapshot>());
-    return new(a, RegistryTreePolicy.ComRule, ReadParentNode(key.Parent, a, false), [node]);
+    return new(a, ComComponentsPolicy.Rule, ReadParentNode(key.Parent, a, false), [node]);
   }
   private void CheckComCounterparts(RegistryTreeSnapshot tree)
   {
     var path = tree.Nodes.Single(n => n.RelativePath == "").NativeKeyPath;
     foreach (var hive in new[] { RegistryHiveScope.LocalMachine, RegistryHiveScope.CurrentUser })
-      foreach (var bitness in new[] { RegistryBitness.Bits64, RegistryBitness.Bits32 })
+      foreach (var bitness in new[] { RegistryBitness.Registry64, RegistryBitness.Registry32 })
       {
         var candidate = tree.Root with { Hive = hive, View = bitness };
         if (candidate.Id == tree.Root.Id) continue;
@@ -56,7 +56,7 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
   }
   internal void ValidateComRestore(RegistryTreeSnapshot tree)
   {
-    if (Kind != RegistryTreeKind.ComShellServers || tree.RuleId != RegistryTreePolicy.ComRule)
+    if (Kind != RegistryTreeKind.ComComponents || tree.RuleId != ComComponentsPolicy.Rule)
       throw new IOException("The selected backend does not own this registry tree.");
     ComComponentsPolicy.Validate(tree, true);
     ReadComPackages();
@@ -83,23 +83,23 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
   internal string Physical(RegistryAddress a)
   {
     if (FixtureRoot is null) return a.KeyPath;
-    return FixtureRoot + "\\" + (Kind == RegistryTreeKind.ComShellServers && SharedFixtureClasses ||
+    return FixtureRoot + "\\" + (Kind == RegistryTreeKind.ComComponents && SharedFixtureClasses ||
         sharedFixtureHandlers && !a.KeyPath.StartsWith(@"Software\Classes\CLSID", StringComparison.OrdinalIgnoreCase)
       ? "Shared" : ((int)a.View).ToString()) + "\\" + a.KeyPath;
   }
-  internal RegistryNative.PinnedKey Pin(RegistryAddress a, uint access = RegistryNative.Query | RegistryNative.Enumerate) =>
-    Kind == RegistryTreeKind.UninstallerJunk && FixtureRoot is not null
+  internal RegistryNative.PinnedKey Pin(RegistryAddress a, uint access = RegistryNative.KeyQueryValue | RegistryNative.KeyEnumerateSubKeys) =>
+    Kind == RegistryTreeKind.Uninstaller && FixtureRoot is not null
       ? RegistryNative.Pin(a with { Hive = RegistryHiveScope.LocalMachine }, Physical(a), access)
       : FixtureRoot is not null ? RegistryNative.Pin(a, Physical(a), access)
-      : a.Hive == RegistryHiveScope.LocalMachine ? ContextClassesOrigin.Pin(a, access) : RegistryNative.Pin(a, Physical(a), access);
+      : a.Hive == RegistryHiveScope.CurrentUser ? ContextClassesOrigin.Pin(a, access) : RegistryNative.Pin(a, Physical(a), access);
   public string ProfileId
   {
     get
     {
       using var identity = WindowsIdentity.GetCurrent();
-      if (Kind == RegistryTreeKind.UninstallerJunk)
+      if (Kind == RegistryTreeKind.Uninstaller)
         return RegistryHash.Of(new { MachineId = new WindowsServiceBackend().MachineId, User = identity.User?.Value, FixtureRoot, Uninstaller = 1 });
-      if (Kind == RegistryTreeKind.ComShellServers)
+      if (Kind == RegistryTreeKind.ComComponents)
         return RegistryHash.Of(new { MachineId = new WindowsServiceBackend().MachineId, User = identity.User?.Value, FixtureRoot, Com = 1 });
       return RegistryHash.Of(new { MachineId = new WindowsServiceBackend().MachineId, User = identity.User?.Value, FixtureRoot, V = 1 });
     }
@@ -110,14 +110,14 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
   public RegistryCandidate InspectTree(RegistryTreeSnapshot tree, IReadOnlyList<string> exclusions)
   {
     using var _ = new ContextSecurityPrivilege();
-    if (Kind is RegistryTreeKind.ComShellServers or RegistryTreeKind.UninstallerJunk)
+    if (Kind is RegistryTreeKind.ComComponents or RegistryTreeKind.Uninstaller)
       ReadComPackages();
     return Inspect(tree, exclusions, true);
   }
   private RegistryCandidate Inspect(RegistryTreeSnapshot tree, IReadOnlyList<string> exclusions, bool full)
   {
-    if (Kind == RegistryTreeKind.UninstallerJunk) return InspectUninstaller(tree, exclusions, full);
-    if (Kind == RegistryTreeKind.ComShellServers) return InspectCom(tree, exclusions, full);
+    if (Kind == RegistryTreeKind.Uninstaller) return InspectUninstaller(tree, exclusions, full);
+    if (Kind == RegistryTreeKind.ComComponents) return InspectCom(tree, exclusions, full);
     var v = ContextMenuPolicy.Representative(tree);
     string command = "";
     try
@@ -126,7 +126,7 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
       var parent = tree.Root with { Hive = tree.Root.Hive != RegistryHiveScope.LocalMachine ? RegistryHiveScope.LocalMachine : RegistryHiveScope.CurrentUser };
       if (Exists(parent)) throw new IOException("Another registry hive is loaded.");
       RegistryTargetState target;
-      if (tree.RuleId == RegistryTreePolicy.FileShellRule)
+      if (tree.RuleId == ContextMenuPolicy.StaticRule)
       {
         // No execution-context-independent parser can know which raw variable a
         // configuration file defines. Fail closed instead of deleting a program
@@ -138,30 +138,30 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
         if (CleanupPolicy.IsExcluded(command, exclusions)) throw new IOException("The command target is excluded.");
         target = Shortcuts.ShortcutInspector.ProbeTarget(command) switch
         {
-          ShortcutTargetState.MissingLocal => RegistryTargetState.Absent,
+          ShortcutTargetState.MissingLocal => RegistryTargetState.MissingLocal,
           ShortcutTargetState.Present => RegistryTargetState.Present,
-          ShortcutTargetState.NetworkOrUnknown => RegistryTargetState.Unresolved,
-          _ => RegistryTargetState.Malformed,
+          ShortcutTargetState.NetworkOrUnknown => RegistryTargetState.Unavailable,
+          _ => RegistryTargetState.Unknown,
         };
       }
       else
       {
         command = ContextMenuPolicy.Clsid(tree);
-        target = RegistryTargetState.NotApplicable;
+        target = RegistryTargetState.OrphanedRegistration;
         if (!ContextMenuPolicy.ClsidAbsent(tree.Root, command, Exists)) target = RegistryTargetState.Present;
       }
-      bool allow = manager && full && target is RegistryTargetState.Absent or RegistryTargetState.NotApplicable;
+      bool allow = manager && full && target is RegistryTargetState.MissingLocal or RegistryTargetState.OrphanedRegistration;
       return new(v, command, target, allow,
         allow ? "Per-machine administrator removal is enabled." : target == RegistryTargetState.Present ? "The service registration is present." : !full ? "Revalidation is required." : "The target cannot be disproved."){RuleId = tree.RuleId,Tree=tree.Freeze()};
     }
     catch (Exception e) when (RegistryErrors.Expected(e))
     {
-      return new(v, command, RegistryTargetState.Malformed, false, e.Message){RuleId = tree.RuleId,Tree=tree.Freeze()};
+      return new(v, command, RegistryTargetState.Unknown, false, e.Message){RuleId = tree.RuleId,Tree=tree.Freeze()};
     }
   }
   private bool Exists(RegistryAddress a)
   {
-    try { using var key = Pin(a, RegistryNative.Query | RegistryNative.Enumerate); return true; }
+    try { using var key = Pin(a, RegistryNative.KeyQueryValue | RegistryNative.KeyEnumerateSubKeys); return true; }
     catch (FileNotFoundException) { return false; }
   }
   internal RegistryTreeSnapshot Capture(RegistryAddress root, string rule, bool full)
@@ -170,13 +170,13 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
     if (!RegistryTreePolicy.TryScope(root, rule, out var parentPath, out _))
       throw new IOException("The registry tree is outside its rule scope.");
     var start = root with { KeyPath = parentPath };
-    using var key = Pin(start, (uint)(full ? 0x01020019u : RegistryNative.Query | RegistryNative.Enumerate));
+    using var key = Pin(start, (uint)(full ? 0x01020019u : RegistryNative.KeyQueryValue | RegistryNative.KeyEnumerateSubKeys));
     return ReadTree(root, rule, key.Key, full, null) ?? throw new FileNotFoundException("The root vanished.");
   }
   internal RegistryTreeSnapshot ReadTree(RegistryAddress root, string rule, SafeRegistryHandle parent,
     bool full, RegistryNative.Transaction tx)
   {
-    if (Kind == RegistryTreeKind.UninstallerJunk) return ReadUninstallerTree(root, parent, full, tx);
+    if (Kind == RegistryTreeKind.Uninstaller) return ReadUninstallerTree(root, parent, full, tx);
     RegistryTreePolicy.TryScope(root, rule, out _, out var relative);
     var nodes = new List<RegistryTreeNode>(); int count = 0;
     void Visit(SafeRegistryHandle key, string relative)
@@ -200,10 +200,10 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
   }
   internal RegistryTreeNode ReadParentNode(SafeRegistryHandle key, RegistryAddress root, bool full)
   {
-    if (Kind == RegistryTreeKind.UninstallerJunk)
+    if (Kind == RegistryTreeKind.Uninstaller)
       return ReadUninstallerNode(key, root with { KeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" }, RegistryTreePolicy.UninstallerParentRoot, full, true);
     return ReadNode(key, root with { KeyPath = root.KeyPath[..root.KeyPath.LastIndexOf('\\')] }, RegistryTreePolicy.UninstallerParentRoot, full, true,
-      Kind == RegistryTreeKind.ComShellServers);
+      Kind == RegistryTreeKind.ComComponents);
   }
   internal static RegistryTreeNode ReadNode(SafeRegistryHandle key, RegistryAddress address, string relative,
     bool full, bool parent, bool allParentValues = false)
@@ -229,14 +229,14 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
   }
 
   // ---------- ProgramsAndFeatures (uninstaller) supplement ----------
-  internal void SetUninstallerKind() => Kind = RegistryTreeKind.UninstallerJunk;
+  internal void SetUninstallerKind() => Kind = RegistryTreeKind.Uninstaller;
   RegistryTreeSnapshot UninstallerSummary(RegistryAddress a)
   {
-    using var key = Pin(a, RegistryNative.Query | RegistryNative.Enumerate);
+    using var key = Pin(a, RegistryNative.KeyQueryValue | RegistryNative.KeyEnumerateSubKeys);
     var d = RegistryNative.Read(key.Key, a with { ValueName = "DisplayName" });
     var node = new RegistryTreeNode("", key.NativePath, "", new RegistrySecuritySnapshot(new byte[1], "", false),
       d is null ? System.Array.Empty<RegistryValueSnapshot>() : [d]);
-    return new(a, RegistryTreePolicy.UninstallerRule,
+    return new(a, UninstallerPolicy.RuleId,
       new(RegistryTreePolicy.UninstallerParentRoot, RegistryNative.Name(key.Parent), "",
         new RegistrySecuritySnapshot(new byte[1], "", false), []), [node]);
   }
@@ -252,7 +252,7 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
     {
       var children = RegistryNative.Enumerate(key, true, out var skipped, 1);
       if (skipped || children.Length != 0) throw new IOException("The uninstall entry has subkeys.");
-      return new(root, RegistryTreePolicy.UninstallerRule,
+      return new(root, UninstallerPolicy.RuleId,
         ReadUninstallerNode(parent, root with { KeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" }, RegistryTreePolicy.UninstallerParentRoot, full, true),
         [ReadUninstallerNode(key, root, "", full, false)]);
     }
@@ -270,7 +270,7 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
   }
   internal void ValidateUninstallerRestore(RegistryTreeSnapshot t)
   {
-    if (Kind != RegistryTreeKind.UninstallerJunk || t.RuleId != RegistryTreePolicy.UninstallerRule)
+    if (Kind != RegistryTreeKind.Uninstaller || t.RuleId != UninstallerPolicy.RuleId)
       throw new IOException("The selected backend does not own this registry tree.");
     // The capture-time classifier plus live exclusions, so no protected or
     // excluded component value is ever written back.
@@ -301,18 +301,18 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
       var drive = new DriveInfo(Path.GetPathRoot(path));
       if (!drive.IsReady || drive.DriveType != DriveType.Fixed ||
         !drive.DriveFormat.Equals("NTFS", StringComparison.OrdinalIgnoreCase))
-        return RegistryTargetState.Unresolved;
+        return RegistryTargetState.Unavailable;
     }
     catch (Exception e) when (RegistryErrors.Expected(e))
     {
-      return RegistryTargetState.Unresolved;
+      return RegistryTargetState.Unavailable;
     }
     return Shortcuts.ShortcutInspector.ProbeTarget(path) switch
     {
-      ShortcutTargetState.MissingLocal => RegistryTargetState.Absent,
+      ShortcutTargetState.MissingLocal => RegistryTargetState.MissingLocal,
       ShortcutTargetState.Present => RegistryTargetState.Present,
-      ShortcutTargetState.NetworkOrUnknown => RegistryTargetState.Unresolved,
-      _ => RegistryTargetState.Malformed,
+      ShortcutTargetState.NetworkOrUnknown => RegistryTargetState.Unavailable,
+      _ => RegistryTargetState.Unknown,
     };
   }
 }
