@@ -8,7 +8,7 @@ namespace SystemDoctor.Windows.RegistryMaintenance;
 internal static class ContextClassesOrigin
 {
     internal static bool ExpectedTarget(string target, string sid) => !string.IsNullOrEmpty(sid) &&
-        string.Equals(target, @"\REGISTRY\USER\" + sid + @"\Software\Classes", StringComparison.OrdinalIgnoreCase);
+        string.Equals(target, @"\REGISTRY\USER\" + sid + "_Classes", StringComparison.OrdinalIgnoreCase);
 
     internal static RegistryNative.PinnedKey Pin(RegistryAddress address, uint access = RegistryNative.KeyQueryValue | RegistryNative.KeyEnumerateSubKeys)
     {
