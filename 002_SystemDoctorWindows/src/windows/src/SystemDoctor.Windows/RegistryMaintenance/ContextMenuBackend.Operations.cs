@@ -77,8 +77,12 @@ public sealed partial class ContextMenuBackend
           catch (FileNotFoundException) { continue; }
           catch (Exception e) when (RegistryErrors.Expected(e))
           {
-            if (Kind != RegistryTreeKind.Uninstaller) { warnings.Add(path + "\\" + name + ": " + e.Message); continue; }
-            var summary = UninstallerSummary(root);
+            // An uninstall entry that cannot be taken whole is still listed, read-only, by its display name.
+            RegistryTreeSnapshot summary = null;
+            if (Kind == RegistryTreeKind.Uninstaller)
+              try { summary = UninstallerSummary(root); }
+              catch (Exception again) when (RegistryErrors.Expected(again)) { }
+            if (summary is null) { warnings.Add(path + "\\" + name + ": " + e.Message); continue; }
             item = new(RegistryTreePolicy.Representative(summary)!, "", RegistryTargetState.Unknown, false, e.Message) { RuleId = summary.RuleId, Tree = summary };
           }
           inspected++;
