@@ -8,11 +8,11 @@ namespace SystemDoctor.Windows.RegistryMaintenance;
 internal static class ContextClassesOrigin
 {
     internal static bool ExpectedTarget(string target, string sid) => !string.IsNullOrEmpty(sid) &&
-        string.Equals(target, @"\REGISTRY\USER\" + sid + @"\Software\Classes", StringComparison.OrdinalIgnoreCase);
+        string.Equals(target, @"\REGISTRY\USER\" + sid + "_Classes", StringComparison.OrdinalIgnoreCase);
 
     internal static RegistryNative.PinnedKey Pin(RegistryAddress address, uint access = RegistryNative.KeyQueryValue | RegistryNative.KeyEnumerateSubKeys)
     {
-        if (address.Hive != RegistryHive.CurrentUser || !Enum.IsDefined(address.View) ||
+        if (address.Hive != RegistryHiveScope.CurrentUser || !Enum.IsDefined(address.View) ||
             !(address.KeyPath.Equals(@"Software\Classes", StringComparison.OrdinalIgnoreCase) ||
               address.KeyPath.StartsWith(@"Software\Classes\", StringComparison.OrdinalIgnoreCase)))
         {
