@@ -3,6 +3,7 @@ using SystemDoctor.Core.Inventory;
 using SystemDoctor.Core.RegistryMaintenance;
 using SystemDoctor.Core.Services;
 using SystemDoctor.Core.Shortcuts;
+using SystemDoctor.Core.StartupManagement;
 using SystemDoctor.Core.Storage;
 using SystemDoctor.Windows;
 using SystemDoctor.Windows.Inventory;
@@ -56,7 +57,7 @@ public class ShellTests
     }
 
     [Fact]
-    public async Task OverviewListsComeFromTheServiceShortcutAndRegistryBackends()
+    public async Task OverviewListsComeFromTheServiceShortcutStartupAndRegistryBackends()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         try
@@ -65,14 +66,17 @@ public class ShellTests
             File.WriteAllBytes(link, [0x4C, 0, 0, 0]);
             var shortcuts = new ShortcutMaintenance(new ShortcutBackupStore(Path.Combine(folder, "Backups")), [new ShortcutRoot("Desktop", folder, true)], new Link(Path.Combine(folder, "gone.exe")));
             var running = ServiceSnapshot.Unavailable("lfsvc", "Geolocation Service", "") with { StartMode = ServiceStartMode.Automatic, DelayedAutoStart = true, State = ServiceRunState.Running };
-            var collector = new SystemInventoryCollector(new Scan([running, ServiceSnapshot.Unavailable("Locked", "Locked service", "Access is denied.")], ["Locked: Access is denied."]), shortcuts, new Registry(new RegistryCandidate(new RegistryValueSnapshot(
-                new RegistryAddress(RegistryHiveScope.CurrentUser, RegistryBitness.Registry64, @"Software\Microsoft\Windows\CurrentVersion\Run", "Gone"), "", 1, []), "gone.exe", RegistryTargetState.MissingLocal, true, "The target is missing.")));
+            var run = new RegistryValueSnapshot(new RegistryAddress(RegistryHiveScope.CurrentUser, RegistryBitness.Registry64, @"Software\Microsoft\Windows\CurrentVersion\Run", "Gone"), "", 1, []);
+            var collector = new SystemInventoryCollector(new Scan([running, ServiceSnapshot.Unavailable("Locked", "Locked service", "Access is denied.")], ["Locked: Access is denied."]), shortcuts, new Startup(run),
+                new Registry(new RegistryCandidate(run, "gone.exe", RegistryTargetState.MissingLocal, true, "The target is missing.")));
 
             var services = await collector.ReadServicesAsync(default);
             Assert.Equal([("lfsvc", "Running", "Automatic (delayed)"), ("Locked", "Unknown", "Unknown")], services.Items.Select(s => (s.Name, s.State, s.StartupType)));
             Assert.Equal(["Locked: Access is denied."], services.Warnings);
             Assert.Equal(new ShortcutFinding(link, Path.Combine(folder, "gone.exe"), "The target no longer exists on this computer."), Assert.Single((await collector.ReadShortcutsAsync(default)).Items));
-            Assert.Empty((await collector.ReadStartupAsync(default)).Items);
+            var startup = await collector.ReadStartupAsync(default);
+            Assert.Equal(new Core.Inventory.StartupEntry("Gone", run.Address.DisplayPath, "no decoded command", "Not a supported startup entry."), Assert.Single(startup.Items));
+            Assert.Equal(["Run: Access is denied."], startup.Warnings);
             var registry = await collector.ReadRegistryAsync(default);
             Assert.Equal(new RegistryFinding("Startup entries", @"Software\Microsoft\Windows\CurrentVersion\Run", "Gone", "gone.exe", "MissingLocal"), Assert.Single(registry.Items));
             Assert.Equal(["Run: Access is denied."], registry.Warnings);
@@ -95,6 +99,15 @@ public class ShellTests
         public Task<RegistryBackupRead> ReadBackupsAsync(CancellationToken token = default) => throw new NotSupportedException();
         public Task<RegistryOperationReport> RemoveAsync(RegistryRemovalPlan plan, IReadOnlyList<string> exclusions, CancellationToken token = default) => throw new NotSupportedException();
         public Task<RegistryOperationReport> RestoreAsync(RegistryRestorePlan plan, CancellationToken token = default) => throw new NotSupportedException();
+    }
+
+    sealed class Startup(RegistryValueSnapshot run) : IStartupBackend
+    {
+        public string ProfileId => "test";
+        public IReadOnlyList<string> Warnings => ["Run: Access is denied."];
+        public Task<IReadOnlyList<Core.StartupManagement.StartupEntry>> ScanAsync(CancellationToken token) => Task.FromResult<IReadOnlyList<Core.StartupManagement.StartupEntry>>([new(run, false, "Not a supported startup entry.")]);
+        public bool Validate(RegistryValueSnapshot value) => false;
+        public IStartupSession Open(RegistryAddress address) => throw new NotSupportedException();
     }
 
     sealed class Link(string target) : IShortcutLinkReader

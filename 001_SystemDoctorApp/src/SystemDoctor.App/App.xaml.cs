@@ -4,6 +4,7 @@ using SystemDoctor.App.ViewModels;
 using SystemDoctor.Core.Storage;
 using SystemDoctor.Windows;
 using SystemDoctor.Windows.FirewallMaintenance;
+using SystemDoctor.Windows.RegistryMaintenance;
 
 namespace SystemDoctor.App;
 
@@ -34,8 +35,12 @@ public partial class App : Application
             "maintenance" => new Views.MaintenanceWindow(MainViewModel.NewSystemMaintenance(data), true),
             "firewall" => new Views.FirewallAdminWindow(new FirewallViewModel(FirewallRuntime.Create(() => settings.Exclusions ?? [], ready),
                 FirewallRuntime.Operator)),
+            "startup" => new Views.StartupAdminWindow(new StartupManagerViewModel(Path.Combine(data, "Startup"), true, ready, () => settings.Exclusions ?? [])),
+            "helpfiles" => new Views.HelpFilesAdminWindow(new RegistryViewModel(HelpFilesRuntime.Create(Path.Combine(data, "HelpFiles"), ready), () => settings.Exclusions ?? []) { IsHelpManager = true },
+                Environment.UserDomainName + "\\" + Environment.UserName),
             _ => new MainWindow(new MainViewModel(data, settings, settingsPath,
                 new Windows.Inventory.SystemInventoryCollector(new Windows.Services.WindowsServiceBackend(), new Windows.Shortcuts.ShortcutMaintenance(data),
+                    new Windows.StartupManagement.WindowsStartupBackend(false, ready),
                     new Core.RegistryMaintenance.RegistryMaintenanceService(new Windows.RegistryMaintenance.CurrentUserRegistryBackend(),
                         new Core.RegistryMaintenance.RegistryBackupRepository(new Windows.RegistryMaintenance.RegistryBackupStorage(Path.Combine(data, "Registry"))), null, true))))
         };

@@ -82,6 +82,7 @@ public partial class MainWindow : Window
 
     // Firewall changes need administrator rights: the app starts again elevated, straight into the firewall window.
     private void FirewallClick(object sender, RoutedEventArgs e) => Services.DesktopShellService.RunAsAdministrator("firewall");
+    private void HelpFilesClick(object sender, RoutedEventArgs e) => Services.DesktopShellService.RunAsAdministrator("helpfiles");
 
     internal void OpenAbout()
     {

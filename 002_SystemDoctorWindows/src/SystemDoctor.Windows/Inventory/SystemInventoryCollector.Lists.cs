@@ -2,12 +2,14 @@ using SystemDoctor.Core.Inventory;
 using SystemDoctor.Core.RegistryMaintenance;
 using SystemDoctor.Core.Services;
 using SystemDoctor.Core.Shortcuts;
+using SystemDoctor.Core.StartupManagement;
+using StartupEntry = SystemDoctor.Core.Inventory.StartupEntry;
 
 namespace SystemDoctor.Windows.Inventory;
 
 // The Overview's lists, read through the job backends: services (the SCM backend), shortcuts (the shortcut scan,
-// every inspected shortcut with its reason) and registry (the Registry page's scan). Startup has no backend in the build yet: its list stays empty.
-public sealed partial class SystemInventoryCollector(IServiceBackend services, IShortcutMaintenance shortcuts, IRegistryMaintenance registry) : ISystemInventory
+// every inspected shortcut with its reason), startup (the Run values of the Startup page) and registry (the Registry page's scan).
+public sealed partial class SystemInventoryCollector(IServiceBackend services, IShortcutMaintenance shortcuts, IStartupBackend startup, IRegistryMaintenance registry) : ISystemInventory
 {
     public async Task<InventoryResult<ServiceEntry>> ReadServicesAsync(CancellationToken token)
     {
@@ -22,7 +24,11 @@ public sealed partial class SystemInventoryCollector(IServiceBackend services, I
         return new([.. scan.Items.Select(c => new ShortcutFinding(c.Path, c.Target, c.Reason))], scan.Warnings);
     }
 
-    public Task<InventoryResult<StartupEntry>> ReadStartupAsync(CancellationToken token) => Task.FromResult(new InventoryResult<StartupEntry>([], []));
+    public async Task<InventoryResult<StartupEntry>> ReadStartupAsync(CancellationToken token)
+    {
+        var items = await startup.ScanAsync(token);
+        return new([.. items.Select(e => new StartupEntry(e.Name, e.Original.Address.DisplayPath, e.Command, e.Notice ?? e.EnabledState))], startup.Warnings);
+    }
 
     public async Task<InventoryResult<RegistryFinding>> ReadRegistryAsync(CancellationToken token)
     {

@@ -10,6 +10,7 @@ using SystemDoctor.Core.Inventory;
 using SystemDoctor.Core.Maintenance;
 using SystemDoctor.Core.Services;
 using SystemDoctor.Core.Storage;
+using SystemDoctor.Core.Tuneup;
 using SystemDoctor.Windows.Cleanup;
 using SystemDoctor.Windows.FileTools;
 using SystemDoctor.Windows.Maintenance;
@@ -71,6 +72,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             new NativeFileAccess(), new RunningProcessInspector(), new MaintenanceHistory(new MaintenanceStorage(Path.Combine(dataDirectory, "Maintenance", "User"), false), Environment.UserName), new ExplorerShellController(),
             () => new MaintenanceAccess(true, true, MaintenanceText.Describe(MaintenanceAccessReason.ReadyToScan))), Ready, Exclusions, () => DesktopShellService.RunAsAdministrator("maintenance"),
             ct => SystemMaintenanceHistory(dataDirectory, true).ReadAsync(ct)), p => p.IsBusy, p => p.CancelCommand);
+        Startup = Own(new("startup", "Startup", "\uE7B5", "Tools"), new StartupManagerViewModel(Path.Combine(dataDirectory, "Startup"), false, Ready, Exclusions), p => p.IsBusy, p => p.CancelCommand);
+        Tuneup = Own(new("tuneup", "Tune-up", "\uEC4A", "Tools"), new TuneupViewModel(dataDirectory, () => Ready() && WindowsServiceBackend.IsAdministrator), p => p.IsBusy, p => p.CancelCommand);
         items.Add(new("settings", "Settings", "\uE713", "App"));
         RefreshOverviewCommand.Execute(null);
     }
@@ -85,6 +88,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     public HealthDoctorViewModel HealthDoctor { get; }
     public RegistryViewModel Registry { get; }
     public MaintenanceViewModel Maintenance { get; }
+    public StartupManagerViewModel Startup { get; }
+    public TuneupViewModel Tuneup { get; }
 
     // The pages' view models the admin windows also open (App.xaml.cs): the same services, relaunching elevated into them.
     public static ServicesViewModel NewServices(Func<bool> ready) => new(new ServiceMaintenanceService(new WindowsServiceBackend(),
@@ -194,6 +199,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         await Reload("Shortcuts", Shortcuts.RefreshBackupsAsync, () => Shortcuts.BackupReadHasWarnings ? Shortcuts.BackupNotice : "");
         await Reload("File tools", FileTools.RefreshAsync, () => FileTools.HistoryNotice);
         await Reload("Registry", Registry.RefreshBackupsAsync, () => Registry.BackupNotice == $"{Registry.Backups.Count} registry backups." ? "" : Registry.BackupNotice);
+        await Reload("Startup", Startup.RefreshAsync, () => "");
+        await Reload("Tune-up", Tuneup.RefreshOriginalsAsync, () => Tuneup.OriginalReadHasWarnings ? Tuneup.HistoryNotice : "");
         return warnings;
     }
 
@@ -211,6 +218,12 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             await Registry.RestoreSelectedAsync();
             return Registry.Status;
         })),
+        .. Startup.Originals.Select(o => new RecoveryHubItem("startup:" + o.Id, "Other", o.Name, o.Command, o.State, o.SavedUtc, "Restore", true,
+            async () => { await Startup.RestoreAsync(o.Id); return Startup.Status; })),
+        .. Startup.FileOriginals.Select(o => new RecoveryHubItem("startup-file:" + o.Id, "Quarantine", o.Name, o.Original, o.State, o.SavedUtc, "Restore", o.RestoreCommand.CanExecute(null),
+            async () => { await Startup.RecoverFileAsync(o.Id, false); return Startup.Status; })),
+        .. Tuneup.SimpleHistory.Select(o => new RecoveryHubItem("tuneup:" + o.Record.Id, "Other", o.Name, o.Original, o.State, o.Record.CreatedUtc, "Restore", o.Record.State != TuneupState.Restored,
+            async () => { await Tuneup.RestoreOriginalAsync(o.Record.Id); return Tuneup.Status; })),
     ];
 
     private async Task RefreshOverviewAsync()
