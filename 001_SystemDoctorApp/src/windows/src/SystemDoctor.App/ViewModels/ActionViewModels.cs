@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using SystemDoctor.App.Infrastructure;
-using SystemDoctor.Core.HistoryCenter;
 using SystemDoctor.Core.PerformanceDoctor;
 using SystemDoctor.Core.QuickClean;
 using SystemDoctor.Core.Tuneup;
@@ -40,7 +39,7 @@ public sealed class PerformanceDoctorViewModel : ObservableObject, IDisposable
     {
         if (IsBusy) return;
         IsBusy = true;
-        Status = "Taking two samples to identify spikes.";
+        Status = "Taking six samples to identify spikes.";
         cancellation?.Dispose();
         cancellation = new CancellationTokenSource();
         try
@@ -61,7 +60,7 @@ public sealed class PerformanceDoctorViewModel : ObservableObject, IDisposable
         Metrics.Add(new("CPU average", Percent(next.AverageCpu), Percent(previous?.AverageCpu)));
         Metrics.Add(new("Memory average", Percent(next.AverageMemory), Percent(previous?.AverageMemory)));
         Metrics.Add(new("Disk active", Percent(next.AverageDisk), Percent(previous?.AverageDisk)));
-        Metrics.Add(new("Available memory", next.SystemFreeBytes is long a ? ByteSize.Format(a) : "—", previous?.SystemFreeBytes is long p ? ByteSize.Format(p) : null));
+        Metrics.Add(new("Startup disk free", next.SystemFreeBytes is long a ? ByteSize.Format(a) : "—", previous?.SystemFreeBytes is long p ? ByteSize.Format(p) : null));
 
         Findings.Clear();
         foreach (var finding in PerformanceAssessment.Assess(next)) Findings.Add(finding);
