@@ -24,6 +24,7 @@ public sealed class ContextMenuStorage : IRegistryBackupStorage, IRegistryBackup
         {
             RegistryTreeKind.ContextMenu => "RegistryBackups",
             RegistryTreeKind.ComComponents => "ComComponentBackups",
+            RegistryTreeKind.Uninstaller => "UninstallerBackups",
             _ => throw new ArgumentOutOfRangeException(nameof(kind))
         };
         root = Path.Combine(common, name);
