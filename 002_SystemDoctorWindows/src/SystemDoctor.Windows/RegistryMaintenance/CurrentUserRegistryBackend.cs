@@ -207,7 +207,7 @@ public sealed class CurrentUserRegistryBackend : IRegistryBackend, IRegistryGrou
         return [.. names.Select(name => RegistryNative.Read(key, address with { ValueName = name })).OfType<RegistryValueSnapshot>()];
     }
 
-    private static string[] Subkeys(string path)
+    internal static string[] Subkeys(string path)
     {
         using var key = OpenKey(path);
         if (key is null) return [];
@@ -216,7 +216,7 @@ public sealed class CurrentUserRegistryBackend : IRegistryBackend, IRegistryGrou
     }
 
     /// <summary>The group's keys that exist, each with all its values; null when none exists.</summary>
-    private static RegistryGroupSnapshot? ReadGroup(string rule, IEnumerable<string> paths, RegistryNative.Transaction? transaction)
+    internal static RegistryGroupSnapshot? ReadGroup(string rule, IEnumerable<string> paths, RegistryNative.Transaction? transaction)
     {
         var keys = new List<RegistryKeySnapshot>();
         foreach (var path in paths)

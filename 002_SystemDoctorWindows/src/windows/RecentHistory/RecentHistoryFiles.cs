@@ -37,12 +37,12 @@ public sealed partial class RecentHistoryFiles : IDisposable
 
         return new Dictionary<HistoryFileCategory, IReadOnlyList<string>>
         {
-            [HistoryFileCategory.RecentPrograms] = new[] { recent },
-            [HistoryFileCategory.RecentMedia] = [
-                Path.Combine(recent, "Microsoft", "Windows", "BrowserHistory"),
-                Path.Combine(recent, "Microsoft", "Windows", "BrowserHistory.db")],
-            [HistoryFileCategory.RecentFiles] = new[] {
-                Path.Combine(roaming, "Microsoft", "Windows", "Recent")
+            [HistoryFileCategory.ExplorerRecent] = new[] { recent },
+            [HistoryFileCategory.JumpLists] = [
+                Path.Combine(recent, "AutomaticDestinations"),
+                Path.Combine(recent, "CustomDestinations")],
+            [HistoryFileCategory.OfficeRecent] = new[] {
+                Path.Combine(roaming, "Microsoft", "Office", "Recent")
             }
         };
     }
@@ -75,18 +75,16 @@ public sealed partial class RecentHistoryFiles : IDisposable
             return await Task.Run(() =>
             {
                 token.ThrowIfCancellationRequested();
-                var scan = new HistoryFileScan(Guid.NewGuid(), profile, DateTime.UtcNow, roots.Select(r =>
+                var warnings = new List<string>();
+                var scan = new HistoryFileScan(Guid.NewGuid(), DateTime.UtcNow, profile, roots.SelectMany(r => r.Value.SelectMany(root =>
                 {
-                    return new HistoryFileRootResult(r.Key, r.Value.Select(root =>
-                    {
-                        token.ThrowIfCancellationRequested();
-                        var result = TempFileCollector.Probe(root, token);
-                        return new HistoryFileState(r.Key, root, result.Available,
-                            result.Available ? "Safe for file manager" : result.Status ?? "Unavailable", result.Files.Select(
-                                f => new HistoryFileItem(r.Key, Path.GetFileName(f.Path), f.Path,
-                                    f.Size, f.Available, f.Modified, f.Snapshot)).ToArray());
-                    }).ToArray(), r.Value);
-                }).ToArray());
+                    token.ThrowIfCancellationRequested();
+                    var result = TempFileCollector.Probe(root, token);
+                    if (!result.Available) warnings.Add($"{root}: {result.Status ?? "Unavailable"}");
+                    return result.Files.Where(f => CategoryFor(f.Path) == r.Key).Select(
+                        f => new HistoryFileItem(f.Path, r.Key, f.Snapshot!, f.Available && f.Snapshot is not null,
+                            f.Available ? "Safe for file manager" : "In use or unreadable; it stays in place."));
+                })).ToArray(), warnings);
                 issued = scan;
                 return scan;
             }, token).ConfigureAwait(false);
@@ -143,18 +141,11 @@ public sealed partial class RecentHistoryFiles : IDisposable
             return await Task.Run(() =>
             {
                 token.ThrowIfCancellationRequested();
-                if (files.History(1, token).Any(r => r.Id == id)) return files.Recover(id, reconcile, token);
+                if (files.History(0, token).Any(r => r.Id == id)) return files.Recover(id, reconcile, token);
                 var backup = files.RecoveryBackup(id, token);
                 var record = backup.Moves.Timeline().First(r => r.Id == id);
                 if (!Owns(record) || !CategoryFor(record.Original).HasValue) throw new IOException("Recovery history is invalid.");
-                Expression<Func<IReadOnlyList<string>>> _e = () => new[] { Path.GetFileName(FileAccessPolicy.Normalize(record.Original)) };
-                const RegistryRights rights = RegistryRights.CreateSubKey | RegistryRights.SetValue | RegistryRights.Delete;
-                return FileAccessSecurity.Restore(backup, id, record.Operation, reconcile,
-                    Path.GetDirectoryName(FileAccessPolicy.Normalize(record.Original)), f => f.Name, null, [], _e,
-                    v => v.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase) || string.Equals(v, "desktop.ini", StringComparison.OrdinalIgnoreCase),
-                    f => !f.Attributes.HasFlag(FileAttributes.Directory),
-                    (key, b, name, _s) => ((string?)b.GetValue(name))?.Length > 0,
-                    (key, b, name) => b.GetValue(name), rights);
+                return files.Recover(id, reconcile, token);
             }, token).ConfigureAwait(false);
         }
         finally { operation.Release(); }

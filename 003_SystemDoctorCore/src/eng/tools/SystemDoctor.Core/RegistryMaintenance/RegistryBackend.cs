@@ -63,10 +63,10 @@ public static bool IsKey(string path)
  if(Equal(path,ExplorerRoot))return true;
  if(path.StartsWith(ExplorerRoot+@"\",StringComparison.OrdinalIgnoreCase))
   return Leaf(path[(ExplorerRoot.Length+1)..]);
- string[] a2={"OpenSavePidlMRU","LastVisitedPidlMRU","Word / Excel / PowerPoint via OpenSave MRU"};
+ string[] a2={"OpenSavePidlMRU","LastVisitedPidlMRU"};
  foreach(string a3 in a2){string r=@$"{DialogRoot}\{a3}";
   if(Equal(path,r))return true;
-  if(a3=="Word / Excel / PowerPoint via OpenSave MRU"&&path.StartsWith(r+@"\",StringComparison.OrdinalIgnoreCase))
+  if(a3=="OpenSavePidlMRU"&&path.StartsWith(r+@"\",StringComparison.OrdinalIgnoreCase))
    return Leaf(path[(r.Length+1)..]);}
  if(!IsOffice(path))return false;
  var a=path[(OfficeRoot.Length+1)..].Split('\\');
