@@ -53,7 +53,7 @@ public sealed partial class RecentHistoryViewModel:ObservableObject,IDisposable{
  void Refresh(){ScanCommand.Refresh();CleanCommand.Refresh();AllCommand.Refresh();NoneCommand.Refresh();ExpandCommand.Refresh();CollapseCommand.Refresh();StopCommand.Refresh();PreviousCommand.Refresh();NextCommand.Refresh();
   foreach(var o in RegistryOriginals)o.RestoreCommand.Refresh();foreach(var o in FileOriginals){o.RestoreCommand.Refresh();o.CheckCommand?.Refresh();}Raise(nameof(Selection));Raise(nameof(FileHistoryNotice));}
  void SelectionChanged(){CleanCommand.Refresh();Raise(nameof(Selection));}
- internal static string SummarizeFiles(IReadOnlyList<FileAccessResult>result){var handled=result.Where(r=>r.State is FileAccessState.Restored or FileAccessState.Removed or FileAccessState.ChangedPath or FileAccessState.CleanupIncomplete).ToArray();return $"{handled.Length} restored or removed; {result.Count(r=>r.State==FileAccessState.Cleaned)} changed since cleaning; {result.Count-handled.Length-result.Count(r=>r.State==FileAccessState.Cleaned)} unchanged. "+string.Join(" ",handled.Select(r=>r.Message).Concat(result.Where(r=>r.State==FileAccessState.FailClosed).Take(2).Select(r=>r.Message)));}
+ internal static string SummarizeFiles(IReadOnlyList<FileAccessResult>result){var handled=result.Where(r=>r.State is FileAccessState.Restored or FileAccessState.Removed or FileAccessState.Renamed or FileAccessState.DeletePending).ToArray();return $"{handled.Length} restored or removed; {result.Count(r=>r.State==FileAccessState.RecoveryRequired)} changed since cleaning; {result.Count-handled.Length-result.Count(r=>r.State==FileAccessState.RecoveryRequired)} unchanged. "+string.Join(" ",handled.Select(r=>r.Message).Concat(result.Where(r=>r.State==FileAccessState.Skipped).Take(2).Select(r=>r.Message)));}
  void Begin(){operation=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);IsBusy=true;}void End(){operation?.Dispose();operation=null;IsBusy=false;}
  public async Task ScanAsync(){if(!IsIdle)return;Begin();Status="Scanning...";try{try{await ReloadOriginals(operation!.Token);await LoadScan(operation!.Token);}catch(OperationCanceledException){Status="Stopped.";}}finally{End();}}
  public async Task CleanAsync(){
@@ -68,8 +68,8 @@ public sealed partial class RecentHistoryViewModel:ObservableObject,IDisposable{
      if(r.Outcomes.Any(o=>o.State==RegistryActionState.Failed||o.CompletionUnknown)){registryFailed=true;break;}
     }
     var incomplete=outcomes.Where(o=>o.State==RegistryActionState.Failed||o.CompletionUnknown).ToArray();
-    var removed=outcomes.Count(o=>o.State==RegistryActionState.Changed&&!o.CompletionUnknown);
-    var unchanged=outcomes.Where(o=>o.State is not(RegistryActionState.Changed or RegistryActionState.Failed)&&!o.CompletionUnknown).ToArray();
+    var removed=outcomes.Count(o=>o.State==RegistryActionState.Removed&&!o.CompletionUnknown);
+    var unchanged=outcomes.Where(o=>o.State is not(RegistryActionState.Removed or RegistryActionState.Failed)&&!o.CompletionUnknown).ToArray();
     warnings.Add($"{incomplete.Length} registry item(s) are incomplete. {removed} registry item(s) removed. {unchanged.Length} registry item(s) unchanged. {plan.Items.Count-outcomes.Count} registry item(s) were not completed.");
     warnings.AddRange(incomplete.Select(o=>o.Message));warnings.AddRange(unchanged.Take(2).Select(o=>o.Message));}
    var files=selected.Select(i=>i.Original).OfType<HistoryFileItem>().Where(i=>!i.PinsMayBeRemoved||IncludeJumpLists).ToArray();
@@ -107,7 +107,7 @@ public sealed partial class RecentHistoryViewModel:ObservableObject,IDisposable{
   FileOriginals.Clear();
   foreach(var original in load)
   {
-   Guid id=original.Id;bool canRestore=original.State==FileAccessState.Cleaned;
+   Guid id=original.Id;bool canRestore=original.State==FileAccessState.Removed;
    FileOriginals.Add(new(Path.GetFileName(original.Original),original.Original,original.State.ToString(),original.Message,new(()=>RecoverFile(id,false),Error,()=>IsIdle&&canRestore),new(()=>RecoverFile(id,true),Error,()=>IsIdle)));
   }
   Refresh();
