@@ -7,4 +7,8 @@ public sealed record HistoryOriginal(string Name,
                                      string State,
                                      string Message,
                                      AsyncCommand RestoreCommand,
-                                     AsyncCommand? CheckCommand = null);
+                                     AsyncCommand? CheckCommand = null)
+{
+    public Guid Id { get; init; }
+    public DateTime SavedUtc { get; init; }
+}

@@ -84,7 +84,7 @@ public sealed partial class RecentHistoryViewModel:ObservableObject,IDisposable{
   foreach(var record in backups.Entries.Where(r=>RecentHistoryPolicy.IsRule(r.RuleId)))
   {
    RegistryBackupRecord original=record;
-   RegistryOriginals.Add(new(RecentHistoryPolicy.Label(record.RuleId),record.Original.Address.DisplayPath,record.State.ToString(),record.Message,new(()=>RestoreRegistry(original),Error,()=>IsIdle),null));
+   RegistryOriginals.Add(new(RecentHistoryPolicy.Label(record.RuleId),record.Original.Address.DisplayPath,record.State.ToString(),record.Message,new(()=>RestoreRegistry(original),Error,()=>IsIdle),null){Id=record.Id,SavedUtc=record.CreatedUtc});
   }
   RecoveryNotice=backups.Warnings.Count<=0?$"{RegistryOriginals.Count} original(s) preserved for registry recovery.":string.Join(" ",backups.Warnings);
   await LoadFileOriginals(token);Refresh();
@@ -108,7 +108,7 @@ public sealed partial class RecentHistoryViewModel:ObservableObject,IDisposable{
   foreach(var original in load)
   {
    Guid id=original.Id;bool canRestore=original.State==FileAccessState.Removed;
-   FileOriginals.Add(new(Path.GetFileName(original.Original),original.Original,original.State.ToString(),original.Message,new(()=>RecoverFile(id,false),Error,()=>IsIdle&&canRestore),new(()=>RecoverFile(id,true),Error,()=>IsIdle)));
+   FileOriginals.Add(new(Path.GetFileName(original.Original),original.Original,original.State.ToString(),original.Message,new(()=>RecoverFile(id,false),Error,()=>IsIdle&&canRestore),new(()=>RecoverFile(id,true),Error,()=>IsIdle)){Id=id,SavedUtc=original.StartedUtc});
   }
   Refresh();
  }
