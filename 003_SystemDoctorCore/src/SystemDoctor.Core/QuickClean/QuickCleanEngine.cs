@@ -39,14 +39,14 @@ public sealed class QuickCleanEngine
             RequireReady();
             var omitted = exclusions().ToArray();
             bool Stop() => token.IsCancellationRequested ||
-                stages.Any(s => s.State == QuickCleanState.Uncertain);
+                stages.Any(s => s.State == QuickCleanState.RecoveryRequired);
             async Task Run(
                 string name, Func<Task<QuickCleanStage>> action)
             {
                 progress?.Report("Running " + name);
                 try { stages.Add(await action()); }
                 catch (OperationCanceledException) { throw; }
-                catch (Exception e) { stages.Add(new QuickCleanStage(name, QuickCleanState.Failed, 0, 0, e.Message)); }
+                catch (Exception e) { stages.Add(new QuickCleanStage(name, QuickCleanState.Partial, 0, 0, e.Message)); }
             }
             await Run("Registry cleanup", async () =>
             {
@@ -58,14 +58,14 @@ public sealed class QuickCleanEngine
                     "Registry cleanup", QuickCleanState.NotPerformed, 0, 0, access.Message);
                 var scan = await registry.ScanAsync(omitted, false, token);
                 var plan = RegistryPolicy.Plan(scan, scan.Items.Where(i =>
-                    i.State is RegistryCandidateState.Removable or RegistryCandidateState.Superseded)
+                    i.CanRemove)
                     .Select(i => i.UnitId), DateTime.UtcNow);
                 var incomplete = scan.Warnings.Count > 0 ||
                     scan.Coverage.Any(c => c.State is
-                        RegistryCoverageState.Denied or RegistryCoverageState.Failed);
+                        RegistryCoverageState.Unavailable);
                 if (plan.Items.Count == 0) return new QuickCleanStage(
                     "Registry cleanup", incomplete
-                        ? QuickCleanState.Incomplete : QuickCleanState.Succeeded,
+                        ? QuickCleanState.Partial : QuickCleanState.Completed,
                     0, 0, "No eligible registry candidates were found." +
                         (incomplete ? " The registry scan was incomplete." : ""));
                 RequireReady();
@@ -74,15 +74,15 @@ public sealed class QuickCleanEngine
                 var unknown = report.Outcomes.Any(o => o.CompletionUnknown);
                 var success = !incomplete && !report.Cancelled &&
                     report.Outcomes.Count == plan.Items.Count &&
-                    !report.Outcomes.Any(o => o.State > RegistryOutcomeState.Skipped);
+                    !report.Outcomes.Any(o => o.State > RegistryActionState.Skipped);
                 return new QuickCleanStage("Registry cleanup",
-                    unknown ? QuickCleanState.Uncertain :
-                    success ? QuickCleanState.Succeeded : QuickCleanState.Incomplete,
+                    unknown ? QuickCleanState.RecoveryRequired :
+                    success ? QuickCleanState.Completed : QuickCleanState.Partial,
                     report.RemovedCount, 0,
                     unknown ? "A registry operation completed on a thread that did not return a result."
                             : report.RemovedCount + " registry item(s) removed.");
             });
-            if (scope == QuickCleanScope.SafeSweep && !Stop())
+            if (scope == QuickCleanScope.All && !Stop())
                 await Run("Shortcut cleanup", async () =>
                 {
                     if (shortcuts is null)
@@ -93,24 +93,24 @@ public sealed class QuickCleanEngine
                         .Where(i => i.CanRemove).Select(i => i.Path), DateTime.UtcNow);
                     if (plan.Candidates.Count == 0) return new QuickCleanStage(
                         "Shortcut cleanup", scan.Warnings.Count > 0
-                            ? QuickCleanState.Incomplete : QuickCleanState.Succeeded,
+                            ? QuickCleanState.Partial : QuickCleanState.Completed,
                         0, 0, "No eligible shortcut candidates were found.");
                     RequireReady();
                     token.ThrowIfCancellationRequested();
                     var report = await shortcuts.RemoveAsync(plan, omitted, token);
                     var unknown = report.Outcomes.Any(o =>
                         o.CompletionUnknown ||
-                        (o.BackupId is not null && o.State == ShortcutOutcomeState.Removed));
+                        (o.BackupId is null && o.State == ShortcutOutcomeState.Removed));
                     var success = scan.Warnings.Count == 0 && !report.Cancelled &&
                         report.Outcomes.Count == plan.Candidates.Count &&
                         !report.Outcomes.Any(o => o.State > ShortcutOutcomeState.Skipped);
                     return new QuickCleanStage("Shortcut cleanup",
-                        unknown ? QuickCleanState.Uncertain :
-                        success ? QuickCleanState.Succeeded : QuickCleanState.Incomplete,
+                        unknown ? QuickCleanState.RecoveryRequired :
+                        success ? QuickCleanState.Completed : QuickCleanState.Partial,
                         report.RemovedCount, 0, report.RemovedCount + " shortcut(s) removed." +
                             (unknown ? " The operation completed on a thread that did not return a result." : ""));
                 });
-            if (scope == QuickCleanScope.SafeSweep && !Stop())
+            if (scope == QuickCleanScope.All && !Stop())
                 await Run("Cleanup", async () =>
                 {
                     var engine = cleanup();
@@ -118,13 +118,13 @@ public sealed class QuickCleanEngine
                     token.ThrowIfCancellationRequested();
                     var plan = CleanupPlanner.Create(scan, new[]
                     {
-                        "TemporaryFiles",
-                        "UpdateStaging",
-                        "ExpiredCache"
+                        "UserTemp",
+                        "WindowsErrorReporting",
+                        "Browser"
                     }, DateTime.UtcNow);
                     if (plan.Candidates.Count == 0) return new QuickCleanStage(
                         "Cleanup", scan.State == ScanState.Partial
-                            ? QuickCleanState.Incomplete : QuickCleanState.Succeeded,
+                            ? QuickCleanState.Partial : QuickCleanState.Completed,
                         0, 0, "No eligible cleanup candidates were found.");
                     RequireReady();
                     var report = await engine.ExecuteAsync(plan, omitted, progress: null, token);
@@ -135,8 +135,8 @@ public sealed class QuickCleanEngine
                             o.State is RemovalState.Failed or RemovalState.Blocked
                                 or RemovalState.NotPerformed);
                     return new QuickCleanStage("Cleanup",
-                        report.PersistenceError is not null ? QuickCleanState.Uncertain :
-                        success ? QuickCleanState.Succeeded : QuickCleanState.Incomplete,
+                        report.PersistenceError is not null ? QuickCleanState.RecoveryRequired :
+                        success ? QuickCleanState.Completed : QuickCleanState.Partial,
                         report.DeletedCount, report.DeletedBytes,
                         report.DeletedCount + " item(s) removed." +
                             (report.PersistenceError is null ? "" :

@@ -8,12 +8,15 @@ using SystemDoctor.Core.Cleanup;
 using SystemDoctor.Core.FileTools;
 using SystemDoctor.Core.Inventory;
 using SystemDoctor.Core.Maintenance;
+using SystemDoctor.Core.QuickClean;
+using SystemDoctor.Core.RegistryMaintenance;
 using SystemDoctor.Core.Services;
 using SystemDoctor.Core.Storage;
 using SystemDoctor.Core.Tuneup;
 using SystemDoctor.Windows.Cleanup;
 using SystemDoctor.Windows.FileTools;
 using SystemDoctor.Windows.Maintenance;
+using SystemDoctor.Windows.RegistryMaintenance;
 using SystemDoctor.Windows.Services;
 using SystemDoctor.Windows.Shortcuts;
 
@@ -59,15 +62,22 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             new RecoveryHubViewModel(RefreshHistoryAsync, BuildHistory, () => !jobs.Any(j => j.Busy()), () => Cancel(History)), p => p.IsBusy, p => p.CancelCommand);
         // The job pages join here, one line each: Name = Own(new(key, label, glyph, section), new ...ViewModel(..., Exclusions), p => p.IsBusy, p => p.CancelCommand);
         var cleanupStore = new LocalDataStore(Path.Combine(dataDirectory, "Cleanup"));
+        Func<CleanupEngine> cleanupEngine = () => new CleanupEngine(KnownCleanupLocations.Discover(), new NativeFileAccess(), new RunningProcessInspector(), cleanupStore);
+        var shortcutService = new ShortcutMaintenance(dataDirectory);
+        var registryService = new RegistryMaintenanceService(new CurrentUserRegistryBackend(), new RegistryBackupRepository(new RegistryBackupStorage(Path.Combine(dataDirectory, "Registry"))), null, true);
+        // Quick clean runs the Registry, Shortcuts and Cleanup pages' own services; afterwards the Overview and History read again.
+        QuickClean = Own(new("quickclean", "Quick clean", "\uE945", "Clean"), new QuickCleanViewModel(new QuickCleanEngine(cleanupEngine, registryService, shortcutService, Exclusions, Ready), Ready), p => p.IsBusy, p => p.CancelCommand);
+        QuickClean.Completed = _ => { RefreshOverviewCommand.Execute(null); History.RefreshCommand.Execute(null); };
         Cleanup = Own(new("cleanup", "Cleanup", "\uE74D", "Clean"), new CleanupViewModel(KnownCleanupLocations.Categories,
-            () => new CleanupEngine(KnownCleanupLocations.Discover(), new NativeFileAccess(), new RunningProcessInspector(), cleanupStore), Exclusions, Ready), p => p.IsBusy, p => p.CancelCommand);
-        Shortcuts = Own(new("shortcuts", "Shortcuts", "\uE71B", "Clean"), new ShortcutViewModel(new ShortcutMaintenance(dataDirectory), Exclusions, Ready), p => p.IsBusy, p => p.CancelCommand);
+            cleanupEngine, Exclusions, Ready), p => p.IsBusy, p => p.CancelCommand);
+        Shortcuts = Own(new("shortcuts", "Shortcuts", "\uE71B", "Clean"), new ShortcutViewModel(shortcutService, Exclusions, Ready), p => p.IsBusy, p => p.CancelCommand);
         Services = Own(new("services", "Services", "\uE912", "Tools"), NewServices(Ready), p => p.IsBusy, p => p.CancelCommand);
         FileTools = Own(new("filetools", "File tools", "\uE8B7", "Tools"), NewFileTools(dataDirectory, Exclusions, Ready), p => p.IsBusy, p => p.CancelCommand);
         StorageDoctor = Own(new("storage", "Storage doctor", "\uEDA2", "Doctors"), new StorageDoctorViewModel(), p => p.IsBusy, p => p.CancelCommand);
         WifiDoctor = Own(new("wifi", "Wi-Fi doctor", "\uE701", "Doctors"), new WifiDoctorViewModel(), p => p.IsBusy, p => p.CancelCommand);
         HealthDoctor = Own(new("health", "Health doctor", "\uE95E", "Doctors"), new HealthDoctorViewModel(), p => p.IsBusy, p => p.CancelCommand);
-        Registry = Own(new("registry", "Registry", "\uE943", "Clean"), new RegistryViewModel(dataDirectory, Exclusions), p => p.IsBusy, p => p.CancelCommand);
+        PerformanceDoctor = Own(new("performance", "Performance doctor", "\uE9D9", "Doctors"), new PerformanceDoctorViewModel { OpenTool = tool => CurrentItem = items.First(i => i.Key == (tool == "ProcessorTime" ? "tuneup" : "storage")) }, p => p.IsBusy, p => p.CancelCommand);
+        Registry = Own(new("registry", "Registry", "\uE943", "Clean"), new RegistryViewModel(registryService, Exclusions), p => p.IsBusy, p => p.CancelCommand);
         Maintenance = Own(new("maintenance", "Maintenance", "\uE90F", "Clean"), new MaintenanceViewModel(new MaintenanceService(MaintenanceScope.UserCaches, KnownCleanupLocations.Maintenance(MaintenanceScope.UserCaches),
             new NativeFileAccess(), new RunningProcessInspector(), new MaintenanceHistory(new MaintenanceStorage(Path.Combine(dataDirectory, "Maintenance", "User"), false), Environment.UserName), new ExplorerShellController(),
             () => new MaintenanceAccess(true, true, MaintenanceText.Describe(MaintenanceAccessReason.ReadyToScan))), Ready, Exclusions, () => DesktopShellService.RunAsAdministrator("maintenance"),
@@ -79,6 +89,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     }
 
     public RecoveryHubViewModel History { get; }
+    public QuickCleanViewModel QuickClean { get; }
     public CleanupViewModel Cleanup { get; }
     public ShortcutViewModel Shortcuts { get; }
     public ServicesViewModel Services { get; }
@@ -86,6 +97,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     public StorageDoctorViewModel StorageDoctor { get; }
     public WifiDoctorViewModel WifiDoctor { get; }
     public HealthDoctorViewModel HealthDoctor { get; }
+    public PerformanceDoctorViewModel PerformanceDoctor { get; }
     public RegistryViewModel Registry { get; }
     public MaintenanceViewModel Maintenance { get; }
     public StartupManagerViewModel Startup { get; }
@@ -271,7 +283,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { SettingsStatus = "Settings could not be saved: " + e.Message; return; }
         if (settingsReady) return;
         settingsReady = true;
-        Cleanup.RefreshReadiness(); Shortcuts.RefreshReadiness(); Services.RefreshReadiness(); FileTools.RefreshReadiness(); Maintenance.RefreshReadiness();
+        Cleanup.RefreshReadiness(); Shortcuts.RefreshReadiness(); Services.RefreshReadiness(); FileTools.RefreshReadiness(); Maintenance.RefreshReadiness(); QuickClean.Refresh();
     }
 
     public void CancelOperations()

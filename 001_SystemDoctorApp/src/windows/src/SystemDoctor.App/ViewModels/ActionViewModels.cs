@@ -100,7 +100,7 @@ public sealed class QuickCleanViewModel : ObservableObject, IDisposable
     {
         this.engine = engine;
         this.ready = ready;
-        CleanCommand = new AsyncCommand(() => RunAsync(QuickCleanScope.Standard), Error, () => !IsBusy && ready());
+        CleanCommand = new AsyncCommand(() => RunAsync(QuickCleanScope.All), Error, () => !IsBusy && ready());
         RegistryCommand = new AsyncCommand(() => RunAsync(QuickCleanScope.Registry), Error, () => !IsBusy && ready());
         CancelCommand = new RelayCommand(_ => cancellation?.Cancel(), _ => IsBusy);
     }
