@@ -1,29 +1,12 @@
-using SystemDoctor.Core.RegistryMaintenance;
-
 namespace SystemDoctor.Windows.RegistryMaintenance;
 
 /// <summary>
 /// All Users COM class registrations (Classes\CLSID) with only direct servers, through ContextMenuBackend's COM kind. A restore is
 /// checked again against the other hive and view and against the exclusions of the moment.
 /// </summary>
-public sealed class ComComponentsBackend : IRegistryBackend, IRegistryTreeBackend
+public sealed class ComComponentsBackend : ContextMenuKindBackend
 {
-    private readonly ContextMenuBackend inner;
+    public ComComponentsBackend(bool administratorManager, Func<IReadOnlyList<string>> exclusions) : base(administratorManager, exclusions) => inner.SetComKind();
 
-    public ComComponentsBackend(bool administratorManager, Func<IReadOnlyList<string>> exclusions)
-    {
-        inner = new ContextMenuBackend(administratorManager) { RestoreExclusions = exclusions };
-        inner.SetComKind();
-    }
-
-    public string ProfileId => inner.ProfileId;
-    public RegistryAccess CheckAccess() => inner.CheckAccess();
-    public Task<RegistryScan> ScanAsync(IReadOnlyList<string> exclusions, CancellationToken token = default) => inner.ScanAsync(exclusions, token);
-    public Task<RegistryScan> ScanAsync(IReadOnlyList<string> exclusions, bool includePrivacy, IProgress<RegistryCoverage>? progress, CancellationToken token = default) =>
-        inner.ScanAsync(exclusions, includePrivacy, progress!, token);
-    public RegistryCandidate Inspect(RegistryValueSnapshot value, IReadOnlyList<string> exclusions) => inner.Inspect(value, exclusions);
-    public IRegistryValueSession Open(RegistryAddress address, bool writable) => inner.Open(address, writable);
-    public RegistryCandidate InspectTree(RegistryTreeSnapshot expected, IReadOnlyList<string> exclusions) => inner.InspectTree(expected, exclusions);
-    public IRegistryTreeSession OpenTree(RegistryTreeSnapshot expected, bool writable) => inner.OpenTree(expected, writable);
-    public void ValidateRestore(RegistryTreeSnapshot expected) => inner.ValidateComRestore(expected);
+    public override void ValidateRestore(Core.RegistryMaintenance.RegistryTreeSnapshot expected) => inner.ValidateComRestore(expected);
 }
