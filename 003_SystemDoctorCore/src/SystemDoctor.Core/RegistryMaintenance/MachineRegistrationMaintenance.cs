@@ -40,7 +40,7 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
             var items = result.Items.Select(i => i.Freeze()).ToArray();
             lock (issued)
             {
-                foreach (RegistryCandidate item in items.Where(i => i.CanRemove && i.MachineRegistration is null))
+                foreach (RegistryCandidate item in items.Where(i => i.CanRemove && i.MachineRegistration is not null))
                 {
                     issued[item.UnitId] = RegistryHash.Of(new { Stamp = result.FinishedUtc, Profile = backend.ProfileId, item });
                 }
@@ -49,7 +49,7 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
         }, token);
     }
     public Task<RegistryBackupRead> ReadBackupsAsync(CancellationToken token = default)
-        => Task.Run(() => { RegistryBackupRead read = repository.Read(UtcNow, MachineRegistrationMaintenance.ArchiveMessage); return read.Records.Count <= RegistryPolicy.MaximumMachineRecords ? read : throw new IOException(RegistryMessages.BackupUnavailable); }, token);
+        => Task.Run(() => repository.Read(token), token);
 
     private void Request(DateTime stamp, string profile)
     {
@@ -57,7 +57,7 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
         if (profile != backend.ProfileId) throw new IOException(RegistryMessages.OperationProfileChanged);
         RegistryAccess access = Access(); if (!access.CanWrite) throw new IOException(access.Message);
     }
-    private void Original(MachineRegistrationRecord r) { if (r.Profile != backend.ProfileId || (r.Machine == Environment.MachineName && r.Original.Synthetic != backend.FixtureMode)) throw new IOException(RegistryMessages.BackupUnrelated); MachineRegistrationPolicy.ValidateSnapshot(r.Original, false); }
+    private void Original(MachineRegistrationRecord r) { if (r.Profile != backend.ProfileId || r.Machine != Environment.MachineName || r.Original.Synthetic != backend.FixtureMode) throw new IOException(RegistryMessages.BackupUnrelated); MachineRegistrationPolicy.ValidateSnapshot(r.Original, false); }
     private void Issued(RegistryCandidate item, DateTime stamp, string profile)
     {
         lock (issued)
@@ -78,61 +78,37 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
             {
                 Request(plan.CreatedUtc, profile);
                 foreach (RegistryCandidate item in plan.Items) Issued(item, plan.CreatedUtc, profile);
-                var backups = new Dictionary<string, MachineRegistrationRecord?>(StringComparer.OrdinalIgnoreCase);
-                if (!plan.Items.Any(i => i.CategoryId == "history" || i.CategoryId == "dump"))
-                    foreach (MachineRegistrationRecord? r in repository.Read(UtcNow, MachineRegistrationMaintenance.ArchiveMessage).Records) if (r.Status == RegistryBackupState.Backup) foreach (RegistryAddress a in r.Addresses.Where(a => !a.Synthetic)) if (!GeneratedPanel.HasOrdered(plan.Items, a)) backups[(backend.FixtureMode ? "FX-" : "REG-") + RegistryHash.Of(new { r.Profile, a.View, a.Root, a.Key, a.Name })] = r;
                 var outcomes = new RegistryOutcome[plan.Items.Count];
-                var performed = new List<int>();
                 for (int i = 0; i < plan.Items.Count; i++)
                 {
-                    RegistryCandidate item = plan.Items[i]; MachineRegistrationRecord? original = null; bool restart = false;
+                    RegistryCandidate item = plan.Items[i]; MachineRegistrationRecord? original = null; IMachineRegistrationSession? session = null;
                     try
                     {
                         if (item.CanRemove)
                         {
                             Request(plan.CreatedUtc, profile);
-                            var shared = plan.Items.Where(j => j != item).Select(j => (j.Address, RegistrySnapshot.Matches(j.Original, item.Original))).ToArray();
-                            restart = item.Recovery == RegistryRecovery.FullRestart;
-                            var key = (backend.FixtureMode ? "FX-" : "REG-") + RegistryHash.Of(new { item.Address.View, item.Address.Root, item.Address.Key, item.Address.Name });
-                            if (!backups.TryGetValue(key, out original))
-                            {
-                                original = repository.Create(plan.CreatedUtc, backend.ProfileId, MachineRegistrationPolicy.Record(RegistryBackupState.Pending, item.Address, item.Original, item.Action, restart, item.CategoryId, shared, item.ApplicationIdentity, item.MachineRegistration?.Freeze()), item.Original.Synthetic, MachineRegistrationMaintenance.ArchiveMessage);
-                                if (!restart) backups[key] = original;
-                            }
-                            else if (!item.Original.Synthetic) { original = repository.Update(original!, RegistryBackupState.Backup, message: MachineRegistrationMaintenance.ArchiveMessage); backups[key] = original; }
+                            MachineRegistrationSnapshot snapshot = item.MachineRegistration ?? throw new IOException(RegistryMessages.PlanStale);
+                            if (!RegistryRules.Eligible(backend.Inspect(snapshot, e))) throw new IOException(RegistryMessages.PlanStale);
+                            original = repository.Create(profile, snapshot);
                             Original(original!);
                         }
                         Request(plan.CreatedUtc, profile);
-                        if (restart) { Issued(item, plan.CreatedUtc, profile); if (backend.RemoveAfterRestart(item, e) == RegistryActionState.Removed) { Complete(original, item.Address, RegistryActionState.Removed, RegistryMessages.RemovedAfterRestart); outcomes[i] = new RegistryOutcome(item.Address, original?.Id, RegistryActionState.Removed, RegistryMessages.RemovedAfterRestart); continue; } }
                         bool removed = false;
-                        try { Issued(item, plan.CreatedUtc, profile); _ = backend.Remove(item, e); removed = true; }
-                        finally { if (removed && original is not null) Complete(original, item.Address, RegistryActionState.Removed, RegistryMessages.MarkedRemoved); }
-                        outcomes[i] = new RegistryOutcome(item.Address, original?.Id, RegistryActionState.Removed, MachineRegistrationMaintenance.RemovalMessage(restart));
+                        try { Issued(item, plan.CreatedUtc, profile); using IMachineRegistrationSession current = session = backend.Open(item.Original.Address, true); current.Remove(original?.Original ?? throw new IOException(RegistryMessages.PlanStale), e, token, () => Request(plan.CreatedUtc, profile)); removed = true; }
+                        finally { if (removed && original is not null) Complete(original, item.Original.Address, RegistryActionState.Removed, RegistryMessages.MarkedRemoved); }
+                        outcomes[i] = new RegistryOutcome(item.Original.Address, original?.Id, RegistryActionState.Removed, RegistryMessages.MarkedRemoved);
                     }
                     catch (Exception ex) when (RegistryErrors.Expected(ex))
                     {
-                        bool change = backend.RollbackMayHaveChanged(ex); string profileMessage = ""; bool recorded = original is null;
+                        bool change = session?.CommitAttempted == true; string profileMessage = ""; bool recorded = original is null;
                         if (original is not null) try { if (original.Profile != backend.ProfileId) throw new IOException(RegistryMessages.RecordProfilePrefix); } catch (Exception extra) when (RegistryErrors.Expected(extra)) { profileMessage = RegistryMessages.TechnicalDetailPrefix + extra.Message; }
                         string extraNote = change ? RegistryMessages.RollbackVerificationNeeded : (OperatingSystem.IsWindows() ? RegistryMessages.NoChangeAfterFailure : RegistryMessages.FixtureNoChange);
                         string message = ex.Message + "\n\n" + extraNote + profileMessage; bool attempted = false;
-                        if (original is not null && (change || !item.CanRemove)) { Complete(original, item.Address, change ? RegistryActionState.RecoveryRequired : RegistryActionState.Failed, message); attempted = true; recorded = true; }
-                        if (change) performed.Add(i); outcomes[i] = new RegistryOutcome(item.Address, original?.Id, change ? RegistryActionState.RecoveryRequired : RegistryActionState.Failed, message, attempted && !recorded);
+                        if (original is not null) { Complete(original, item.Original.Address, change ? RegistryActionState.RecoveryRequired : RegistryActionState.Failed, message); attempted = true; recorded = true; }
+                        outcomes[i] = new RegistryOutcome(item.Original.Address, original?.Id, change ? RegistryActionState.RecoveryRequired : RegistryActionState.Failed, message, attempted && !recorded);
                     }
                 }
-                int restartRollback = backend.ForceAllRestarts();
-                for (int i = plan.Items.Count - 1; i >= 0; i--)
-                {
-                    RegistryCandidate item = plan.Items[i];
-                    RegistryOutcome outcome = outcomes[i];
-                    if (!performed.Contains(i))
-                    {
-                        outcomes[i] = new RegistryOutcome(item.Address, outcome.BackupId, RegistryActionState.Failed, outcome.Message + RegistryMessages.OtherChangesStopped, outcome.BackupFailed);
-                        continue;
-                    }
-                    try { Issued(item, plan.CreatedUtc, profile); backend.RollbackAfterFailure(item, e); outcomes[i] = new RegistryOutcome(item.Address, outcome.BackupId, RegistryActionState.Failed, outcome.Message + (restartRollback == 0 ? RegistryMessages.ChangesUndone : RegistryMessages.ChangesUndoneRestartNeeded), outcome.BackupFailed); }
-                    catch (Exception ex) when (RegistryErrors.Expected(ex)) { outcomes[i] = new RegistryOutcome(item.Address, outcome.BackupId, RegistryActionState.RecoveryRequired, outcome.Message + RegistryMessages.RecoveryNoticePrefix + ex.Message, outcome.BackupFailed); }
-                }
-                return new RegistryOperationReport(outcomes, restartRollback);
+                return new RegistryOperationReport(outcomes, false);
             }, CancellationToken.None).ConfigureAwait(false);
         }
         finally { mutation.Release(); }
@@ -148,32 +124,29 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
             return await Task.Run(() =>
             {
                 Request(plan.CreatedUtc, profile);
-                var outcomes = new RegistryOutcome[plan.Items.Count]; bool restart = false; var backed = new bool[plan.Items.Count]; bool restore = false;
+                var outcomes = new RegistryOutcome[plan.Items.Count]; var backed = new bool[plan.Items.Count];
                 HashSet<Guid> restored = [];
                 for (int i = 0; i < plan.Items.Count; i++)
                 {
                     RegistryRestoreRequest item = plan.Items[i]; MachineRegistrationRecord? original = null;
                     try
                     {
-                        original = repository.Read(plan.CreatedUtc, MachineRegistrationMaintenance.ArchiveMessage).Records.SingleOrDefault(r => r.Id == item.Id);
+                        original = repository.Read(item.Id);
                         Original(original!);
-                        if (original!.Status == RegistryBackupState.Restored) { restored.Add(original.Id); outcomes[i] = new RegistryOutcome(item.Original.Freeze().Address, original.Id, RegistryActionState.Failed, RegistryMessages.MachineAlreadyRestored); continue; }
-                        if (!RegistrySnapshot.Same(original.Original.ToSnapshot(DateTime.MinValue), item.Original.Freeze())) throw new IOException(RegistryMessages.RestoreInfoMismatch);
+                        if (original!.State == RegistryBackupState.Restored) { restored.Add(original.Id); outcomes[i] = new RegistryOutcome(item.Original.Freeze().Address, original.Id, RegistryActionState.Failed, RegistryMessages.MachineAlreadyRestored); continue; }
+                        if (original.Checksum != item.Checksum || original.Original.Fingerprint != item.MachineRegistration?.Fingerprint) throw new IOException(RegistryMessages.RestoreInfoMismatch);
                         Request(plan.CreatedUtc, profile);
-                        restart |= original.ForcedRestartRequired || item.ForcedRestartRequired; restore = true;
+                        backend.ValidateRestore(original.Original);
                         bool recovered = false;
                         try
                         {
-                            var address = new RegistryAddress(item.Original.Scope, item.Original.Root, item.Original.Key, item.Original.Name, MachineRegistrationPolicy.ValueKind(original.Original.OriginalKind, item.Original.Kind), item.Original.View, item.Original.Container, item.Original.Container);
-                            _ = backend.ReadValue(address);
-                            var type = item.MachineRegistration?.Freeze() ?? original.Original.ToSnapshot(DateTime.MinValue);
-                            _ = backend.AddApplication(original.ApplicationIdentity!, type, item.MachineRegistration?.Freeze(), original.Id, original.ForcedRestartRequired || item.ForcedRestartRequired);
-                            _ = backend.Restore(new RegistrySnapshot(address, item.Original.Scope, item.Original.Kind, item.Original.Data, item.Original.SizeInBytes, item.Original.IsProtected, item.Original.ProtectionUnderstood), original, profile, plan.ExpectedProfileId);
+                            using IMachineRegistrationSession session = backend.Open(original.Original.Value.Address, true);
+                            session.Restore(original.Original, token, () => Request(plan.CreatedUtc, profile));
                             recovered = true;
                         }
                         finally { if (recovered) Complete(original, item.Original.Freeze().Address, RegistryActionState.Restored, RegistryMessages.MachineRestored); }
                         backed[i] = true;
-                        outcomes[i] = new RegistryOutcome(item.Original.Freeze().Address, item.Id, RegistryActionState.Restored, original.ForcedRestartRequired || item.ForcedRestartRequired ? RegistryMessages.MachineRestoredWithRestart : RegistryMessages.MachineRestored);
+                        outcomes[i] = new RegistryOutcome(item.Original.Freeze().Address, item.Id, RegistryActionState.Restored, RegistryMessages.MachineRestored);
                     }
                     catch (Exception ex) when (RegistryErrors.Expected(ex))
                     {
@@ -182,8 +155,7 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
                         outcomes[i] = new RegistryOutcome(item.Original.Freeze().Address, original?.Id ?? item.Id, RegistryActionState.Failed, ex.Message + RegistryMessages.RestorationFailedSuffix, !attempt);
                     }
                 }
-                int restarts = restore ? backend.ForceAllRestarts() : 0;
-                return new RegistryOperationReport(outcomes, restart ? restarts : 0);
+                return new RegistryOperationReport(outcomes, false);
             }, CancellationToken.None).ConfigureAwait(false);
         }
         finally { mutation.Release(); }
@@ -197,20 +169,20 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
             return await Task.Run(() =>
             {
                 Request(UtcNow, profile);
-                var records = repository.Read(DateTime.UtcNow, MachineRegistrationMaintenance.ArchiveMessage).Records.Where(r => ids.Contains(r.Id)).ToDictionary(r => r.Id);
+                var records = repository.Read(token).Entries.Where(r => ids.Contains(r.Id)).ToDictionary(r => r.Id);
                 var outcomes = ids.Distinct().Select(id =>
                 {
-                    if (!records.TryGetValue(id, out var r)) return new RegistryOutcome(new RegistryAddress(RegistryScopes.CurrentUser, "", "", "", RegistryValueKind.Unknown, RegistryViewKind.Default), id, RegistryActionState.Failed, RegistryMessages.BackupUnknown);
-                    var state = r.Status switch
+                    if (!records.TryGetValue(id, out var r)) return new RegistryOutcome(new RegistryAddress(RegistryHiveScope.LocalMachine, RegistryBitness.Registry64, "", ""), id, RegistryActionState.Failed, RegistryMessages.BackupUnknown);
+                    var state = r.State switch
                     {
                         RegistryBackupState.Removed => RegistryActionState.Removed,
                         RegistryBackupState.Restored => RegistryActionState.Restored,
                         RegistryBackupState.RecoveryRequired => RegistryActionState.RecoveryRequired,
                         _ => RegistryActionState.Failed
                     };
-                    return new RegistryOutcome(r.Original.ToSnapshot(DateTime.MinValue).Address, r.Id, state, r.Message, false);
+                    return new RegistryOutcome(r.Original.Address, r.Id, state, r.Message, false);
                 }).ToArray();
-                return new RegistryOperationReport(outcomes, 0);
+                return new RegistryOperationReport(outcomes, false);
             }, CancellationToken.None).ConfigureAwait(false);
         }
         finally { mutation.Release(); }

@@ -32,6 +32,22 @@ public sealed class MachineRegistrationRepository
         return readBack;
     }
 
+    /// <summary>Every listed record that verifies, as backup rows; the others become warnings.</summary>
+    public RegistryBackupRead Read(CancellationToken token)
+    {
+        var listing = _storage.List(token);
+        var warnings = listing.Warnings.ToList();
+        if (listing.Truncated) warnings.Add("Only the newest registration backups are listed.");
+        var entries = new List<RegistryBackupRecord>();
+        foreach (var id in listing.Ids)
+        {
+            token.ThrowIfCancellationRequested();
+            try { entries.Add(Read(id).Project()); }
+            catch (Exception exception) when (RegistryErrors.Expected(exception)) { warnings.Add($"Registration backup {id} was skipped: {exception.Message}"); }
+        }
+        return new RegistryBackupRead([.. entries.OrderByDescending(r => r.CreatedUtc)], warnings);
+    }
+
     public MachineRegistrationRecord Read(Guid id)
     {
         using var opened = OpenVerified(id);

@@ -16,4 +16,15 @@ public static class RegistryMessages
     public const string PlanStale = "The scan result is missing or replaced; scan again.";
     public const string RecordProfileSwitch = "The backup record belongs to another registry account.";
     public const string RecordIssueSuffix = " The registry change was made, but its backup record could not be updated: ";
+    public const string MarkedRemoved = "Removed. A backup was kept.";
+    public const string RecordProfilePrefix = "The backup record was made under another registry account.";
+    public const string TechnicalDetailPrefix = " Technical detail: ";
+    public const string RollbackVerificationNeeded = "The change may have been made; check this entry before trying again.";
+    public const string NoChangeAfterFailure = "The registry was not changed.";
+    public const string FixtureNoChange = "The test registry was not changed.";
+    public const string MachineAlreadyRestored = "This backup was already restored.";
+    public const string RestoreInfoMismatch = "The backup changed since the restore was approved.";
+    public const string MachineRestored = "Restored from the backup.";
+    public const string RestorationFailedSuffix = " The entry was not restored.";
+    public const string BackupUnknown = "No backup with this id was found.";
 }

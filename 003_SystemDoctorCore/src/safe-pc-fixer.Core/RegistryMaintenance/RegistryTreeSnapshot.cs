@@ -69,7 +69,7 @@ public sealed record InstallerOwnershipProof(string Kind, int Version, Installer
 
 public static class SharedDllsPolicy
 {
-    public const string RuleId = "machine-shared-dll-scalar.v1";
+    public const string RuleId = MachineRegistrationPolicy.SharedDllsRule;
     public static string Binding(MachineRegistrationSnapshot s) => RegistryHash.Of(new { s.Value, s.ClassName, s.Security, WindowsRoot = s.WindowsRoot, s.Synthetic, s.IfeoDebuggerOnly });
     public static bool Qualified(MachineRegistrationSnapshot s)
     {
