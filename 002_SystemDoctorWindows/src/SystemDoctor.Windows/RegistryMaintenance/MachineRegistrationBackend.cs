@@ -46,9 +46,9 @@ public sealed class MachineRegistrationBackend(IInstallerOwnershipProvider owner
             (MachineRegistrationPolicy.SharedDllsKey, RegistryPolicy.CategorySharedDll, "Shared DLL counts", (key, address) => Values(key, address).Select(v =>
             {
                 var snapshot = Snapshot(key, v, root);
-                // The installer inventory is read once per scan.
+                // The installer inventory is read once per scan; a name that is no local path is shown by Inspect as not checkable.
                 try { snapshot = snapshot with { InstallerOwnership = ownership.Observe(MachineRegistrationPolicy.Canonical(v.Address.ValueName), SharedDllsPolicy.Binding(snapshot), fresh, token) }; fresh = false; }
-                catch (Exception error) when (RegistryErrors.Expected(error)) { warnings.Add(error.Message); }
+                catch (IOException) { }
                 return Inspect(snapshot, exclusions);
             })),
             (MachineRegistrationPolicy.IfeoKey, RegistryPolicy.CategoryIfeo, "Image debuggers", (key, address) => Subkeys(key, address, "Debugger", root, token).Select(s => Inspect(s, exclusions))),
