@@ -83,6 +83,9 @@ public partial class MainWindow : Window
     // Firewall changes need administrator rights: the app starts again elevated, straight into the firewall window.
     private void FirewallClick(object sender, RoutedEventArgs e) => Services.DesktopShellService.RunAsAdministrator("firewall");
     private void HelpFilesClick(object sender, RoutedEventArgs e) => Services.DesktopShellService.RunAsAdministrator("helpfiles");
+    private void ContextMenuClick(object sender, RoutedEventArgs e) => Services.DesktopShellService.RunAsAdministrator("contextmenu");
+    private void ComClick(object sender, RoutedEventArgs e) => Services.DesktopShellService.RunAsAdministrator("com");
+    private void UninstallerClick(object sender, RoutedEventArgs e) => Services.DesktopShellService.RunAsAdministrator("uninstaller");
 
     internal void OpenAbout()
     {

@@ -77,6 +77,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         WifiDoctor = Own(new("wifi", "Wi-Fi doctor", "\uE701", "Doctors"), new WifiDoctorViewModel(), p => p.IsBusy, p => p.CancelCommand);
         HealthDoctor = Own(new("health", "Health doctor", "\uE95E", "Doctors"), new HealthDoctorViewModel(), p => p.IsBusy, p => p.CancelCommand);
         PerformanceDoctor = Own(new("performance", "Performance doctor", "\uE9D9", "Doctors"), new PerformanceDoctorViewModel { OpenTool = tool => CurrentItem = items.First(i => i.Key == (tool == "ProcessorTime" ? "tuneup" : "storage")) }, p => p.IsBusy, p => p.CancelCommand);
+        RecentHistory = Own(new("recent", "Recent history", "\uE823", "Clean"), new RecentHistoryViewModel(dataDirectory, Ready, Exclusions), p => p.IsBusy, p => p.StopCommand);
         Registry = Own(new("registry", "Registry", "\uE943", "Clean"), new RegistryViewModel(registryService, Exclusions), p => p.IsBusy, p => p.CancelCommand);
         Maintenance = Own(new("maintenance", "Maintenance", "\uE90F", "Clean"), new MaintenanceViewModel(new MaintenanceService(MaintenanceScope.UserCaches, KnownCleanupLocations.Maintenance(MaintenanceScope.UserCaches),
             new NativeFileAccess(), new RunningProcessInspector(), new MaintenanceHistory(new MaintenanceStorage(Path.Combine(dataDirectory, "Maintenance", "User"), false), Environment.UserName), new ExplorerShellController(),
@@ -98,6 +99,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     public WifiDoctorViewModel WifiDoctor { get; }
     public HealthDoctorViewModel HealthDoctor { get; }
     public PerformanceDoctorViewModel PerformanceDoctor { get; }
+    public RecentHistoryViewModel RecentHistory { get; }
     public RegistryViewModel Registry { get; }
     public MaintenanceViewModel Maintenance { get; }
     public StartupManagerViewModel Startup { get; }
@@ -211,6 +213,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         await Reload("Shortcuts", Shortcuts.RefreshBackupsAsync, () => Shortcuts.BackupReadHasWarnings ? Shortcuts.BackupNotice : "");
         await Reload("File tools", FileTools.RefreshAsync, () => FileTools.HistoryNotice);
         await Reload("Registry", Registry.RefreshBackupsAsync, () => Registry.BackupNotice == $"{Registry.Backups.Count} registry backups." ? "" : Registry.BackupNotice);
+        await Reload("Recent history", RecentHistory.RefreshOriginalsAsync, () => RecentHistory.FileHistoryNotice);
         await Reload("Startup", Startup.RefreshAsync, () => "");
         await Reload("Tune-up", Tuneup.RefreshOriginalsAsync, () => Tuneup.OriginalReadHasWarnings ? Tuneup.HistoryNotice : "");
         return warnings;
@@ -230,6 +233,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             await Registry.RestoreSelectedAsync();
             return Registry.Status;
         })),
+        .. RecentHistory.RegistryOriginals.Concat(RecentHistory.FileOriginals).Select(o => new RecoveryHubItem("recent:" + o.Id, "Recent history", o.Name, o.Location, o.State, o.SavedUtc, "Restore",
+            o.RestoreCommand.CanExecute(null), async () => { await RecentHistory.RestoreOriginalAsync(o.Id); return RecentHistory.Status; })),
         .. Startup.Originals.Select(o => new RecoveryHubItem("startup:" + o.Id, "Other", o.Name, o.Command, o.State, o.SavedUtc, "Restore", true,
             async () => { await Startup.RestoreAsync(o.Id); return Startup.Status; })),
         .. Startup.FileOriginals.Select(o => new RecoveryHubItem("startup-file:" + o.Id, "Quarantine", o.Name, o.Original, o.State, o.SavedUtc, "Restore", o.RestoreCommand.CanExecute(null),
