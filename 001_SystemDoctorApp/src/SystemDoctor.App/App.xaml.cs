@@ -43,6 +43,8 @@ public partial class App : Application
                 ComComponentsRuntime.Operator),
             "uninstaller" => new Views.UninstallerAdminWindow(new RegistryViewModel(UninstallerRuntime.Create(() => settings.Exclusions ?? []), () => settings.Exclusions ?? []),
                 UninstallerRuntime.Operator),
+            "machineregistration" => new Views.MachineRegistrationAdminWindow(new RegistryViewModel(MachineRegistrationRuntime.Create(Path.Combine(data, "MachineRegistration"), ready),
+                () => settings.Exclusions ?? []) { IsMachineManager = true }, MachineRegistrationRuntime.Operator),
             _ => new MainWindow(new MainViewModel(data, settings, settingsPath,
                 new Windows.Inventory.SystemInventoryCollector(new Windows.Services.WindowsServiceBackend(), new Windows.Shortcuts.ShortcutMaintenance(data),
                     new Windows.StartupManagement.WindowsStartupBackend(false, ready),

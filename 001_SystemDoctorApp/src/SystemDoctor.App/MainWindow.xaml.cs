@@ -86,6 +86,7 @@ public partial class MainWindow : Window
     private void ContextMenuClick(object sender, RoutedEventArgs e) => Services.DesktopShellService.RunAsAdministrator("contextmenu");
     private void ComClick(object sender, RoutedEventArgs e) => Services.DesktopShellService.RunAsAdministrator("com");
     private void UninstallerClick(object sender, RoutedEventArgs e) => Services.DesktopShellService.RunAsAdministrator("uninstaller");
+    private void MachineRegistrationClick(object sender, RoutedEventArgs e) => Services.DesktopShellService.RunAsAdministrator("machineregistration");
 
     internal void OpenAbout()
     {
