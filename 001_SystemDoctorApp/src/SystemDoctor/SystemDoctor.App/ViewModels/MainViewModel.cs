@@ -288,7 +288,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { SettingsStatus = "Settings could not be saved: " + e.Message; return; }
         if (settingsReady) return;
         settingsReady = true;
-        Cleanup.RefreshReadiness(); Shortcuts.RefreshReadiness(); Services.RefreshReadiness(); FileTools.RefreshReadiness(); Maintenance.RefreshReadiness(); QuickClean.Refresh();
+        Cleanup.RefreshReadiness(); Shortcuts.RefreshReadiness(); Services.RefreshReadiness(); FileTools.RefreshReadiness(); Maintenance.RefreshReadiness(); Tuneup.RefreshReadiness(); QuickClean.Refresh();
     }
 
     public void CancelOperations()
