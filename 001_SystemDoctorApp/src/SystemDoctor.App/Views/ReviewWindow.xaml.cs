@@ -16,7 +16,7 @@ public partial class ReviewWindow : Window
 		DataContext = new
 		{
 			Title = title,
-			Description = plan.IsPartial ? "This plan is incomplete. Estimate before cleaning." : "These files will be moved to the Recycle Bin.",
+			Description = plan.IsPartial ? "This plan is incomplete. Estimate before cleaning." : "These files will be deleted permanently.",
 			Paths = plan.Candidates.Select(c => c.Path).ToArray()
 		};
 	}

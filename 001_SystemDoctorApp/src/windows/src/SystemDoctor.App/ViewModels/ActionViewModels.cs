@@ -91,7 +91,7 @@ public sealed class QuickCleanViewModel : ObservableObject, IDisposable
     private readonly Func<bool> ready;
     private CancellationTokenSource? cancellation;
     private bool busy;
-    private string title = "Move temporary files to the Recycle Bin?";
+    private string title = "Delete temporary files?";
     private string status = "Choose a room. You can undo from Restore Points.";
 
     public ObservableCollection<QuickCleanStage> Stages { get; } = [];
@@ -115,7 +115,7 @@ public sealed class QuickCleanViewModel : ObservableObject, IDisposable
     public bool IsIdle => !IsBusy;
     public string Title { get => title; private set => Set(ref title, value); }
     public string Status { get => status; private set => Set(ref status, value); }
-    public string Summary => LastReport is null ? "" : $"{LastReport.Removed} removed · {ByteSize.Format(LastReport.Bytes)} in the Recycle Bin";
+    public string Summary => LastReport is null ? "" : $"{LastReport.Removed} removed · {ByteSize.Format(LastReport.Bytes)} freed";
     public string ReadinessNotice => ready() ? "" : "Run Setup Check first. It looks around and reports what Windows and permissions allow.";
 
     public async Task RunAsync(QuickCleanScope scope)
