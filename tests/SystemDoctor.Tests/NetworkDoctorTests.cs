@@ -12,7 +12,7 @@ public class NetworkDoctorTests
         var gateway = NetworkDoctorPolicy.Summarize("192.168.1.1", [3, 4, 5]);
         var report = new NetworkDoctorReport(
             $"Wi-Fi radio: on, connected (Test adapter)\n\nWi-Fi: Test adapter\nNetwork: Home\nSignal: 80%\nReceive: {NetworkDoctorPolicy.LinkRateLabel(866_700)}\nTransmit: {NetworkDoctorPolicy.LinkRateLabel(0)}",
-            $"Default adapter: Wi-Fi. Probing its IPv4 default gateway with ICMP echoes.\nDefault gateway ({gateway.Destination}): {gateway.State}, average {gateway.AverageMilliseconds:0} ms, loss {gateway.LossPercent:0}%. {gateway.Detail}",
+            "Default adapter: Wi-Fi. Probing its IPv4 default gateway with ICMP echoes.\n" + WindowsNetworkDoctor.Format("Default gateway", gateway),
             "Network evidence collection completed without an identified fault.");
 
         Assert.Equal(NetworkProbeState.Measured, gateway.State);

@@ -87,5 +87,5 @@ public sealed partial class WindowsNetworkDoctor
         return NetworkDoctorPolicy.Summarize(destination.ToString(), samples);
     }
 
-    private static string Format(string label, NetworkProbeResult r) => $"{label} ({r.Destination}): {r.State}, average {(r.AverageMilliseconds.HasValue ? r.AverageMilliseconds.Value.ToString("0") + " ms" : "n/a")}, loss {r.LossPercent:0}%. {r.Detail}";
+    internal static string Format(string label, NetworkProbeResult r) => $"{label} ({r.Destination}): {r.State}, average {(r.AverageMilliseconds.HasValue ? r.AverageMilliseconds.Value.ToString("0") + " ms" : "n/a")}, loss {r.LossPercent:0}%. {r.Detail}";
 }
