@@ -9,7 +9,7 @@ namespace SystemDoctor.Windows.RegistryMaintenance;
 public sealed class HelpFilesBackend : IHelpFilesBackend
 {
     private const uint Listing = RegistryNative.KeyQueryValue | RegistryNative.KeyEnumerateSubKeys | RegistryNative.ReadControl;
-    private static readonly RegistryBitness[] Views = [RegistryBitness.Registry64, RegistryBitness.Registry32];
+    internal static readonly RegistryBitness[] Views = [RegistryBitness.Registry64, RegistryBitness.Registry32];
 
     public string ProfileId => RegistryHash.Of(new { MachineId = new WindowsServiceBackend().MachineId, Scope = "help-files" });
 
@@ -37,38 +37,10 @@ public sealed class HelpFilesBackend : IHelpFilesBackend
         var items = new List<RegistryCandidate>();
         var warnings = new List<string>();
         var coverage = new List<RegistryCoverage>();
-        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var root = HelpFilesPathProbe.SystemWindowsDirectory();
         foreach (var (path, rule, name) in new[] { (HelpFilesPolicy.WinHelpKey, HelpFilesPolicy.WinRule, "WinHelp locations"), (HelpFilesPolicy.HtmlKey, HelpFilesPolicy.HtmlRule, "HTML Help locations") })
-        {
-            var found = new List<RegistryCandidate>();
-            var partial = false;
-            foreach (var view in Views)
-            {
-                token.ThrowIfCancellationRequested();
-                try
-                {
-                    using var key = OpenKey(path, view, Listing);
-                    // A key both views share is read once.
-                    if (key is null || !seen.Add(RegistryNative.Name(key))) continue;
-                    var names = RegistryNative.Enumerate(key, false, out var skipped, 4096);
-                    if (skipped) throw new IOException($"Not every value of {path} could be listed.");
-                    var address = new RegistryAddress(RegistryHiveScope.LocalMachine, view, path, "");
-                    found.AddRange(names.Select(n => RegistryNative.Read(key, address with { ValueName = n })).OfType<RegistryValueSnapshot>()
-                        .Select(value => Inspect(Snapshot(key, value, root), exclusions)));
-                }
-                catch (Exception error) when (RegistryErrors.Expected(error))
-                {
-                    partial = true;
-                    warnings.Add(error.Message);
-                }
-            }
-            items.AddRange(found);
-            var entry = new RegistryCoverage(rule, name, partial ? RegistryCoverageState.Partial : RegistryCoverageState.Complete,
-                found.Count, found.Count(RegistryRules.Eligible), partial ? "Part of this area could not be read." : "");
-            progress?.Report(entry);
-            coverage.Add(entry);
-        }
+            ScanArea(path, rule, name, (key, address) => Values(key, address, 4096).Select(value => Inspect(Snapshot(key, value, root), exclusions)),
+                items, warnings, coverage, progress, token);
         return new RegistryScan(DateTime.UtcNow, items, warnings) { Coverage = coverage };
     }
 
@@ -121,4 +93,42 @@ public sealed class HelpFilesBackend : IHelpFilesBackend
     /// <summary>A value with its key's class name and security, and the machine's Windows directory its %SystemRoot% stands for.</summary>
     internal static HelpFilesSnapshot Snapshot(SafeRegistryHandle key, RegistryValueSnapshot value, string windowsRoot) =>
         new(value, RegistryNative.ClassName(key), RegistryNative.Security(key), windowsRoot);
+
+    /// <summary>Reads one area of the machine hive in both views (a key both views share is read once) into items, with its
+    /// warnings and its coverage row.</summary>
+    internal static void ScanArea(string path, string id, string name, Func<SafeRegistryHandle, RegistryAddress, IEnumerable<RegistryCandidate>> read,
+        List<RegistryCandidate> items, List<string> warnings, List<RegistryCoverage> coverage, IProgress<RegistryCoverage>? progress, CancellationToken token)
+    {
+        var found = new List<RegistryCandidate>();
+        var partial = false;
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var view in Views)
+        {
+            token.ThrowIfCancellationRequested();
+            try
+            {
+                using var key = OpenKey(path, view, Listing);
+                if (key is null || !seen.Add(RegistryNative.Name(key))) continue;
+                found.AddRange(read(key, new RegistryAddress(RegistryHiveScope.LocalMachine, view, path, "")).ToList());
+            }
+            catch (Exception error) when (RegistryErrors.Expected(error))
+            {
+                partial = true;
+                warnings.Add(error.Message);
+            }
+        }
+        items.AddRange(found);
+        var entry = new RegistryCoverage(id, name, partial ? RegistryCoverageState.Partial : RegistryCoverageState.Complete,
+            found.Count, found.Count(RegistryRules.Eligible), partial ? "Part of this area could not be read." : "");
+        progress?.Report(entry);
+        coverage.Add(entry);
+    }
+
+    /// <summary>The values of key, all of them or an error.</summary>
+    internal static IEnumerable<RegistryValueSnapshot> Values(SafeRegistryHandle key, RegistryAddress address, int limit)
+    {
+        var names = RegistryNative.Enumerate(key, false, out var skipped, limit);
+        if (skipped) throw new IOException($"Not every value of {address.KeyPath} could be listed.");
+        return names.Select(n => RegistryNative.Read(key, address with { ValueName = n })).OfType<RegistryValueSnapshot>().ToList();
+    }
 }

@@ -9,9 +9,6 @@ namespace SystemDoctor.Windows.RegistryMaintenance;
 /// Uninstall entries whose uninstaller is gone are shown for review only.</summary>
 public sealed class MachineRegistrationBackend(IInstallerOwnershipProvider ownership) : IMachineRegistrationBackend
 {
-    private const uint Listing = RegistryNative.KeyQueryValue | RegistryNative.KeyEnumerateSubKeys | RegistryNative.ReadControl;
-    private static readonly RegistryBitness[] Views = [RegistryBitness.Registry64, RegistryBitness.Registry32];
-
     public string ProfileId => RegistryHash.Of(new { MachineId = new WindowsServiceBackend().MachineId, Scope = "machine-registration" });
 
     public bool FixtureMode => false;
@@ -23,7 +20,7 @@ public sealed class MachineRegistrationBackend(IInstallerOwnershipProvider owner
         try
         {
             foreach (var path in new[] { MachineRegistrationPolicy.FontsKey, MachineRegistrationPolicy.SharedDllsKey })
-                foreach (var view in Views)
+                foreach (var view in HelpFilesBackend.Views)
                     using (HelpFilesBackend.OpenKey(path, view, RegistryNative.KeyQueryValue | RegistryNative.KeySetValue)) { }
             return new(true, "The computer's registrations can be changed; each one is backed up first.");
         }
@@ -42,8 +39,8 @@ public sealed class MachineRegistrationBackend(IInstallerOwnershipProvider owner
         var fresh = true;
         var areas = new (string Path, string Id, string Name, Func<SafeRegistryHandle, RegistryAddress, IEnumerable<RegistryCandidate>> Read)[]
         {
-            (MachineRegistrationPolicy.FontsKey, MachineRegistrationPolicy.FontRule, "Fonts", (key, address) => Values(key, address).Select(v => Inspect(Snapshot(key, v, root), exclusions))),
-            (MachineRegistrationPolicy.SharedDllsKey, RegistryPolicy.CategorySharedDll, "Shared DLL counts", (key, address) => Values(key, address).Select(v =>
+            (MachineRegistrationPolicy.FontsKey, MachineRegistrationPolicy.FontRule, "Fonts", (key, address) => HelpFilesBackend.Values(key, address, 16_384).Select(v => Inspect(Snapshot(key, v, root), exclusions))),
+            (MachineRegistrationPolicy.SharedDllsKey, RegistryPolicy.CategorySharedDll, "Shared DLL counts", (key, address) => HelpFilesBackend.Values(key, address, 16_384).Select(v =>
             {
                 var snapshot = Snapshot(key, v, root);
                 // The installer inventory is read once per scan; a name that is no local path is shown by Inspect as not checkable.
@@ -57,32 +54,7 @@ public sealed class MachineRegistrationBackend(IInstallerOwnershipProvider owner
                 .Select(v => MachineRegistrationPolicy.Observation(v, RegistryPolicy.CategoryUninstall, "The uninstaller of this entry no longer exists."))),
         };
         foreach (var area in areas)
-        {
-            var found = new List<RegistryCandidate>();
-            var partial = false;
-            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var view in Views)
-            {
-                token.ThrowIfCancellationRequested();
-                try
-                {
-                    using var key = HelpFilesBackend.OpenKey(area.Path, view, Listing);
-                    // A key both views share is read once.
-                    if (key is null || !seen.Add(RegistryNative.Name(key))) continue;
-                    found.AddRange(area.Read(key, new RegistryAddress(RegistryHiveScope.LocalMachine, view, area.Path, "")).ToList());
-                }
-                catch (Exception error) when (RegistryErrors.Expected(error))
-                {
-                    partial = true;
-                    warnings.Add(error.Message);
-                }
-            }
-            items.AddRange(found);
-            var entry = new RegistryCoverage(area.Id, area.Name, partial ? RegistryCoverageState.Partial : RegistryCoverageState.Complete,
-                found.Count, found.Count(RegistryRules.Eligible), partial ? "Part of this area could not be read." : "");
-            progress?.Report(entry);
-            coverage.Add(entry);
-        }
+            HelpFilesBackend.ScanArea(area.Path, area.Id, area.Name, area.Read, items, warnings, coverage, progress, token);
         return new RegistryScan(DateTime.UtcNow, items, warnings) { Coverage = coverage };
     }
 
@@ -133,13 +105,6 @@ public sealed class MachineRegistrationBackend(IInstallerOwnershipProvider owner
     internal static MachineRegistrationSnapshot Snapshot(SafeRegistryHandle key, RegistryValueSnapshot value, string windowsRoot) =>
         new(value, RegistryNative.ClassName(key), RegistryNative.Security(key), windowsRoot)
         { IfeoDebuggerOnly = MachineRegistrationPolicy.Rule(value.Address) == MachineRegistrationPolicy.IfeoDebuggerRule };
-
-    private static IEnumerable<RegistryValueSnapshot> Values(SafeRegistryHandle key, RegistryAddress address)
-    {
-        var names = RegistryNative.Enumerate(key, false, out var skipped, 16_384);
-        if (skipped) throw new IOException($"Not every value of {address.KeyPath} could be listed.");
-        return names.Select(n => RegistryNative.Read(key, address with { ValueName = n })).OfType<RegistryValueSnapshot>().ToList();
-    }
 
     /// <summary>The named value of each subkey that has it, with its subkey's class name and security.</summary>
     private static List<MachineRegistrationSnapshot> Subkeys(SafeRegistryHandle key, RegistryAddress address, string name, string windowsRoot, CancellationToken token)
