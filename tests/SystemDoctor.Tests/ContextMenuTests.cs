@@ -22,7 +22,7 @@ public sealed class ContextMenuTests : IDisposable
             (Com("C:\\Gone\\ext.dll"), Com("C:\\Apps\\ext.dll"), new(new RegistryBackupStorage(folder + "/com"), RegistryTreeKind.ComComponents)),
         })
         {
-            var backend = new TreeBackend(gone, kept);
+            var backend = new TreeBackend(Target, null, gone, kept);
             var service = new RegistryMaintenanceService(backend, repository, null, true);
             var scan = await service.ScanAsync([]);
             var removed = await service.RemoveAsync(RegistryPolicy.Plan(scan, scan.Items.Select(i => i.UnitId), DateTime.UtcNow), []);
@@ -41,7 +41,7 @@ public sealed class ContextMenuTests : IDisposable
     public async Task TreesChangedSinceTheScanOrOfAnotherKindAreRefused()
     {
         var gone = Verb("Old", "C:\\Gone\\tool.exe");
-        var backend = new TreeBackend(gone);
+        var backend = new TreeBackend(Target, null, gone);
         var service = new RegistryMaintenanceService(backend, new RegistryBackupRepository(new RegistryBackupStorage(folder), true, false), null, true);
         var plan = RegistryPolicy.Plan(await service.ScanAsync([]), [gone.Id], DateTime.UtcNow);
 
@@ -95,35 +95,10 @@ public sealed class ContextMenuTests : IDisposable
     }
 
     // A target under C:\Gone is missing.
-    private sealed class TreeBackend(params RegistryTreeSnapshot[] trees) : IRegistryBackend, IRegistryTreeBackend
+    private static string Target(RegistryTreeSnapshot t)
     {
-        public Dictionary<string, RegistryTreeSnapshot> Registry { get; } = trees.ToDictionary(t => t.Root.Id);
-        public string ProfileId => "admin";
-        public RegistryAccess CheckAccess() => new(true, "");
-        public Task<RegistryScan> ScanAsync(IReadOnlyList<string> e, CancellationToken token = default) =>
-            Task.FromResult(new RegistryScan(DateTime.UtcNow, Registry.Values.Select(t => InspectTree(t, e)).ToArray(), []));
-        public RegistryCandidate Inspect(RegistryValueSnapshot v, IReadOnlyList<string> e) => throw new IOException();
-        public IRegistryValueSession Open(RegistryAddress a, bool writable) => throw new IOException();
-
-        public RegistryCandidate InspectTree(RegistryTreeSnapshot t, IReadOnlyList<string> e)
-        {
-            RegistryTreePolicy.Validate(t);
-            var target = t.RuleId == ComComponentsPolicy.Rule ? ComComponentsPolicy.Servers(t)[0].Target
-                : ContextMenuPolicy.TryCommand(t.Nodes.Single(n => n.RelativePath == "command").Values[0], out var command, out _) ? command : "";
-            var gone = target.StartsWith("C:\\Gone\\");
-            return new(RegistryTreePolicy.Representative(t)!, target, gone ? RegistryTargetState.MissingLocal : RegistryTargetState.Present, gone, "") { RuleId = t.RuleId, Tree = t };
-        }
-
-        public IRegistryTreeSession OpenTree(RegistryTreeSnapshot expected, bool writable) => new Session(this, expected.Root.Id);
-
-        private sealed class Session(TreeBackend owner, string id) : IRegistryTreeSession
-        {
-            public bool CommitAttempted { get; private set; }
-            public RegistryTreeSnapshot Read() => owner.Registry.GetValueOrDefault(id)!;
-            public RegistryTreeNode ReadParent() => Read().Parent;
-            public void Remove(RegistryTreeSnapshot t, IReadOnlyList<string> e, CancellationToken c, Action check) { check(); CommitAttempted = owner.Registry.Remove(id); }
-            public void Restore(RegistryTreeSnapshot t, CancellationToken c, Action check) { check(); CommitAttempted = true; owner.Registry[id] = t; }
-            public void Dispose() { }
-        }
+        RegistryTreePolicy.Validate(t);
+        return t.RuleId == ComComponentsPolicy.Rule ? ComComponentsPolicy.Servers(t)[0].Target
+            : ContextMenuPolicy.TryCommand(t.Nodes.Single(n => n.RelativePath == "command").Values[0], out var command, out _) ? command : "";
     }
 }

@@ -16,7 +16,7 @@ public sealed class UninstallerTests : IDisposable
     public async Task ScanRemoveAndRestoreAnEntryWhoseProgramIsGone()
     {
         var (gone, kept) = (Entry("Old", "\"C:\\Gone\\u.exe\" /x"), Entry("Kept", @"C:\Apps\u.exe"));
-        var backend = new TreeBackend(gone, kept);
+        var backend = new TreeBackend(Target, t => UninstallerPolicy.Validate(t), gone, kept);
         var service = new UninstallerMaintenance(backend, new RegistryBackupStorage(folder));
         var scan = await service.ScanAsync([]);
         var removed = await service.RemoveAsync(RegistryPolicy.Plan(scan, scan.Items.Select(i => i.UnitId), DateTime.UtcNow), []);
@@ -33,7 +33,7 @@ public sealed class UninstallerTests : IDisposable
     public async Task AnEntryChangedSinceTheScanIsNotRemoved()
     {
         var gone = Entry("Old", @"C:\Gone\u.exe");
-        var backend = new TreeBackend(gone);
+        var backend = new TreeBackend(Target, t => UninstallerPolicy.Validate(t), gone);
         var service = new UninstallerMaintenance(backend, new RegistryBackupStorage(folder));
         var plan = RegistryPolicy.Plan(await service.ScanAsync([]), [gone.Id], DateTime.UtcNow);
 
@@ -71,35 +71,9 @@ public sealed class UninstallerTests : IDisposable
     }
 
     // A program under C:\Gone is missing.
-    private sealed class TreeBackend(params RegistryTreeSnapshot[] trees) : IRegistryBackend, IRegistryTreeBackend
+    private static string Target(RegistryTreeSnapshot t)
     {
-        public Dictionary<string, RegistryTreeSnapshot> Registry { get; } = trees.ToDictionary(t => t.Root.Id);
-        public int RestoreChecks { get; private set; }
-        public string ProfileId => "admin";
-        public RegistryAccess CheckAccess() => new(true, "");
-        public Task<RegistryScan> ScanAsync(IReadOnlyList<string> e, CancellationToken token = default) => Task.FromResult(new RegistryScan(DateTime.UtcNow, Registry.Values.Select(t => InspectTree(t, e)).ToArray(), []));
-        public RegistryCandidate Inspect(RegistryValueSnapshot v, IReadOnlyList<string> e) => throw new IOException();
-        public IRegistryValueSession Open(RegistryAddress a, bool w) => throw new IOException();
-
-        public RegistryCandidate InspectTree(RegistryTreeSnapshot t, IReadOnlyList<string> e)
-        {
-            UninstallerPolicy.Validate(t);
-            var target = UninstallerPolicy.Targets(t).Executable;
-            var gone = target.StartsWith(@"C:\Gone\");
-            return new(RegistryTreePolicy.Representative(t)!, target, gone ? RegistryTargetState.MissingLocal : RegistryTargetState.Present, gone, "") { RuleId = t.RuleId, Tree = t };
-        }
-
-        public IRegistryTreeSession OpenTree(RegistryTreeSnapshot expected, bool writable) => new Session(this, expected.Root.Id);
-        public void ValidateRestore(RegistryTreeSnapshot expected) { UninstallerPolicy.Validate(expected); RestoreChecks++; }
-
-        private sealed class Session(TreeBackend owner, string id) : IRegistryTreeSession
-        {
-            public bool CommitAttempted { get; private set; }
-            public RegistryTreeSnapshot Read() => owner.Registry.GetValueOrDefault(id)!;
-            public RegistryTreeNode ReadParent() => Read().Parent;
-            public void Remove(RegistryTreeSnapshot t, IReadOnlyList<string> e, CancellationToken c, Action check) { check(); CommitAttempted = owner.Registry.Remove(id); }
-            public void Restore(RegistryTreeSnapshot t, CancellationToken c, Action check) { check(); CommitAttempted = true; owner.Registry[id] = t; }
-            public void Dispose() { }
-        }
+        UninstallerPolicy.Validate(t);
+        return UninstallerPolicy.Targets(t).Executable;
     }
 }
