@@ -60,6 +60,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         items.Add(current = new("overview", "Overview", "\uE80F", "Home"));
         History = Own(new("history", "History", "\uE81C", "Home"),
             new RecoveryHubViewModel(RefreshHistoryAsync, BuildHistory, () => !jobs.Any(j => j.Busy()), () => Cancel(History)), p => p.IsBusy, p => p.CancelCommand);
+        PageArrived += key => { if (key == "history" && History.RefreshCommand.CanExecute(null)) History.RefreshCommand.Execute(null); };
         // The job pages join here, one line each: Name = Own(new(key, label, glyph, section), new ...ViewModel(..., Exclusions), p => p.IsBusy, p => p.CancelCommand);
         var cleanupStore = new LocalDataStore(Path.Combine(dataDirectory, "Cleanup"));
         Func<CleanupEngine> cleanupEngine = () => new CleanupEngine(KnownCleanupLocations.Discover(), new NativeFileAccess(), new RunningProcessInspector(), cleanupStore);
@@ -162,7 +163,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     public SystemOverview? Overview { get; private set; }
     public string MemoryText => Overview is { } o ? $"{ByteSize.Format(o.MemoryAvailable)} free of {ByteSize.Format(o.MemoryTotal)}" : "";
-    public string DriveText => Overview is { } o ? $"{o.DriveName}: {ByteSize.Format(o.DriveFree)} free of {ByteSize.Format(o.DriveTotal)}" : "";
+    public string DriveText => Overview is { } o ? $"{o.DriveName} {ByteSize.Format(o.DriveFree)} free of {ByteSize.Format(o.DriveTotal)}" : "";
     public string CpuText => Overview?.CpuPercent is { } cpu ? $"{cpu:N0} % busy" : "Not measured";
     public IReadOnlyList<StartupEntry> StartupEntries { get; private set; } = [];
     public IReadOnlyList<ServiceEntry> ServiceEntries { get; private set; } = [];
@@ -233,9 +234,9 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             await Registry.RestoreSelectedAsync();
             return Registry.Status;
         })),
-        .. RecentHistory.RegistryOriginals.Concat(RecentHistory.FileOriginals).Select(o => new RecoveryHubItem("recent:" + o.Id, "Recent history", o.Name, o.Location, o.State, o.SavedUtc, "Restore",
+        .. RecentHistory.RegistryOriginals.Concat(RecentHistory.FileOriginals).Select(o => new RecoveryHubItem("recent:" + o.Id, RecentHistory.RegistryOriginals.Contains(o) ? "Registry entries" : "Quarantine", o.Name, o.Location, o.State, o.SavedUtc, "Restore",
             o.RestoreCommand.CanExecute(null), async () => { await RecentHistory.RestoreOriginalAsync(o.Id); return RecentHistory.Status; })),
-        .. Startup.Originals.Select(o => new RecoveryHubItem("startup:" + o.Id, "Other", o.Name, o.Command, o.State, o.SavedUtc, "Restore", true,
+        .. Startup.Originals.Select(o => new RecoveryHubItem("startup:" + o.Id, "Other", o.Name, o.Command, o.State, o.SavedUtc, "Restore", o.State != "State: Previous value restored.",
             async () => { await Startup.RestoreAsync(o.Id); return Startup.Status; })),
         .. Startup.FileOriginals.Select(o => new RecoveryHubItem("startup-file:" + o.Id, "Quarantine", o.Name, o.Original, o.State, o.SavedUtc, "Restore", o.RestoreCommand.CanExecute(null),
             async () => { await Startup.RecoverFileAsync(o.Id, false); return Startup.Status; })),
