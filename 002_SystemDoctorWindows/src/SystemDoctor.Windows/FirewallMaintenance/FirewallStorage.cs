@@ -140,6 +140,7 @@ public sealed class FirewallStorage : IRegistryBackupStorage, IFirewallJournalSt
 
     public RegistryBackupListing List(CancellationToken token)
     {
+        if (!Directory.Exists(DirectoryPath)) return new RegistryBackupListing([], false, []);
         using var pins = Acquire(false);
         var loaded = new List<Guid>();
         var invalid = new List<string>();

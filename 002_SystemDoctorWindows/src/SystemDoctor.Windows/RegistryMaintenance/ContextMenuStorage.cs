@@ -124,6 +124,7 @@ public sealed class ContextMenuStorage : IRegistryBackupStorage, IRegistryBackup
 
     public RegistryBackupListing List(CancellationToken token)
     {
+        if (!Directory.Exists(directory)) return new RegistryBackupListing([], false, []);
         using var lease = Acquire(false);
         var files = Directory.EnumerateFiles(directory, "*" + RegistryBackupRecord.FileExtension)
             .OrderByDescending(File.GetLastWriteTimeUtc).Take(201).ToArray();
@@ -141,6 +142,7 @@ public sealed class ContextMenuStorage : IRegistryBackupStorage, IRegistryBackup
     public RegistryBackupStoragePage ListPage(int page, CancellationToken token)
     {
         if (page < 0) throw new ArgumentOutOfRangeException(nameof(page));
+        if (!Directory.Exists(directory)) return new RegistryBackupStoragePage(new RegistryBackupListing([], false, []), 0, 1);
         using var lease = Acquire(false);
         var sorted = Directory.EnumerateFiles(directory, "*" + RegistryBackupRecord.FileExtension)
             .Select(path => { token.ThrowIfCancellationRequested(); return path; })

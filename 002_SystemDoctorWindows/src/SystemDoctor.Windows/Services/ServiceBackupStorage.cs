@@ -56,6 +56,7 @@ public sealed class ServiceBackupStorage : IServiceBackupStorage
     public ServiceStorageListing List(CancellationToken token)
     {
         if (!Directory.Exists(directory)) return new([], false, []);
+        if (!WindowsServiceBackend.IsAdministrator) return new([], false, ["Saved service originals are shown to administrators: open the Services window as administrator."]);
         Acquire(false);
         var files = Directory.EnumerateFiles(directory, "*.json").OrderByDescending(File.GetLastWriteTimeUtc).Take(201).ToArray();
         var ids = new List<Guid>();

@@ -6,6 +6,7 @@ using Microsoft.Win32.SafeHandles;
 using SystemDoctor.Core.Cleanup;
 using SystemDoctor.Core.Shortcuts;
 using SystemDoctor.Windows.Cleanup;
+using SystemDoctor.Windows.Services;
 
 namespace SystemDoctor.Windows.Shortcuts;
 
@@ -35,9 +36,9 @@ public sealed class ShortcutInspector : IShortcutLinkReader
     public static IReadOnlyList<ShortcutRoot> Roots() =>
     [
         new("StartMenu", Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), true),
-        new("CommonStartMenu", Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu), true),
+        new("CommonStartMenu", Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu), WindowsServiceBackend.IsAdministrator),
         new("Desktop", Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), true),
-        new("CommonDesktop", Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), true),
+        new("CommonDesktop", Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), WindowsServiceBackend.IsAdministrator),
         new("TaskBar", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Microsoft\Internet Explorer\Quick Launch\User Pinned\TaskBar"), true),
     ];
 
