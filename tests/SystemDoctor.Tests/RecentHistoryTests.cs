@@ -51,13 +51,15 @@ public sealed class RecentHistoryTests : IDisposable
         Assert.Throws<IOException>(() => RecentHistoryPolicy.RuleFor(RegistryRules.RunMruKey));
         Assert.Throws<IOException>(() => RecentHistoryPolicy.PathFor(RecentHistoryPolicy.Prefix + @"Software\Other"));
 
-        var office = Key(Word, Value(Word, @"[F00000000][T01D7A1B2C3D4E5F6]*C:\Docs\a.docx", RegistryValueKind.String, Text("a")),
-            Value(Word, @"[F00000001][T01D7A1B2C3D4E5F6]*C:\Docs\pinned.docx", RegistryValueKind.String, Text("p")),
-            Value(Word, @"[F00000000][T01D7A1B2C3D4E5F6]*C:\Docs\b.docx", RegistryValueKind.Binary, [1]),
+        // As Office writes them: "Item N" names, the flags, time, optional [O...] part and path as REG_SZ data.
+        var office = Key(Word, Value(Word, "Item 1", RegistryValueKind.String, Text(@"[F00000000][T01D7A1B2C3D4E5F6]*C:\Docs\a.docx")),
+            Value(Word, "Item 2", RegistryValueKind.String, Text(@"[F00000000][T01D7A1B2C3D4E5F6][O00000000]*C:\Docs\b.docx")),
+            Value(Word, "Item 3", RegistryValueKind.String, Text(@"[F00000001][T01D7A1B2C3D4E5F6][O00000000]*C:\Docs\pinned.docx")),
+            Value(Word, "Item 4", RegistryValueKind.Binary, [1]),
             Value(Word, "Max Display", RegistryValueKind.DWord, [25, 0, 0, 0]));
-        Assert.Equal([@"[F00000000][T01D7A1B2C3D4E5F6]*C:\Docs\a.docx"], RecentHistoryPolicy.RemovedValues(office).Select(v => v.Address.ValueName));
+        Assert.Equal(["Item 1", "Item 2"], RecentHistoryPolicy.RemovedValues(office).Select(v => v.Address.ValueName));
         var cleaned = RecentHistoryPolicy.Cleaned(new(RecentHistoryPolicy.RuleFor(Word), [office]));
-        Assert.Equal(3, cleaned.Keys[0].Values.Count);
+        Assert.Equal(["Item 3", "Item 4", "Max Display"], cleaned.Keys[0].Values.Select(v => v.Address.ValueName));
     }
 
     [Fact]

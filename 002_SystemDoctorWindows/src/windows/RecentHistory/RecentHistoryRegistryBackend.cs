@@ -53,8 +53,8 @@ public sealed class RecentHistoryRegistryBackend : IRegistryBackend, IRegistryGr
                 var removed = group?.Keys.SelectMany(RecentHistoryPolicy.RemovedValues).ToArray() ?? [];
                 if (removed.Length == 0) continue;
                 var candidate = RegistryRules.GroupCandidate(group!);
-                // Office entries name their document after '*': a list holding an excluded document is kept whole.
-                items.Add(removed.Any(v => v.Address.ValueName.IndexOf('*') is var star && star >= 0 && CleanupPolicy.IsExcluded(v.Address.ValueName[(star + 1)..], excluded))
+                // Office entries name their document in their data after '*': a list holding an excluded document is kept whole.
+                items.Add(RecentHistoryPolicy.IsOffice(path) && removed.Select(RegistryPolicy.Decode).Any(text => text.IndexOf('*') is var star && star >= 0 && CleanupPolicy.IsExcluded(text[(star + 1)..], excluded))
                     ? candidate with { CanRemove = false, Reason = RegistryMessages.OutsideScanTitle }
                     : candidate with { Reason = candidate.CanRemove ? "Saved history; removing it forgets these entries." : candidate.Reason });
             }

@@ -4,7 +4,7 @@ namespace SystemDoctor.Core.RegistryMaintenance;
 
 public static partial class RecentHistoryPolicy
 {
-    // Office MRU names start [Fxxxxxxxx]; flag bit 1 marks an entry the user pinned.
+    // Office MRU data starts [Fxxxxxxxx]; flag bit 1 marks an entry the user pinned.
     static bool Unpinned(RegistryValueSnapshot v) =>
-        uint.TryParse(v.Address.ValueName.AsSpan(2, 8), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var flags) && (flags & 1) == 0;
+        uint.TryParse(RegistryPolicy.Decode(v).AsSpan(2, 8), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var flags) && (flags & 1) == 0;
 }

@@ -86,8 +86,8 @@ static bool Number(string name)=>Regex.IsMatch(name,@"^[0-9]+$",RegexOptions.Cul
 public static IReadOnlyList<RegistryValueSnapshot> RemovedValues(RegistryKeySnapshot key)
 {
  if(IsOffice(key.Address.KeyPath))return[.. key.Values.Where(v=>
-  Regex.IsMatch(v.Address.ValueName,@"^\[F[0-9]{8}\]\[T[0-9A-F]{16}\]\*.+$",RegexOptions.CultureInvariant)
-  &&v.Kind==RegistryValueKind.String
+  v.Kind==RegistryValueKind.String
+  &&Regex.IsMatch(RegistryPolicy.Decode(v),@"^\[F[0-9]{8}\]\[T[0-9A-F]{16}\](\[O[0-9]{8}\])?\*.+$",RegexOptions.CultureInvariant)
   &&Unpinned(v))];
  return[.. key.Values.Where(v=>Equal(v.Address.ValueName,"MRUList")
   ||Number(v.Address.ValueName))];
