@@ -87,8 +87,9 @@ public static IReadOnlyList<RegistryValueSnapshot> RemovedValues(RegistryKeySnap
 {
  if(IsOffice(key.Address.KeyPath))return[.. key.Values.Where(v=>
   v.Kind==RegistryValueKind.String
-  &&Regex.IsMatch(RegistryPolicy.Decode(v),@"^\[F[0-9]{8}\]\[T[0-9A-F]{16}\](\[O[0-9]{8}\])?\*.+$",RegexOptions.CultureInvariant)
-  &&Unpinned(v))];
+  &&RegistryPolicy.Decode(v) is var text
+  &&Regex.IsMatch(text,@"^\[F[0-9]{8}\]\[T[0-9A-F]{16}\](\[O[0-9]{8}\])?\*.+$",RegexOptions.CultureInvariant)
+  &&Unpinned(text))];
  return[.. key.Values.Where(v=>Equal(v.Address.ValueName,"MRUList")
   ||Number(v.Address.ValueName))];
 }
