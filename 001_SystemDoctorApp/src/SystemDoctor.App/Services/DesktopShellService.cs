@@ -11,7 +11,7 @@ public static class DesktopShellService
     // keeps running. False when the user declines the UAC prompt (ERROR_CANCELLED).
     public static bool RunAsAdministrator(string window)
     {
-        try { Process.Start(new ProcessStartInfo(Environment.ProcessPath!, WindowLaunchContext.Arguments(window)) { UseShellExecute = true, Verb = "runas" }); return true; }
+        try { Process.Start(new ProcessStartInfo(Environment.ProcessPath!, WindowLaunchContext.Arguments(window)) { UseShellExecute = true, Verb = "runas" })?.Dispose(); return true; }
         catch (Win32Exception exception) when (exception.NativeErrorCode == 1223) { return false; }
     }
     // Opens the Windows Services console (services.msc).

@@ -172,7 +172,7 @@ public sealed class BrowserCleanupViewModel : ObservableObject
 
     private bool CanScan() => IsBusy == false;
     private bool CanClean() => !IsBusy && reviewAvailable && Items.Any(x => x.IsSelected);
-    private void SelectVisible(object? a) { foreach (var item in VisibleItems.Cast<BrowserCleanupItemViewModel>()) item.IsSelected = true; }
+    private void SelectVisible(object? a) { foreach (var item in VisibleItems.Cast<BrowserCleanupItemViewModel>().Where(x => x.CanSelect)) item.IsSelected = true; }
     private bool CanSelectVisible(object? a) => !IsBusy && reviewAvailable && VisibleItems.Cast<BrowserCleanupItemViewModel>().Any(x => x.CanSelect);
     private void ExpandVisible(object? a) { foreach (var item in VisibleItems.Cast<BrowserCleanupItemViewModel>()) item.IsExpanded = true; }
     private bool CanExpandVisible(object? a) => !IsBusy;

@@ -81,7 +81,7 @@ public sealed partial class FileAccessViewModel : ObservableObject, IDisposable
         RenameCommand=new(()=>ActAsync(FileAction.Rename),Error,()=>CanChange&&!string.IsNullOrWhiteSpace(NewName));
         RemoveCommand=new(()=>ActAsync(FileAction.RemoveToRecovery),Error,()=>CanChange&&Diagnosis.CanDelete);
         DeleteFolderCommand=new(()=>ActAsync(FileAction.DeleteEmptyFolder),Error,()=>CanChange&&Diagnosis.CanDelete&&IsAdministrator&&Diagnosis.Snapshot.IsDirectory);
-        ClearReadOnlyCommand=new(()=>ActAsync(FileAction.ClearReadOnly),Error,()=>CanChange&&Diagnosis.CanWriteAttributes&&Diagnosis.Snapshot.IsDirectory&&((FileAttributes)Diagnosis.Snapshot.Attributes&FileAttributes.ReadOnly)==FileAttributes.ReadOnly);
+        ClearReadOnlyCommand=new(()=>ActAsync(FileAction.ClearReadOnly),Error,()=>CanChange&&Diagnosis.CanWriteAttributes&&((FileAttributes)Diagnosis.Snapshot.Attributes&FileAttributes.ReadOnly)==FileAttributes.ReadOnly);
         RepairCommand=new(()=>ActAsync(FileAction.RepairAccess),Error,()=>CanChange&&Diagnosis.CanRepair);
         RepairAttributesCommand=new(()=>ActAsync(FileAction.RepairAttributesAccess),Error,()=>CanChange&&Diagnosis.CanRepairAttributes);
         NextPageCommand=new(()=>LoadPageAsync(1),Error,()=>IsIdle&&page+1<(service?.HistoryPageCount??1));

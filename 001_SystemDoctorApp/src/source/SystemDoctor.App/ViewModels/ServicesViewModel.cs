@@ -46,7 +46,7 @@ public sealed class ServicesViewModel : ObservableObject,IDisposable{private boo
         Begin("Reading installed services …");var outcomes=new List<ServiceOutcome>();var stopped=false;
         try{scan=await service.ScanAsync(cancellation!.Token);var exact=new List<string>();
             foreach(var feature in chosen){var snapshots=scan.Services.Where(s=>feature.Names.Contains(s.Name,StringComparer.OrdinalIgnoreCase)).ToArray();
-                if(snapshots.Any(s=>!ServiceFeatureChoice.AlreadyOff(s)&&!ServiceSafetyPolicy.Evaluate(s).CanDisable))outcomes.AddRange(snapshots.Select(s=>new ServiceOutcome(s.Name,null,ServiceActionState.Skipped,s,"Already stopped and disabled.",false)));
+                if(snapshots.Any(s=>!ServiceFeatureChoice.AlreadyOff(s)&&!ServiceSafetyPolicy.Evaluate(s).CanDisable))outcomes.AddRange(snapshots.Select(s=>new ServiceOutcome(s.Name,null,ServiceActionState.Skipped,s,ServiceFeatureChoice.AlreadyOff(s)?"Already stopped and disabled.":ServiceSafetyPolicy.Evaluate(s) is {CanDisable:false} d?d.Reason:"Kept as it is: another service of this feature cannot be turned off.",false)));
                 else exact.AddRange(snapshots.Where(s=>ServiceSafetyPolicy.Evaluate(s).CanDisable).Select(s=>s.Name));}
             var plan=ServicePlans.CreateDisable(scan,exact,DateTime.UtcNow);
             foreach(var item in plan.Services){RequireReady();if(cancellation!.IsCancellationRequested){stopped=true;break;}var child=await service.DisableAsync(plan with{Id=Guid.NewGuid(),Services=new[]{item}},cancellation.Token);outcomes.AddRange(child.Outcomes);stopped|=child.Cancelled;if(stopped||child.Outcomes.Any(o=>o.State==ServiceActionState.Failed))break;}

@@ -24,7 +24,7 @@ public sealed class CleanupItemViewModel : ObservableObject
     public string Description => Category.Description;
     public bool CanSelect => Category.CanClean;
     public bool IsExpanded { get => expanded; set => Set(ref expanded, value); }
-    public string SelectionHint => CanSelect ? (status == "Needs Administrator" ? "Already empty" : "Select to clean")
+    public string SelectionHint => CanSelect ? (status == "Needs Administrator" ? "Needs Administrator" : "Select to clean")
         : Category.Capability + " is visible for context and does not run as a blind cleanup.";
 
     public string Capability => CanSelect ? "Safe cleanup" : Category.Capability;
@@ -46,7 +46,7 @@ public sealed class CleanupItemViewModel : ObservableObject
     public long EligibleBytes => eligibleBytes;
     public int FileCount => fileCount;
     public string SizeText => status is "Scan to measure" or "Already empty" ? "—"
-        : Id == "recyclebin" ? fileCount == 1 ? "Empty" : $"{fileCount:N0} item(s)"
+        : Id == "recyclebin" ? fileCount == 0 ? "Empty" : $"{fileCount:N0} item(s)"
         : incomplete && bytes == 0 ? "Not available"
         : bytes <= 0 ? (fileCount == 0 ? status : ByteSize.Format(bytes))
         : (incomplete ? "More than " : "") + ByteSize.Format(bytes);
@@ -97,5 +97,6 @@ public sealed class CleanupItemViewModel : ObservableObject
         Raise(nameof(SizeText));
         Raise(nameof(StatusText));
         Raise(nameof(CleanupSummary));
+        Raise(nameof(FileCount));
     }
 }
