@@ -246,9 +246,13 @@ public sealed class FileAccessService : IDisposable
         var before = record.Before!;
         var original = Find(record.Original, before.Identity, before.FullSecurity);
         var moved = record.Destination is { } d && !string.Equals(d, record.Original, StringComparison.OrdinalIgnoreCase) ? Find(d, before.Identity, before.FullSecurity) : null;
+        // A rename of the letter case alone finds the item at both names; the name on disk tells which one is in place.
+        var cased = original is not null && record.Destination is { } c && !string.Equals(c, record.Original, StringComparison.Ordinal) &&
+            string.Equals(c, record.Original, StringComparison.OrdinalIgnoreCase) &&
+            Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(c)!, Path.GetFileName(c)).Any(e => Path.GetFileName(e) == Path.GetFileName(c));
         bool? changed = record.Action switch
         {
-            FileAction.Rename or FileAction.RemoveToRecovery => original is not null ? false : moved is not null ? true : null,
+            FileAction.Rename or FileAction.RemoveToRecovery => original is not null ? cased : moved is not null ? true : null,
             FileAction.DeleteEmptyFolder => original is null,
             FileAction.ClearReadOnly => original is null ? null : original.Attributes != before.Attributes,
             _ => original is null ? null : original.Security != before.Security

@@ -47,6 +47,7 @@ public sealed class ServiceBackupStorage : IServiceBackupStorage
         var path = PathFor(id);
         ServiceStorageSecurity.ValidateFile(path);
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        ServiceStorageSecurity.ValidateFile(stream);
         if (stream.Length > MaximumRecord) throw new IOException("Service backup is too large.");
         var bytes = new byte[stream.Length];
         stream.ReadExactly(bytes);

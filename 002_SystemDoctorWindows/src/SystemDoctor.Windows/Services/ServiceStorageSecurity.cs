@@ -55,6 +55,13 @@ public static class ServiceStorageSecurity
             throw new UnauthorizedAccessException("Stored file has untrusted security: " + path);
     }
 
+    /// <summary>Checks the file that is already open, so a folder swapped after the path check is not trusted.</summary>
+    public static void ValidateFile(FileStream stream)
+    {
+        if (!IsTrusted(new RawSecurityDescriptor(stream.GetAccessControl().GetSecurityDescriptorBinaryForm(), 0)))
+            throw new UnauthorizedAccessException("Stored file has untrusted security: " + stream.Name);
+    }
+
     /// <summary>True when SYSTEM or Administrators own the object and nobody else is allowed to change it.</summary>
     public static bool IsTrusted(RawSecurityDescriptor descriptor)
     {

@@ -141,7 +141,7 @@ public sealed partial class RecentHistoryFiles : IDisposable
             return await Task.Run(() =>
             {
                 token.ThrowIfCancellationRequested();
-                if (files.History(0, token).Any(r => r.Id == id)) return files.Recover(id, reconcile, token);
+                if (History(0, token).Any(r => r.Id == id)) return files.Recover(id, reconcile, token);
                 var backup = files.RecoveryBackup(id, token);
                 var record = backup.Moves.Timeline().First(r => r.Id == id);
                 if (!Owns(record) || !CategoryFor(record.Original).HasValue) throw new IOException("Recovery history is invalid.");

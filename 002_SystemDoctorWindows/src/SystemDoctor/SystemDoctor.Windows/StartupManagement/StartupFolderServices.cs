@@ -115,7 +115,7 @@ public sealed class StartupFolderService : IDisposable
         {
             return await Task.Run(() =>
             {
-                CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(token);
+                using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(token);
                 linked.CancelAfter(TimeSpan.FromSeconds(30));
                 FileAccessRecord record = files.History(files.HistoryPage).First(r => r.Id == id);
                 if (!Owns(record)) throw new IOException("Record outside the selected Startup folder.");

@@ -211,7 +211,9 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
     // The source key's class and ACL vector are snapshotted along with its
     // values. A parent restore therefore supplies only its selected values;
     // reading and replacing every value could roll back unrelated software.
-    var names = parent && !allParentValues ? [ "", RegistryTreePolicy.ContextClassesChildKey ] : RegistryNative.Enumerate(key, false, out _, 2000);
+    var skipped = false;
+    var names = parent && !allParentValues ? [ "", RegistryTreePolicy.ContextClassesChildKey ] : RegistryNative.Enumerate(key, false, out skipped, 2000);
+    if (skipped) throw new IOException("A registry value name could not be enumerated.");
     if (names.Length > 128) throw new IOException("A selected key has too many values.");
     var values = names.Select(name => RegistryNative.Read(key, address with { ValueName = name })).Where(v => v != null).Cast<RegistryValueSnapshot>().ToArray();
     return new(relative,RegistryNative.Name(key), ContextRegistryNative.Class(key), ContextRegistryNative.Security(key, full, !parent), values);
