@@ -72,6 +72,28 @@ public sealed class MachineRegistrationTests : IDisposable
         Assert.Contains("malformed", Assert.Single((await service.ReadBackupsAsync()).Warnings));
     }
 
+    [Fact]
+    public async Task OnlyARecordThatCannotBeUpdatedIsFlagged()
+    {
+        var backend = new FakeBackend();
+        backend.Add(Font(@"C:\Gone\gone.ttf"));
+        var service = Service(backend);
+        void Corrupt() { foreach (var file in Directory.GetFiles(folder)) File.WriteAllText(file, "{ not json"); }
+        static (RegistryActionState, bool) Of(RegistryOperationReport report) { var o = Assert.Single(report.Outcomes); return (o.State, o.CompletionUnknown); }
+        async Task<(RegistryActionState, bool)> Removing() => Of(await service.RemoveAsync(Plan(await service.ScanAsync([])), []));
+        async Task<(RegistryActionState, bool)> Restoring() => Of(await service.RestoreAsync(Restore(Assert.Single((await service.ReadBackupsAsync()).Entries))));
+
+        Assert.Equal((RegistryActionState.Removed, false), await Removing());
+        backend.During = () => throw new IOException("locked");
+        Assert.Equal((RegistryActionState.Failed, false), await Restoring());
+        backend.During = Corrupt;
+        Assert.Equal((RegistryActionState.Restored, true), await Restoring());
+        backend.During = () => { Corrupt(); throw new IOException("locked"); };
+        Assert.Equal((RegistryActionState.Failed, true), await Removing());
+        backend.During = Corrupt;
+        Assert.Equal((RegistryActionState.Removed, true), await Removing());
+    }
+
     private static RegistryRemovalPlan Plan(RegistryScan scan) => RegistryPolicy.Plan(scan, scan.Items.Select(i => i.UnitId), DateTime.UtcNow);
     private static RegistryRestorePlan Restore(RegistryBackupRecord record) => new(Guid.NewGuid(), DateTime.UtcNow, [RegistryRestoreRequest.FromBackup(record)]);
     private static RegistryValueSnapshot Font(string target) => Value(FontsKey, "Font", Text(target));
@@ -91,6 +113,7 @@ public sealed class MachineRegistrationTests : IDisposable
     private sealed class FakeBackend : IMachineRegistrationBackend
     {
         public readonly Dictionary<string, MachineRegistrationSnapshot> Values = [];
+        public Action? During;
         private readonly WindowsInstallerOwnership ownership = new(new FakeMsi());
 
         public MachineRegistrationSnapshot Add(RegistryValueSnapshot value)
@@ -119,8 +142,8 @@ public sealed class MachineRegistrationTests : IDisposable
             public bool CommitAttempted { get; private set; }
             public MachineRegistrationSnapshot Read() => owner.Values.GetValueOrDefault(id)!;
             public void Remove(MachineRegistrationSnapshot o, IReadOnlyList<string> e, CancellationToken t, Action validate)
-            { if (SharedDllsPolicy.Binding(Read()) != SharedDllsPolicy.Binding(o)) throw new IOException("changed"); validate(); CommitAttempted = owner.Values.Remove(id); }
-            public void Restore(MachineRegistrationSnapshot o, CancellationToken t, Action validate) { validate(); CommitAttempted = owner.Values.TryAdd(id, o); }
+            { if (SharedDllsPolicy.Binding(Read()) != SharedDllsPolicy.Binding(o)) throw new IOException("changed"); validate(); owner.During?.Invoke(); CommitAttempted = owner.Values.Remove(id); }
+            public void Restore(MachineRegistrationSnapshot o, CancellationToken t, Action validate) { validate(); owner.During?.Invoke(); CommitAttempted = owner.Values.TryAdd(id, o); }
             public void Dispose() { }
         }
     }

@@ -20,7 +20,7 @@ public sealed class RecentHistoryTests : IDisposable
     public async Task AnMruListIsBackedUpClearedAndRestored()
     {
         var list = Key(Docs, Value(Docs, "0", RegistryValueKind.Binary, [1, 2]), Value(Docs, "MRUList", RegistryValueKind.String, Text("a")),
-            Value(Docs, "ViewStream", RegistryValueKind.Binary, [9]));
+            Value(Docs, "MRUListEx", RegistryValueKind.Binary, [0, 0, 0, 0]), Value(Docs, "ViewStream", RegistryValueKind.Binary, [9]));
         var backend = new FakeBackend(list, Key(RecentHistoryPolicy.ExplorerRoot + @"\Folder", Value(RecentHistoryPolicy.ExplorerRoot + @"\Folder", "ViewStream", RegistryValueKind.Binary, [9])));
         var service = Service(backend);
 

@@ -36,7 +36,7 @@ public static class FirewallSettingsPolicy
         var ranges = new System.Collections.Generic.List<Tuple<int,int>>();
         foreach (var port in ports)
         {
-            Require(System.Text.RegularExpressions.Regex.IsMatch(port, @"^[0-9]+(?:-[0-9]+)?$"), "Firewall port identity is invalid.");
+            Require(System.Text.RegularExpressions.Regex.IsMatch(port, @"^[0-9]{1,5}(?:-[0-9]{1,5})?$"), "Firewall port identity is invalid.");
             var parts = port.Split('-'); var low = int.Parse(parts[0], System.Globalization.CultureInfo.InvariantCulture); var high = parts.Length == 1 ? low : int.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture);
             Require(low <= high && high <= 65535, "Firewall port identity is invalid.");
             Require(!ranges.Any(r => low <= r.Item2 && high >= r.Item1), "Firewall ports overlap.");

@@ -93,10 +93,10 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
                             Original(original!);
                         }
                         Request(plan.CreatedUtc, profile);
-                        bool removed = false;
+                        bool removed = false; RegistryOutcome? completed = null;
                         try { Issued(item, plan.CreatedUtc, profile); using IMachineRegistrationSession current = session = backend.Open(item.Original.Address, true); current.Remove(original?.Original ?? throw new IOException(RegistryMessages.PlanStale), e, token, () => Request(plan.CreatedUtc, profile)); removed = true; }
-                        finally { if (removed && original is not null) Complete(original, item.Original.Address, RegistryActionState.Removed, RegistryMessages.MarkedRemoved); }
-                        outcomes[i] = new RegistryOutcome(item.Original.Address, original?.Id, RegistryActionState.Removed, RegistryMessages.MarkedRemoved);
+                        finally { if (removed && original is not null) completed = Complete(original, item.Original.Address, RegistryActionState.Removed, RegistryMessages.MarkedRemoved); }
+                        outcomes[i] = completed ?? new RegistryOutcome(item.Original.Address, original?.Id, RegistryActionState.Removed, RegistryMessages.MarkedRemoved);
                     }
                     catch (Exception ex) when (RegistryErrors.Expected(ex))
                     {
@@ -104,7 +104,7 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
                         if (original is not null) try { if (original.Profile != backend.ProfileId) throw new IOException(RegistryMessages.RecordProfilePrefix); } catch (Exception extra) when (RegistryErrors.Expected(extra)) { profileMessage = RegistryMessages.TechnicalDetailPrefix + extra.Message; }
                         string extraNote = change ? RegistryMessages.RollbackVerificationNeeded : (OperatingSystem.IsWindows() ? RegistryMessages.NoChangeAfterFailure : RegistryMessages.FixtureNoChange);
                         string message = ex.Message + "\n\n" + extraNote + profileMessage; bool attempted = false;
-                        if (original is not null) { Complete(original, item.Original.Address, change ? RegistryActionState.RecoveryRequired : RegistryActionState.Failed, message); attempted = true; recorded = true; }
+                        if (original is not null) { recorded = !Complete(original, item.Original.Address, change ? RegistryActionState.RecoveryRequired : RegistryActionState.Failed, message).CompletionUnknown; attempted = true; }
                         outcomes[i] = new RegistryOutcome(item.Original.Address, original?.Id, change ? RegistryActionState.RecoveryRequired : RegistryActionState.Failed, message, attempted && !recorded);
                     }
                 }
@@ -137,21 +137,21 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
                         if (original.Checksum != item.Checksum || original.Original.Fingerprint != item.MachineRegistration?.Fingerprint) throw new IOException(RegistryMessages.RestoreInfoMismatch);
                         Request(plan.CreatedUtc, profile);
                         backend.ValidateRestore(original.Original);
-                        bool recovered = false;
+                        bool recovered = false; RegistryOutcome? completed = null;
                         try
                         {
                             using IMachineRegistrationSession session = backend.Open(original.Original.Value.Address, true);
                             session.Restore(original.Original, token, () => Request(plan.CreatedUtc, profile));
                             recovered = true;
                         }
-                        finally { if (recovered) Complete(original, item.Original.Freeze().Address, RegistryActionState.Restored, RegistryMessages.MachineRestored); }
+                        finally { if (recovered) completed = Complete(original, item.Original.Freeze().Address, RegistryActionState.Restored, RegistryMessages.MachineRestored); }
                         backed[i] = true;
-                        outcomes[i] = new RegistryOutcome(item.Original.Freeze().Address, item.Id, RegistryActionState.Restored, RegistryMessages.MachineRestored);
+                        outcomes[i] = completed ?? new RegistryOutcome(item.Original.Freeze().Address, item.Id, RegistryActionState.Restored, RegistryMessages.MachineRestored);
                     }
                     catch (Exception ex) when (RegistryErrors.Expected(ex))
                     {
-                        bool attempt = backed[i];
-                        if (original is not null) try { Complete(original, item.Original.Freeze().Address, RegistryActionState.Failed, ex.Message + RegistryMessages.RestorationFailedSuffix); } catch (Exception extra) when (RegistryErrors.Expected(extra)) { attempt = false; }
+                        bool attempt = true;
+                        if (original is not null) try { attempt = !Complete(original, item.Original.Freeze().Address, RegistryActionState.Failed, ex.Message + RegistryMessages.RestorationFailedSuffix).CompletionUnknown; } catch (Exception extra) when (RegistryErrors.Expected(extra)) { attempt = false; }
                         outcomes[i] = new RegistryOutcome(item.Original.Freeze().Address, original?.Id ?? item.Id, RegistryActionState.Failed, ex.Message + RegistryMessages.RestorationFailedSuffix, !attempt);
                     }
                 }

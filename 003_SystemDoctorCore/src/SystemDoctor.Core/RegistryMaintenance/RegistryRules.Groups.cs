@@ -19,7 +19,7 @@ public static partial class RegistryRules
         { reason = "The group does not hold its rule's keys."; return false; }
         foreach (var key in group.Keys)
         {
-            if (key.Address is not { Hive: RegistryHiveScope.CurrentUser, ValueName: "" } || !Enum.IsDefined(key.Address.View) ||
+            if (key?.Address is not { Hive: RegistryHiveScope.CurrentUser, ValueName: "" } || !Enum.IsDefined(key.Address.View) ||
                 !paths.Contains(key.Address.KeyPath, StringComparer.OrdinalIgnoreCase) || string.IsNullOrWhiteSpace(key.NativeKeyPath) ||
                 key.NativeKeyPath.Length > 4096 || key.Values is null || key.Values.Count > 1024 || key.Subkeys is null || key.Subkeys.Count > 2000 ||
                 key.Subkeys.Any(s => s is null || s.Length is 0 or > 255 || s.Any(char.IsControl)))

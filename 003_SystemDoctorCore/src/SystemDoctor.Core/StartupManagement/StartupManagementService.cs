@@ -26,7 +26,7 @@ public sealed class StartupManagementService
     public async Task<RegistryOutcome> RestoreAsync(Guid id,CancellationToken token=default)
     {await mutation.WaitAsync(token).ConfigureAwait(false);try{return await Task.Run(()=>{var record=backups.Read(id);return Change(new StartupScan(DateTime.UtcNow,record.ProfileId,Array.Empty<StartupEntry>()),record.Original.Freeze(),record,true,token);},token).ConfigureAwait(false);}finally{mutation.Release();}}
     private RegistryOutcome Change(StartupScan scan,RegistryValueSnapshot original,RegistryBackupRecord? record,bool restoring,CancellationToken token)
-    {IStartupSession? session=null;VerifiedRegistryBackup? verified=null;var state=RegistryActionState.Skipped;var message=s.z(226);var backupUpdateFailed=false;try
+    {IStartupSession? session=null;VerifiedRegistryBackup? verified=null;var state=RegistryActionState.Skipped;var message=s.z(226);var backupUpdateFailed=false;var prior=record?.State;try
     {Validate(scan,original,restoring);using var current=session=backend.Open(original.Address);if(restoring?current.Read()!=null:current.Read()?.Fingerprint!=original.Fingerprint)throw new IOException(restoring?s.z(228):s.z(227));
         record=restoring?backups.Update(record!,RegistryBackupState.Restoring,s.z(229)):backups.Create(scan.ProfileId,original);verified=backups.OpenVerified(record.Id);if(verified.Record.Checksum!=record.Checksum)throw new IOException(s.z(230));
         current.Change(original,restoring,token,()=>Validate(scan,original,restoring));if(restoring?current.Read()?.Fingerprint!=original.Fingerprint:current.Read()!=null)throw new IOException(s.z(231));state=restoring?RegistryActionState.Restored:RegistryActionState.Removed;message=restoring?s.z(233):s.z(232);
@@ -38,7 +38,7 @@ public sealed class StartupManagementService
     {message=e.Message;state=session!=null&&session.CommitAttempted?RegistryActionState.RecoveryRequired:RegistryActionState.Failed;
     }
     finally{verified?.Dispose();}
-    if(record!=null)try{backups.Update(record,state switch{RegistryActionState.Removed=>RegistryBackupState.Removed,RegistryActionState.Restored=>RegistryBackupState.Restored,RegistryActionState.RecoveryRequired=>RegistryBackupState.RecoveryRequired,_=>restoring?record.State:RegistryBackupState.NotPerformed},message);}
+    if(record!=null)try{backups.Update(record,state switch{RegistryActionState.Removed=>RegistryBackupState.Removed,RegistryActionState.Restored=>RegistryBackupState.Restored,RegistryActionState.RecoveryRequired=>RegistryBackupState.RecoveryRequired,_=>restoring?prior??record.State:RegistryBackupState.NotPerformed},message);}
     catch(Exception e)when(RegistryErrors.Expected(e)){backupUpdateFailed=true;message+=s.z(237)+e.Message;}
     return new(original.Address,record?.Id,state,message,backupUpdateFailed);
     }

@@ -91,6 +91,7 @@ public static IReadOnlyList<RegistryValueSnapshot> RemovedValues(RegistryKeySnap
   &&Regex.IsMatch(text,@"^\[F[0-9]{8}\]\[T[0-9A-F]{16}\](\[O[0-9]{8}\])?\*.+$",RegexOptions.CultureInvariant)
   &&Unpinned(text))];
  return[.. key.Values.Where(v=>Equal(v.Address.ValueName,"MRUList")
+  ||Equal(v.Address.ValueName,"MRUListEx")
   ||Number(v.Address.ValueName))];
 }
 // Cleaned group preserving all unrelated values and keys.
