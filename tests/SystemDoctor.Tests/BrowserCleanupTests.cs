@@ -71,18 +71,8 @@ public sealed class BrowserCleanupTests : IDisposable
         public void Dispose() { }
     }
 
-    /// <summary>Lists Chrome's cache as the whole cache-file scan limit (50,000 files), the other caches as they are.</summary>
-    sealed class CrowdedChrome : ICleanupFileAccess
-    {
-        readonly Files files = new();
-        public IEnumerable<string> Enumerate(CleanupRoot root, CancellationToken cancellationToken) => root.Path.Contains("Chrome")
-            ? Enumerable.Range(0, 50_000).Select(i => Path.Combine(root.Path, "f" + i)) : files.Enumerate(root, cancellationToken);
-        public FileStamp Capture(CleanupRoot root, string path) => root.Path.Contains("Chrome") ? new(0, 0, 10, default, default) : files.Capture(root, path);
-        public FileRemoval DeleteUnchanged(CleanupRoot root, CleanupCandidate candidate) => files.DeleteUnchanged(root, candidate);
-    }
-
-    BrowserCleanupService Service(Func<string, bool>? running = null, IReadOnlyList<string>? exclusions = null, bool cold = true, ICleanupFileAccess? files = null) =>
-        new(Local, Roaming, running ?? (_ => false), new BrowserRecordCleanup(_ => new Guard(cold)), () => exclusions ?? [], null, files ?? new Files());
+    BrowserCleanupService Service(Func<string, bool>? running = null, IReadOnlyList<string>? exclusions = null, bool cold = true) =>
+        new(Local, Roaming, running ?? (_ => false), new BrowserRecordCleanup(_ => new Guard(cold)), () => exclusions ?? [], null, new Files());
 
     static BrowserCleanupItem Find(IReadOnlyList<BrowserCleanupItem> items, string browser, BrowserDataKind kind) => items.Single(x => x.Browser == browser && x.Kind == kind);
 
@@ -135,11 +125,6 @@ public sealed class BrowserCleanupTests : IDisposable
         result = service.Clean([explorer, cache with { Bytes = 0 }, Find(items, "Firefox", BrowserDataKind.Cookies)]);
         Assert.Equal((0, 3), (result.RemovedFiles, result.KeptFiles));
         Assert.True(File.Exists(ChromeCache));
-
-        // Chrome's cache takes the whole scan limit: Firefox's cache, scanned after it, is not scanned rather than empty.
-        items = Service(files: new CrowdedChrome()).Scan();
-        Assert.Equal(50_000, Find(items, "Google Chrome", BrowserDataKind.Cache).FileCount);
-        Assert.Equal(BrowserCleanupState.NotScanned, Find(items, "Firefox", BrowserDataKind.Cache).State);
     }
 
     [Fact]

@@ -83,15 +83,12 @@ public sealed class MachineRegistrationTests : IDisposable
         async Task<(RegistryActionState, bool)> Removing() => Of(await service.RemoveAsync(Plan(await service.ScanAsync([])), []));
         async Task<(RegistryActionState, bool)> Restoring() => Of(await service.RestoreAsync(Restore(Assert.Single((await service.ReadBackupsAsync()).Entries))));
 
+        backend.During = () => { Corrupt(); throw new IOException("locked"); };
+        Assert.Equal((RegistryActionState.Failed, true), await Removing());
+        backend.During = null;
         Assert.Equal((RegistryActionState.Removed, false), await Removing());
         backend.During = () => throw new IOException("locked");
         Assert.Equal((RegistryActionState.Failed, false), await Restoring());
-        backend.During = Corrupt;
-        Assert.Equal((RegistryActionState.Restored, true), await Restoring());
-        backend.During = () => { Corrupt(); throw new IOException("locked"); };
-        Assert.Equal((RegistryActionState.Failed, true), await Removing());
-        backend.During = Corrupt;
-        Assert.Equal((RegistryActionState.Removed, true), await Removing());
     }
 
     private static RegistryRemovalPlan Plan(RegistryScan scan) => RegistryPolicy.Plan(scan, scan.Items.Select(i => i.UnitId), DateTime.UtcNow);

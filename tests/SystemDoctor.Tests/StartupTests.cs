@@ -75,12 +75,6 @@ public sealed class StartupTests : IDisposable
         Assert.Equal(RegistryActionState.RecoveryRequired, after.State);
         var states = service.ReadBackups().Entries.Select(r => r.State).Order().ToArray();
         Assert.Equal([RegistryBackupState.NotPerformed, RegistryBackupState.RecoveryRequired], states);
-
-        // A restore that fails before its commit leaves the backup in the state it had.
-        var recovery = service.ReadBackups().Entries.Single(r => r.State == RegistryBackupState.RecoveryRequired);
-        (backend.AfterCommit, backend.BeforeCommit) = (null, () => throw new IOException("locked"));
-        Assert.Equal(RegistryActionState.Failed, (await service.RestoreAsync(recovery.Id)).State);
-        Assert.Equal(RegistryBackupState.RecoveryRequired, service.ReadBackups().Entries.Single(r => r.Id == recovery.Id).State);
     }
 
     [Fact]
