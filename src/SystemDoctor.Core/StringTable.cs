@@ -1,9 +1,9 @@
-namespace k;
+namespace SystemDoctor.Core;
 
 // The project's string table: each id is the text its call site needs.
-internal static class s
+internal static class StringTable
 {
-    internal static string z(int id) => id switch
+    internal static string Get(int id) => id switch
     {
         134 => "Choose each setting once, and at least one.",
         135 => "A setting must be given a target value.",

@@ -6,13 +6,13 @@ namespace SystemDoctor.Core.Storage;
 
 public static class AppearanceCatalog
 {
-	public static IReadOnlyList<string> All { get; } = Array.AsReadOnly(new string[] { k.s.z(149), k.s.z(150), k.s.z(151), k.s.z(148), k.s.z(152), k.s.z(153), k.s.z(154), k.s.z(155), k.s.z(156), k.s.z(157), k.s.z(158), k.s.z(159) });
+	public static IReadOnlyList<string> All { get; } = Array.AsReadOnly(new string[] { StringTable.Get(149), StringTable.Get(150), StringTable.Get(151), StringTable.Get(148), StringTable.Get(152), StringTable.Get(153), StringTable.Get(154), StringTable.Get(155), StringTable.Get(156), StringTable.Get(157), StringTable.Get(158), StringTable.Get(159) });
 
 	public static string Normalize(string name)
 	{
-		if (name == k.s.z(147))
+		if (name == StringTable.Get(147))
 		{
-			return k.s.z(148);
+			return StringTable.Get(148);
 		}
 		return name;
 	}

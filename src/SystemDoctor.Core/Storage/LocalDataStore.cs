@@ -30,7 +30,7 @@ public sealed class LocalDataStore : ICleanupHistory
 		token.ThrowIfCancellationRequested();
 		return Task.Run(delegate
 		{
-			WriteAtomic(HistoryPath(plan.Id), new HistoryEntry(plan.Id, plan.CreatedUtc, null, k.s.z(1336), plan.Candidates.Count, 0, 0L, Array.Empty<CleanupOutcome>()));
+			WriteAtomic(HistoryPath(plan.Id), new HistoryEntry(plan.Id, plan.CreatedUtc, null, StringTable.Get(1336), plan.Candidates.Count, 0, 0L, Array.Empty<CleanupOutcome>()));
 		}, token);
 	}
 
@@ -39,28 +39,28 @@ public sealed class LocalDataStore : ICleanupHistory
 		token.ThrowIfCancellationRequested();
 		return Task.Run(delegate
 		{
-			string text = HistoryPath(report.Id);
-			if (!File.Exists(text))
+			string path = HistoryPath(report.Id);
+			if (!File.Exists(path))
 			{
-				throw new IOException(k.s.z(1337));
+				throw new IOException(StringTable.Get(1337));
 			}
 			HistoryEntry historyEntry;
 			try
 			{
-				historyEntry = JsonSerializer.Deserialize<HistoryEntry>(File.ReadAllText(text), JsonOptions) ?? throw new JsonException();
+				historyEntry = JsonSerializer.Deserialize<HistoryEntry>(File.ReadAllText(path), JsonOptions) ?? throw new JsonException();
 			}
 			catch (JsonException innerException)
 			{
-				throw new IOException(k.s.z(1338), innerException);
+				throw new IOException(StringTable.Get(1338), innerException);
 			}
 			if (historyEntry.Id != report.Id)
 			{
-				throw new IOException(k.s.z(1339));
+				throw new IOException(StringTable.Get(1339));
 			}
-			WriteAtomic(text, historyEntry with
+			WriteAtomic(path, historyEntry with
 			{
 				FinishedUtc = report.FinishedUtc,
-				State = (report.Cancelled ? k.s.z(1341) : k.s.z(1340)),
+				State = (report.Cancelled ? StringTable.Get(1341) : StringTable.Get(1340)),
 				DeletedFiles = report.DeletedCount,
 				DeletedBytes = report.DeletedBytes,
 				Outcomes = report.Outcomes
@@ -72,53 +72,52 @@ public sealed class LocalDataStore : ICleanupHistory
 	{
 		return Task.Run(delegate
 		{
-			List<string> list = new List<string>();
-			string path = Path.Combine(directoryPath, k.s.z(184));
+			List<string> warnings = new List<string>();
+			string path = Path.Combine(directoryPath, StringTable.Get(184));
 			if (!Directory.Exists(path))
 			{
 				return new HistoryRead(Array.Empty<HistoryEntry>(), Array.Empty<string>());
 			}
-			List<HistoryEntry> list2 = new List<HistoryEntry>();
-			foreach (string item2 in Directory.EnumerateFiles(path, k.s.z(188)))
+			List<HistoryEntry> entries = new List<HistoryEntry>();
+			foreach (string file in Directory.EnumerateFiles(path, StringTable.Get(188)))
 			{
 				token.ThrowIfCancellationRequested();
 				try
 				{
-					HistoryEntry item = JsonSerializer.Deserialize<HistoryEntry>(File.ReadAllText(item2), JsonOptions) ?? throw new JsonException();
-					list2.Add(item);
+					entries.Add(JsonSerializer.Deserialize<HistoryEntry>(File.ReadAllText(file), JsonOptions) ?? throw new JsonException());
 				}
 				catch (Exception ex) when (!(ex is OperationCanceledException))
 				{
-					list.Add(Path.GetFileName(item2) + k.s.z(189) + ex.Message);
+					warnings.Add(Path.GetFileName(file) + StringTable.Get(189) + ex.Message);
 				}
 			}
-			return new HistoryRead(list2.OrderByDescending((HistoryEntry x) => x.StartedUtc).ToArray(), list);
+			return new HistoryRead(entries.OrderByDescending((HistoryEntry x) => x.StartedUtc).ToArray(), warnings);
 		}, token);
 	}
 
 	private string HistoryPath(Guid id)
 	{
-		return Path.Combine(directoryPath, k.s.z(184), id.ToString(k.s.z(182)) + k.s.z(183));
+		return Path.Combine(directoryPath, StringTable.Get(184), id.ToString(StringTable.Get(182)) + StringTable.Get(183));
 	}
 
 	private static void WriteAtomic<T>(string path, T value)
 	{
 		Directory.CreateDirectory(Path.GetDirectoryName(path));
-		string path2 = path + k.s.z(185) + Guid.NewGuid().ToString(k.s.z(182)) + k.s.z(186);
+		string temporary = path + StringTable.Get(185) + Guid.NewGuid().ToString(StringTable.Get(182)) + StringTable.Get(186);
 		try
 		{
-			using (FileStream stream = new FileStream(path2, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+			using (FileStream stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
 			{
 				JsonSerializer.Serialize(stream, value, JsonOptions);
 				stream.Flush(true);
 			}
-			File.Move(path2, path, true);
+			File.Move(temporary, path, true);
 		}
 		finally
 		{
-			if (File.Exists(path2))
+			if (File.Exists(temporary))
 			{
-				File.Delete(path2);
+				File.Delete(temporary);
 			}
 		}
 	}

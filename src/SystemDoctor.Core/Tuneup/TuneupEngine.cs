@@ -33,32 +33,32 @@ public sealed class TuneupEngine
     {
         if (requests.Count < 1 || requests.Count > TuneupCatalog.Rules.Count || requests.Select((TuneupRequest r) => r.RuleId).Distinct().Count() != requests.Count)
         {
-            throw new IOException(k.s.z(134));
+            throw new IOException(StringTable.Get(134));
         }
-        List<TuneupChange> list = new List<TuneupChange>();
+        List<TuneupChange> changes = new List<TuneupChange>();
         foreach (TuneupRequest request in requests)
         {
             TuneupCatalog.Validate(request.RuleId, request.Target);
             if (!request.Target.Exists)
             {
-                throw new IOException(k.s.z(135));
+                throw new IOException(StringTable.Get(135));
             }
-            TuneupProbe tuneupProbe = backend.Probe(request.RuleId);
-            TuneupCatalog.Validate(request.RuleId, tuneupProbe.Current);
-            if (!tuneupProbe.Writable)
+            TuneupProbe probe = backend.Probe(request.RuleId);
+            TuneupCatalog.Validate(request.RuleId, probe.Current);
+            if (!probe.Writable)
             {
-                throw new IOException(tuneupProbe.Message);
+                throw new IOException(probe.Message);
             }
-            if (tuneupProbe.Current != request.Target)
+            if (probe.Current != request.Target)
             {
-                list.Add(new TuneupChange(request.RuleId, tuneupProbe.Current, request.Target));
+                changes.Add(new TuneupChange(request.RuleId, probe.Current, request.Target));
             }
         }
-        if (list.Count == 0)
+        if (changes.Count == 0)
         {
-            throw new IOException(k.s.z(136));
+            throw new IOException(StringTable.Get(136));
         }
-        return new TuneupPlan(backend.Identity, DateTime.UtcNow, list.AsReadOnly());
+        return new TuneupPlan(backend.Identity, DateTime.UtcNow, changes.AsReadOnly());
     }
 
     public IReadOnlyList<TuneupRecord> Apply(TuneupPlan plan, CancellationToken token)
@@ -67,22 +67,22 @@ public sealed class TuneupEngine
         {
             if (plan.Identity != backend.Identity)
             {
-                throw new IOException(k.s.z(137));
+                throw new IOException(StringTable.Get(137));
             }
-            List<TuneupRecord> list = new List<TuneupRecord>();
+            List<TuneupRecord> records = new List<TuneupRecord>();
             foreach (TuneupChange change in plan.Changes)
             {
                 token.ThrowIfCancellationRequested();
-                TuneupRecord record = new TuneupRecord(Guid.NewGuid(), 1, backend.Identity, Environment.OSVersion.VersionString, DateTime.UtcNow, change, TuneupState.Prepared, k.s.z(138));
-                TuneupProbe tuneupProbe = backend.Probe(change.RuleId);
-                if (tuneupProbe.Current == change.Target)
+                TuneupRecord record = new TuneupRecord(Guid.NewGuid(), 1, backend.Identity, Environment.OSVersion.VersionString, DateTime.UtcNow, change, TuneupState.Prepared, StringTable.Get(138));
+                TuneupProbe probe = backend.Probe(change.RuleId);
+                if (probe.Current == change.Target)
                 {
-                    list.Add(record with { Message = k.s.z(139) });
+                    records.Add(record with { Message = StringTable.Get(139) });
                     continue;
                 }
-                if (!tuneupProbe.Writable || tuneupProbe.Current != change.Original)
+                if (!probe.Writable || probe.Current != change.Original)
                 {
-                    list.Add(record with { Message = tuneupProbe.Writable ? k.s.z(140) : tuneupProbe.Message });
+                    records.Add(record with { Message = probe.Writable ? StringTable.Get(140) : probe.Message });
                     continue;
                 }
                 record = repository.Save(record, false);
@@ -92,17 +92,17 @@ public sealed class TuneupEngine
                 }
                 catch (Exception exception)
                 {
-                    list.Add(repository.Save(record with { State = TuneupState.RecoveryRequired, Message = exception.Message }, true));
+                    records.Add(repository.Save(record with { State = TuneupState.RecoveryRequired, Message = exception.Message }, true));
                     continue;
                 }
                 bool verified = backend.Probe(change.RuleId).Current == change.Target;
-                list.Add(repository.Save(record with
+                records.Add(repository.Save(record with
                 {
                     State = verified ? TuneupState.Verified : TuneupState.RecoveryRequired,
-                    Message = k.s.z(verified ? 141 : 142)
+                    Message = StringTable.Get(verified ? 141 : 142)
                 }, true));
             }
-            return list.AsReadOnly();
+            return records.AsReadOnly();
         }
     }
 
@@ -112,25 +112,25 @@ public sealed class TuneupEngine
         {
             token.ThrowIfCancellationRequested();
             TuneupRecord record;
-            using (VerifiedTuneupBackup verifiedTuneupBackup = repository.OpenVerified(id))
+            using (VerifiedTuneupBackup backup = repository.OpenVerified(id))
             {
-                record = verifiedTuneupBackup.Record;
+                record = backup.Record;
                 if (record.Identity != backend.Identity)
                 {
-                    throw new IOException(k.s.z(144));
+                    throw new IOException(StringTable.Get(144));
                 }
                 if (record.State == TuneupState.Restored)
                 {
                     return record;
                 }
-                TuneupProbe tuneupProbe = backend.Probe(record.Change.RuleId);
-                if (!tuneupProbe.Writable)
+                TuneupProbe probe = backend.Probe(record.Change.RuleId);
+                if (!probe.Writable)
                 {
-                    throw new IOException(tuneupProbe.Message);
+                    throw new IOException(probe.Message);
                 }
-                if (tuneupProbe.Current != record.Change.Original)
+                if (probe.Current != record.Change.Original)
                 {
-                    if (tuneupProbe.Current != record.Change.Target)
+                    if (probe.Current != record.Change.Target)
                     {
                         throw new IOException("Conflict: a later setting was kept.");
                     }
@@ -139,13 +139,13 @@ public sealed class TuneupEngine
                 }
                 if (backend.Probe(record.Change.RuleId).Current != record.Change.Original)
                 {
-                    throw new IOException(k.s.z(145));
+                    throw new IOException(StringTable.Get(145));
                 }
             }
             return repository.Save(record with
             {
                 State = TuneupState.Restored,
-                Message = k.s.z(146)
+                Message = StringTable.Get(146)
             }, true);
         }
     }
