@@ -28,9 +28,7 @@ public sealed class RecycleBinMaintenance : IRecycleBinMaintenance, IRecycleBinH
         {
             issued = null;
             current = null;
-            var scan = await Task.Run(() => backend.Scan(exclusions.ToArray(), token), token).ConfigureAwait(false);
-            current = scan;
-            return current;
+            return current = await Task.Run(() => backend.Scan(exclusions.ToArray(), token), token).ConfigureAwait(false);
         }
         finally
         {

@@ -17,7 +17,6 @@ namespace SystemDoctor.Core.RegistryMaintenance
 
         public static HelpLocation Resolve(RegistryValueSnapshot value, string windowsRoot)
         {
-            const uint regSz = 1, regExpandSz = 2;
             if (value == null || value.Data == null) throw new IOException("help:missing-value");
             string rule = Rule(value.Address) ?? throw new IOException("help:rule-mismatch");
             string v = value.Address.ValueName;
@@ -27,9 +26,9 @@ namespace SystemDoctor.Core.RegistryMaintenance
             new UnicodeEncoding(false, false, true).GetBytes(v);
             if (!v.EndsWith(rule == WinRule ? ".hlp" : ".chm", StringComparison.OrdinalIgnoreCase))
                 throw new IOException("help:extension-mismatch");
-            if (value.Kind != regExpandSz && value.Kind != regSz) throw new IOException("help:kind");
+            if (value.Kind != RegistryValueKind.ExpandString && value.Kind != RegistryValueKind.String) throw new IOException("help:kind");
             string d = RegistryPolicy.Decode(value); windowsRoot = CanonicalDirectory(windowsRoot);
-            if (value.Kind == regExpandSz) d = Regex.Replace(d, @"%([^%]+)%", m =>
+            if (value.Kind == RegistryValueKind.ExpandString) d = Regex.Replace(d, @"%([^%]+)%", m =>
             {
                 string n = m.Groups[1].Value.ToUpperInvariant();
                 if (n == "SYSTEMROOT" || n == "WINDIR") return windowsRoot;

@@ -1,7 +1,7 @@
 namespace SystemDoctor.Core.RegistryMaintenance;
 
 /// <summary>
-/// Exact read/mutate handle for # Feature 5. Presence and absence are the only executable actions; ACL and ownership are
+/// Exact read/mutate handle for one registry value. Presence and absence are the only executable actions; ACL and ownership are
 /// not write verbs. Current observed data never chooses a mutation target.
 /// </summary>
 public interface IRegistryValueSession : IDisposable

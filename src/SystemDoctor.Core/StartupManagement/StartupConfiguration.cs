@@ -2,7 +2,7 @@ using SystemDoctor.Core.RegistryMaintenance;
 
 namespace SystemDoctor.Core.StartupManagement;
 
-/// Exclusive owner: immutable projection of one registry-backed startup registration.
+/// Immutable projection of one registry-backed startup registration.
 public sealed record StartupEntry(RegistryValueSnapshot Original, bool CanDisable, string? Notice)
 {
     /// <summary>Human-visible registration identity. Never a shell command.</summary>

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using SystemDoctor.Core.RegistryMaintenance;
 
 namespace SystemDoctor.Core.Tuneup;
 
@@ -9,9 +10,9 @@ public sealed record TuneupDiagnosticsSnapshot(TuneupResourceSnapshot Resources,
 public sealed record TuneupValue(bool Exists, uint Kind, string Data)
 {
     public static TuneupValue Absent => new(false, 0, "");
-    public static TuneupValue Dword(uint value) => new(true, 4, Convert.ToBase64String(BitConverter.GetBytes(value)));
+    public static TuneupValue Dword(uint value) => new(true, RegistryValueKind.DWord, Convert.ToBase64String(BitConverter.GetBytes(value)));
     public static TuneupValue Power(Guid value) => new(true, 100, value.ToString("D"));
-    public string Display => Exists ? Kind == 4 ? BitConverter.ToUInt32(Convert.FromBase64String(Data)).ToString() : Data : "not configured";
+    public string Display => Exists ? Kind == RegistryValueKind.DWord ? BitConverter.ToUInt32(Convert.FromBase64String(Data)).ToString() : Data : "not configured";
 }
 public sealed record TuneupRule(string Id, string Name, string Effect, string FollowUp);
 public static class TuneupCatalog
@@ -33,7 +34,7 @@ public static class TuneupCatalog
         byte[] bytes;
         if (rule == "active-power-plan")
         { if (value.Kind != 100 || !Guid.TryParseExact(value.Data, "D", out _)) throw new IOException("Power plan settings require optional status or a canonical lowercase plan GUID."); }
-        else if (value.Kind != 4 || value.Data is null) throw new IOException("This rule requires a DWORD.");
+        else if (value.Kind != RegistryValueKind.DWord || value.Data is null) throw new IOException("This rule requires a DWORD.");
         else { try { bytes = Convert.FromBase64String(value.Data); } catch (FormatException e) { throw new IOException("DWORD value must be valid Base64.", e); } if (bytes.Length != 4 || BitConverter.ToUInt32(bytes) > 1u) throw new IOException("DWORD requires exactly four bytes."); }
     }
 }
