@@ -90,8 +90,8 @@ public sealed class ContextMenuTests : IDisposable
 
     private static RegistryTreeSnapshot Com(string server)
     {
-        var root = At(ComComponentsPolicy.Classes + "\\" + Guid.NewGuid().ToString("B"));
-        return new(root, ComComponentsPolicy.Rule, Node(At(ComComponentsPolicy.Classes), ""), [Node(root, "", "X"), Node(At(root.KeyPath + @"\InprocServer32"), "InprocServer32", server)]);
+        var root = At(ComComponentsPolicy.ClsidKey + "\\" + Guid.NewGuid().ToString("B"));
+        return new(root, ComComponentsPolicy.Rule, Node(At(ComComponentsPolicy.ClsidKey), ""), [Node(root, "", "X"), Node(At(root.KeyPath + @"\InprocServer32"), "InprocServer32", server)]);
     }
 
     // A target under C:\Gone is missing.

@@ -21,7 +21,7 @@ public sealed class TuneupTests : IDisposable
         var engine = Engine(backend);
         Assert.Equal(TuneupCatalog.Rules.Count, engine.Analyze().Count);
 
-        var plan = engine.Review([new TuneupRequest(TuneupRuleIds.MultimediaResponsiveness, TuneupValue.Dword(1))]);
+        var plan = engine.Review([new TuneupRequest(TuneupRuleIds.GameMode, TuneupValue.Dword(1))]);
         var record = Assert.Single(engine.Apply(plan, CancellationToken.None));
         Assert.Equal(TuneupState.Verified, record.State);
         Assert.Equal(TuneupValue.Dword(1), backend.Values["game-mode"]);

@@ -25,7 +25,7 @@ public interface IMaintenanceFileAccess : ICleanupFileAccess
 public interface IMaintenanceHistory
 {
     string ProfileId { get; }
-    Task WriteAsync(MaintenanceRecord @record, bool replace, CancellationToken token);
+    Task WriteAsync(MaintenanceRecord record, bool replace, CancellationToken token);
     Task<MaintenanceHistoryRead> ReadAsync(CancellationToken token);
 }
 

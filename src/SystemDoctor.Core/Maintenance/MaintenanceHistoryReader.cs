@@ -9,8 +9,8 @@ public sealed class MaintenanceHistory(IMaintenanceStorage storage, string profi
 {
     public string ProfileId => profileId;
 
-    public Task WriteAsync(MaintenanceRecord @record, bool replace, CancellationToken token) =>
-        Task.Run(() => storage.Write(@record.Id, JsonSerializer.SerializeToUtf8Bytes(@record), replace), token);
+    public Task WriteAsync(MaintenanceRecord record, bool replace, CancellationToken token) =>
+        Task.Run(() => storage.Write(record.Id, JsonSerializer.SerializeToUtf8Bytes(record), replace), token);
 
     public Task<MaintenanceHistoryRead> ReadAsync(CancellationToken token) => Task.Run(() =>
     {

@@ -49,8 +49,7 @@ public sealed partial class MaintenanceService : IMaintenance
             if (!CheckAccess().CanScan) throw new UnauthorizedAccessException(CheckAccess().Message);
             issuedReview = null;
             issuedScan = null;
-            var scan = await engine.ScanAsync(exclusions, cancellationToken: token).ConfigureAwait(false);
-            return issuedScan = scan;
+            return issuedScan = await engine.ScanAsync(exclusions, cancellationToken: token).ConfigureAwait(false);
         }
         finally { gate.Release(); }
     }
@@ -93,7 +92,7 @@ public sealed partial class MaintenanceService : IMaintenance
                 "No shell process is stopped, and no file has been modified.");
             await history.WriteAsync(writeAhead, false, token).ConfigureAwait(false);
             authority = new(Scope, shell, clock, review.Plan.ScanFinishedUtc);
-            var shellStopping = false;
+            var cleanupStarted = false;
             var shellDriven = false;
             CleanupReport report;
             try
@@ -106,9 +105,9 @@ public sealed partial class MaintenanceService : IMaintenance
                         shellDriven = true;
                         await lease.StopAsync(token).ConfigureAwait(false);
                     }
-                    shellStopping = true;
+                    cleanupStarted = true;
                     report = await engine.ExecuteAsync(review.Plan, safeExclusions, cancellationToken: token).ConfigureAwait(false);
-                    var record = writeAhead with {
+                    writeAhead = writeAhead with {
                         Cleanup = report,
                         State = report.Cancelled || report.Outcomes.Any(o => o.State != RemovalState.Deleted) ?
                             MaintenanceState.Partial : MaintenanceState.Completed,
@@ -116,7 +115,6 @@ public sealed partial class MaintenanceService : IMaintenance
                             "Windows confirmed this shell cleanup-scope process is unavailable so that Explorer could not create conflicting handles." :
                             "This cleanup removed only confirmed application-owned lightweight files; shell processes stayed running."
                     };
-                    writeAhead = record;
                 }
                 catch (OperationCanceledException)
                 {
@@ -128,8 +126,8 @@ public sealed partial class MaintenanceService : IMaintenance
                 }
                 catch (Exception error) when (Expected(error))
                 {
-                    writeAhead = writeAhead with { State = shellStopping ? MaintenanceState.RecoveryRequired : MaintenanceState.NotPerformed,
-                        Note = "Maintenance could not finish: " + error.Message + (shellStopping ? ". File changes may have completed and the shell may still need recovery." : "") };
+                    writeAhead = writeAhead with { State = cleanupStarted ? MaintenanceState.RecoveryRequired : MaintenanceState.NotPerformed,
+                        Note = "Maintenance could not finish: " + error.Message + (cleanupStarted ? ". File changes may have completed and the shell may still need recovery." : "") };
                 }
             }
             finally

@@ -24,9 +24,9 @@ public static class PerformanceAssessment
         {
             var valid = values.Where(PerformanceValidity.Percent).Select(v => v!.Value).ToArray();
             if (valid.Length < 3) { findings.Add(new PerformanceFinding(area, "Needs more information", "Fewer than three valid samples were available.", tool)); return; }
-            int high_count = valid.Count(v => v >= high);
-            bool sustained = high_count >= Math.Ceiling(valid.Length * 2.0 / 3.0);
-            findings.Add(new PerformanceFinding(area, sustained ? "Attention recommended" : high_count == 0 ? "Normal" : "Insufficient evidence", sustained ? explanation : "High readings were high or occasional but did not meet the repeated-sample threshold.", tool));
+            int highCount = valid.Count(v => v >= high);
+            bool sustained = highCount >= Math.Ceiling(valid.Length * 2.0 / 3.0);
+            findings.Add(new PerformanceFinding(area, sustained ? "Attention recommended" : highCount == 0 ? "Normal" : "Insufficient evidence", sustained ? explanation : "High readings were high or occasional but did not meet the repeated-sample threshold.", tool));
         }
         var s = report.Samples;
         Evaluate("CPU", s.Select(x => x.Resources.SystemCpuPercent), 80, "At least two-thirds of valid samples were high, representing sustained contention.", "ProcessorTime", ref findings);

@@ -4,10 +4,10 @@ namespace SystemDoctor.Core.RegistryMaintenance;
 public sealed record ComServer(string Kind, string Target);
 public static partial class ComComponentsPolicy
 {
-    public const string Rule = "com-direct-servers.v1", Classes = "Software\\Classes\\CLSID";
+    public const string Rule = "com-direct-servers.v1", ClsidKey = "Software\\Classes\\CLSID";
     public static bool TryScope(RegistryAddress a, out string parent, out string leaf)
-    { parent = Classes; leaf = ""; if (a is null || !Enum.IsDefined(a.Hive) || !Enum.IsDefined(a.View) || a.ValueName != "" || a.KeyPath is null || !a.KeyPath.StartsWith("Software\\Classes\\CLSID\\", StringComparison.OrdinalIgnoreCase)) return false;
-        leaf = a.KeyPath[(Classes.Length+1)..]; if (!Guid.TryParseExact(leaf, "B", out var g) || g == Guid.Empty) return false;
+    { parent = ClsidKey; leaf = ""; if (a is null || !Enum.IsDefined(a.Hive) || !Enum.IsDefined(a.View) || a.ValueName != "" || a.KeyPath is null || !a.KeyPath.StartsWith("Software\\Classes\\CLSID\\", StringComparison.OrdinalIgnoreCase)) return false;
+        leaf = a.KeyPath[(ClsidKey.Length+1)..]; if (!Guid.TryParseExact(leaf, "B", out var g) || g == Guid.Empty) return false;
         return leaf.Equals(g.ToString("B"), StringComparison.OrdinalIgnoreCase); }
     public static void Validate(RegistryTreeSnapshot? t, bool full=true)
     { string parent=null!; if(t is null || t.RuleId != Rule || !TryScope(t.Root, out parent, out _) || t.Parent is null || t.Parent.RelativePath != "" || t.Nodes is null || t.Nodes.Count is < 2 or > 3 || t.Nodes.Any(n => n is null || n.RelativePath is null) || t.Nodes.Select(n => n.RelativePath).Distinct(StringComparer.OrdinalIgnoreCase).Count() != t.Nodes.Count) throw new IOException("Invalid COM tree snapshot.");

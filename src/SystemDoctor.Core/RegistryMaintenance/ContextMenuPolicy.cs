@@ -32,7 +32,7 @@ public static partial class ContextMenuPolicy
         {
             if(tree.Nodes.Count!=2)throw new System.IO.IOException(RegistryMessages.Invalid);
             foreach(var v in root.Values){var n=v.Address.ValueName;if(Strings.Contains(n)){if(RegistryPolicy.Decode(v).Length>4096)throw new System.IO.IOException(RegistryMessages.Invalid);}else if(!Flags.Contains(n)||v.Kind!=RegistryValueKind.String||RegistryPolicy.Decode(v)!="")throw new System.IO.IOException(RegistryMessages.Invalid);}
-            var shell=tree.Nodes.Single(n=>n.RelativePath=="command");if(shell.Values.Count!=1||shell.Values[0].Address.ValueName!=""||!TryCommand(shell.Values[0],out _,out var target))throw new System.IO.IOException(RegistryMessages.Invalid);
+            var command=tree.Nodes.Single(n=>n.RelativePath=="command");if(command.Values.Count!=1||command.Values[0].Address.ValueName!=""||!TryCommand(command.Values[0],out _,out _))throw new System.IO.IOException(RegistryMessages.Invalid);
             foreach(var c in tree.Parent.Values){var d=RegistryPolicy.Decode(c);if(c.Kind!=RegistryValueKind.String||d.Contains('%'))throw new System.IO.IOException(RegistryMessages.Invalid);if(d.Split(new[]{';',','},StringSplitOptions.RemoveEmptyEntries).Any(part=>part.Trim().Trim('"').Equals(leaf,StringComparison.OrdinalIgnoreCase))||d.Split(new[]{' ','\t'},StringSplitOptions.RemoveEmptyEntries).Contains(leaf,StringComparer.OrdinalIgnoreCase))throw new System.IO.IOException(RegistryMessages.Invalid);} return;
         }
         if(tree.Nodes.Count!=1)throw new System.IO.IOException(RegistryMessages.Invalid); Clsid(tree);

@@ -3,20 +3,20 @@ namespace SystemDoctor.Core.RegistryMaintenance;
 /// <summary>The per-location loops: record, then change through a backend session, then complete the record.</summary>
 public sealed partial class HelpFilesMaintenance
 {
-    private RegistryOperationReport Remove(RegistryRemovalPlan plan, IReadOnlyList<string> e, string profile, CancellationToken token)
+    private RegistryOperationReport Remove(RegistryRemovalPlan plan, IReadOnlyList<string> exclusions, string profile, CancellationToken token)
     {
         var outcomes = new List<RegistryOutcome>();
         foreach (RegistryCandidate item in plan.Items)
         {
             if (token.IsCancellationRequested) return new(outcomes, true);
-            RegistryOutcome outcome = Remove(item, plan.CreatedUtc, e, profile, token);
+            RegistryOutcome outcome = Remove(item, plan.CreatedUtc, exclusions, profile, token);
             outcomes.Add(outcome);
             if (outcome.State == RegistryActionState.RecoveryRequired || outcome.CompletionUnknown) break;
         }
         return new(outcomes, token.IsCancellationRequested);
     }
 
-    private RegistryOutcome Remove(RegistryCandidate item, DateTime created, IReadOnlyList<string> e, string profile, CancellationToken token)
+    private RegistryOutcome Remove(RegistryCandidate item, DateTime created, IReadOnlyList<string> exclusions, string profile, CancellationToken token)
     {
         HelpFilesRecord? record = null;
         IHelpFilesSession? session = null;
@@ -27,12 +27,12 @@ public sealed partial class HelpFilesMaintenance
             HelpFilesSnapshot help = item.Help ?? throw new IOException(RegistryMessages.PlanStale);
             using IHelpFilesSession current = session = backend.Open(help.Value.Address, true);
             if (current.Read()?.Fingerprint != help.Fingerprint) throw new IOException("The help file location changed since the preview was created.");
-            RegistryCandidate inspected = backend.Inspect(help, e);
+            RegistryCandidate inspected = backend.Inspect(help, exclusions);
             if (!RegistryRules.Eligible(inspected) || !string.Equals(inspected.Target, item.Target, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("The help file location is no longer eligible for removal.");
             record = records.Create(profile, help);
             Original(record);
-            current.Remove(record.Original, e, token, () => Request(created, profile));
+            current.Remove(record.Original, exclusions, token, () => Request(created, profile));
             if (current.Read() is not null) throw new IOException("The help file location is still present after removal.");
             return Complete(record, help.Value.Address, RegistryActionState.Removed, "Removed. A backup was kept.");
         }

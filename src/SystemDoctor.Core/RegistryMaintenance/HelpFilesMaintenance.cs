@@ -38,18 +38,18 @@ public sealed partial class HelpFilesMaintenance : IRegistryMaintenance, IRegist
     }
 
     public Task<RegistryScan> ScanAsync(
-        IReadOnlyList<string> e,
+        IReadOnlyList<string> exclusions,
         CancellationToken token = default
-    ) => ScanAsync(e, false, null, token);
+    ) => ScanAsync(exclusions, false, null, token);
 
     public Task<RegistryScan> ScanAsync(
-        IReadOnlyList<string> e,
+        IReadOnlyList<string> exclusions,
         bool privacy,
         CancellationToken token = default
-    ) => ScanAsync(e, privacy, null, token);
+    ) => ScanAsync(exclusions, privacy, null, token);
 
     public Task<RegistryScan> ScanAsync(
-        IReadOnlyList<string> e,
+        IReadOnlyList<string> exclusions,
         bool privacy,
         IProgress<RegistryCoverage>? progress,
         CancellationToken token = default
@@ -58,7 +58,7 @@ public sealed partial class HelpFilesMaintenance : IRegistryMaintenance, IRegist
         return Task.Run(() =>
         {
             lock (issued) issued.Clear();
-            RegistryScan raw = backend.Scan([.. e], progress, token);
+            RegistryScan raw = backend.Scan([.. exclusions], progress, token);
             RegistryScan result = raw with {
                 Items = Array.AsReadOnly([.. raw.Items.Select(item => item.Freeze())])
             };
@@ -110,12 +110,12 @@ public sealed partial class HelpFilesMaintenance : IRegistryMaintenance, IRegist
 
     public async Task<RegistryOperationReport> RemoveAsync(
         RegistryRemovalPlan plan,
-        IReadOnlyList<string> e,
+        IReadOnlyList<string> exclusions,
         CancellationToken token = default
     )
     {
         plan = plan with { Items = [.. plan.Items.Select(i => i.Freeze())] };
-        e = [.. e];
+        exclusions = [.. exclusions];
         string profile = backend.ProfileId;
         Request(plan.CreatedUtc, profile);
         await mutation.WaitAsync(token).ConfigureAwait(false);
@@ -123,7 +123,7 @@ public sealed partial class HelpFilesMaintenance : IRegistryMaintenance, IRegist
         {
             return await Task.Run(() => {
                 Request(plan.CreatedUtc, profile);
-                return Remove(plan, e, profile, token);
+                return Remove(plan, exclusions, profile, token);
             }, CancellationToken.None).ConfigureAwait(false);
         }
         finally
@@ -178,7 +178,7 @@ public sealed partial class HelpFilesMaintenance : IRegistryMaintenance, IRegist
 
     private RegistryOutcome Complete(HelpFilesRecord? record, RegistryAddress address, RegistryActionState state, string message, Guid? id = null)
     {
-        bool durability = false;
+        bool recordUpdateFailed = false;
         if (record is not null)
         {
             try
@@ -194,10 +194,10 @@ public sealed partial class HelpFilesMaintenance : IRegistryMaintenance, IRegist
             }
             catch (Exception ex) when (RegistryErrors.Expected(ex))
             {
-                durability = true;
+                recordUpdateFailed = true;
                 message += RegistryMessages.RecordIssueSuffix + ex.Message;
             }
         }
-        return new RegistryOutcome(address, record?.Id ?? id, state, message, durability);
+        return new RegistryOutcome(address, record?.Id ?? id, state, message, recordUpdateFailed);
     }
 }

@@ -26,9 +26,9 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
         return backend.CheckAccess();
     }
 
-    public Task<RegistryScan> ScanAsync(IReadOnlyList<string> e, CancellationToken token = default) => ScanAsync(e, false, null, token);
-    public Task<RegistryScan> ScanAsync(IReadOnlyList<string> e, bool privacy, CancellationToken token = default) => ScanAsync(e, privacy, null, token);
-    public Task<RegistryScan> ScanAsync(IReadOnlyList<string> e, bool privacy, IProgress<RegistryCoverage>? progress, CancellationToken token = default)
+    public Task<RegistryScan> ScanAsync(IReadOnlyList<string> exclusions, CancellationToken token = default) => ScanAsync(exclusions, false, null, token);
+    public Task<RegistryScan> ScanAsync(IReadOnlyList<string> exclusions, bool privacy, CancellationToken token = default) => ScanAsync(exclusions, privacy, null, token);
+    public Task<RegistryScan> ScanAsync(IReadOnlyList<string> exclusions, bool privacy, IProgress<RegistryCoverage>? progress, CancellationToken token = default)
     {
         return Task.Run(() =>
         {
@@ -36,7 +36,7 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
             {
                 issued.Clear();
             }
-            RegistryScan result = backend.Scan([.. e], progress, token);
+            RegistryScan result = backend.Scan([.. exclusions], progress, token);
             var items = result.Items.Select(i => i.Freeze()).ToArray();
             lock (issued)
             {
@@ -67,9 +67,9 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
         }
     }
 
-    public async Task<RegistryOperationReport> RemoveAsync(RegistryRemovalPlan plan, IReadOnlyList<string> e, CancellationToken token = default)
+    public async Task<RegistryOperationReport> RemoveAsync(RegistryRemovalPlan plan, IReadOnlyList<string> exclusions, CancellationToken token = default)
     {
-        plan = plan with { Items = [.. plan.Items.Select(i => i.Freeze())] }; e = [.. e]; string profile = backend.ProfileId;
+        plan = plan with { Items = [.. plan.Items.Select(i => i.Freeze())] }; exclusions = [.. exclusions]; string profile = backend.ProfileId;
         Request(plan.CreatedUtc, profile);
         await mutation.WaitAsync(token).ConfigureAwait(false);
         try
@@ -88,20 +88,20 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
                         {
                             Request(plan.CreatedUtc, profile);
                             MachineRegistrationSnapshot snapshot = item.MachineRegistration ?? throw new IOException(RegistryMessages.PlanStale);
-                            if (!RegistryRules.Eligible(backend.Inspect(snapshot, e))) throw new IOException(RegistryMessages.PlanStale);
+                            if (!RegistryRules.Eligible(backend.Inspect(snapshot, exclusions))) throw new IOException(RegistryMessages.PlanStale);
                             original = repository.Create(profile, snapshot);
                             Original(original!);
                         }
                         Request(plan.CreatedUtc, profile);
                         bool removed = false; RegistryOutcome? completed = null;
-                        try { Issued(item, plan.CreatedUtc, profile); using IMachineRegistrationSession current = session = backend.Open(item.Original.Address, true); current.Remove(original?.Original ?? throw new IOException(RegistryMessages.PlanStale), e, token, () => Request(plan.CreatedUtc, profile)); removed = true; }
+                        try { Issued(item, plan.CreatedUtc, profile); using IMachineRegistrationSession current = session = backend.Open(item.Original.Address, true); current.Remove(original?.Original ?? throw new IOException(RegistryMessages.PlanStale), exclusions, token, () => Request(plan.CreatedUtc, profile)); removed = true; }
                         finally { if (removed && original is not null) completed = Complete(original, item.Original.Address, RegistryActionState.Removed, RegistryMessages.MarkedRemoved); }
                         outcomes[i] = completed ?? new RegistryOutcome(item.Original.Address, original?.Id, RegistryActionState.Removed, RegistryMessages.MarkedRemoved);
                     }
                     catch (Exception ex) when (RegistryErrors.Expected(ex))
                     {
                         bool change = session?.CommitAttempted == true; string profileMessage = ""; bool recorded = original is null;
-                        if (original is not null) try { if (original.Profile != backend.ProfileId) throw new IOException(RegistryMessages.RecordProfilePrefix); } catch (Exception extra) when (RegistryErrors.Expected(extra)) { profileMessage = RegistryMessages.TechnicalDetailPrefix + extra.Message; }
+                        if (original is not null) try { if (original.Profile != backend.ProfileId) throw new IOException(RegistryMessages.RecordProfileMismatch); } catch (Exception extra) when (RegistryErrors.Expected(extra)) { profileMessage = RegistryMessages.TechnicalDetailPrefix + extra.Message; }
                         string extraNote = change ? RegistryMessages.RollbackVerificationNeeded : (OperatingSystem.IsWindows() ? RegistryMessages.NoChangeAfterFailure : RegistryMessages.FixtureNoChange);
                         string message = ex.Message + "\n\n" + extraNote + profileMessage; bool attempted = false;
                         if (original is not null) { recorded = !Complete(original, item.Original.Address, change ? RegistryActionState.RecoveryRequired : RegistryActionState.Failed, message).CompletionUnknown; attempted = true; }
@@ -150,9 +150,9 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
                     }
                     catch (Exception ex) when (RegistryErrors.Expected(ex))
                     {
-                        bool attempt = true;
-                        if (original is not null) try { attempt = !Complete(original, item.Original.Freeze().Address, RegistryActionState.Failed, ex.Message + RegistryMessages.RestorationFailedSuffix).CompletionUnknown; } catch (Exception extra) when (RegistryErrors.Expected(extra)) { attempt = false; }
-                        outcomes[i] = new RegistryOutcome(item.Original.Freeze().Address, original?.Id ?? item.Id, RegistryActionState.Failed, ex.Message + RegistryMessages.RestorationFailedSuffix, !attempt);
+                        bool recorded = true;
+                        if (original is not null) try { recorded = !Complete(original, item.Original.Freeze().Address, RegistryActionState.Failed, ex.Message + RegistryMessages.RestorationFailedSuffix).CompletionUnknown; } catch (Exception extra) when (RegistryErrors.Expected(extra)) { recorded = false; }
+                        outcomes[i] = new RegistryOutcome(item.Original.Freeze().Address, original?.Id ?? item.Id, RegistryActionState.Failed, ex.Message + RegistryMessages.RestorationFailedSuffix, !recorded);
                     }
                 }
                 return new RegistryOperationReport(outcomes, false);

@@ -63,17 +63,17 @@ public static bool IsKey(string path)
  if(Equal(path,ExplorerRoot))return true;
  if(path.StartsWith(ExplorerRoot+@"\",StringComparison.OrdinalIgnoreCase))
   return Leaf(path[(ExplorerRoot.Length+1)..]);
- string[] a2={"OpenSavePidlMRU","LastVisitedPidlMRU"};
- foreach(string a3 in a2){string r=@$"{DialogRoot}\{a3}";
+ string[] dialogKeys={"OpenSavePidlMRU","LastVisitedPidlMRU"};
+ foreach(string key in dialogKeys){string r=@$"{DialogRoot}\{key}";
   if(Equal(path,r))return true;
-  if(a3=="OpenSavePidlMRU"&&path.StartsWith(r+@"\",StringComparison.OrdinalIgnoreCase))
+  if(key=="OpenSavePidlMRU"&&path.StartsWith(r+@"\",StringComparison.OrdinalIgnoreCase))
    return Leaf(path[(r.Length+1)..]);}
  if(!IsOffice(path))return false;
- var a=path[(OfficeRoot.Length+1)..].Split('\\');
- if(a.Length!=3&&a.Length!=5)return false;
- if(!OfficeVersions.Contains(a[0],StringComparer.OrdinalIgnoreCase)||!OfficeApps.Contains(a[1],StringComparer.OrdinalIgnoreCase))return false;
- if(a.Length==5&&(!Equal(a[2],"User MRU")||!Leaf(a[3])))return false;
- return Equal(a[^1],"File MRU")||Equal(a[^1],"Place MRU");
+ var parts=path[(OfficeRoot.Length+1)..].Split('\\');
+ if(parts.Length!=3&&parts.Length!=5)return false;
+ if(!OfficeVersions.Contains(parts[0],StringComparer.OrdinalIgnoreCase)||!OfficeApps.Contains(parts[1],StringComparer.OrdinalIgnoreCase))return false;
+ if(parts.Length==5&&(!Equal(parts[2],"User MRU")||!Leaf(parts[3])))return false;
+ return Equal(parts[^1],"File MRU")||Equal(parts[^1],"Place MRU");
 }
 public static bool IsRule(string rule)=>rule!=null&&rule.StartsWith(Prefix,StringComparison.Ordinal);
 public static string RuleFor(string path)=>IsKey(path)?Prefix+path:throw new IOException("Rule address is invalid.");

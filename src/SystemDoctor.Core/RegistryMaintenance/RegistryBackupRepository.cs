@@ -119,7 +119,7 @@ public sealed class RegistryBackupRepository
             throw new IOException("Registry backup exceeds the documented limit.");
         try
         {
-            var record = JsonSerializer.Deserialize<RegistryBackupRecord>((ReadOnlySpan<byte>)bytes)
+            var record = JsonSerializer.Deserialize<RegistryBackupRecord>(bytes)
                 ?? throw new JsonException("Backup root is null.");
             Validate(record);
             if (record.Id != id || record.Checksum != RegistryHash.Of(record with { Checksum = "" }))
@@ -168,13 +168,12 @@ public sealed class RegistryBackupRepository
                 throw new IOException("Startup registry backup is invalid.");
             return;
         }
-        var authoritative = record.MachineRegistration is not null || record.Help is not null;
-        if (!authoritative)
+        var foreign = record.MachineRegistration is not null || record.Help is not null;
+        if (!foreign)
         {
-            var knownVersion = record.Version is >= 1 and <= 3;
-            authoritative = !knownVersion;
+            foreign = record.Version is not (>= 1 and <= 3);
         }
-        if (authoritative || record.Id == Guid.Empty || string.IsNullOrWhiteSpace(record.ProfileId) || record.ProfileId.Length > 128 ||
+        if (foreign || record.Id == Guid.Empty || string.IsNullOrWhiteSpace(record.ProfileId) || record.ProfileId.Length > 128 ||
             record.CreatedUtc > DateTime.UtcNow.AddMinutes(1) || !Enum.IsDefined(typeof(RegistryBackupState), record.State) || original?.Address is null ||
             !(record.Version == 3 ? RegistryTreePolicy.TryScope(record.Tree?.Root, record.RuleId ?? "", out _, out _) : RegistryRules.AddressValid(original.Address)) ||
             original.Address.KeyPath is null || original.Address.ValueName is null || original.Data?.Length > MaximumBackupBytes ||

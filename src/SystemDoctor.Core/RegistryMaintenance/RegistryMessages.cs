@@ -17,7 +17,7 @@ public static class RegistryMessages
     public const string RecordProfileSwitch = "The backup record belongs to another registry account.";
     public const string RecordIssueSuffix = " The registry change was made, but its backup record could not be updated: ";
     public const string MarkedRemoved = "Removed. A backup was kept.";
-    public const string RecordProfilePrefix = "The backup record was made under another registry account.";
+    public const string RecordProfileMismatch = "The backup record was made under another registry account.";
     public const string TechnicalDetailPrefix = " Technical detail: ";
     public const string RollbackVerificationNeeded = "The change may have been made; check this entry before trying again.";
     public const string NoChangeAfterFailure = "The registry was not changed.";

@@ -30,7 +30,7 @@ namespace SystemDoctor.Core.RegistryMaintenance
  public static class RegistryResourcePolicy
  {
   public const string FontsKey=@"Software\Microsoft\Windows NT\CurrentVersion\Fonts",SoundRoot=@"AppEvents\Schemes\Apps";
-  public const string FontsRule="user-font-resource.v1",SoundRule="user-sound-resource.v1",RuleId=FontsRule,BoundRule=SoundRule;
+  public const string FontsRule="user-font-resource.v1",SoundRule="user-sound-resource.v1";
   public static string Target(RegistryValueSnapshot value,string rule){ if(Rule(value.Address)!=rule) throw new IOException("Resource value is outside its rule");
    string text=RegistryPolicy.Decode(value).Trim('"'); if(!RegistryRules.LocalPath(text,false)) throw new IOException("Resource value is not a local file path"); return text; }
   public static string Rule(RegistryAddress a){if(a==null||a.Hive!=RegistryHiveScope.CurrentUser||!Enum.IsDefined(typeof(RegistryBitness),a.View)||a.KeyPath==null||a.ValueName==null)return null;

@@ -35,10 +35,10 @@ public static partial class RegistryRules
         ApplicationSettingsPolicy.RuleId => ApplicationSettingsPolicy.Category,
         FileTypesPolicy.RuleId => FileTypesPolicy.TrustedCategory,
         SoftwarePathsPolicy.ToolsRule or SoftwarePathsPolicy.PanelsRule or SoftwarePathsPolicy.HistoryRule => "softwarepaths",
-        RegistryResourcePolicy.RuleId or "registry-resource.v1" => "resources",
+        RegistryResourcePolicy.FontsRule or "registry-resource.v1" => "resources",
         "sfa-namespace.v1" => "name-orders",
         "remote-access.v1" or "rdp-session.v1" => "network-attempts",
-        RegistryResourcePolicy.BoundRule => "icon-cache",
+        RegistryResourcePolicy.SoundRule => "icon-cache",
         "sysprep-version.v1" or "pending.v1" or "upgrade-flags.v1" => "updates",
         "legacy-cache.v1" or "wininet-cache.v1" => "network-cache",
         "clipboard.v1" or "user-image.v1" => "clipboard",
@@ -65,7 +65,7 @@ public static partial class RegistryRules
             string.IsNullOrWhiteSpace(value.NativeKeyPath) || value.NativeKeyPath.Length > 4096 ||
             Rule(value.Address) != rule) throw new IOException(RegistryMessages.ValueInvalid);
         if (rule == ApplicationSettingsPolicy.RuleId) ApplicationSettingsPolicy.Validate(value);
-        else if (rule == RegistryResourcePolicy.RuleId || rule == RegistryResourcePolicy.BoundRule) RegistryResourcePolicy.Target(value, rule);
+        else if (rule == RegistryResourcePolicy.FontsRule || rule == RegistryResourcePolicy.SoundRule) RegistryResourcePolicy.Target(value, rule);
         else if (rule == FileTypesPolicy.RuleId) FileTypesPolicy.Validate(value);
         else if (SoftwarePathsPolicy.IsRule(rule))
         {

@@ -57,14 +57,14 @@ public interface IRegistryTreeBackend
 public static class RegistryTreePolicy
 {
     /// <summary>A tree's parent node is its own root (relative path ""); besides its default value it keeps only a value literally named "(default)".</summary>
-    public const string UninstallerParentRoot = "", ContextClassesChildKey = "(default)";
+    public const string ParentRelativePath = "", LiteralDefaultValueName = "(default)";
     public static RegistryTreeKind Kind(string rule) => rule == ContextMenuPolicy.StaticRule || rule == ContextMenuPolicy.ComRule ? RegistryTreeKind.ContextMenu : rule == ComComponentsPolicy.Rule ? RegistryTreeKind.ComComponents : rule == UninstallerPolicy.RuleId ? RegistryTreeKind.Uninstaller : throw new IOException("This registry-tree rule is not supported.");
     public static bool TryScope(RegistryAddress address, string rule, out string parent, out string leaf) => rule == UninstallerPolicy.RuleId ? UninstallerPolicy.TryScope(address, out parent, out leaf) : rule == ComComponentsPolicy.Rule ? ComComponentsPolicy.TryScope(address, out parent, out leaf) : ContextMenuPolicy.TryScope(address, rule, out parent, out leaf);
     public static void Validate(RegistryTreeSnapshot? tree, bool full = true) { if ((tree?.RuleId) == UninstallerPolicy.RuleId) UninstallerPolicy.Validate(tree!, full); else if ((tree?.RuleId) == ComComponentsPolicy.Rule) ComComponentsPolicy.Validate(tree!, full); else ContextMenuPolicy.Validate(tree, full); }
     public static RegistryValueSnapshot? Representative(RegistryTreeSnapshot? tree) => ContextMenuPolicy.Representative(tree);
 }
 
-/// <summary>Durable proof from Windows Installer state (MSIGETCOMPONENTPATH); deliberately opaque and separate
+/// <summary>Durable proof from Windows Installer state (MsiGetComponentPathEx); deliberately opaque and separate
 /// from COM ProgIds/class values. Never log or present the raw absolute path because MACHINE-hive values are private.</summary>
 public sealed record InstallerOwnershipProof(string Kind, int Version, InstallerOwnershipState State, string Binding, string InventorySha256, string Detail, bool CompleteFileInventory)
 { public const string CurrentKind = "windows-installer-component-files.v1"; public const string NativeKeyPathsKind = "windows-installer-component-keypaths.v1"; }

@@ -38,20 +38,20 @@ public sealed class UninstallerMaintenance : IRegistryMaintenance, IRegistryBack
     public Task<RegistryAccess> ReadAccessAsync(CancellationToken token = default)
         => inner.ReadAccessAsync(token);
 
-    public Task<RegistryScan> ScanAsync(IReadOnlyList<string> e,
+    public Task<RegistryScan> ScanAsync(IReadOnlyList<string> exclusions,
         CancellationToken token = default)
-        => inner.ScanAsync(e, token);
+        => inner.ScanAsync(exclusions, token);
 
-    public Task<RegistryScan> ScanAsync(IReadOnlyList<string> e, bool privacy,
-        CancellationToken token = default) => inner.ScanAsync(e, privacy, token);
+    public Task<RegistryScan> ScanAsync(IReadOnlyList<string> exclusions, bool privacy,
+        CancellationToken token = default) => inner.ScanAsync(exclusions, privacy, token);
 
-    public Task<RegistryScan> ScanAsync(IReadOnlyList<string> e, bool privacy,
+    public Task<RegistryScan> ScanAsync(IReadOnlyList<string> exclusions, bool privacy,
         IProgress<RegistryCoverage>? progress, CancellationToken token = default)
-        => inner.ScanAsync(e, privacy, progress, token);
+        => inner.ScanAsync(exclusions, privacy, progress, token);
 
     public Task<RegistryOperationReport> RemoveAsync(RegistryRemovalPlan plan,
-        IReadOnlyList<string> e, CancellationToken token = default)
-        => inner.RemoveAsync(plan, e, token);
+        IReadOnlyList<string> exclusions, CancellationToken token = default)
+        => inner.RemoveAsync(plan, exclusions, token);
 
     public Task<RegistryOperationReport> RestoreAsync(RegistryRestorePlan plan,
         CancellationToken token = default) => inner.RestoreAsync(plan, token);

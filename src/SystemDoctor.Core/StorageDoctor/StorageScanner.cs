@@ -22,13 +22,13 @@ public sealed class StorageScanner
     {
         var c = new ScanContext { issues = [], token = token, scanner = this, files = [], progress = progress, folders = [] };
         var state = StorageScanState.Completed;
-        try { walk(root, ref c); }
+        try { Walk(root, ref c); }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { state = StorageScanState.Cancelled; }
         if (state == StorageScanState.Completed && c.issueCount > 0) state = StorageScanState.Partial;
         return new StorageScanResult(state, c.bytes, c.count, c.kept, c.files, c.folders, c.issues, c.issueCount);
     }
 
-    private static long walk(string path, ref ScanContext c)
+    private static long Walk(string path, ref ScanContext c)
     {
         c.progress.Report(new StorageProgress(c.count, c.bytes, path));
         long bytes = 0;
@@ -42,22 +42,22 @@ public sealed class StorageScanner
                 {
                     FileAttributes attributes = c.scanner.access.Attributes(entry);
                     if ((attributes & FileAttributes.ReparsePoint) != 0) { c.kept += 1; continue; }
-                    if ((attributes & FileAttributes.Directory) != 0) { bytes += walk(entry, ref c); continue; }
+                    if ((attributes & FileAttributes.Directory) != 0) { bytes += Walk(entry, ref c); continue; }
                     long length = c.scanner.access.FileLength(entry);
                     bytes += length;
                     c.bytes += length;
                     c.count += 1;
-                    mergeSorted(c.files, new StorageEntry(entry, length));
+                    MergeSorted(c.files, new StorageEntry(entry, length));
                 }
-                catch (Exception e) when (e is not OperationCanceledException) { c.scanner.assume(entry, e.Message, ref c); }
+                catch (Exception e) when (e is not OperationCanceledException) { c.scanner.RecordIssue(entry, e.Message, ref c); }
             }
         }
-        catch (Exception e) when (e is not OperationCanceledException) { c.scanner.assume(path, e.Message, ref c); }
-        mergeSorted(c.folders, new StorageEntry(path, bytes));
+        catch (Exception e) when (e is not OperationCanceledException) { c.scanner.RecordIssue(path, e.Message, ref c); }
+        MergeSorted(c.folders, new StorageEntry(path, bytes));
         return bytes;
     }
 
-    void assume(string path, string reason, ref ScanContext c)
+    void RecordIssue(string path, string reason, ref ScanContext c)
     {
         c.kept += 1;
         c.issueCount += 1;
@@ -65,7 +65,7 @@ public sealed class StorageScanner
         c.issues.Add(new StorageIssue(path, reason));
     }
 
-    internal static void mergeSorted(List<StorageEntry> list, StorageEntry item)
+    internal static void MergeSorted(List<StorageEntry> list, StorageEntry item)
     {
         list.Add(item);
         list.Sort(static (a, b) => b.Bytes.CompareTo(a.Bytes));

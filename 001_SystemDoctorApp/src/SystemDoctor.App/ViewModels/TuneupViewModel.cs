@@ -34,9 +34,9 @@ public sealed class TuneupViewModel : ObservableObject, IDisposable
     {
         foreach (var card in new[]
         {
-            new TuneupPresetCard("unthrottled", "Quiet background network", "Requests telemetry level 0, so less data leaves in the background.", TuneupRuleIds.NetworkThrotting, TuneupValue.Dword(1U)),
+            new TuneupPresetCard("unthrottled", "Quiet background network", "Requests telemetry level 0, so less data leaves in the background.", TuneupRuleIds.Telemetry, TuneupValue.Dword(1U)),
             new TuneupPresetCard("throughput", "Uninterrupted gaming", "Stops Game DVR recording in the background while you play.", TuneupRuleIds.GameDvrPrefix, TuneupValue.Dword(1U)),
-            new TuneupPresetCard("responsiveness", "Ultra low-latency gaming", "Turns on Game Mode, so games get resource preference.", TuneupRuleIds.MultimediaResponsiveness, TuneupValue.Dword(1U))
+            new TuneupPresetCard("responsiveness", "Ultra low-latency gaming", "Turns on Game Mode, so games get resource preference.", TuneupRuleIds.GameMode, TuneupValue.Dword(1U))
         })
         {
             card.ApplyCommand = new AsyncCommand(
@@ -297,17 +297,17 @@ public sealed class TuneupViewModel : ObservableObject, IDisposable
                 var rule = TuneupCatalog.Rules.Single(r => r.Id == probe.RuleId);
                 IReadOnlyList<TuneupChoice> choices = rule.Id switch
                 {
-                    TuneupRuleIds.NetworkThrotting =>
+                    TuneupRuleIds.Telemetry =>
                     [
                         new TuneupChoice("Required diagnostic data · default", TuneupValue.Dword(0)),
                         new TuneupChoice("Level 0 · least data sent in the background", TuneupValue.Dword(1))
                     ],
-                    TuneupRuleIds.MultimediaResponsiveness =>
+                    TuneupRuleIds.GameMode =>
                     [
                         new TuneupChoice("Game Mode on · Windows default", TuneupValue.Dword(1)),
                         new TuneupChoice("Game Mode off", TuneupValue.Dword(0))
                     ],
-                    TuneupRuleIds.MenuShowDelay =>
+                    TuneupRuleIds.VisualMotion =>
                     [
                         new TuneupChoice("Best performance · no window animation", TuneupValue.Dword(1))
                     ],

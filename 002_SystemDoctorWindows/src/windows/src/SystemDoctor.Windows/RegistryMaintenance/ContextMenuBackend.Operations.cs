@@ -39,7 +39,7 @@ public sealed partial class ContextMenuBackend
       catch (Exception e) when (RegistryErrors.Expected(e)) { warnings.Add(e.Message); }
     (string Rule, string Path)[] sources = Kind switch
     {
-      RegistryTreeKind.ComComponents => [(ComComponentsPolicy.Rule, ComComponentsPolicy.Classes)],
+      RegistryTreeKind.ComComponents => [(ComComponentsPolicy.Rule, ComComponentsPolicy.ClsidKey)],
       RegistryTreeKind.Uninstaller => [(UninstallerPolicy.RuleId, UninstallerPolicy.Key)],
       _ => [(ContextMenuPolicy.StaticRule, @"Software\Classes\" + ContextMenuPolicy.FileShellRoot),
         .. ContextMenuPolicy.Roots.Select(r => (ContextMenuPolicy.ComRule, @"Software\Classes\" + r))]

@@ -201,8 +201,8 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
   internal RegistryTreeNode ReadParentNode(SafeRegistryHandle key, RegistryAddress root, bool full)
   {
     if (Kind == RegistryTreeKind.Uninstaller)
-      return ReadUninstallerNode(key, root with { KeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" }, RegistryTreePolicy.UninstallerParentRoot, full, true);
-    return ReadNode(key, root with { KeyPath = root.KeyPath[..root.KeyPath.LastIndexOf('\\')] }, RegistryTreePolicy.UninstallerParentRoot, full, true,
+      return ReadUninstallerNode(key, root with { KeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" }, RegistryTreePolicy.ParentRelativePath, full, true);
+    return ReadNode(key, root with { KeyPath = root.KeyPath[..root.KeyPath.LastIndexOf('\\')] }, RegistryTreePolicy.ParentRelativePath, full, true,
       Kind == RegistryTreeKind.ComComponents);
   }
   internal static RegistryTreeNode ReadNode(SafeRegistryHandle key, RegistryAddress address, string relative,
@@ -212,7 +212,7 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
     // values. A parent restore therefore supplies only its selected values;
     // reading and replacing every value could roll back unrelated software.
     var skipped = false;
-    var names = parent && !allParentValues ? [ "", RegistryTreePolicy.ContextClassesChildKey ] : RegistryNative.Enumerate(key, false, out skipped, 2000);
+    var names = parent && !allParentValues ? [ "", RegistryTreePolicy.LiteralDefaultValueName ] : RegistryNative.Enumerate(key, false, out skipped, 2000);
     if (skipped) throw new IOException("A registry value name could not be enumerated.");
     if (names.Length > 128) throw new IOException("A selected key has too many values.");
     var values = names.Select(name => RegistryNative.Read(key, address with { ValueName = name })).Where(v => v != null).Cast<RegistryValueSnapshot>().ToArray();
@@ -239,7 +239,7 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
     var node = new RegistryTreeNode("", key.NativePath, "", new RegistrySecuritySnapshot(new byte[1], "", false),
       d is null ? System.Array.Empty<RegistryValueSnapshot>() : [d]);
     return new(a, UninstallerPolicy.RuleId,
-      new(RegistryTreePolicy.UninstallerParentRoot, RegistryNative.Name(key.Parent), "",
+      new(RegistryTreePolicy.ParentRelativePath, RegistryNative.Name(key.Parent), "",
         new RegistrySecuritySnapshot(new byte[1], "", false), []), [node]);
   }
   RegistryTreeSnapshot ReadUninstallerTree(RegistryAddress root, SafeRegistryHandle parent, bool full,
@@ -255,7 +255,7 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
       var children = RegistryNative.Enumerate(key, true, out var skipped, 1);
       if (skipped || children.Length != 0) throw new IOException("The uninstall entry has subkeys.");
       return new(root, UninstallerPolicy.RuleId,
-        ReadUninstallerNode(parent, root with { KeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" }, RegistryTreePolicy.UninstallerParentRoot, full, true),
+        ReadUninstallerNode(parent, root with { KeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" }, RegistryTreePolicy.ParentRelativePath, full, true),
         [ReadUninstallerNode(key, root, "", full, false)]);
     }
   }
