@@ -14,7 +14,7 @@ public sealed partial class BrowserCleanupService : IBrowserCleanup {
         foreach(var item in selected.DistinctBy(x=>x.Id)){if(!reviewed.Remove(item.Id,out var e)||!ReferenceEquals(e.Item,item)||item.State!=BrowserCleanupState.Ready){kept++;details.Add("Skipped changed/unreviewed browser item.");continue;}
             if(item.Kind==BrowserDataKind.Cache){foreach(var file in e.Files){var r=Delete(file,()=>Closed(item.Browser)&&ready()&&!CleanupPolicy.IsExcluded(file.Candidate.Path,exclusions()));if(r.State==RemovalState.Deleted)removed++;else kept++;details.Add(file.Candidate.Path+": "+r.Message);}continue;}
             if(this.records is null||!ready()||!Closed(item.Browser)){kept++;details.Add("History/session cleanup requires watch mode and every selected browser closed.");continue;} records.Add(item);}
-        if(records.Count>0&&(object)this.records is not null){var r=this.records is IBrowserRecordBatchCleanup batch?new[]{batch.Clean(records)}:records.Select(this.records.Clean).ToArray();
+        if(records.Count>0&&this.records is not null){var r=this.records is IBrowserRecordBatchCleanup batch?new[]{batch.Clean(records)}:records.Select(this.records.Clean).ToArray();
             foreach(var result in r){removed+=result.RemovedFiles;kept+=result.KeptFiles;details.AddRange(result.Details);recovery|=result.RecoveryRequired;}}
         return new(removed,kept,details,recovery);}
     private bool Closed(string browser){try{return !running(browser);}catch{return false;}}

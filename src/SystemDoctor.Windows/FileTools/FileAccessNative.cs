@@ -64,26 +64,26 @@ internal static class FileAccessNative
         var caseSensitivity = Query(FileCaseSensitiveInformation);
         var objectId = new byte[64];
         var code = NtFsControlFile(h, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, out var status, FsctlGetObjectId, IntPtr.Zero, 0, objectId, (uint)objectId.Length);
-        var evidenced = code >= 0;
+        var hasObjectId = code >= 0;
         if (code < 0 && code != StatusObjectIdNotFound)
             throw new IOException($"directory reparse write-protection validation failed with status {code}");
-        var path = new byte[2048];
-        code = NtQueryInformationFile(h, out status, path, (uint)path.Length, FileAlternateNameInformation);
-        var matches = false;
+        var nameInfo = new byte[2048];
+        code = NtQueryInformationFile(h, out status, nameInfo, (uint)nameInfo.Length, FileAlternateNameInformation);
+        var hasAlternateName = false;
         if (code >= 0)
         {
-            var name = BitConverter.ToUInt32(path);
-            if (name > path.Length - sizeof(uint) || name % sizeof(char) != 0) throw new IOException("directory name record has invalid size");
-            var actual = Encoding.Unicode.GetString(path, sizeof(uint), (int)name);
+            var nameLength = BitConverter.ToUInt32(nameInfo);
+            if (nameLength > nameInfo.Length - sizeof(uint) || nameLength % sizeof(char) != 0) throw new IOException("directory name record has invalid size");
+            var actual = Encoding.Unicode.GetString(nameInfo, sizeof(uint), (int)nameLength);
             var finalPath = new StringBuilder(PathCapacity);
             var finalLength = GetFinalPathNameByHandle(h, finalPath, (uint)finalPath.Capacity, 0);
             if (finalLength == 0 || finalLength >= finalPath.Capacity) throw new IOException("directory final path validation failed");
-            matches = name > 0 && !string.Equals(actual, Path.GetFileName(finalPath.ToString()),
+            hasAlternateName = nameLength > 0 && !string.Equals(actual, Path.GetFileName(finalPath.ToString()),
                 StringComparison.OrdinalIgnoreCase);
         }
         else if (code != StatusObjectNameNotFound)
             throw new IOException($"directory identity validation failed with status {code}");
-        FileAccessPolicy.ValidateDirectoryMetadata(caseSensitivity, eaSize, evidenced, matches);
+        FileAccessPolicy.ValidateDirectoryMetadata(caseSensitivity, eaSize, hasObjectId, hasAlternateName);
     }
 
     internal static SafeFileHandle Open(string path, uint rights = Read, uint sharing = ShareRead)
@@ -144,7 +144,7 @@ internal static class FileAccessNative
         var text = new StringBuilder(PathCapacity);
         var size = GetFinalPathNameByHandle(h, text, (uint)text.Capacity, 0);
         if (size == 0) throw new Win32Exception(Marshal.GetLastWin32Error());
-        if ((long)(ulong)size >= text.Capacity) throw new Win32Exception(Marshal.GetLastWin32Error());
+        if (size >= text.Capacity) throw new Win32Exception(Marshal.GetLastWin32Error());
         var actual = text.ToString();
         if (actual.StartsWith("\\\\?\\", StringComparison.Ordinal)) actual = actual[4..];
         if (!string.Equals(FileAccessPolicy.Normalize(actual), FileAccessPolicy.Normalize(expected), StringComparison.OrdinalIgnoreCase)) throw new IOException("opened file changed");
@@ -162,7 +162,7 @@ internal static class FileAccessNative
         return a.Identity == b.Identity && a.IsDirectory == b.IsDirectory && a.Attributes == b.Attributes && a.Links == b.Links && (a.IsDirectory || a.Length == b.Length) && a.Created == b.Created && a.Written == b.Written && a.Security == b.Security;
     }
 
-    internal static void Basic(SafeFileHandle h, FileSnapshot s)
+    internal static void SetBasicInfo(SafeFileHandle h, FileSnapshot s)
     {
         var basic = new BasicInfo { Created = s.Created, Accessed = s.Accessed, Written = s.Written, Attributes = s.Attributes };
         if(!SetFileInformationByHandle(h, FileBasicInfo, ref basic, (uint)Marshal.SizeOf<BasicInfo>()))

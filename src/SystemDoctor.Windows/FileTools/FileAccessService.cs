@@ -146,11 +146,11 @@ public sealed class FileAccessService : IDisposable
         if (plan.IsRestore) throw new InvalidOperationException("A restore plan is applied with Restore.");
         Take(plan);
         var full = Checked(plan.Path);
-        var security = plan.Snapshot.FullSecurity;
+        var fullSecurity = plan.Snapshot.FullSecurity;
         using var pins = FileAccessNative.Pin(Path.GetDirectoryName(full)!);
         if (FileAccessNative.Parent(full) != plan.Parent) throw new IOException("The parent folder changed after review; diagnose the item again.");
-        using var handle = FileAccessNative.Open(full, Rights(plan.Action, security));
-        var before = FileAccessNative.Inspect(handle, full, security);
+        using var handle = FileAccessNative.Open(full, Rights(plan.Action, fullSecurity));
+        var before = FileAccessNative.Inspect(handle, full, fullSecurity);
         if (!FileAccessNative.Same(before, plan.Snapshot)) throw new IOException("The item changed after review; diagnose it again.");
         token.ThrowIfCancellationRequested();
         var record = new FileAccessRecord(FileAccessJournal.Schema, plan.RecordId, Operator, Environment.MachineName, plan.Action, full, plan.Destination,
@@ -170,7 +170,7 @@ public sealed class FileAccessService : IDisposable
                 state = FileAccessState.Deleted;
                 break;
             case FileAction.ClearReadOnly:
-                FileAccessNative.Basic(handle, before with { Attributes = before.Attributes & ~(uint)FileAttributes.ReadOnly });
+                FileAccessNative.SetBasicInfo(handle, before with { Attributes = before.Attributes & ~(uint)FileAttributes.ReadOnly });
                 break;
             case FileAction.RepairAccess:
                 FileAccessSecurity.Reset(handle);
@@ -179,7 +179,7 @@ public sealed class FileAccessService : IDisposable
                 FileAccessSecurity.AllowAttributes(handle, before.Security);
                 break;
         }
-        var after = state == FileAccessState.Deleted ? null : FileAccessNative.Inspect(handle, plan.Destination, security);
+        var after = state == FileAccessState.Deleted ? null : FileAccessNative.Inspect(handle, plan.Destination, fullSecurity);
         record = record with { After = after, State = state, Message = Done(plan.Action) };
         journal.Save(record);
         return new(state, record.Message, record);
@@ -224,7 +224,7 @@ public sealed class FileAccessService : IDisposable
         token.ThrowIfCancellationRequested();
         journal.Save(record with { State = FileAccessState.Restoring, Message = "The restore was started; check it if it does not complete." });
         if (moves) FileAccessNative.Move(handle, original);
-        else if (record.Action == FileAction.ClearReadOnly) FileAccessNative.Basic(handle, before);
+        else if (record.Action == FileAction.ClearReadOnly) FileAccessNative.SetBasicInfo(handle, before);
         else FileAccessSecurity.Apply(handle, before.Security, before.FullSecurity);
         record = record with { After = FileAccessNative.Inspect(handle, original, before.FullSecurity), State = FileAccessState.Restored, Message = "The original was put back." };
         journal.Save(record);

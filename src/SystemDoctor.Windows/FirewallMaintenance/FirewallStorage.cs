@@ -104,7 +104,7 @@ public sealed class FirewallStorage : IRegistryBackupStorage, IFirewallJournalSt
                 security.Pointer, OpenAlways, OpenReparsePoint | AttributeNormal, IntPtr.Zero);
             if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "firewall journal must exist");
             var metadata = NativeFileAccess.Inspect(handle, path);
-            if ((int)metadata.Links != 1 || metadata.Length != 0) throw new IOException("firewall journal must contain no data");
+            if (metadata.Links != 1 || metadata.Length != 0) throw new IOException("firewall journal must contain no data");
             stream = new FileStream(handle, FileAccess.ReadWrite);
             if (!ServiceStorageSecurity.IsTrusted(new RawSecurityDescriptor(stream.GetAccessControl().GetSecurityDescriptorBinaryForm(), 0)))
                 throw new UnauthorizedAccessException("firewall journal has untrusted security");

@@ -46,11 +46,11 @@ public sealed partial class CloudflareThroughputSampler
 
         Stream? stream = null;
         HttpResponseMessage? response = null;
-        Stopwatch? downloadModel = null;
+        Stopwatch? downloadWall = null;
         Stopwatch? firstByte = null;
         try
         {
-            downloadModel = Stopwatch.StartNew();
+            downloadWall = Stopwatch.StartNew();
             response = await client.SendAsync(getRequest, HttpCompletionOption.ResponseHeadersRead, linked.Token).ConfigureAwait(false);
             Validate(response);
             if (response.Content.Headers.ContentLength != DownloadBytes)
@@ -66,7 +66,7 @@ public sealed partial class CloudflareThroughputSampler
                 bytesRead += read;
             }
             firstByte.Stop();
-            downloadModel.Stop();
+            downloadWall.Stop();
             if (bytesRead != DownloadBytes)
                 throw new IOException("Cloudflare stopped before 4 MiB was received");
 
@@ -87,7 +87,7 @@ public sealed partial class CloudflareThroughputSampler
                 new NetworkDoctorRow("cloudflare_model", "current"),
                 new NetworkDoctorRow("cloudflare_download_bytes", $"{bytesRead.ToString(CultureInfo.InvariantCulture)} B"),
                 new NetworkDoctorRow("cloudflare_download_model_time", $"{Seconds(firstByte.Elapsed)} s"),
-                new NetworkDoctorRow("cloudflare_download_total_wall_time", $"{Seconds(downloadModel.Elapsed)} s"),
+                new NetworkDoctorRow("cloudflare_download_total_wall_time", $"{Seconds(downloadWall.Elapsed)} s"),
                 new NetworkDoctorRow("cloudflare_download_model_rate", Rate(bytesRead, firstByte.Elapsed)),
                 new NetworkDoctorRow("cloudflare_upload_request_bytes", $"{content.BytesWritten.ToString(CultureInfo.InvariantCulture)} B"),
                 new NetworkDoctorRow("cloudflare_upload_model_time", $"{Seconds(uploadModel.Elapsed)} s"),

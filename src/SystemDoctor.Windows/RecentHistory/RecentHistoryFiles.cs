@@ -120,9 +120,9 @@ public sealed partial class RecentHistoryFiles : IDisposable
         finally { operation.Release(); }
     }
 
-    bool Owns(FileAccessRecord record) => (int)record.Action switch
+    bool Owns(FileAccessRecord record) => record.Action switch
     {
-        1 => !record.Before.IsDirectory && CategoryFor(record.Original).HasValue,
+        FileAction.RemoveToRecovery => !record.Before.IsDirectory && CategoryFor(record.Original).HasValue,
         _ => false
     };
 

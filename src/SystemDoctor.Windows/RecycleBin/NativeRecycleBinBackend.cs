@@ -111,7 +111,7 @@ internal static partial class NativeRecycleBinPairAccess
     public static RecycleBinCandidate Capture(string directory, string metadataPath)
     {
         var dataPath = DataPath(directory, metadataPath);
-        using var asserted = NativeFileAccess.PinParents(directory, directory, false);
+        using var pinned = NativeFileAccess.PinParents(directory, directory, false);
         var metadata = Metadata(metadataPath);
         using (metadata.Stream)
         {

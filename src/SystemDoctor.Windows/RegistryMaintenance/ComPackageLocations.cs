@@ -10,7 +10,7 @@ internal static class ComPackageLocations
     internal static IReadOnlyList<string> Read()
     {
         var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-        ReadOnlySpan<string> arguments =
+        ReadOnlySpan<string> pathParts =
         [
             windows,
             "System32",
@@ -18,7 +18,7 @@ internal static class ComPackageLocations
             "v1.0",
             "powershell.exe"
         ];
-        ProcessStartInfo startInfo = new(Path.Combine(arguments))
+        ProcessStartInfo startInfo = new(Path.Combine(pathParts))
         {
             UseShellExecute = false,
             CreateNoWindow = true,
@@ -27,7 +27,7 @@ internal static class ComPackageLocations
             RedirectStandardError = true,
             StandardOutputEncoding = Encoding.UTF8
         };
-        string[] values =
+        string[] arguments =
         [
             "-NoProfile",
             "-NonInteractive",
@@ -38,7 +38,7 @@ internal static class ComPackageLocations
                 "Import-Module ($PSHOME + '\\Modules\\Appx\\Appx.psd1') -ErrorAction Stop; " +
                 "@(Appx\\Get-AppxVolume -ErrorAction Stop | ForEach-Object {$_.PackageStorePath}) | ConvertTo-Json -Compress"))
         ];
-        foreach (var value in values)
+        foreach (var value in arguments)
         {
             startInfo.ArgumentList.Add(value);
         }

@@ -35,7 +35,7 @@ public sealed partial class ContextMenuBackend
     var warnings = new List<string>();
     var coverage = new List<RegistryCoverage>();
     if (Kind is RegistryTreeKind.ComComponents or RegistryTreeKind.Uninstaller)
-      try { ReadComPackages(); }
+      try { ReadPackageRoots(); }
       catch (Exception e) when (RegistryErrors.Expected(e)) { warnings.Add(e.Message); }
     (string Rule, string Path)[] sources = Kind switch
     {
@@ -117,7 +117,7 @@ public sealed partial class ContextMenuBackend
           servers.Add(new(server.Kind, server.Target, RegistryTargetState.Unknown, RegistryMessages.OutsideScanTitle));
         else
         {
-          var state = UninstallerProbe(server.Target);
+          var state = ProbeLocalTarget(server.Target);
           servers.Add(new(server.Kind, server.Target, state, state == RegistryTargetState.MissingLocal ? "The server file is missing." : "The server file is present or cannot be checked."));
         }
       }
@@ -145,8 +145,8 @@ public sealed partial class ContextMenuBackend
       var targets = UninstallerPolicy.Targets(tree);
       command = targets.Executable;
       ProtectUninstallerTargets(targets, exclusions);
-      var program = UninstallerProbe(targets.Executable);
-      var folder = UninstallerProbe(targets.Directory);
+      var program = ProbeLocalTarget(targets.Executable);
+      var folder = ProbeLocalTarget(targets.Directory);
       var target = program == RegistryTargetState.MissingLocal && folder == RegistryTargetState.MissingLocal ? RegistryTargetState.MissingLocal
         : program == RegistryTargetState.Present || folder == RegistryTargetState.Present ? RegistryTargetState.Present : RegistryTargetState.Unavailable;
       bool allow = manager && full && target == RegistryTargetState.MissingLocal;

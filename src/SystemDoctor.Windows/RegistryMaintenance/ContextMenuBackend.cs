@@ -24,22 +24,22 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
   private readonly bool manager;
   private readonly bool sharedFixtureHandlers;
 
-  internal void ReadComPackages() => packageRoots = FixtureRoot is null ? ComPackageLocations.Read() : [];
+  internal void ReadPackageRoots() => packageRoots = FixtureRoot is null ? ComPackageLocations.Read() : [];
 
   internal void SetComKind() => Kind = RegistryTreeKind.ComComponents;
   private RegistryTreeSnapshot ComScanSummary(RegistryAddress a)
   {
     using var key = Pin(a, RegistryNative.KeyQueryValue | RegistryNative.KeyEnumerateSubKeys);
-    var n = RegistryNative.Enumerate(key.Key, true, out var sk, 2);
-    var v = RegistryNative.Enumerate(key.Key, false, out var so, 1);
-    if (!sk && !so && n.Length is 1 or 2 && n.All(x =>
+    var subkeys = RegistryNative.Enumerate(key.Key, true, out var skippedKeys, 2);
+    var values = RegistryNative.Enumerate(key.Key, false, out var skippedValues, 1);
+    if (!skippedKeys && !skippedValues && subkeys.Length is 1 or 2 && subkeys.All(x =>
           x.Equals("InprocServer32", StringComparison.OrdinalIgnoreCase) ||
           x.Equals("LocalServer32", StringComparison.OrdinalIgnoreCase) ||
-          x.Equals("InprocHandler32", StringComparison.OrdinalIgnoreCase)) && v.All(x => x == ""))
+          x.Equals("InprocHandler32", StringComparison.OrdinalIgnoreCase)) && values.All(x => x == ""))
       return null;
-    var val = RegistryNative.Read(key.Key, a);
+    var value = RegistryNative.Read(key.Key, a);
     var node = new RegistryTreeNode("", key.NativePath, "",
-      new RegistrySecuritySnapshot(new byte[1], "", false), val != null ? [val] : System.Array.Empty<RegistryValueSnapshot>());
+      new RegistrySecuritySnapshot(new byte[1], "", false), value != null ? [value] : System.Array.Empty<RegistryValueSnapshot>());
     return new(a, ComComponentsPolicy.Rule, ReadParentNode(key.Parent, a, false), [node]);
   }
   private void CheckComCounterparts(RegistryTreeSnapshot tree)
@@ -59,7 +59,7 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
     if (Kind != RegistryTreeKind.ComComponents || tree.RuleId != ComComponentsPolicy.Rule)
       throw new IOException("The selected backend does not own this registry tree.");
     ComComponentsPolicy.Validate(tree, true);
-    ReadComPackages();
+    ReadPackageRoots();
     CheckComCounterparts(tree);
     foreach (var s in ComComponentsPolicy.Servers(tree))
       if (CleanupPolicy.IsExcluded(s.Target, RestoreExclusions()))
@@ -111,7 +111,7 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
   {
     using var _ = new ContextSecurityPrivilege();
     if (Kind is RegistryTreeKind.ComComponents or RegistryTreeKind.Uninstaller)
-      ReadComPackages();
+      ReadPackageRoots();
     return Inspect(tree, exclusions, true);
   }
   private RegistryCandidate Inspect(RegistryTreeSnapshot tree, IReadOnlyList<string> exclusions, bool full)
@@ -170,7 +170,7 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
     if (!RegistryTreePolicy.TryScope(root, rule, out var parentPath, out _))
       throw new IOException("The registry tree is outside its rule scope.");
     var start = root with { KeyPath = parentPath };
-    using var key = Pin(start, (uint)(full ? 0x01020019u : RegistryNative.KeyQueryValue | RegistryNative.KeyEnumerateSubKeys));
+    using var key = Pin(start, full ? FullRead : RegistryNative.KeyQueryValue | RegistryNative.KeyEnumerateSubKeys);
     return ReadTree(root, rule, key.Key, full, null) ?? throw new FileNotFoundException("The root vanished.");
   }
   internal RegistryTreeSnapshot ReadTree(RegistryAddress root, string rule, SafeRegistryHandle parent,
@@ -230,7 +230,7 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
     return new ContextTreeSession(this, expected, writable);
   }
 
-  // ---------- ProgramsAndFeatures (uninstaller) supplement ----------
+  // ---------- Uninstaller (Programs and Features) entries ----------
   internal void SetUninstallerKind() => Kind = RegistryTreeKind.Uninstaller;
   RegistryTreeSnapshot UninstallerSummary(RegistryAddress a)
   {
@@ -277,16 +277,16 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
     // The capture-time classifier plus live exclusions, so no protected or
     // excluded component value is ever written back.
     UninstallerPolicy.Validate(t, true);
-    ReadComPackages();
-    var values = UninstallerPolicy.Targets(t);
-    ProtectUninstallerTargets(values, RestoreExclusions());
+    ReadPackageRoots();
+    var targets = UninstallerPolicy.Targets(t);
+    ProtectUninstallerTargets(targets, RestoreExclusions());
   }
-  void ProtectUninstallerTargets(UninstallerTargets values, IReadOnlyList<string> exclusions)
+  void ProtectUninstallerTargets(UninstallerTargets targets, IReadOnlyList<string> exclusions)
   {
       // An unavailable package topology is not proof that no executable is
       // protected.
       if (packageRoots is null) throw new IOException("Windows package roots are temporarily unavailable.");
-      foreach (var path in new[] { values.Executable, values.Directory })
+      foreach (var path in new[] { targets.Executable, targets.Directory })
       {
         if (ComComponentsPolicy.ProtectedTarget(path,
           Environment.GetFolderPath(Environment.SpecialFolder.Windows),
@@ -296,7 +296,7 @@ public sealed partial class ContextMenuBackend : IRegistryBackend, IRegistryTree
         if (CleanupPolicy.IsExcluded(path, exclusions)) throw new IOException("The uninstall target is excluded.");
       }
    }
-  private static RegistryTargetState UninstallerProbe(string path)
+  private static RegistryTargetState ProbeLocalTarget(string path)
   {
     try
     {

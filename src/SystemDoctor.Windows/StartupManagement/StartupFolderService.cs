@@ -14,7 +14,7 @@ public sealed class StartupFolderService : IDisposable
     private readonly bool machine;
     private readonly FileAccessService files;
     private readonly SemaphoreSlim mutation = new(1, 1);
-    private readonly object tickets = new();
+    private readonly object gate = new();
     private StartupFileScan? issued;       
     /// <summary>
     /// Creates a service scoped to one Common or current-user Startup folder and one recovery root.
@@ -30,12 +30,12 @@ public sealed class StartupFolderService : IDisposable
         this.startup = FileAccessPolicy.Normalize(startup);
         this.machine = machine;
         profile = RegistryHash.Of(new { FileAccessSecurity.Operator, Environment.MachineName, this.startup, machine });
-        string[] additional = Enumerable.Where(
+        string[] protectedRoots = Enumerable.Where(
         [
             Environment.GetFolderPath(Environment.SpecialFolder.Windows), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), AppContext.BaseDirectory
         ], static s => !string.IsNullOrWhiteSpace(s)).ToArray();
-        files = new FileAccessService(recovery, exclusions, ready, additional);
+        files = new FileAccessService(recovery, exclusions, ready, protectedRoots);
     }
     public string ScopePath => startup;
     public bool CanMutate => !machine || FileAccessSecurity.Elevated;
@@ -50,7 +50,6 @@ public sealed class StartupFolderService : IDisposable
     /// </summary>
     public Task<StartupFileScan> ScanAsync(CancellationToken token = default) => Task.Run(() =>
     {
-        #pragma warning disable SD1250
         DirectoryInfo folder = new(startup);
         if (!folder.Exists) { issued = new StartupFileScan(startup, profile, DateTime.UtcNow, []); return issued; }
         FileSystemInfo[] raw;
@@ -74,7 +73,6 @@ public sealed class StartupFolderService : IDisposable
         if (ordered.Length > 512) ordered = [.. ordered.Take(512)];
         issued = new StartupFileScan(startup, profile, DateTime.UtcNow, ordered);
         return issued;
-        #pragma warning restore SD1250
     }, token);
 
     /// <summary>The item as FileAccessService inspects it before moving it (with the audit list when elevated).</summary>
@@ -94,7 +92,7 @@ public sealed class StartupFolderService : IDisposable
     {
         RequireScope();
         RegistryPolicy.RequireFresh(scan.CreatedUtc, DateTime.UtcNow);
-        lock (tickets)
+        lock (gate)
             if (issued is null || scan.CreatedUtc != issued.CreatedUtc || scan.ProfileId != profile || !InScope(item.Path) || !item.CanDisable || item.Snapshot is null || !issued.Items.Any(i => i == item && i.CanDisable)) throw new IOException("Scan is stale or protected.");
     }
     /// <summary>
