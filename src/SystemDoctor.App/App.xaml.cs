@@ -29,7 +29,6 @@ public partial class App : Application
         bool ready() => MainViewModel.SettingsReady(settings, settingsPath);
         MainWindow = WindowLaunchContext.Anchor switch
         {
-            // Each admin tool adds its window here, e.g. "services" => new Views.ServicesAdminWindow(...).
             "services" => new Views.ServicesAdminWindow(MainViewModel.NewServices(ready)),
             "filetools" => new Views.FileAccessWindow(MainViewModel.NewFileTools(data, () => settings.Exclusions ?? [], ready)),
             "maintenance" => new Views.MaintenanceWindow(MainViewModel.NewSystemMaintenance(data), true),

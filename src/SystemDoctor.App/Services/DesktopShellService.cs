@@ -4,7 +4,7 @@ using SystemDoctor.Windows;
 
 namespace SystemDoctor.App.Services;
 
-// Shell helpers the pages call (open a Windows tool, relaunch elevated); each job adds the members it uses.
+// Shell helpers the pages call (open a Windows tool, relaunch elevated).
 public static class DesktopShellService
 {
     // Starts this app again as administrator, straight into one admin window (see WindowLaunchContext); the caller

@@ -192,12 +192,11 @@ public sealed class CleanupViewModel : ObservableObject, IDisposable
             Status = CleanupContent.States[2];
             try
             {
-                var result = await engine.ExecuteAsync(
+                LastReport = await engine.ExecuteAsync(
                     plan,
                     exclusions(),
                     new Progress<ScanProgress>(p => Status = p.Message),
                     cancellation.Token);
-                LastReport = result;
                 Raise(nameof(LastReport));
                 Raise(nameof(HasLastReport));
                 Raise(nameof(ResultSummary));

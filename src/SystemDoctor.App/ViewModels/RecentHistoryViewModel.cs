@@ -74,7 +74,7 @@ public sealed partial class RecentHistoryViewModel:ObservableObject,IDisposable{
     warnings.AddRange(incomplete.Select(o=>o.Message));warnings.AddRange(unchanged.Take(2).Select(o=>o.Message));}
    var files=selected.Select(i=>i.Original).OfType<HistoryFileItem>().Where(i=>!i.PinsMayBeRemoved||IncludeJumpLists).ToArray();
    if(!registryFailed&&fileScan is not null&&files.Length>0){
-    var file=await this.files.CleanAsync(fileScan,files,operation!.Token);warnings.Add(SummarizeFiles(file));
+    warnings.Add(SummarizeFiles(await this.files.CleanAsync(fileScan,files,operation!.Token)));
    }
    if(registryFailed)warnings.Add("File history was skipped because a registry item needs another review.");
    await ReloadOriginals(lifetime.Token);await LoadScan(lifetime.Token);Status=string.Join(" ",warnings)+" Future activity can create new history.";}catch(OperationCanceledException){await ReloadOriginals(lifetime.Token);Status="Stopped.";}finally{End();}}
@@ -83,8 +83,7 @@ public sealed partial class RecentHistoryViewModel:ObservableObject,IDisposable{
   RegistryBackupRead backups=await registry.ReadBackupsAsync(token);RegistryOriginals.Clear();
   foreach(var record in backups.Entries.Where(r=>RecentHistoryPolicy.IsRule(r.RuleId)))
   {
-   RegistryBackupRecord original=record;
-   RegistryOriginals.Add(new(RecentHistoryPolicy.Label(record.RuleId),record.Original.Address.DisplayPath,record.State.ToString(),record.Message,new(()=>RestoreRegistry(original),Error,()=>IsIdle),null){Id=record.Id,SavedUtc=record.CreatedUtc});
+   RegistryOriginals.Add(new(RecentHistoryPolicy.Label(record.RuleId),record.Original.Address.DisplayPath,record.State.ToString(),record.Message,new(()=>RestoreRegistry(record),Error,()=>IsIdle),null){Id=record.Id,SavedUtc=record.CreatedUtc});
   }
   RecoveryNotice=backups.Warnings.Count<=0?$"{RegistryOriginals.Count} original(s) preserved for registry recovery.":string.Join(" ",backups.Warnings);
   await LoadFileOriginals(token);Refresh();

@@ -128,8 +128,7 @@ public sealed class RecoveryHubViewModel : ObservableObject, IDisposable
         Status = "Working...";
         try
         {
-            var warn = await refresh(cancellation.Token);
-            Warnings = string.Join(Environment.NewLine, warn);
+            Warnings = string.Join(Environment.NewLine, await refresh(cancellation.Token));
             Rebuild();
             Status = Warnings.Length == 0 ? "Ready" : "Ready with warnings";
         }
@@ -150,8 +149,7 @@ public sealed class RecoveryHubViewModel : ObservableObject, IDisposable
         {
             var result = await row.Action();
             cancellation.Token.ThrowIfCancellationRequested();
-            var warn = await refresh(cancellation.Token);
-            Warnings = string.Join(Environment.NewLine, warn);
+            Warnings = string.Join(Environment.NewLine, await refresh(cancellation.Token));
             Rebuild();
             Status = result;
         }

@@ -5,7 +5,6 @@ using static SystemDoctor.Core.Services.ServiceRunState;
 using static SystemDoctor.Core.Services.ServiceStartMode;
 using SystemDoctor.App.Infrastructure;
 using SystemDoctor.Core.Services;
-using ServiceDecision = SystemDoctor.Core.Services.ServiceDecision;
 
 namespace SystemDoctor.App.ViewModels;
 

@@ -62,8 +62,7 @@ public sealed class ServicesViewModel : ObservableObject,IDisposable{private boo
         Begin("Restoring the saved original …");
         try{var plan=await service.PrepareRestoreAsync([id],cancellation!.Token);
             RequireReady();
-            var report=await service.RestoreAsync(plan,cancellation.Token);
-            SetReport(report);await RefreshAfterOperationAsync();
+            SetReport(await service.RestoreAsync(plan,cancellation.Token));await RefreshAfterOperationAsync();
         }catch(OperationCanceledException){Status="Service restore cancelled before its next change.";}catch(Exception ex){Error(ex);}finally{IsBusy=false;}
     }
     public ObservableCollection<ServiceFeatureChoice> Features{get;}=new();
@@ -143,10 +142,9 @@ public sealed class ServicesViewModel : ObservableObject,IDisposable{private boo
         if(plan.Services.Count==0||ConfirmDisable==null)return;
         Begin("Waiting for plan confirmation …");
         try{if(!await ConfirmDisable(plan)){Status="Service plan cancelled before any change.";return;}
-            RequireReady();var token=cancellation!.Token;token.ThrowIfCancellationRequested();
+            RequireReady();cancellation!.Token.ThrowIfCancellationRequested();
             Status="Disabling the reviewed services …";
-            var report=await service.DisableAsync(plan,cancellation.Token);
-            SetReport(report);await RefreshAfterOperationAsync();
+            SetReport(await service.DisableAsync(plan,cancellation.Token));await RefreshAfterOperationAsync();
         }catch(OperationCanceledException){Status="Service disable cancelled before its next change.";}finally{IsBusy=false;}
     }
 
@@ -158,8 +156,7 @@ public sealed class ServicesViewModel : ObservableObject,IDisposable{private boo
             if(!await ConfirmRestore(plan)){Status="Restore cancelled before changing anything.";return;}
             RequireReady();cancellation!.Token.ThrowIfCancellationRequested();
             Status="Restoring the verified original settings …";
-            var report=await service.RestoreAsync(plan,cancellation.Token);
-            SetReport(report);await RefreshAfterOperationAsync();
+            SetReport(await service.RestoreAsync(plan,cancellation.Token));await RefreshAfterOperationAsync();
         }catch(OperationCanceledException){Status="Service restore cancelled before its next change.";}finally{IsBusy=false;}
     }
 

@@ -249,8 +249,7 @@ public sealed class ShortcutViewModel : ObservableObject, IDisposable
             }
             cancellation!.Token.ThrowIfCancellationRequested();
             Status = "Step 1 of 2 · snapshotting originals, then safely updating approved shortcuts…";
-            var report = await service!.RemoveAsync(plan, exclusions(), cancellation.Token);
-            SetReport(report);
+            SetReport(await service!.RemoveAsync(plan, exclusions(), cancellation.Token));
             scan = null;
             Items.Clear();
             ScanNotice = "Rescan before another change.";
@@ -301,10 +300,9 @@ public sealed class ShortcutViewModel : ObservableObject, IDisposable
             }
             cancellation!.Token.ThrowIfCancellationRequested();
             Status = "Restoring only your selected originals…";
-            var report = await service!.RestoreAsync(
+            SetReport(await service!.RestoreAsync(
                 backupRequests,
-                exclusions(), cancellation.Token);
-            SetReport(report);
+                exclusions(), cancellation.Token));
             scan = null;
             Items.Clear();
             ScanNotice = "Inspect again after a restore.";
@@ -357,8 +355,7 @@ public sealed class ShortcutViewModel : ObservableObject, IDisposable
             }
             RequireReady();
             var request = ShortcutRestoreRequest.FromBackup(current);
-            var report = await service.RestoreAsync(new[] { request }, exclusions(), cancellation.Token);
-            SetReport(report);
+            SetReport(await service.RestoreAsync(new[] { request }, exclusions(), cancellation.Token));
             scan = null;
             Items.Clear();
             RefreshSelection();

@@ -43,8 +43,7 @@ public sealed class TuneupDiagnosticsReport
     internal static string Percent(double? value)=>(value is {} v ? v.ToString("0.0", CultureInfo.InvariantCulture) : null)+(value is null ? "N/A" : "%");
     internal static string Flag(StorageDescriptorFlag flag)
     {
-        var enabled = flag.Value;
-        return enabled switch { null => "N/A", false => "Disabled", true => "Enabled" };
+        return flag.Value switch { null => "N/A", false => "Disabled", true => "Enabled" };
     }
     internal static DiagnosticProcess Process(ResourceProcessDelta p)
     {

@@ -21,14 +21,10 @@ public partial class FileAccessReviewWindow:Window
    _=>"Move file"
   };
 
-  var source=plan.IsRestore?plan.Destination:plan.Path;
-  var target=plan.IsRestore?""
-   :plan.Destination;
-
   DataContext=new{
    Heading=heading,
-   Source=source,
-   Target=target,
+   Source=plan.IsRestore?plan.Destination:plan.Path,
+   Target=plan.IsRestore?"":plan.Destination,
    ActionText=action,
    Review=plan.Review,
    ConfirmText=plan.IsRestore?"Restore Target":plan.Action switch

@@ -12,10 +12,9 @@ public partial class ReviewWindow : Window
 	{
 		InitializeComponent();
 		WindowSizing.Attach(this, 620, 690, 540, 570);
-		var title = $"{ByteSize.Format(plan.TotalBytes)} in {plan.Candidates.Count:N0} files";
 		DataContext = new
 		{
-			Title = title,
+			Title = $"{ByteSize.Format(plan.TotalBytes)} in {plan.Candidates.Count:N0} files",
 			Description = plan.IsPartial ? "This plan is incomplete. Estimate before cleaning." : "These files will be deleted permanently.",
 			Paths = plan.Candidates.Select(c => c.Path).ToArray()
 		};
