@@ -23,7 +23,7 @@ public static class NamedThemes
 
     public static void Fill(ResourceDictionary dictionary, Palette palette)
     {
-        foreach (var (key, color) in new[] { ("WindowBackgroundBrush", palette.Background), ("DarkBg", palette.Background), ("SurfaceBrush", palette.Surface), ("TextBrush", palette.Text), ("LightText", palette.Text), ("Border", palette.Border) })
+        foreach (var (key, color) in new[] { ("WindowBackgroundBrush", palette.Background), ("SurfaceBrush", palette.Surface), ("TextBrush", palette.Text), ("Border", palette.Border) })
             dictionary[key] = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
     }
 }

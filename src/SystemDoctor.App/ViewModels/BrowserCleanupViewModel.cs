@@ -31,7 +31,7 @@ public sealed class BrowserCleanupViewModel : ObservableObject
         foreach (var browser in new[] { "Google Chrome", "Microsoft Edge", "Opera", "Opera GX", "Firefox" })
         foreach (var kind in Enum.GetValues<BrowserDataKind>())
             Items.Add(new(new(Guid.NewGuid(), browser, "Default", kind, BrowserCleanupState.NotScanned, "Run a scan to review this data.", "Not scanned", 0, 0)));
-        InitializeSimple();
+        InitializeView();
     }
 
     public ObservableCollection<BrowserCleanupItemViewModel> Items { get; } = [];
@@ -91,7 +91,7 @@ public sealed class BrowserCleanupViewModel : ObservableObject
         ExpandAllCommand.Refresh();
         CollapseAllCommand.Refresh();
         Raise(nameof(SelectionSummary));
-        RefreshSimple();
+        RefreshViewState();
     }
 
     private void Error(Exception e)
@@ -152,17 +152,15 @@ public sealed class BrowserCleanupViewModel : ObservableObject
         return ShowUnavailable || item.Item.State != BrowserCleanupState.NotFound;
     }
 
-    private void InitializeSimple()
+    private void InitializeView()
     {
-        var view = new ListCollectionView(Items);
-        view.Filter = Filter;
-        VisibleItems = view;
+        VisibleItems = new ListCollectionView(Items) { Filter = Filter };
         VisibleItems.SortDescriptions.Add(new SortDescription("Browser", ListSortDirection.Ascending));
         VisibleItems.SortDescriptions.Add(new SortDescription("Kind", ListSortDirection.Ascending));
-        VisibleItems.CollectionChanged += (_, _) => RefreshSimple();
+        VisibleItems.CollectionChanged += (_, _) => RefreshViewState();
     }
 
-    private void RefreshSimple()
+    private void RefreshViewState()
     {
         Raise("IsViewEmpty");
         Raise("ShowEmptyState");

@@ -73,7 +73,7 @@ public sealed partial class FileAccessViewModel : ObservableObject, IDisposable
     });
     public Task CheckOriginalAsync(Guid id)=>RunAsync(async()=>{var r=await Task.Run(()=>service!.Reconcile(id));ResultSummary=$"{r.State}: {r.Message}";Status=ResultSummary;await LoadHistoryAsync();});
     public ObservableCollection<FileAccessRecord> Records{get;}=[];
-    private string selectedPath="";private string newName="";private string status="Choose an item to inspect.";private string result="";
+    private string selectedPath="";private string newName="";private string status="Choose an item to inspect.";private string resultSummary="";
     public Func<FileAccessPlan,Task<bool>> ConfirmReview{get;set;}=_=>Task.FromResult(false);
     public FileAccessViewModel(FileAccessService service,Func<bool>? openAdmin=null)
     {this.service=service;this.openAdmin=openAdmin;
@@ -102,7 +102,7 @@ public sealed partial class FileAccessViewModel : ObservableObject, IDisposable
         }}
     public string NewName {get=>newName;set{if(Set(ref newName,value))RefreshCommands();}}
     public string Status{get=>status;private set=>Set(ref status,value);}
-    public string ResultSummary{get=>result;private set=>Set(ref result,value);}
+    public string ResultSummary{get=>resultSummary;private set=>Set(ref resultSummary,value);}
     public string OperatorNotice=>service is null?"":$"Operator: {Environment.UserDomainName}\\{Environment.UserName}, {(service.IsAdministrator?"administrator":"standard")}";
     public string RecoveryDirectory=>service?.RecoveryDirectory??"";
     public string HistoryNotice=>service?.HistoryNotice??"";

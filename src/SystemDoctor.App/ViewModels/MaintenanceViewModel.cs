@@ -57,10 +57,10 @@ public sealed class MaintenanceViewModel : ObservableObject, IDisposable
     public bool IsIdle => !IsBusy;
     public bool IconsSelected { get => icons; set { if (!Set(ref icons, value)) return; Raise(nameof(SelectionSummary)); Raise(nameof(EligibleCount)); ReviewCommand.Refresh(); } }
     public bool ThumbnailsSelected { get => thumbnails; set { if (!Set(ref thumbnails, value)) return; Raise(nameof(SelectionSummary)); Raise(nameof(EligibleCount)); ReviewCommand.Refresh(); } }
-    public bool SystemTempSelected { get => systemTemp; set { if (!Set(ref systemTemp, value)) return; RaiseScan(); } }
-    public bool SystemDumpsSelected { get => systemDumps; set { if (!Set(ref systemDumps, value)) return; RaiseScan(); } }
-    public bool SystemPrefetchSelected { get => systemPrefetch; set { if (!Set(ref systemPrefetch, value)) return; RaiseScan(); } }
-    public string AccessNotice => ready() ? access.Message : MaintenanceText.RestartReady;
+    public bool SystemTempSelected { get => systemTemp; set { if (!Set(ref systemTemp, value)) return; RaiseSelection(); } }
+    public bool SystemDumpsSelected { get => systemDumps; set { if (!Set(ref systemDumps, value)) return; RaiseSelection(); } }
+    public bool SystemPrefetchSelected { get => systemPrefetch; set { if (!Set(ref systemPrefetch, value)) return; RaiseSelection(); } }
+    public string AccessNotice => ready() ? access.Message : MaintenanceText.NotReady;
     public string Status { get => status; private set => Set(ref status, value); }
     public string ScanNote { get => scanNote; private set => Set(ref scanNote, value); }
     public string HistoryNote { get => historyNote; private set => Set(ref historyNote, value); }
@@ -126,7 +126,7 @@ public sealed class MaintenanceViewModel : ObservableObject, IDisposable
             foreach (var r in scan.Roots) Locations.Add($"{r.Root.Path}\n{r.Root.Pattern}\n{r.State}\n{r.Message}");
             ScanNote = $"Protection is {scan.State.ToString().ToLowerInvariant()}. Found {scan.Candidates.Count:N0} matching safe candidates.";
             Status = scan.State == ScanState.Cancelled ? MaintenanceText.ReadOnlyPreview : MaintenanceText.ReviewWhenReady;
-            RaiseScan();
+            RaiseSelection();
         }
         finally { IsBusy = false; }
     }
@@ -145,15 +145,14 @@ public sealed class MaintenanceViewModel : ObservableObject, IDisposable
             var consent = await ConfirmReview(review);
             if (consent is null) { Status = MaintenanceText.Cancelled; return; }
             if (cancellation.IsCancellationRequested) { Status = MaintenanceText.CancelBeforeChange; return; }
-            Status = IsSystemWindow ? MaintenanceText.ClosingWindowsAndRunning : MaintenanceText.ClosingShell;
-            var result = await service.ExecuteAsync(review, consent, CurrentExclusions(), cancellation.Token);
-            LastResult = result;
+            Status = IsSystemWindow ? MaintenanceText.RemovingSystemFiles : MaintenanceText.ClosingShell;
+            LastResult = await service.ExecuteAsync(review, consent, CurrentExclusions(), cancellation.Token);
             Raise(nameof(HasResult));
             Raise(nameof(ResultSummary));
             Raise(nameof(LastOutcomes));
             Raise(nameof(LastResult));
             scan = null;
-            RaiseScan();
+            RaiseSelection();
             Status = ResultSummary;
             try { await RefreshHistoryAsync(); }
             catch (Exception e) { Status = ResultSummary + MaintenanceText.HistoryWarning + e.Message; }
@@ -194,7 +193,7 @@ public sealed class MaintenanceViewModel : ObservableObject, IDisposable
     {
         if (IsBusy) return;
         IsBusy = true;
-        try { Status = await service!.RecoverShellAsync() ? MaintenanceText.RecoveryStarted : MaintenanceText.RecoveryNotRequired; }
+        try { Status = await service!.RecoverShellAsync() ? MaintenanceText.RecoveryStarted : MaintenanceText.RecoveryUnconfirmed; }
         finally { IsBusy = false; }
     }
 
@@ -209,7 +208,7 @@ public sealed class MaintenanceViewModel : ObservableObject, IDisposable
         return parsed;
     }
 
-    private void RaiseScan()
+    private void RaiseSelection()
     {
         Raise(nameof(SelectionSummary));
         Raise(nameof(EligibleCount));
@@ -224,6 +223,6 @@ public sealed class MaintenanceViewModel : ObservableObject, IDisposable
     }
 
     private void RefreshCommands() { ScanCommand.Refresh(); ReviewCommand.Refresh(); CancelCommand.Refresh(); RecoverCommand.Refresh(); OpenAdminCommand.Refresh(); OpenWindowCommand.Refresh(); RefreshHistoryCommand.Refresh(); }
-    public void Error(Exception e) => Status = MaintenanceText.NotStarted + e.Message;
+    public void Error(Exception e) => Status = MaintenanceText.NotFinished + e.Message;
     public void Dispose() { cancellation?.Cancel(); cancellation?.Dispose(); }
 }

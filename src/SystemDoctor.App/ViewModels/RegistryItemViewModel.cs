@@ -47,9 +47,9 @@ public static partial class RegistryLabels
     public static string Kind(uint type) => type switch
     {
         0 => "REG_NONE",
-        1 => "REG_SZ",
-        2 => "REG_EXPAND_SZ",
-        3 => "REG_BINARY",
+        RegistryValueKind.String => "REG_SZ",
+        RegistryValueKind.ExpandString => "REG_EXPAND_SZ",
+        RegistryValueKind.Binary => "REG_BINARY",
         _ => "Type " + type
     };
 }

@@ -25,7 +25,7 @@ public sealed class ShortcutItemViewModel(ShortcutCandidate candidate) : Observa
     {
         Unavailable => CanRemove ? ShortcutCorruptRemovable : ShortcutCorruptReadOnly,
         MissingLocal => ShortcutTargetMissing,
-        NetworkOrUnknown => ShortcutNotLink,
+        NetworkOrUnknown => ShortcutNotLocalTarget,
         _ => ShortcutNotCandidate
     };
     public bool IsSelected

@@ -83,17 +83,17 @@ async Task ReconcileStoppedAsync()
 {Status="Partial startup disable state was preserved for retry. "+error.Message;}}
 public async Task RefreshAsync(){await ReloadAsync(lifetime.Token);}
 public async Task DisableAsync()
-{if(!IsIdle)return;StartupEntry[] selected=Items.Where(i=>i.IsSelected&&i.CanDisable).Select(i=>i.Entry).ToArray();StartupFileEntry[] file=Files.Where(i=>i.IsSelected&&i.CanDisable).Select(i=>i.Entry).ToArray();
-if(selected.Length+file.Length==0)return;Begin();Status="Recording the exact current value before applying a lifetime disable record.";
+{if(!IsIdle)return;StartupEntry[] selected=Items.Where(i=>i.IsSelected&&i.CanDisable).Select(i=>i.Entry).ToArray();StartupFileEntry[] selectedFiles=Files.Where(i=>i.IsSelected&&i.CanDisable).Select(i=>i.Entry).ToArray();
+if(selected.Length+selectedFiles.Length==0)return;Begin();Status="Recording the exact current value before applying a lifetime disable record.";
 try
 {var outcomes=new List<string>();bool timeout=false;
 if(scan!=null&&selected.Length>0)
 {foreach(RegistryOutcome o in await service.DisableAsync(scan,selected,operation!.Token))
 {outcomes.Add($"{o.Address.ValueName}: {(o.State==RegistryActionState.NotPerformed?"none":o.State.ToString())} - {o.Message}");
-timeout|=(int)o.State==4||o.CompletionUnknown;}
+timeout|=o.State==RegistryActionState.RecoveryRequired||o.CompletionUnknown;}
 if(timeout)outcomes.Add("One startup change exceeded the five-second budget and its completion is unknown; reopen Startup Review before another registry-backed mutation.");}
-if(!timeout&&folderScan!=null&&folders!=null&&file.Length>0)
-{foreach(FileAccessResult o in await folders.DisableAsync(folderScan,file,operation!.Token))
+if(!timeout&&folderScan!=null&&folders!=null&&selectedFiles.Length>0)
+{foreach(FileAccessResult o in await folders.DisableAsync(folderScan,selectedFiles,operation!.Token))
 outcomes.Add($"{(o.State==FileAccessState.RecoveryRequired?"Unknown operation":o.State.ToString())} - {o.Message}");}
 string summary=string.Join(" ",outcomes);
 await ReloadAsync(lifetime.Token);

@@ -409,8 +409,7 @@ public sealed class TuneupViewModel : ObservableObject, IDisposable
         var probes = await Task.Run(engine.Analyze);
         foreach (var row in Items)
         {
-            var probe = probes.Single(p => p.RuleId == row.Rule.Id);
-            row.UpdateProbe(probe);
+            row.UpdateProbe(probes.Single(p => p.RuleId == row.Rule.Id));
         }
         UpdatePresetStates(probes);
     }
@@ -424,20 +423,20 @@ public sealed class TuneupViewModel : ObservableObject, IDisposable
 
     private async Task LoadHistoryAsync(int? page = null)
     {
-        var value = await Task.Run(() => engine.History(CancellationToken.None, page ?? historyPage));
-        historyPage = value.Page;
-        historyPageCount = value.PageCount;
+        var history = await Task.Run(() => engine.History(CancellationToken.None, page ?? historyPage));
+        historyPage = history.Page;
+        historyPageCount = history.PageCount;
         Raise(nameof(HistoryPageLabel));
         SelectedHistory = null;
         History.Clear();
-        foreach (var record in value.Records)
+        foreach (var record in history.Records)
         {
             History.Add(record);
         }
         RebuildSimpleHistory();
         Raise(nameof(HasHistoryPaging));
-        OriginalReadHasWarnings = value.Warnings.Count > 0;
-        HistoryNotice = value.Warnings.Count > 0 ? string.Join(Environment.NewLine, value.Warnings) :
+        OriginalReadHasWarnings = history.Warnings.Count > 0;
+        HistoryNotice = history.Warnings.Count > 0 ? string.Join(Environment.NewLine, history.Warnings) :
             History.Count == 0 ? "No reversible changes have been recorded yet." : $"{History.Count} reversible change(s). Creation-time registry values are shown when TuneUp backups are readable.";
         PreviousHistoryCommand.Refresh();
         NextHistoryCommand.Refresh();

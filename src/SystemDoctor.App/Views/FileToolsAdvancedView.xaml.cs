@@ -9,7 +9,7 @@ public partial class FileToolsAdvancedView : UserControl
 {
     public FileToolsAdvancedView() => InitializeComponent();
 
-    async void BrowseFile(object sender, RoutedEventArgs e) => await FileToolsPicker.File(this, false);
-    async void BrowseFolder(object sender, RoutedEventArgs e) => await FileToolsPicker.File(this, true);
-    void ChooseRecovery(object sender, RoutedEventArgs e) => FileToolsPicker.Recovery(this);
+    async void BrowseFile(object sender, RoutedEventArgs e) => await FileToolsPicker.ChooseAndDiagnose(this, false);
+    async void BrowseFolder(object sender, RoutedEventArgs e) => await FileToolsPicker.ChooseAndDiagnose(this, true);
+    void ChooseRecovery(object sender, RoutedEventArgs e) => FileToolsPicker.ChooseRecoveryFolder(this);
 }

@@ -8,18 +8,18 @@ namespace SystemDoctor.App.Views;
 
 internal static class FileToolsPicker
 {
-    internal static async Task File(FrameworkElement view, bool folder)
+    internal static async Task ChooseAndDiagnose(FrameworkElement view, bool folder)
     {
         var model = (FileAccessViewModel)view.DataContext;
         string? selected = null;
         if (folder)
         {
-            OpenFolderDialog dialog = new() { Title = Strings.steust, Multiselect = false };
+            OpenFolderDialog dialog = new() { Title = Strings.DiagnoseFolderTitle, Multiselect = false };
             if (dialog.ShowDialog(Window.GetWindow(view)) == true) selected = dialog.FolderName;
         }
         else
         {
-            OpenFileDialog dialog = new() { Title = Strings.steusf, CheckFileExists = true, Multiselect = false };
+            OpenFileDialog dialog = new() { Title = Strings.DiagnoseFileTitle, CheckFileExists = true, Multiselect = false };
             if (dialog.ShowDialog(Window.GetWindow(view)) == true) selected = dialog.FileName;
         }
         if (selected is null) return;
@@ -27,9 +27,9 @@ internal static class FileToolsPicker
         await model.DiagnoseAsync();
     }
 
-    internal static void Recovery(FrameworkElement view)
+    internal static void ChooseRecoveryFolder(FrameworkElement view)
     {
-        OpenFolderDialog dialog = new() { Title = Strings.steur, Multiselect = false };
+        OpenFolderDialog dialog = new() { Title = Strings.RecoveryFolderTitle, Multiselect = false };
         if (dialog.ShowDialog(Window.GetWindow(view)) != true) return;
         var model = (FileAccessViewModel)view.DataContext;
         try { model.ChooseRecoveryParent(dialog.FolderName); }

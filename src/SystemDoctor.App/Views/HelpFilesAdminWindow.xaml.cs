@@ -16,7 +16,7 @@ public partial class HelpFilesAdminWindow
 
     public HelpFilesAdminWindow(RegistryViewModel model, string account)
     {
-        if (!model.IsHelpManager) throw new ArgumentException(strings.AuthorizedHelpOnly);
+        if (!model.IsHelpManager) throw new ArgumentException(strings.HelpFileLocationsOnly);
         InitializeComponent();
         this.model = model;
         DataContext = model;

@@ -16,7 +16,7 @@ public partial class MachineRegistrationAdminWindow
 
     public MachineRegistrationAdminWindow(RegistryViewModel model, string account)
     {
-        if (!model.IsMachineManager) throw new ArgumentException(strings.ExactAccountRequired);
+        if (!model.IsMachineManager) throw new ArgumentException(strings.MachineRegistrationsOnly);
         InitializeComponent();
         this.model = model;
         DataContext = model;

@@ -26,10 +26,10 @@ public partial class RecycleBinWindow
     {
         var dialog=new Window{Owner=this,Title="Review permanent deletion",Width=850,Height=580,
             Icon=Icon,FontFamily=FontFamily,WindowStartupLocation=WindowStartupLocation.CenterOwner};
-        dialog.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty,"DarkBg");
-        dialog.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty,"LightText");
+        dialog.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty,"WindowBackgroundBrush");
+        dialog.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty,"TextBrush");
         var root=new System.Windows.Controls.Grid{Margin=new Thickness(20)};
-        root.SetResourceReference(System.Windows.Controls.Panel.BackgroundProperty,"DarkBg");
+        root.SetResourceReference(System.Windows.Controls.Panel.BackgroundProperty,"WindowBackgroundBrush");
         root.RowDefinitions.Add(new(){Height=GridLength.Auto});
         root.RowDefinitions.Add(new());root.RowDefinitions.Add(new(){Height=GridLength.Auto});
         root.RowDefinitions.Add(new(){Height=GridLength.Auto});
@@ -37,8 +37,8 @@ public partial class RecycleBinWindow
             TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,12)};
         root.Children.Add(summary);
         var list=new System.Windows.Controls.ListBox{ItemsSource=plan.Items.Select(x=>$"{x.Metadata.OriginalPath}\n{x.Metadata.Size} B · {x.Metadata.DeletedUtc:yyyy-MM-dd HH:mm:ss}\n{x.MetadataPath}\n{x.DataPath}").ToArray()};
-        list.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty,"DarkBg");
-        list.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty,"LightText");
+        list.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty,"WindowBackgroundBrush");
+        list.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty,"TextBrush");
         list.SetResourceReference(System.Windows.Controls.Control.BorderBrushProperty,"Border");
         System.Windows.Controls.Grid.SetRow(list,1);root.Children.Add(list);
         var acknowledgment=new System.Windows.Controls.CheckBox{Margin=new Thickness(0,12,0,12),

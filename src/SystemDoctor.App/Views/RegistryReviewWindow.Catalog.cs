@@ -8,7 +8,7 @@ public partial class RegistryReviewWindow
         public const string MixedReview = "This review mixes entries of different kinds; review them separately.";
         public const string CandidateAction = "Back up and remove";
         public const string UnitSuffix = " entries with ";
-        public const string UnitKeySuffix = " values";
+        public const string UnitValuesSuffix = " values";
 
         public const string MachineTitle = "Review machine registrations";
         public const string MachineSummarySuffix = " machine registration entries will be backed up and then removed.";
@@ -24,9 +24,9 @@ public partial class RegistryReviewWindow
         public const string HelpRestoreSummarySuffix = " help file locations will be written back from their backups.";
         public const string HelpRestoreAction = "Restore";
 
-        public const string AllTitle = "Review registry restore";
-        public const string FinalSummary = "The selected registry values will be written back exactly as they were backed up, if nothing has taken their place.";
-        public const string FinalAck = "I reviewed the values to restore.";
+        public const string ValuesRestoreTitle = "Review registry restore";
+        public const string ValuesRestoreSummary = "The selected registry values will be written back exactly as they were backed up, if nothing has taken their place.";
+        public const string ValuesRestoreAck = "I reviewed the values to restore.";
 
         public const string FileTypesTitle = "Review registry entries to remove";
         public const string FileTypesSummarySuffix = " will be backed up, then removed. Each one is checked again just before it is removed.";
@@ -36,26 +36,26 @@ public partial class RegistryReviewWindow
         public const string FileTypesRestoreFooter = " Windows is told that file associations changed.";
         public const string FileTypesRestoreAck = "I reviewed the entries to restore.";
         public const string FileTypesRestoreAction = "Restore";
-        public const string GrammarlyGroup = SystemDoctor.Core.RegistryMaintenance.ApplicationSettingsPolicy.Title;
+        public const string ApplicationSettingsGroup = SystemDoctor.Core.RegistryMaintenance.ApplicationSettingsPolicy.Title;
         public const string FileTypesGroup = "Registry key group";
         public const string NativeSuffix = " · native key ";
-        public const string DocumentedOnly = "not found";
-        public const string NativeConflict = "found, checked again before the change";
+        public const string NativeKeyMissing = "not found";
+        public const string NativeKeyFound = "found, checked again before the change";
         public const string GroupValuesPrefix = "Group of ";
         public const string GroupValuesSuffix = " values";
 
         public const string SoftwareTitle = "Review saved app preferences";
         public const string SoftwareAck = "I closed these apps and reviewed the preferences to remove.";
-        public const string SoftwareCombinedSuffix = " Saved app preferences are included: close those apps first.";
+        public const string SoftwareCombinedSuffix = " TargetStatePrefix app preferences are included: close those apps first.";
         public const string SoftwareRestoreTitle = "Review app preference restore";
         public const string SoftwareRestoreNotice = "The selected preferences are written back from their backups.";
         public const string SoftwareRestoreAck = "I closed these apps and reviewed the preferences to restore.";
-        public const string Saved = "Target state: ";
+        public const string TargetStatePrefix = "Target state: ";
 
         public const string TreeTitle = "Review registry key trees";
         public const string TreeKeysSuffix = " key trees, ";
         public const string TreeNodesSuffix = " keys and ";
-        public const string TreeLocale = " COM server registrations are included.";
+        public const string TreeComServersSuffix = " COM server registrations are included.";
         public const string TreeFooter = " Each tree is backed up whole before it is removed.";
         public const string TreeAck = "I reviewed these key trees.";
         public const string TreeAction = "Back up and remove";

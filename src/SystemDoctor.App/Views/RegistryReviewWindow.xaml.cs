@@ -45,7 +45,7 @@ public partial class RegistryReviewWindow : Window {
         plan.Items.Any(i => i.Tree is not null) ? TreeReview(plan) :
         plan.Items.Any(i => SystemDoctor.Core.RegistryMaintenance.FileTypesPolicy.IsScope(i.Original.Address)) ? FileTypesReview(plan) :
         plan.Items.Any(i => SystemDoctor.Core.RegistryMaintenance.SoftwarePathsPolicy.Rule(i.Original.Address) is not null) ? SoftwareReview(plan) :
-        new(Catalog.AllTitle, Catalog.FinalSummary, Catalog.FinalAck, Catalog.FileTypesRestoreAction,
+        new(Catalog.ValuesRestoreTitle, Catalog.ValuesRestoreSummary, Catalog.ValuesRestoreAck, Catalog.FileTypesRestoreAction,
             plan.Items.SelectMany(i => i.Group?.Keys.SelectMany(k => k.Values) ?? new[] { i.Original }).Select(Describe).ToArray())) { }
     public RegistryReviewWindow(SystemDoctor.Core.RegistryMaintenance.RegistryRemovalPlan plan) : this(
         plan.Items.Any(i => i.MachineRegistration is not null) ? MachineReview(plan) :
@@ -54,12 +54,12 @@ public partial class RegistryReviewWindow : Window {
         plan.Items.All(i => SystemDoctor.Core.RegistryMaintenance.SoftwarePathsPolicy.IsRule(i.RuleId!)) ? SoftwareReview(plan) : FileTypesReview(plan)) { }
     static string UnitSummary(IEnumerable<SystemDoctor.Core.RegistryMaintenance.RegistryGroupSnapshot?> groups) {
         var g = groups.ToArray();
-        return $"{g.Length}{Catalog.UnitSuffix}{g.Sum(x => x?.Keys.Sum(k => k.Values.Count) ?? 1)}{Catalog.UnitKeySuffix}";
+        return $"{g.Length}{Catalog.UnitSuffix}{g.Sum(x => x?.Keys.Sum(k => k.Values.Count) ?? 1)}{Catalog.UnitValuesSuffix}";
     }
     static ValueData GroupCard(SystemDoctor.Core.RegistryMaintenance.RegistryGroupSnapshot group) {
-        var n = group.RuleId == SystemDoctor.Core.RegistryMaintenance.ApplicationSettingsPolicy.RuleId ? Catalog.GrammarlyGroup : Catalog.FileTypesGroup;
-        var sub = string.Join(Environment.NewLine, group.Keys.Select(k => k.Address.DisplayPath + Catalog.NativeSuffix + (k.NativeKeyPath is null ? Catalog.DocumentedOnly : Catalog.NativeConflict)));
-        return new(n, sub, $"{Catalog.GroupValuesPrefix}{group.Keys.Sum(k => k.Values.Count)}{Catalog.GroupValuesSuffix}", string.Join(Environment.NewLine, group.Keys.SelectMany(k => k.Values).Select(v => v.Address.DisplayPath + @"\" + ViewModels.RegistryLabels.Kind(v.Kind) + Environment.NewLine + ViewModels.RegistryLabels.Data(v))));
+        var title = group.RuleId == SystemDoctor.Core.RegistryMaintenance.ApplicationSettingsPolicy.RuleId ? Catalog.ApplicationSettingsGroup : Catalog.FileTypesGroup;
+        var keyPaths = string.Join(Environment.NewLine, group.Keys.Select(k => k.Address.DisplayPath + Catalog.NativeSuffix + (k.NativeKeyPath is null ? Catalog.NativeKeyMissing : Catalog.NativeKeyFound)));
+        return new(title, keyPaths, $"{Catalog.GroupValuesPrefix}{group.Keys.Sum(k => k.Values.Count)}{Catalog.GroupValuesSuffix}", string.Join(Environment.NewLine, group.Keys.SelectMany(k => k.Values).Select(v => v.Address.DisplayPath + @"\" + ViewModels.RegistryLabels.Kind(v.Kind) + Environment.NewLine + ViewModels.RegistryLabels.Data(v))));
     }
     static ReviewData FileTypesReview(SystemDoctor.Core.RegistryMaintenance.RegistryRemovalPlan plan) => new(Catalog.FileTypesTitle,
         UnitSummary(plan.Items.Select(i => i.Group)) + Catalog.FileTypesSummarySuffix + (plan.Items.Any(i => SystemDoctor.Core.RegistryMaintenance.SoftwarePathsPolicy.IsRule(i.RuleId)) ? Catalog.SoftwareCombinedSuffix : ""), Catalog.FileTypesAck,
@@ -71,7 +71,7 @@ public partial class RegistryReviewWindow : Window {
         plan.Items.Select(i => i.Group is null ? Describe(i.Original) : GroupCard(i.Group)).ToArray());
     static ReviewData SoftwareReview(SystemDoctor.Core.RegistryMaintenance.RegistryRemovalPlan plan) => new(Catalog.SoftwareTitle,
         SoftwareNotice, Catalog.SoftwareAck, Catalog.CandidateAction,
-        plan.Items.SelectMany(i => (i.Group?.Keys.SelectMany(k => k.Values) ?? new[] { i.Original }).Select(v => { var d = Describe(v); return SystemDoctor.Core.RegistryMaintenance.SoftwarePathsPolicy.Rule(v.Address) is null ? d : d with { Data = $"{d.Data}{Environment.NewLine}{Catalog.Saved}{i.State}" }; })).ToArray(),
+        plan.Items.SelectMany(i => (i.Group?.Keys.SelectMany(k => k.Values) ?? new[] { i.Original }).Select(v => { var d = Describe(v); return SystemDoctor.Core.RegistryMaintenance.SoftwarePathsPolicy.Rule(v.Address) is null ? d : d with { Data = $"{d.Data}{Environment.NewLine}{Catalog.TargetStatePrefix}{i.State}" }; })).ToArray(),
         RequiresPrivacyConsent: plan.Items.Any(i => i.Purpose == SystemDoctor.Core.RegistryMaintenance.RegistryPurpose.Privacy));
     static ReviewData SoftwareReview(SystemDoctor.Core.RegistryMaintenance.RegistryRestorePlan plan) => new(Catalog.SoftwareRestoreTitle,
         SoftwareNotice + Catalog.SoftwareRestoreNotice, Catalog.SoftwareRestoreAck, Catalog.FileTypesRestoreAction,
@@ -86,8 +86,8 @@ public partial class RegistryReviewWindow : Window {
             $"{n.Values.Count}{Catalog.TreeValuesSuffix}",
             $"{Catalog.TreeNative}{n.NativeKeyPath}{Environment.NewLine}Permissions: {ViewModels.RegistryLabels.Security(n.Security)}{Environment.NewLine}{(candidates?.FirstOrDefault(c => c.Tree?.Root.Id == t.Root.Id) is { } c ? ViewModels.RegistryLabels.ServerStates(c) : t.RuleId == SystemDoctor.Core.RegistryMaintenance.ComComponentsPolicy.Rule ? Catalog.ServerVerifiable : "")}{Environment.NewLine}{string.Join(Environment.NewLine, n.Values.Select(v => v.Address.DisplayPath + @"\" + ViewModels.RegistryLabels.Kind(v.Kind) + @"\" + ViewModels.RegistryLabels.Data(v)))}"))).ToArray();
     static ReviewData TreeReview(SystemDoctor.Core.RegistryMaintenance.RegistryRemovalPlan plan) => new(Catalog.TreeTitle,
-        $"{plan.Items.Count}{Catalog.TreeKeysSuffix}{plan.Items.Sum(i => i.Tree?.Nodes.Count ?? 0)}{Catalog.TreeNodesSuffix}{plan.Items.Sum(i => i.Tree?.Nodes.Sum(n => n.Values.Count) ?? 0)}{Catalog.UnitKeySuffix}" +
-            (plan.Items.Any(i => i.RuleId == SystemDoctor.Core.RegistryMaintenance.ComComponentsPolicy.Rule) ? Catalog.TreeLocale : "") + Catalog.TreeFooter,
+        $"{plan.Items.Count}{Catalog.TreeKeysSuffix}{plan.Items.Sum(i => i.Tree?.Nodes.Count ?? 0)}{Catalog.TreeNodesSuffix}{plan.Items.Sum(i => i.Tree?.Nodes.Sum(n => n.Values.Count) ?? 0)}{Catalog.UnitValuesSuffix}" +
+            (plan.Items.Any(i => i.RuleId == SystemDoctor.Core.RegistryMaintenance.ComComponentsPolicy.Rule) ? Catalog.TreeComServersSuffix : "") + Catalog.TreeFooter,
         Catalog.TreeAck, Catalog.TreeAction,
         TreeValues(plan.Items.Select(i => i.Tree ?? throw new InvalidOperationException(Catalog.TreeReviewInvariant)), plan.Items),
         RequiresTreeConsent: true);
