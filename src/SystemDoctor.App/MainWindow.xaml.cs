@@ -42,14 +42,14 @@ public partial class MainWindow : Window
         // Cleanup review opens its own modal window seeded with the proposal and resolves to the user's choice.
         model.Cleanup.ConfirmReview = proposal => Task.FromResult(new ReviewWindow(proposal) { Owner = this }.ShowDialog() == true);
 
-        // Shortcut removal and restore reviews open through the same seam.
+        // Shortcut removal and restore reviews open as modal dialogs the same way.
         model.Shortcuts.ConfirmRemove = plan => Task.FromResult(new ShortcutReviewWindow(plan) { Owner = this }.ShowDialog() == true);
         model.Shortcuts.ConfirmRestore = backups => Task.FromResult(new ShortcutReviewWindow(backups) { Owner = this }.ShowDialog() == true);
 
         ServicesAdminWindow.AttachReview(this, model.Services);
         FileAccessWindow.AttachReview(this, model.FileTools);
 
-        // Registry removal and restore reviews open through the same seam.
+        // Registry removal and restore reviews open as modal dialogs the same way.
         model.Registry.ConfirmRemove = plan => Task.FromResult(new RegistryReviewWindow(plan) { Owner = this }.ShowDialog() == true);
         model.Registry.ConfirmRestore = plan => Task.FromResult(new RegistryReviewWindow(plan) { Owner = this }.ShowDialog() == true);
 

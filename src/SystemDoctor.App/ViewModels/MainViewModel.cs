@@ -61,7 +61,6 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         History = Own(new("history", "History", "\uE81C", "Home"),
             new RecoveryHubViewModel(RefreshHistoryAsync, BuildHistory, () => !jobs.Any(j => j.Busy()), () => Cancel(History)), p => p.IsBusy, p => p.CancelCommand);
         PageArrived += key => { if (key == "history" && History.RefreshCommand.CanExecute(null)) History.RefreshCommand.Execute(null); };
-        // The job pages join here, one line each: Name = Own(new(key, label, glyph, section), new ...ViewModel(..., Exclusions), p => p.IsBusy, p => p.CancelCommand);
         var cleanupStore = new LocalDataStore(Path.Combine(dataDirectory, "Cleanup"));
         Func<CleanupEngine> cleanupEngine = () => new CleanupEngine(KnownCleanupLocations.Discover(), new NativeFileAccess(), new RunningProcessInspector(), cleanupStore);
         var shortcutService = new ShortcutMaintenance(dataDirectory);
@@ -200,7 +199,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         History.RefreshCommands();
     }
 
-    // The children's saved originals and their restore actions: each job page with originals adds its reload and rows.
+    // The children's saved originals and their restore actions.
     private async Task<IReadOnlyList<string>> RefreshHistoryAsync(CancellationToken token)
     {
         var warnings = new List<string>();
