@@ -46,7 +46,7 @@ public partial class RegistryReviewWindow
 
         public const string SoftwareTitle = "Review saved app preferences";
         public const string SoftwareAck = "I closed these apps and reviewed the preferences to remove.";
-        public const string SoftwareCombinedSuffix = " TargetStatePrefix app preferences are included: close those apps first.";
+        public const string SoftwareCombinedSuffix = " Saved app preferences are included: close those apps first.";
         public const string SoftwareRestoreTitle = "Review app preference restore";
         public const string SoftwareRestoreNotice = "The selected preferences are written back from their backups.";
         public const string SoftwareRestoreAck = "I closed these apps and reviewed the preferences to restore.";
