@@ -124,7 +124,7 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
             return await Task.Run(() =>
             {
                 Request(plan.CreatedUtc, profile);
-                var outcomes = new RegistryOutcome[plan.Items.Count]; var backed = new bool[plan.Items.Count];
+                var outcomes = new RegistryOutcome[plan.Items.Count];
                 HashSet<Guid> restored = [];
                 for (int i = 0; i < plan.Items.Count; i++)
                 {
@@ -145,7 +145,6 @@ public sealed partial class MachineRegistrationMaintenance : IRegistryMaintenanc
                             recovered = true;
                         }
                         finally { if (recovered) completed = Complete(original, item.Original.Freeze().Address, RegistryActionState.Restored, RegistryMessages.MachineRestored); }
-                        backed[i] = true;
                         outcomes[i] = completed ?? new RegistryOutcome(item.Original.Freeze().Address, item.Id, RegistryActionState.Restored, RegistryMessages.MachineRestored);
                     }
                     catch (Exception ex) when (RegistryErrors.Expected(ex))
